@@ -1,0 +1,5 @@
+using CyriBex.Core;
+
+namespace CyriBex.Creatures.Content
+{
+}

@@ -1,0 +1,765 @@
+/*
+ * Harmony patches that run elite creatures from inside the game's own update, death, stat and drop
+ * routines. The Character fixed-update postfix does per-frame bookkeeping for every character:
+ * owner changes, beacon lights, revives and map pings. It then advances the shared pending heals,
+ * fields, dots, debuffs, bursts, echoes and trainers on one global once-a-second clock. After
+ * that, for owned, living, non-player elites, it runs each mutation's once-a-second effect on that
+ * creature's own timer. Per-creature state sits in Combats, Timers and Shields, keyed by
+ * character; OnDeath and the effects append to the static pending lists, which the clock drains.
+ * The stat patches cut player stamina and health regeneration near aura elites, the drop patch
+ * empties suppressed loot, and the ZDO-destroyed hook plays death visuals for living elites whose
+ * network object is removed.
+ */
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using CyriBex.Core;
+
+namespace CyriBex.Creatures
+{
+    public static partial class Elites
+    {
+        private static partial class Patches
+        {
+            /// <summary>
+            /// Runs after every character's fixed update, including players and non-elites. The
+            /// first half does bookkeeping for all of them; the second half does the elite effects
+            /// for owned creatures only. Some shared work is time-gated with statics, so it runs
+            /// once per second no matter how many characters call in.
+            /// </summary>
+            [HarmonyPatch(typeof(Character), "CustomFixedUpdate")]
+            [HarmonyPostfix]
+            private static void Regen(Character __instance)
+            {
+                // Nothing runs outside an allowed session, not even the ownership tracking or the
+                // pending-effect clock.
+                if (!CreatureSession.Allowed)
+                    return;
+
+                Character character = __instance;
+                if (character == null || character.m_nview == null || !character.m_nview.IsValid())
+                    return;
+
+                // on ownership transition re-baseline the cached cap:
+                // MaxHealth survives a regift and goes stale.
+                CombatState gc = Combats.GetOrCreateValue(character);
+                // The ownership check reads the network object directly. SeenOwner starts out
+                // different from the live owner, so the first frame a creature is seen also
+                // reconciles its health.
+                ZDO gz = character.m_nview.GetZDO();
+                if (gz != null)
+                {
+                    long gowner = gz.GetOwner();
+                    if (gowner != gc.SeenOwner)
+                    {
+                        long prev = gc.SeenOwner;
+                        gc.SeenOwner = gowner;
+                        ReconcileOwnerHealth(character, gz, false, 0f);
+                        // prev is zero on the first sighting, so the debug line appears only for
+                        // real hand-overs that land on this peer.
+                        if (prev != 0 && character.m_nview.IsOwner())
+                        {
+                            EliteRules.Elite ge = Read(gz);
+                            if (ge.Is)
+                                MwLog.Debug("elite owner: peer=" + ZNet.GetUID() + " owner=" + gowner
+                                    + " level=" + ge.Level + " hp=" + character.GetHealth().ToString("0.##")
+                                    + " max=" + character.GetMaxHealth().ToString("0.##"));
+                        }
+                    }
+                }
+
+                // Called every frame with a ZDO that may be null; it is given no ownership or
+                // elite check here.
+                RequestOwnerRoll(character, gz);
+
+                // the beacon: a light on the carrier.
+                {
+                    // The light is parented to the carrier with local offsets kept, so it follows
+                    // the creature. It is built once and its reference is kept in CombatState and
+                    // BeaconLights. Losing M114 or dying destroys it; Unity's overloaded null
+                    // check then treats the destroyed object as null, so the light can be rebuilt
+                    // if the mutation returns.
+                    EliteRules.Elite be = Of(character);
+                    if (MutationRules.Has(be.MutationIds, "M114") && !character.IsDead())
+                    {
+                        if (gc.Beacon == null)
+                        {
+                            GameObject b = new GameObject("CyriBex Beacon");
+                            b.transform.SetParent(character.transform, false);
+                            Light lt = b.AddComponent<Light>();
+                            lt.color = new Color(1f, 0.7f, 0.25f);
+                            lt.range = 12f;
+                            lt.intensity = 2f;
+                            gc.Beacon = b;
+                            BeaconLights.Add(b);
+                        }
+                    }
+                    else if (gc.Beacon != null)
+                        Object.Destroy(gc.Beacon);
+                }
+
+                // the revive: a pending reprieve brings the elite back at a fraction of its health.
+                if (character.m_nview.IsOwner())
+                {
+                    // RecoverRevive receives four flags: the networked pending flag, whether a
+                    // local timer is armed, whether that timer has run out, and Enabled. When it
+                    // agrees, a living creature is lifted to at least 20% of its cap. Example: max
+                    // 500 and health 3 gives 100, while health 150 stays 150. Both the flag and
+                    // the timer are then cleared so this fires once.
+                    ZDO rz = character.m_nview.GetZDO();
+                    if (rz != null && MutationRules.RecoverRevive(
+                        rz.GetBool(RevivePendingKey, false), gc.ReviveAt > 0f,
+                        Time.time >= gc.ReviveAt, Enabled))
+                    {
+                        if (!character.IsDead())
+                            character.SetHealth(Mathf.Max(character.GetHealth(),
+                                character.GetMaxHealth() * 0.2f));
+                        rz.Set(RevivePendingKey, false);
+                        gc.ReviveAt = 0f;
+                    }
+                }
+                else
+                    gc.ReviveAt = 0f;
+
+                // the ping: the area around beacon carriers near the local player is explored.
+                if (Enabled && Player.m_localPlayer == character && Time.time >= _beaconNext)
+                {
+                    // _beaconNext is static, so the scan runs at most once a second. It runs only
+                    // on the local player's own instance.
+                    _beaconNext = Time.time + 1f;
+                    foreach (Character other in Character.GetAllCharacters())
+                    {
+                        if (other == null || other.IsDead())
+                            continue;
+                        EliteRules.Elite oe = Of(other);
+                        // 1600 is 40 squared, so carriers within 40 m of the player are counted.
+                        // The area explored is centred on the carrier, not the player.
+                        if (MutationRules.Has(oe.MutationIds, "M114")
+                            && (other.transform.position - character.transform.position).sqrMagnitude <= 1600f)
+                            ExploreAround(other.transform.position, 40f);
+                    }
+                }
+
+                // tamed creatures never keep health above their cap.
+                if (Owned(character) && character.IsTamed() && character.GetHealth() > character.GetMaxHealth())
+                    character.SetHealth(character.GetMaxHealth());
+
+                // the feast clears cold and freezing.
+                if (Owned(character) && character.IsPlayer() && NearGift(character, "M116", 12f, false))
+                {
+                    SEMan fseman = character.GetSEMan();
+                    if (fseman != null)
+                    {
+                        fseman.RemoveStatusEffect(ColdHash, true);
+                        fseman.RemoveStatusEffect(FreezingHash, true);
+                    }
+                }
+
+                // disabled: drop everything still pending.
+                if (!Enabled)
+                {
+                    // Pending entries are dropped rather than frozen, so re-enabling does not
+                    // resume half-finished heals or bursts.
+                    ClearPending();
+                    return;
+                }
+                float now = Time.time;
+                // -- the once-a-second clock for pending heals, fields, dots, debuffs, bursts, echoes and trainers.
+                if (now >= _hotClock)
+                {
+                    // _hotClock is static, so all the Tick calls below run once a second for the
+                    // whole game. Whichever character's update first finds the clock due drives
+                    // them.
+                    _hotClock = now + 1f;
+                    // The loop walks backwards so RemoveAt never shifts an entry that has not been
+                    // visited yet.
+                    for (int hi = PendingHots.Count - 1; hi >= 0; hi--)
+                    {
+                        HotState hot = PendingHots[hi];
+                        // An entry is discarded without healing if its effect was switched off, or
+                        // its target despawned, lost its network view or died.
+                        if (!EffectOn(hot.Id) || hot.Target == null || hot.Target.m_nview == null
+                            || !hot.Target.m_nview.IsValid() || hot.Target.IsDead())
+                        {
+                            PendingHots.RemoveAt(hi);
+                            continue;
+                        }
+                        if (hot.PerSecond > 0f)
+                            hot.Target.Heal(hot.PerSecond, true);
+                        // Left counts whole ticks. Example: Left 5 and PerSecond 20 gives five
+                        // heals of 20, so 100 in all, and the entry goes on the fifth tick.
+                        hot.Left -= 1f;
+                        if (hot.Left <= 0f)
+                            PendingHots.RemoveAt(hi);
+                    }
+                    TickFields();
+                    TickDots();
+                    TickDebuffs();
+                    TickBursts();
+                    TickEchoes();
+                    TickTrainers();
+                }
+
+                // From here on only the owning peer acts, and only for living non-players. Player
+                // characters stop here after driving the shared clock.
+                if (!Enabled || !character.m_nview.IsOwner() || character.IsDead() || character.IsPlayer())
+                    return;
+                // This timer is per creature, unlike the static clock above, so each elite's
+                // one-second beat is phased from its own first tick.
+                Timer timer = Timers.GetOrCreateValue(character);
+                if (now < timer.Next)
+                    return;
+                timer.Next = now + 1f;
+                // Called before the elite check, so ordinary creatures also refresh their hostile
+                // auras once a second.
+                RefreshHostileAuras(character);
+
+                EliteRules.Elite elite = Effective(character.m_nview.GetZDO());
+                if (!elite.Is)
+                    return;
+                // -- once a second: every effect reads the live bag so a mutation lost or
+                // granted mid life changes the trait set on the next tick.
+                float regen = EliteRules.RegenRate(elite.Level, elite.MutationIds);
+                if (regen > 0f && character.GetHealth() < character.GetMaxHealth())
+                    character.Heal(character.GetMaxHealth() * regen, false);
+
+                if (MutationRules.ShieldFraction(elite.MutationIds) > 0f)
+                {
+                    // EnsureShield is called each tick before the lookup, so a creature that gains
+                    // a shield mutation mid-life gets a shield state.
+                    EnsureShield(character, elite);
+                    if (Shields.TryGetValue(character, out ShieldState shield))
+                    {
+                        float recharge = MutationRules.ShieldRechargeSeconds(elite.MutationIds);
+                        // The refill is all or nothing. Example: with a recharge of 5 and the last
+                        // hit at t=100, the first tick at or after t=105 sets Remaining back to
+                        // Max.
+                        if (shield.Remaining < shield.Max && now - shield.LastHit >= recharge)
+                            shield.Remaining = shield.Max;
+                    }
+                }
+
+                float vitality = MutationRules.VitalityHealPerSecond(elite.MutationIds);
+                if (vitality > 0f)
+                {
+                    float vradius = MutationRules.VitalityRadius(elite.MutationIds);
+                    float vsq = vradius * vradius;
+                    // Players are healed here with no faction or tamed check; only distance and
+                    // being alive count.
+                    foreach (Player player in Player.GetAllPlayers())
+                    {
+                        if (player == null || player.IsDead())
+                            continue;
+                        if ((player.transform.position - character.transform.position).sqrMagnitude > vsq)
+                            continue;
+                        player.Heal(vitality, false);
+                    }
+                }
+
+                string[] ids = elite.MutationIds;
+                float pest = MutationRules.PestilentDamagePerSecond(ids);
+                if (pest > 0f)
+                {
+                    float pestRadius = MutationRules.PestilentRadius(ids);
+                    float psq = pestRadius * pestRadius;
+                    foreach (Character target in Character.GetAllCharacters())
+                    {
+                        if (target == null || target.IsDead())
+                            continue;
+                        // A currently tamed carrier hurts whatever MayAffect allows. An untamed
+                        // one hurts only players, so wild creatures never poison each other.
+                        if (TamedNow(character, SourceData(character), false) ? !MayAffect(character, target) : !target.IsPlayer())
+                            continue;
+                        if ((target.transform.position - character.transform.position).sqrMagnitude > psq)
+                            continue;
+                        HurtCharacter(target, pest, DotKind.Poison, character, false, false);
+                    }
+                }
+
+                // LeechingIdleHeal receives current and max health, the rate and whether the
+                // creature has a target, and decides the idle heal from those.
+                float mireIdle = MutationRules.LeechingIdleHeal(character.GetHealth(),
+                    character.GetMaxHealth(), MutationRules.LeechingIdleRate(ids),
+                    TargetOf(character) != null);
+                if (mireIdle > 0f)
+                    character.Heal(mireIdle, false);
+
+                float trail = MutationRules.MiasmicTrailSeconds(ids);
+                if (trail > 0f)
+                {
+                    Vector3 p = character.transform.position;
+                    CombatState tc = Combats.GetOrCreateValue(character);
+                    // A new trail field is laid only when TrailDropDue accepts the distance in x
+                    // and z from the last drop, with 2.5 as the step. HaveTrail starts false, so
+                    // the first drop has no previous point. The position is recorded only when a
+                    // field is laid.
+                    if (MutationRules.TrailDropDue(tc.HaveTrail, tc.TrailPos.x, tc.TrailPos.z, p.x, p.z, 2.5f))
+                    {
+                        tc.TrailPos = p;
+                        tc.HaveTrail = true;
+                        AddField(character, "M12", trail, 8, 0f, true);
+                    }
+                }
+
+                // the pending revive runs out or its mutation is gone: stand back up at a fraction.
+                CombatState revive = Combats.GetOrCreateValue(character);
+                // This is the owner-side fallback for a revive timer. It ends when its deadline
+                // passes or when M77 is no longer in the bag. Only a creature held at about 1
+                // health is lifted. Example: max 300 gives 60. A healthier creature just has the
+                // timer cleared.
+                if (revive.ReviveAt > 0f && (Time.time >= revive.ReviveAt || !MutationRules.Has(ids, "M77")))
+                {
+                    if (character.GetHealth() <= 1.01f)
+                        character.SetHealth(Mathf.Max(character.GetHealth(), character.GetMaxHealth() * 0.2f));
+                    revive.ReviveAt = 0f;
+                }
+
+                // the flame and frost fields around the carrier.
+                if (MutationRules.Has(ids, "M82"))
+                    AddField(character, "M82", 4f, 6, MutationRules.FlameIgniteDamage(ids), true);
+                if (MutationRules.Has(ids, "M83"))
+                {
+                    AddField(character, "M83", 3f, 6, 0f, true);
+                    float frostHeal = MutationRules.FrostHeal(character.GetHealth(),
+                        character.GetMaxHealth(), InOwnField(character, "M83"));
+                    if (frostHeal > 0f)
+                        character.Heal(frostHeal, false);
+                }
+
+                // the daytime heal: only while nobody is targeted.
+                if (MutationRules.Has(ids, "M85") && EnvMan.instance != null && EnvMan.IsDay()
+                    && TargetOf(character) == null)
+                    character.Heal(character.GetMaxHealth() * 0.005f, false);
+
+                // -- timed guards lapse.
+                CombatState tc2 = Combats.GetOrCreateValue(character);
+                // Expired guards are zeroed, so other code can treat a non-zero value as active.
+                if (Time.time >= tc2.TumblerInvulnUntil)
+                    tc2.TumblerInvulnUntil = 0f;
+                if (Time.time >= tc2.LastStandUntil)
+                    tc2.LastStandUntil = 0f;
+                // -- remember the creature's spawn point.
+                EnsureSpawnPos(character, tc2);
+                // -- M87 and M88 shake off burning and frost.
+                if (MutationRules.Has(ids, "M87"))
+                {
+                    SEMan vseman = character.GetSEMan();
+                    if (vseman != null && vseman.HaveStatusEffect(SEMan.s_statusEffectBurning))
+                        vseman.RemoveStatusEffect(SEMan.s_statusEffectBurning, true);
+                }
+                if (MutationRules.Has(ids, "M88"))
+                {
+                    SEMan vseman = character.GetSEMan();
+                    if (vseman != null && vseman.HaveStatusEffect(SEMan.s_statusEffectFrost))
+                        vseman.RemoveStatusEffect(SEMan.s_statusEffectFrost, true);
+                }
+                // The three M91 values are read as damage, reach and cooldown. The cooldown is set
+                // only when a hit lands, so a target out of reach is tried again on the next tick.
+                if (MutationRules.Has(ids, "M91") && now >= tc2.CinderNext)
+                {
+                    Character ctgt = TargetOf(character);
+                    float cradius = MutationRules.Value(ids, "M91", 1);
+                    if (ctgt != null && MayAffect(character, ctgt)
+                        && (ctgt.transform.position - character.transform.position).sqrMagnitude <= cradius * cradius)
+                    {
+                        tc2.CinderNext = now + MutationRules.Value(ids, "M91", 2);
+                        HurtCharacter(ctgt, MutationRules.Value(ids, "M91", 0), DotKind.Fire, character, false, false);
+                    }
+                }
+                // -- cowing: the pulse staggers the targets in reach every few seconds.
+                if (MutationRules.Has(ids, "M96") && now >= tc2.CowingNext)
+                {
+                    // The cooldown restarts as soon as the pulse is due, even if nobody is in
+                    // reach.
+                    tc2.CowingNext = now + MutationRules.Value(ids, "M96", 2);
+                    float ccow = MutationRules.Value(ids, "M96", 1);
+                    foreach (Character t in Character.GetAllCharacters())
+                    {
+                        if (t == null || t.IsDead())
+                            continue;
+                        if (TamedNow(character, SourceData(character), false) ? !MayAffect(character, t) : !t.IsPlayer())
+                            continue;
+                        if ((t.transform.position - character.transform.position).sqrMagnitude > ccow * ccow)
+                            continue;
+                        // Blocking targets are not staggered. The push direction points from the
+                        // carrier to the target.
+                        if (!t.IsBlocking())
+                            t.Stagger(t.transform.position - character.transform.position);
+                    }
+                }
+
+                if (MutationRules.Has(ids, "M7") && now >= tc2.StampedeNext)
+                {
+                    // This opens a two-second stampede window each cooldown. The window itself is
+                    // read outside this method.
+                    tc2.StampedeUntil = now + 2f;
+                    tc2.StampedeNext = now + MutationRules.StampedeCooldownSeconds(ids);
+                }
+                // blink and lunge each use their own cooldown.
+                if (MutationRules.Has(ids, "M6"))
+                {
+                    Character ctarget = TargetOf(character);
+                    float cdist = ctarget != null
+                        ? Vector3.Distance(character.transform.position, ctarget.transform.position) : 0f;
+                    // For both blink and lunge, the cooldown starts only when the move reports
+                    // success. A failed attempt is tried again on the next tick.
+                    if (MutationRules.BlinkerDue(ctarget != null, cdist, now, tc2.BlinkNext,
+                            MutationRules.BlinkerMinRange(ids))
+                        && Blink(character, MutationRules.BlinkerDistance(ids)))
+                        tc2.BlinkNext = now + MutationRules.BlinkerCooldownSeconds(ids);
+                }
+                if (MutationRules.Has(ids, "M5") && now >= tc2.LungNext
+                    && Lunge(character, MutationRules.LungingDistance(ids)))
+                    tc2.LungNext = now + MutationRules.LungingCooldownSeconds(ids);
+                if (MutationRules.Has(ids, "M33") && !tc2.BurrowerUsed
+                    && character.GetHealth() <= character.GetMaxHealth() * MutationRules.BurrowerHealthThreshold(ids))
+                {
+                    // A random horizontal direction. The near-zero guard keeps Normalize from
+                    // being handed a zero vector.
+                    Vector3 side = new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f));
+                    if (side.sqrMagnitude < 0.0001f) side = Vector3.forward;
+                    side.Normalize();
+                    // BurrowerUsed is set only on a successful move, so a blocked resurface is
+                    // retried each tick while health stays under the threshold.
+                    if (MoveBody(character,
+                        character.transform.position + side * MutationRules.BurrowerResurfaceDistance(ids),
+                        4, out _))
+                        tc2.BurrowerUsed = true;
+                }
+
+                // dug in: standing still counts the seconds, moving resets.
+                if (MutationRules.Has(ids, "M51"))
+                {
+                    Vector3 fp = character.transform.position;
+                    if (!tc2.DugInHavePos)
+                    {
+                        tc2.DugInLastPos = fp;
+                        tc2.DugInHavePos = true;
+                        tc2.DugInStill = 0f;
+                    }
+                    else if ((fp - tc2.DugInLastPos).sqrMagnitude < 0.01f)
+                        tc2.DugInStill += 1;
+                    else
+                    {
+                        tc2.DugInStill = 0f;
+                        tc2.DugInLastPos = fp;
+                    }
+                    tc2.DugInLastPos = fp;
+                }
+
+                // the second wind: once, under the threshold, a heal spread over a few seconds.
+                if (MutationRules.Has(ids, "M46") && !tc2.SecondWindUsed
+                    && character.GetHealth() <= character.GetMaxHealth() * MutationRules.SecondWindThreshold(ids))
+                {
+                    // The flag is set before the heal is queued, so the second wind fires once per
+                    // life. Example: max 1000, fraction 0.3 over 5 s gives 60 a second. The 0.1
+                    // floor keeps the division off zero.
+                    tc2.SecondWindUsed = true;
+                    float wSeconds = Mathf.Max(0.1f, MutationRules.SecondWindSeconds(ids));
+                    PendingHots.Add(new HotState
+                    {
+                        Id = "M46", Target = character, Left = wSeconds,
+                        PerSecond = character.GetMaxHealth() * MutationRules.SecondWindHealFraction(ids) / wSeconds,
+                    });
+                }
+
+                // the hardy: stretch burning, poison and frost, shorten pending dots.
+                if (MutationRules.Has(ids, "M50"))
+                {
+                    float keep = MutationRules.HardyDurationReduction(ids);
+                    if (keep > 0f)
+                    {
+                        SEMan hseman = character.GetSEMan();
+                        if (hseman != null)
+                        {
+                            foreach (StatusEffect se in hseman.GetStatusEffects())
+                            {
+                                if (se == null) continue;
+                                int id = se.NameHash();
+                                if (id != SEMan.s_statusEffectBurning && id != SEMan.s_statusEffectPoison && id != SEMan.s_statusEffectFrost)
+                                    continue;
+                                // Each tick adds keep/(1-keep) seconds to burning, poison and
+                                // frost. Example: keep 0.25 adds about 0.33 s a tick. The 0.01
+                                // floor keeps keep near 1 from dividing by zero.
+                                se.SetDuration(se.GetDuration() + keep / Mathf.Max(0.01f, 1f - keep));
+                            }
+                        }
+                        for (int i = 0; i < PendingDots.Count; i++)
+                        {
+                            DotState dot = PendingDots[i];
+                            if (dot.Target != character) continue;
+                            // This compounds every tick. Example: keep 0.25 turns 8 s into 6, then
+                            // 4.5.
+                            dot.Left *= 1f - keep;
+                            // The element is stored back into the list, which a value-type element
+                            // would need for the change to hold.
+                            PendingDots[i] = dot;
+                        }
+                    }
+                }
+
+                // the renewing: heal the allies in reach.
+                float pulse = MutationRules.RenewingHealFraction(ids);
+                if (pulse > 0f)
+                {
+                    float pradius = MutationRules.RenewingRadius(ids);
+                    float pradiusSq = pradius * pradius;
+                    // Each ally is healed by a share of its own cap, not the carrier's. The
+                    // carrier itself and players are excluded.
+                    foreach (Character ally in Character.GetAllCharacters())
+                    {
+                        if (ally == null || ally == character || ally.IsPlayer() || ally.IsDead()) continue;
+                        if (!AllyOf(character, ally))
+                            continue;
+                        if ((ally.transform.position - character.transform.position).sqrMagnitude > pradiusSq)
+                            continue;
+                        ally.Heal(ally.GetMaxHealth() * pulse, false);
+                    }
+                }
+            }
+
+            [HarmonyPatch(typeof(Player), "UpdateStats", new System.Type[] { typeof(float) })]
+            [HarmonyPrefix]
+            private static void DreadStamina(Player __instance, out float? __state)
+            {
+                // The regen value is saved before any change and handed to the postfix through
+                // Harmony's __state. It is saved even when the mod is disabled, so the restore
+                // always sees the value from before this frame's prefix.
+                __state = __instance != null ? (float?)__instance.m_staminaRegen : null;
+                if (!Enabled || __instance == null)
+                    return;
+                float cut = BestPlayerAura(__instance, MutationRules.DreadStaminaRegenCut, MutationRules.DreadRadius);
+                // The cut is capped at 99%, so some regen always remains. Example: cut 0.4 leaves
+                // 60% of the stamina regen for this update.
+                if (cut > 0f)
+                    __instance.m_staminaRegen *= 1f - Mathf.Min(cut, 0.99f);
+            }
+
+            [HarmonyPatch(typeof(Player), "UpdateStats", new System.Type[] { typeof(float) })]
+            [HarmonyPostfix]
+            private static void DreadStaminaRestore(Player __instance, float? __state)
+            {
+                // -- the change is per frame and the saved value restores the cap exactly.
+                if (__state.HasValue && __instance != null)
+                    __instance.m_staminaRegen = __state.Value;
+            }
+
+            /// <summary>
+            /// Multiplies the health regen multiplier only for the local player's effect manager;
+            /// other characters' calls are left as they are.
+            /// </summary>
+            [HarmonyPatch(typeof(SEMan), "ModifyHealthRegen")]
+            [HarmonyPostfix]
+            private static void GrimPallRegen(SEMan __instance, ref float regenMultiplier)
+            {
+                if (!Enabled || __instance == null)
+                    return;
+                Player local = Player.m_localPlayer;
+                if (local == null || local.GetSEMan() != __instance)
+                    return;
+                float cut = BestPlayerAura(local, MutationRules.GrimPallRegenCut, MutationRules.GrimPallRadius);
+                // Example: cut 0.5 halves the multiplier, and a cut of 1.5 is capped to leave 1%.
+                if (cut > 0f)
+                    regenMultiplier *= 1f - Mathf.Min(cut, 0.99f);
+            }
+
+            [HarmonyPatch(typeof(Character), "OnDeath")]
+            [HarmonyPrefix]
+            private static void OnDeath(Character __instance)
+            {
+                // Called before every guard, so rally cleanup happens even when the mod is
+                // disabled or the view is invalid.
+                DropRally(__instance);
+                if (!Enabled || __instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid())
+                    return;
+                // only the owner runs the death effects.
+                if (!__instance.m_nview.IsOwner() || __instance.m_nview.GetZDO() == null)
+                    return;
+
+                // -- grieving: allied M55 elites in reach get their grieving window.
+                foreach (Character gp in Character.GetAllCharacters())
+                {
+                    // Each allied M55 elite uses its own grieving radius, measured from the dead
+                    // creature.
+                    if (gp == null || gp == __instance || gp.IsPlayer() || gp.IsDead() || gp.m_nview == null
+                        || !gp.m_nview.IsValid())
+                        continue;
+                    if (!AllyOf(gp, __instance))
+                        continue;
+                    EliteRules.Elite gpe = Of(gp);
+                    if (!gpe.Is || !MutationRules.Has(gpe.MutationIds, "M55"))
+                        continue;
+                    float gr = MutationRules.GrievingRadius(gpe.MutationIds);
+                    if ((gp.transform.position - __instance.transform.position).sqrMagnitude > gr * gr)
+                        continue;
+                    Combats.GetOrCreateValue(gp).GrievingUntil
+                        = Time.time + MutationRules.GrievingSeconds(gpe.MutationIds);
+                }
+
+                ZDO zdo = __instance.m_nview.GetZDO();
+                EliteRules.Elite elite = Effective(zdo);
+                // The splinter generation is read from the dead creature's network data. A
+                // non-elite with a generation above zero was itself spawned as brood and may split
+                // again, using BroodIds and its generation.
+                int span = zdo.GetInt(SplinterGenKey, 0);
+                if (!elite.Is)
+                {
+                    // a base creature can still carry a splinter generation.
+                    if (span > 0 && MutationOn("M14"))
+                    {
+                        int vc = MutationRules.SplinterCopies(BroodIds, span);
+                        if (vc > 0)
+                            Brood(__instance, vc, MutationRules.SplinterHealthFraction(BroodIds, span),
+                                MutationRules.BroodAreaCap(BroodIds), span);
+                    }
+                    return;
+                }
+
+                string[] ids = elite.MutationIds;
+                // The killer is whatever the last hit's attacker is as a Character, or null. The
+                // effects below check for null before using it.
+                Character killer = __instance.m_lastHit != null ? __instance.m_lastHit.GetAttacker() as Character : null;
+                // -- the gifts and the death visuals.
+                SendGifts(__instance, killer, ids);
+                MutationVisuals.Died(__instance, ids);
+                // -- the death fields.
+                if (MutationRules.Has(ids, "M70"))
+                    AddField(__instance, "M70", 5f, 3, 0f, false);
+                if (MutationRules.Has(ids, "M76"))
+                    AddField(__instance, "M76", 6f, 3, 0f, false);
+
+                // Tamed status is taken at death and decides who counts as an ally or target for
+                // the rattle, heal and retarget effects.
+                bool tamedSource = TamedNow(__instance, SourceData(__instance), false);
+                // -- M71: the killer is sundered.
+                if (MutationRules.Has(ids, "M71") && killer != null && !killer.IsDead() && MayAffect(__instance, killer))
+                    SetSunder(killer, 0.2f, 15f, "M71", __instance);
+                // -- M78: a tamed carrier's winded end.
+                if (MutationRules.Has(ids, "M78") && tamedSource)
+                    AddWindedEnd(__instance, killer);
+                // -- M107: the fallen carrier becomes the node its kind yields.
+                if (MutationRules.Has(ids, "M107"))
+                    SpawnHarvestNode(__instance);
+                // -- M69: allies in reach are rallied.
+                if (MutationRules.Has(ids, "M69"))
+                    MwLog.Debug("death rattle: carrier " + __instance.name
+                        + " died, tamed=" + tamedSource + " effectOn=" + EffectOn("M69"));
+                // One pass over all characters serves M69, M72, M73, M74 and M75. The death rattle
+                // is tested before the ownership filter, so it can reach characters this peer does
+                // not own.
+                foreach (Character other in Character.GetAllCharacters())
+                {
+                    if (other == null || other == __instance)
+                        continue;
+                    bool otherPlayer = other.IsPlayer();
+                    float odist = Vector3.Distance(other.transform.position, __instance.transform.position);
+                    // the death rattle reaches living allies within 15m.
+                    if (!other.IsDead() && other.m_nview != null && other.m_nview.IsValid()
+                        && MutationRules.Has(ids, "M69") && odist <= 15f
+                        && MutationTargetRules.IsAlly(tamedSource, other.m_faction == __instance.m_faction,
+                            otherPlayer, other.IsTamed()))
+                        GrantDeathRattle(__instance, other);
+                    // The rest of the effects apply only to players or to characters this peer
+                    // owns. Dead or invalid players are skipped too.
+                    if (!otherPlayer && !Owned(other))
+                        continue;
+                    if (otherPlayer && (other.IsDead() || other.m_nview == null || !other.m_nview.IsValid()))
+                        continue;
+                    bool sameFaction = other.m_faction == __instance.m_faction;
+                    // Allies within 12 m get 15% of their own cap. Example: max 200 heals 30.
+                    if (MutationTargetRules.IsAlly(tamedSource, sameFaction, otherPlayer, other.IsTamed())
+                        && MutationRules.Has(ids, "M72") && odist <= 12f)
+                        other.Heal(other.GetMaxHealth() * 0.15f, false);
+                    if (MutationRules.Has(ids, "M73") && odist <= 5f && MayAffect(__instance, other))
+                        SetSlow(other, 0.3f, 3f, __instance, "M73");
+                    if (MutationRules.Has(ids, "M74") && odist <= 5f && Owned(other) && MayAffect(__instance, other))
+                        other.Stagger(other.transform.position - __instance.transform.position);
+                    // -- M75: the survivors turn on the killer.
+                    if (MutationRules.Has(ids, "M75") && odist <= 40f && killer != null
+                        && (!tamedSource || (other.IsTamed() && MayAffect(__instance, killer))))
+                    {
+                        MonsterAI mai = other.GetComponent<MonsterAI>();
+                        if (mai != null && mai.CanSeeTarget(killer))
+                            mai.SetTarget(killer);
+                    }
+                }
+
+                // -- M106: the killing player is healed over time.
+                float gift = MutationRules.HealersGiftFraction(ids);
+                if (gift > 0f && killer != null && killer.IsPlayer()
+                    && killer.m_nview != null && killer.m_nview.IsValid())
+                {
+                    // The gift is spread over its duration. Example: gift 0.2 over 4 s for a max
+                    // of 200 heals 10 a second. The 0.1 floor keeps the division off zero.
+                    float gsecs = Mathf.Max(0.1f, MutationRules.HealersGiftSeconds(ids));
+                    PendingHots.Add(new HotState
+                    {
+                        Id = "M106", Target = killer, Left = gsecs,
+                        PerSecond = killer.GetMaxHealth() * gift / gsecs,
+                    });
+                }
+                // -- M13: the corpse bursts after a fuse.
+                float bang = MutationRules.VolatileDamage(ids);
+                if (bang > 0f)
+                    PendingBursts.Add(new BurstState
+                    {
+                        Position = __instance.GetCenterPoint(),
+                        FireAt = Time.time + Mathf.Max(0.1f, MutationRules.VolatileFuseSeconds(ids)),
+                        Id = "M13", Source = __instance,
+                        SourceZdo = SourceIdentity(__instance), SourceTamed = tamedSource,
+                        Damage = bang, Radius = MutationRules.VolatileRadius(ids),
+                    });
+                // -- M14: the carrier's brood.
+                int self = MutationRules.SplinterCopies(ids, 0);
+                if (self > 0)
+                    Brood(__instance, self, MutationRules.SplinterHealthFraction(ids, 0),
+                        MutationRules.BroodAreaCap(ids), 0);
+                // -- M125: the bursting carrier, damage only, fused half a second.
+                float bloat = MutationRules.BloatedDamage(ids);
+                if (bloat > 0f)
+                    PendingBursts.Add(new BurstState
+                    {
+                        Position = __instance.GetCenterPoint(),
+                        FireAt = Time.time + 0.5f,
+                        Id = "M125", Source = __instance,
+                        SourceZdo = SourceIdentity(__instance), SourceTamed = tamedSource,
+                        Damage = bloat, Radius = MutationRules.BloatedRadius(ids),
+                    });
+            }
+
+            [HarmonyPatch(typeof(ZNetScene), "OnZDODestroyed")]
+            [HarmonyPrefix]
+            private static void RemoteDeathTells(ZNetScene __instance, ZDO zdo)
+            {
+                // For a living non-player elite whose network object is being removed, this plays
+                // its death visuals. A character whose local death has already run is skipped.
+                if (!Enabled || __instance == null || zdo == null)
+                    return;
+                ZNetView view = __instance.FindInstance(zdo);
+                Character character = view != null ? view.GetComponent<Character>() : null;
+                if (character == null || character.IsPlayer() || character.IsDead() || character.m_nview == null
+                    || !character.m_nview.IsValid())
+                    return;
+                EliteRules.Elite elite = Of(character);
+                if (elite.Is)
+                    MutationVisuals.Died(character, elite.MutationIds);
+            }
+
+            [HarmonyPatch(typeof(CharacterDrop), "GenerateDropList")]
+            [HarmonyPrefix]
+            private static bool SplinterDrops(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result, bool __runOriginal = true)
+            {
+                // If an earlier prefix has already skipped the original, this one also returns
+                // false and leaves the result untouched.
+                if (!__runOriginal) return false;
+                // -- suppressed drops yield an empty list.
+                if (!DropsSuppressed(__instance))
+                    return true;
+                // Returning false with an empty list skips the original drop generation, so
+                // nothing drops.
+                __result = new List<KeyValuePair<GameObject, int>>();
+                return false;
+            }
+        }
+    }
+}
