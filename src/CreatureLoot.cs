@@ -70,9 +70,9 @@ namespace CyriBex.Creatures
                     var creature = __instance.GetComponent<Character>();
                     bool boss = creature != null && creature.IsBoss();
                     var mode = LootRules.Effective(rule, boss);
-                    // Default leaves the vanilla list alone. So does Multiply when the creature
+                    // Vanilla leaves the vanilla list alone. So does Multiply when the creature
                     // already has elite loot.
-                    if (mode == LootMode.Default || (mode == LootMode.Multiply && Elites.HasEliteLoot(creature))) return;
+                    if (mode == LootMode.Vanilla || (mode == LootMode.Multiply && Elites.HasEliteLoot(creature))) return;
                     Vanilla.Clear();
                     foreach (var d in __result)
                         if (d.Key != null) Vanilla.Add(new KeyValuePair<string, int>(Utils.GetPrefabName(d.Key), d.Value));
