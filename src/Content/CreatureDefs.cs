@@ -7,11 +7,8 @@ using BepInEx;
 using UnityEngine;
 using CyriBex.Core;
 namespace CyriBex.Creatures.Content
-{ public sealed class AttackItemDef { public string Name,BaseItem,VisualItem,Projectile; public float DamageRatio=1f,RangeRatio=1f,IntervalRatio=1f,StaggerRatio=1f; public float? AttackAngle,TargetDamage; public bool BowAttach,AreaAttack; }
-public sealed class CreatureSpawnDef { public string BiomeArea="Everything",Biome="Meadows"; public float SpawnDistance=0.5f,Chance=20f,Interval=10f,MinAltitude=-100000f,MaxAltitude=100000f,MinOceanDepth,MaxOceanDepth=1f; public int MaxSpawned=2,GroupMin=1,GroupMax=1; public bool Day=true,Night,InForest=true,OutsideForest=true; }
-public sealed class CreatureDropDef { public string Item; public int Min=1,Max=1; public float Chance=1f; public bool PerStar; }
+{
 public sealed class CreatureAi { public float? ViewRange,HearRange,AlertRange,CircleDistance,CircleInterval; public bool AttackPlayerObjects; }
-public sealed class CreatureDef { public string Name,BasePrefab,SettingsKey; public bool Enabled=true,ClearShields,InteriorOnly,OncePerDungeon,RemapAttackSets,ColdOnly,TendrilerVisuals,CofferVisuals; public float Scale=1f,HealthRatio=1f,DamageRatio=1f,CryptWeight; public float[] Tint; public string[] DefaultItems,RandomItems,CryptSpawners; public CreatureAi Ai=new CreatureAi(); public AttackItemDef[] Attacks=new AttackItemDef[0]; public CreatureSpawnDef[] Spawns=new CreatureSpawnDef[0]; public CreatureDropDef[] Drops=new CreatureDropDef[0]; }
 public static class CreatureDefRules { public const int MaxDefinitions=64,MaxBlobBytes=65536;
 public static readonly string[] CryptNames={"Spawner_Skeleton","Spawner_Skeleton_poison","Spawner_Skeleton_Meadows","Spawner_Draugr","Spawner_Draugr_Elite","Spawner_Draugr_Ranged"};
 static bool Number(float v,float min,float max){return !float.IsNaN(v)&&v>=min&&v<=max;}

@@ -1,0 +1,6 @@
+// Stand-in for the game's CharacterAnimEvent class (the host game is not here).
+using UnityEngine;
+
+public class CharacterAnimEvent : MonoBehaviour
+{
+}

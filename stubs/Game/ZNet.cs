@@ -1,0 +1,60 @@
+// Stand-in for the game's ZNet class; one local player who is also the server, no network (the host game is not here).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ZNet : MonoBehaviour
+{
+    public struct PlayerInfo { public string m_name; public ZDOID m_characterID; public Vector3 m_position; public bool m_publicPosition; }
+    public static ZNet instance;
+    static long s_uid = 1L;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    public byte[] m_savedWorld;
+    static readonly DateTime s_epoch = new DateTime(2000, 1, 1);
+
+    public static long GetUID() => s_uid;
+    public bool IsServer() => true;
+    public bool IsDedicated() => false;
+    public DateTime GetTime() => s_epoch.AddSeconds(Time.timeAsDouble);
+    public double GetTimeSeconds() => Time.timeAsDouble;
+    public List<PlayerInfo> GetPlayerList() => m_players;
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        new ZRoutedRpc(true).SetUID(s_uid);
+        new ZDOMan(s_uid);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save(bool sync) => SaveWorld(sync);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveWorld(bool sync)
+    {
+        ZDOMan.instance.PrepareSave();
+        var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream)) ZDOMan.instance.SaveAsync(writer);
+        m_savedWorld = stream.ToArray();
+    }
+
+    public void LoadWorld()
+    {
+        if (m_savedWorld == null) return;
+        using var reader = new BinaryReader(new MemoryStream(m_savedWorld));
+        ZDOMan.instance.Load(reader, 1);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopAll() { m_peers.Clear(); }
+
+    public void OnDestroy() { if (instance == this) instance = null; }
+}
