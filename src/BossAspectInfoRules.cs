@@ -102,20 +102,20 @@ namespace CyriBex.Creatures
                 && !String.Equals(prefab, "MW_RuneDust", StringComparison.OrdinalIgnoreCase);
         }
 
-        public static int Amount(int amount, decimal multiplier, Func<double> random)
+        public static int Amount(int amount, decimal multiplier, Func<double> random, int cap = MaxAmount)
         {
             // Zero or negative amounts and multipliers of 1 or below pass through unchanged.
             if (amount <= 0 || multiplier <= 1m)
                 return amount;
             decimal value = amount * multiplier;
             // For example, 150 × 2 = 300 returns 200, while an amount of 250 stays 250.
-            if (value >= MaxAmount)
-                return Math.Max(amount, MaxAmount);
+            if (value >= cap)
+                return Math.Max(amount, cap);
             decimal whole = Math.Floor(value);
             decimal remainder = value - whole;
             // The fraction becomes a chance of one extra item. For example, 3 × 1.2 = 3.6 gives 3,
             // plus 1 with probability 0.6.
-            return Math.Min(MaxAmount, (int)whole + ((remainder > 0m && random() < (double)remainder) ? 1 : 0));
+            return Math.Min(cap, (int)whole + ((remainder > 0m && random() < (double)remainder) ? 1 : 0));
         }
 
         private static string Format(decimal multiplier)

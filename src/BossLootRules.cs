@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace CyriBex.Creatures
@@ -15,6 +16,9 @@ namespace CyriBex.Creatures
         /// </summary>
         public static int DropSetCount(int playersInRange, bool enabled) =>
             enabled && playersInRange > 1 ? playersInRange : 1;
+
+        /// <summary>An aspect loot multiplier is held to LootRules.MaxFactor.</summary>
+        public static decimal CapAspectMultiplier(decimal multiplier) => Math.Min(multiplier, (decimal)LootRules.MaxFactor);
 
         public static float ResolveRange() => DefaultRange;
 

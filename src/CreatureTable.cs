@@ -28,7 +28,7 @@ namespace CyriBex.Creatures
         {
             // If registration throws, _index stays Empty and a warning is logged once; the patches
             // below are installed anyway. The size cap 256 << 10 is 262144.
-            try { _table = BulkTables.Register(CreatureTableRules.Module, CreatureTableRules.Name, CreatureTableRules.Read, new BulkTableBounds(256 << 10, CreatureTableRules.MaxRows, 65536, 6)); _index = Build(); _table.Changed += Changed; }
+            try { _table = BulkTables.Register<CreatureRow>(CreatureTableRules.Module, CreatureTableRules.Name, CreatureTableRules.Read, new BulkTableBounds(256 << 10, CreatureTableRules.MaxRows, 65536, 6)); _index = Build(); _table.Changed += Changed; }
             catch (Exception error) { MwLog.WarnOnce("creatures rule table", $"The creature rules table is not in use: {error.Message}"); }
             _harmony = new Harmony("miteren.cyribex.creatures.rules");
             _harmony.PatchAll(typeof(Patches));

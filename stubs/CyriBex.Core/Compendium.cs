@@ -41,6 +41,11 @@ namespace CyriBex.Core
     {
         public enum Tone { Neutral, Good, Bad }
     }
+}
+
+namespace CyriBex.UI
+{
+    using System.Globalization;
 
     public static class DurationText
     {

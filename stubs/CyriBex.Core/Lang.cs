@@ -8,6 +8,6 @@ namespace CyriBex.Core
         public static string T(string key, string fallback, params object[] args)
             => args == null || args.Length == 0 ? fallback : string.Format(CultureInfo.InvariantCulture, fallback, args);
 
-        public static string Derived(string key, string value) => value;
+        public static string Derived(string key, string value, params object[] args) => T(key, value, args);
     }
 }

@@ -26,7 +26,7 @@ public class ZRoutedRpc
     public static long Everybody = 0L;
     public static ZRoutedRpc instance;
     public Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
-    readonly bool m_server;
+    public readonly bool m_server;
     long m_id, m_rpcMsgID = 1;
 
     public ZRoutedRpc(bool server) { instance = this; m_server = server; }

@@ -71,4 +71,56 @@ namespace CyriBex.Creatures.Tests
             Assert.Equal(-40f, p.Y);
         }
     }
+
+    public class EliteLootRuleTests
+    {
+        [Fact]
+        public void A_day_bonus_stays_under_the_elite_drop_cap_and_the_factor_cap()
+        {
+            Assert.Equal(100, EliteRules.ScaleDayDrop(60, 1, 1f, 20, 1f, () => 0d));
+            Assert.Equal(10f, EliteRules.DropMultiplier(8, 2f, 50));
+        }
+
+        [Fact]
+        public void World_tiers_raise_the_cap_with_each_boss()
+        {
+            Assert.Equal(3, WorldTierRules.Cap("Custom", 5, true, 3));
+            Assert.Equal(4, WorldTierRules.Rise(true, true, "Custom", 10f, 5, 3, 5));
+            Assert.Equal(0, WorldTierRules.Rise(true, true, "Custom", 0f, 5, 3, 5));
+        }
+    }
+
+    public class MutationRuleTests
+    {
+        [Fact]
+        public void Durations_fill_the_shown_text_and_tamed_creatures_keep_only_working_mutations()
+        {
+            Assert.Equal("Every 12 s charges for 2 s with 60% more speed and heavy knockback.", MutationCatalog.Get("M7").ShownText);
+            Assert.Equal(new[] { "Tough", "M1" }, MutationTargetRules.Active(true, new[] { "Tough", "M94", "M1", "unknown" }));
+            Assert.DoesNotContain(MutationRules.Eligible(1, 1), d => d.LowestLevel > 1);
+        }
+    }
+
+    public class RoutedGuardTests
+    {
+        [Fact]
+        public void A_guarded_packet_whose_sender_is_not_its_connection_is_dropped()
+        {
+            new UnityEngine.GameObject("net").AddComponent<ZNet>();
+            var peer = new ZNetPeer(7, "guest");
+            ZNet.instance.m_peers.Add(peer);
+            var from = new List<long>();
+            ZRoutedRpc.instance.Register("MW_CreaturesGift", (long sender) => from.Add(sender));
+            RoutedGuard.Init();
+            foreach (long claimed in new[] { 9L, 7L })
+            {
+                var data = new ZRoutedRpc.RoutedRPCData { m_senderPeerID = claimed, m_targetPeerID = ZRoutedRpc.Everybody, m_targetZDO = ZDOID.None, m_methodHash = "MW_CreaturesGift".GetStableHashCode() };
+                var pkg = new ZPackage();
+                data.Serialize(pkg);
+                pkg.SetPos(0);
+                ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_rpc, pkg);
+            }
+            Assert.Equal(new[] { 7L }, from);
+        }
+    }
 }
