@@ -23,7 +23,7 @@ namespace CyriBex.Creatures
             EliteRules.Elite asserted,
             bool worldLoad,
             bool serverRoll,
-            Func<EliteRules.Elite> roll)
+            Func<EliteRules.Elite> roll = null)
         {
             // An id that is already recorded keeps its first roll, so a second Observe never
             // re-rolls or overwrites it, even when it passes a different prefab.

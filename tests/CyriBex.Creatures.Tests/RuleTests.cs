@@ -123,4 +123,46 @@ namespace CyriBex.Creatures.Tests
             Assert.Equal(new[] { 7L }, from);
         }
     }
+
+    public class BossMendingRuleTests
+    {
+        [Fact]
+        public void A_wounded_engaged_boss_heals_over_its_window_and_a_quiet_fight_resets()
+        {
+            var state = default(BossMendingState);
+            Assert.Equal(0f, BossMendingRules.Step(ref state, 100, 0.4f, 1000f, true));
+            Assert.Equal(50f, BossMendingRules.Step(ref state, 105, 0.4f, 1000f, true), 3);
+            Assert.Equal(1, state.Uses);
+            BossMendingRules.Step(ref state, 200, 0.4f, 1000f, false);
+            BossMendingRules.Step(ref state, 231, 0.4f, 1000f, false);
+            Assert.Equal(0, state.Uses);
+        }
+    }
+
+    public class CreatureSignatureRuleTests
+    {
+        [Fact]
+        public void A_warning_tracks_then_commits_and_is_cancelled_when_late_or_lost()
+        {
+            var frame = new CreatureSignatureFrame { Move = CreatureSignatureMove.JotunSlam, Phase = CreatureSignaturePhase.Tracking, Start = 10, Due = 11.35 };
+            Assert.Equal(CreatureSignaturePhase.Tracking, Content.CreatureSignatureRules.Advance(frame, 10.1, true));
+            Assert.Equal(CreatureSignaturePhase.Committed, Content.CreatureSignatureRules.Advance(frame, 10.5, true));
+            Assert.Equal(CreatureSignaturePhase.Cancelled, Content.CreatureSignatureRules.Advance(frame, 12.0, true));
+            Assert.Equal(CreatureSignaturePhase.Cancelled, Content.CreatureSignatureRules.Advance(frame, 10.5, false));
+        }
+    }
+
+    public class MutationTellRuleTests
+    {
+        [Fact]
+        public void Only_a_fitting_tell_near_its_creature_is_played()
+        {
+            var trail = new TellRecord { Kind = TellKind.Trail, Id = "M12", X = 1f, Seconds = 2f };
+            Assert.True(MutationTellRules.Valid(trail, new[] { "M12" }, 0f, 0f, 0f));
+            Assert.False(MutationTellRules.Valid(trail, new[] { "M12" }, 10f, 0f, 0f));
+            Assert.False(MutationTellRules.Valid(trail, new[] { "M70" }, 0f, 0f, 0f));
+            trail.Kind = TellKind.Blink;
+            Assert.False(MutationTellRules.Valid(trail, new[] { "M12" }, 0f, 0f, 0f));
+        }
+    }
 }
