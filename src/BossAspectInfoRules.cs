@@ -102,6 +102,14 @@ namespace CyriBex.Creatures
                 && !String.Equals(prefab, "MW_RuneDust", StringComparison.OrdinalIgnoreCase);
         }
 
+        public static bool CanMultiply(GameObject item)
+        {
+            if (item == null) return false;
+            ItemDrop drop = item.GetComponent<ItemDrop>();
+            return CanMultiply(Utils.GetPrefabName(item),
+                drop != null && drop.m_itemData?.m_shared?.m_itemType == ItemDrop.ItemData.ItemType.Trophy);
+        }
+
         public static int Amount(int amount, decimal multiplier, Func<double> random, int cap = MaxAmount)
         {
             // Zero or negative amounts and multipliers of 1 or below pass through unchanged.

@@ -36,6 +36,12 @@ namespace CyriBex.Creatures
         public static float AttackLastTime(float now, float lastAttack, float delay) { return now - AttackElapsed(now - lastAttack, delay); }
 
         /// <summary>
+        /// The original time comes back unless the weapon was swung meanwhile, which left a time
+        /// other than the shifted one.
+        /// </summary>
+        public static float AttackRestoreTime(float current, float shifted, float original) { return current.Equals(shifted) ? original : current; }
+
+        /// <summary>
         /// Ids not listed slow by 0.
         /// </summary>
         public static float Fraction(string id) { switch (id) { case "M78": return 0.3f; case "M83": return 0.2f; default: return 0f; } }

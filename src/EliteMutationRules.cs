@@ -58,7 +58,7 @@ namespace CyriBex.Creatures
         /// <summary>
         /// Three saved meals at 60 each allow up to 180, never more than the amount itself.
         /// </summary>
-        public static float SavedMealBonus(float amount, int meals, float perMeal)
+        public static float SavedMealBonus(float amount, int meals, float perMeal = DevourMaxHealthPerMeal)
         {
             return Positive(amount) ? Math.Min(amount, meals * perMeal) : 0f;
         }

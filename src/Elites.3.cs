@@ -645,9 +645,11 @@ namespace CyriBex.Creatures
             if (target == null || amount <= 0f) return;
             if (target.m_nview == null || !target.m_nview.IsValid()) return;
             var hit = new HitData();
-            // Every kind other than poison and fire, including bleed, deals slash damage.
+            // Poison, fire and spirit deal their own damage; every other kind, bleed included,
+            // deals slash damage.
             if (kind == DotKind.Poison) hit.m_damage.m_poison = amount;
             else if (kind == DotKind.Fire) hit.m_damage.m_fire = amount;
+            else if (kind == DotKind.Spirit) hit.m_damage.m_spirit = amount;
             else hit.m_damage.m_slash = amount;
             hit.m_point = target.GetCenterPoint();
             hit.m_hitType = kind == DotKind.Fire ? HitData.HitType.Burning

@@ -140,6 +140,12 @@ namespace CyriBex.Creatures
         /// </summary>
         private static float Multiplier() { return _mult == null ? 2f : _mult.Value; }
 
+        /// <summary>The horde multiplier marked on a creature, 0 when it is not part of a horde.</summary>
+        internal static float Multiplier(ZDO zdo) { return zdo == null ? 0f : zdo.GetFloat(HordeKey, 0f); }
+
+        /// <summary>A maximum health as a horde-marked creature carries it.</summary>
+        internal static float WeakenedMaximum(ZDO zdo, float maximum) { return HordeRules.HealthScale(maximum, Multiplier(zdo)); }
+
         private static bool PrefabQualifies(GameObject prefab)
         {
             Character character = prefab.GetComponent<Character>();

@@ -547,7 +547,7 @@ namespace CyriBex.Creatures
             }
         }
 
-        private enum DotKind { Bleed, Poison, Fire }
+        private enum DotKind { Bleed, Poison, Fire, Spirit }
 
         private struct ItemTime { public ItemDrop.ItemData Item; public float Time, Shifted; }
         private struct SightState { public float View, Hear; }

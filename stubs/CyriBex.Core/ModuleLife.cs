@@ -1,4 +1,4 @@
-// Stand-in for the CyriBex.Core module life cycle (ModuleLife, Ledger, LedgerTrack with its Harmony PatchAll(Type)): init runs at start; at the end every recorded reset runs and recorded patches and objects go.
+// Stand-in for the CyriBex.Core module life cycle (ModuleLife, Ledger, LedgerTrack): init runs at start; at the end every recorded reset runs and recorded patches and objects go.
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
@@ -56,9 +56,6 @@ namespace CyriBex.Core
             Patches.Add(label);
             Ledger.Add(label, () => { harmony.UnpatchAll(harmony.Id); Patches.Remove(label); });
         }
-
-        // Applies the Harmony attributes of one patch class.
-        public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
 
         public static void Object(UnityEngine.Object target, string label)
         {

@@ -35,6 +35,7 @@ namespace CyriBex.Core
         internal Setting(ConfigEntry<T> entry) { _entry = entry; entry.SettingChanged += (s, e) => RaiseChanged(); }
 
         public T Value { get => _entry.Value; set => _entry.Value = value; }
+        public T Default => (T)_entry.DefaultValue;
         public override string LocalText => Convert.ToString(_entry.Value, System.Globalization.CultureInfo.InvariantCulture);
 
         public bool TrySetLocal(T value, out string why) { why = null; Value = value; return true; }

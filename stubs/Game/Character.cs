@@ -156,6 +156,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
     public virtual bool InAttack() => false;
+    public virtual bool StartAttack(Character target, bool secondaryAttack) => false;
     public virtual bool IsBlocking() => false;
     public virtual bool InDodge() => false;
     public virtual bool IsDodgeInvincible() => false;

@@ -91,7 +91,7 @@ public class Humanoid : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool StartAttack(Character target, bool secondaryAttack)
+    public override bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() || IsDead() || IsStaggering()) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();

@@ -15,6 +15,8 @@ public class RandEventSystem : MonoBehaviour
 
     public RandomEvent GetEvent(string name) => m_events.Find(e => e.m_name == name);
     public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
+    public RandomEvent m_forcedEvent;
+    public RandomEvent GetActiveEvent() => m_forcedEvent ?? m_randomEvent;
     public List<SpawnSystem.SpawnData> GetCurrentSpawners() => m_randomEvent != null && m_randomEvent.m_active ? m_randomEvent.m_spawn : null;
 
     // Starts the named raid at a point: the event becomes current, is sent, and the spawn systems in range spawn its rows.

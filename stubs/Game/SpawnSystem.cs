@@ -27,6 +27,8 @@ public class SpawnSystem : MonoBehaviour
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
         public bool m_huntPlayer;
         public float m_groundOffset = 0.5f;
+        public float m_groundOffsetRandom;
+        public float m_maxTilt = 35f;
         public int m_maxLevel = 1, m_minLevel = 1;
         public float m_levelUpMinCenterDistance;
         public float m_overrideLevelupChance = -1f;
@@ -78,6 +80,15 @@ public class SpawnSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
         => spawnPoint.y >= spawn.m_minAltitude && spawnPoint.y <= spawn.m_maxAltitude;
+
+    // Among the given nearby objects: those of the prefab that are event creatures when event spawners count, and not otherwise.
+    public static int GetNrOfZDOInstances(GameObject prefab, List<ZDO> nearby, bool eventSpawners)
+    {
+        if (prefab == null || nearby == null) return 0;
+        int hash = prefab.name.GetStableHashCode(), count = 0;
+        foreach (var zdo in nearby) if (zdo.GetPrefab() == hash && zdo.GetBool(ZDOVars.s_eventCreature, false) == eventSpawners) count++;
+        return count;
+    }
 
     public static int GetNrOfZDOInstances(GameObject prefab)
     {

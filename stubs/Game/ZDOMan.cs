@@ -49,6 +49,9 @@ public class ZDOMan
 
     public void AddPeer(ZNetPeer netPeer) => m_peers.Add(new ZDOPeer { m_peer = netPeer });
     public ZDOPeer GetPeer(long uid) => m_peers.Find(p => p.m_peer.m_uid == uid);
+    public ZDOPeer FindPeer(ZRpc rpc) => m_peers.Find(p => p.m_peer != null && p.m_peer.m_rpc == rpc);
+    // Marks the object changed so that it is sent again.
+    public void SetDirtySector(ZDO zdo) => zdo.DataRevision++;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemovePeer(ZNetPeer netPeer) => m_peers.RemoveAll(p => p.m_peer == netPeer);

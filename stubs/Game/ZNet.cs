@@ -22,6 +22,13 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => Time.timeAsDouble;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+    // The objects of the players' characters that are loaded.
+    public List<ZDO> GetAllCharacterZDOS()
+    {
+        var result = new List<ZDO>();
+        foreach (var player in m_players) { var zdo = ZDOMan.instance?.GetZDO(player.m_characterID); if (zdo != null) result.Add(zdo); }
+        return result;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()

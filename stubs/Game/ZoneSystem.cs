@@ -23,6 +23,7 @@ public class ZoneSystem : MonoBehaviour
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public float m_groundHeight;
+    public GameObject m_zoneCtrlPrefab;
 
     public void Awake()
     {
@@ -41,6 +42,16 @@ public class ZoneSystem : MonoBehaviour
     public ZoneLocation GetLocation(string name) => m_locations.Find(l => l.m_prefabName == name);
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
+    // A key set as "name value" gives its value.
+    public bool GetGlobalKey(string name, out string value)
+    {
+        string prefix = name.ToLowerInvariant() + " ";
+        foreach (var key in m_globalKeys)
+            if (key.StartsWith(prefix)) { value = key.Substring(prefix.Length); return true; }
+        value = null;
+        return m_globalKeys.Contains(name.ToLowerInvariant());
+    }
     public void SetGlobalKey(string name) => ZRoutedRpc.instance.InvokeRoutedRPC("SetGlobalKey", name);
     public void RemoveGlobalKey(string name) => ZRoutedRpc.instance.InvokeRoutedRPC("RemoveGlobalKey", name);
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
@@ -50,4 +61,10 @@ public class ZoneSystem : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RemoveGlobalKey(long sender, string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+}
+
+// The game's world modifier keys that the plug-in reads.
+public enum GlobalKeys
+{
+    SkipFrenzies
 }

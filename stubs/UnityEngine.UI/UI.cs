@@ -4,6 +4,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UI
 {
+    // Layout is not computed, so a rebuild has nothing to do.
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
     public abstract class Graphic : Behaviour
     {
         public Color color { get; set; } = Color.white;

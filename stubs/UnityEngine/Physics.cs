@@ -78,6 +78,15 @@ namespace UnityEngine
         public GameObject gameObject => collider?.gameObject;
         public Transform transform => collider?.transform;
         public Vector3 relativeVelocity { get; set; }
+        public List<ContactPoint> contacts { get; } = new List<ContactPoint>();
+        public int contactCount => contacts.Count;
+        public ContactPoint GetContact(int index) => contacts[index];
+    }
+
+    public struct ContactPoint
+    {
+        public Vector3 point;
+        public Vector3 normal;
     }
 
     public struct LayerMask

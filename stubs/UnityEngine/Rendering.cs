@@ -12,6 +12,18 @@ namespace UnityEngine
         public static Shader Find(string name) { if (!Shaders.TryGetValue(name, out var s)) Shaders[name] = s = new Shader { name = name }; return s; }
         public static int PropertyToID(string name) { if (!Ids.TryGetValue(name, out var id)) Ids[name] = id = Ids.Count + 1; return id; }
         internal static string NameOf(int id) { foreach (var p in Ids) if (p.Value == id) return p.Key; return "#" + id; }
+        // The properties the shader declares, in order; none unless a test declares them.
+        internal readonly List<KeyValuePair<string, Rendering.ShaderPropertyType>> m_declared = new List<KeyValuePair<string, Rendering.ShaderPropertyType>>();
+        public bool isSupported => true;
+        public int GetPropertyCount() => m_declared.Count;
+        public int GetPropertyNameId(int index) => PropertyToID(m_declared[index].Key);
+        public Rendering.ShaderPropertyType GetPropertyType(int index) => m_declared[index].Value;
+    }
+
+    // Nothing is drawn, so the graphics device is the null device.
+    public static class SystemInfo
+    {
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
     }
 
     // Property values held by name; shared by Material and MaterialPropertyBlock.
@@ -32,6 +44,9 @@ namespace UnityEngine
         public void SetVector(string n, Vector4 v) => m_values[n] = v;
         public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
         public Vector4 GetVector(string n) => Get(n, Vector4.zero);
+        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
+        public void SetInteger(int id, int v) => m_values[Shader.NameOf(id)] = v;
+        public int GetInteger(int id) => Get(Shader.NameOf(id), 0);
         public void SetTexture(string n, Texture v) => m_values[n] = v;
         public void SetTexture(int id, Texture v) => SetTexture(Shader.NameOf(id), v);
         public Texture GetTexture(string n) => Get<Texture>(n, null);
@@ -165,6 +180,15 @@ namespace UnityEngine
         public void GetSharedMaterials(List<Material> result) { result.Clear(); result.AddRange(m_materials); }
         public void GetPropertyBlock(MaterialPropertyBlock properties) => m_block.CopyTo(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) m_block.Clear(); else properties.CopyTo(m_block); }
+        // One block per material slot.
+        private readonly Dictionary<int, MaterialPropertyBlock> m_slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { if (m_slotBlocks.TryGetValue(materialIndex, out var b)) b.CopyTo(properties); else properties.Clear(); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            if (properties == null) { m_slotBlocks.Remove(materialIndex); return; }
+            if (!m_slotBlocks.TryGetValue(materialIndex, out var b)) m_slotBlocks[materialIndex] = b = new MaterialPropertyBlock();
+            properties.CopyTo(b);
+        }
         public virtual Bounds bounds => new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
         public Bounds localBounds { get; set; }
     }
@@ -198,6 +222,8 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        private readonly Dictionary<int, float> m_blendWeights = new Dictionary<int, float>();
+        public void SetBlendShapeWeight(int index, float value) => m_blendWeights[index] = value;
         public void BakeMesh(Mesh mesh)
         {
             mesh.Clear();
@@ -239,6 +265,7 @@ namespace UnityEngine
             float f = Screen.height * 0.5f / (float)Math.Tan(fieldOfView * Math.PI / 360.0);
             return local.z <= 0f ? new Vector3(-1f, -1f, local.z) : new Vector3(Screen.width * 0.5f + local.x / local.z * f, Screen.height * 0.5f + local.y / local.z * f, local.z);
         }
+        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
     }
 
     public class GradientColorKey { public Color color; public float time; public GradientColorKey(Color color, float time) { this.color = color; this.time = time; } }
@@ -260,4 +287,10 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21, Metal = 16 }
 }

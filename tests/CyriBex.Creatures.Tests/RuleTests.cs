@@ -165,4 +165,26 @@ namespace CyriBex.Creatures.Tests
             Assert.False(MutationTellRules.Valid(trail, new[] { "M12" }, 0f, 0f, 0f));
         }
     }
+
+    public class StarHealthRuleTests
+    {
+        [Fact]
+        public void A_star_baseline_holds_for_its_level_and_the_horde_weakens_the_maximum()
+        {
+            Assert.Equal(600f, StarModRules.CurrentBaseline(900f, 900f, 600f, 1.5f));
+            Assert.Equal(700f, StarModRules.CurrentBaseline(700f, 900f, 600f, 1.5f));
+            Assert.Equal((600f, true), StarModRules.SetupBaseline(600f, 400f, 2, 2, true));
+            Assert.Equal((400f, false), StarModRules.SetupBaseline(600f, 400f, 2, 3, true));
+            Assert.Equal(0f, StarModRules.ConfirmedBaseline(600f, 2, 2, false));
+            Assert.Equal(225f, StarModRules.MutationMaximum(300f, 1.5f, 2f));
+            Assert.Equal(50f, StarModRules.ScaleCurrentHealth(100f, 200f, 100f));
+        }
+
+        [Fact]
+        public void A_slowed_attack_clock_is_restored_unless_the_weapon_swung()
+        {
+            Assert.Equal(3f, HostileSlowRules.AttackRestoreTime(5f, 5f, 3f));
+            Assert.Equal(9f, HostileSlowRules.AttackRestoreTime(9f, 5f, 3f));
+        }
+    }
 }
