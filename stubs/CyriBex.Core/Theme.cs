@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace CyriBex.Core
 {
-    public enum TextRole { Body, Small, SmallTitle, Title, Item, DisplaySmall }
+    public enum TextRole { Body, Small, SmallTitle, Title, Item, DisplaySmall, Label }
 
     public static class Theme
     {
@@ -56,7 +56,13 @@ namespace CyriBex.Core
 
     public sealed class RoundedBox : MonoBehaviour
     {
-        public Color Fill; public Color Edge; public float Radius; public bool Raised;
+        public float Radius; public bool Raised; public bool raycastTarget = true;
+        private UnityEngine.UI.Image _fill, _border;
+        // The fill and the border are child images, made on first use.
+        public UnityEngine.UI.Image Fill => _fill != null ? _fill : (_fill = Layer("Fill"));
+        public UnityEngine.UI.Image Border => _border != null ? _border : (_border = Layer("Border"));
+        public void Refresh() { Fill.raycastTarget = raycastTarget; Border.raycastTarget = raycastTarget; }
+        private UnityEngine.UI.Image Layer(string name) { var go = new GameObject(name); go.transform.SetParent(transform, false); return go.AddComponent<UnityEngine.UI.Image>(); }
         public static RoundedBox Attach(GameObject target, bool raised) { var box = target.AddComponent<RoundedBox>(); box.Raised = raised; box.Radius = Theme.Radius; return box; }
     }
 
@@ -67,7 +73,7 @@ namespace CyriBex.Core
             var go = new GameObject("Box");
             go.transform.SetParent(parent, false);
             var box = go.AddComponent<RoundedBox>();
-            box.Fill = fill; box.Edge = edge; box.Radius = radius;
+            box.Fill.color = fill; box.Border.color = edge; box.Radius = radius;
             return box;
         }
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using CyriBex.Core;
 
 namespace CyriBex.UI
 {
@@ -11,16 +12,39 @@ namespace CyriBex.UI
         public Transform Content => transform;
     }
 
-    public class KitPanel : KitPart { public string Title; public float Width; }
-    public class KitList : KitPart { public float Height; }
-    public class KitWrap : KitPart { }
-    public class KitRow : KitPart { public TextMeshProUGUI Label; public TextMeshProUGUI Value; }
+    public class KitPanel : KitPart { public string Title; public float Width; public bool Hud; }
+
+    public class KitList : KitPart
+    {
+        public float Height; public bool Bare;
+        public void Clear() { for (int i = transform.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(transform.GetChild(i).gameObject); }
+        public KitSection AddGroup(string title, int count) => Kit.Section(transform, title, count.ToString(System.Globalization.CultureInfo.InvariantCulture), true);
+        public KitRow AddRow(string text)
+        {
+            var row = new GameObject(text).AddComponent<KitRow>();
+            row.transform.SetParent(transform, false);
+            row.Label = Kit.Label(row.transform, "Label", text);
+            row.Lead = new GameObject("Lead").transform;
+            row.Lead.SetParent(row.transform, false);
+            return row;
+        }
+    }
+
+    public class KitWrap : KitPart { public float LineHeight; }
+
+    public class KitRow : KitPart
+    {
+        public TextMeshProUGUI Label; public TextMeshProUGUI Value; public Transform Lead;
+        public bool Faint; public string Meta; public bool Selected; public Action OnClick;
+    }
     public class KitSection : KitPart { public string Title; public string Meta; public bool Open; }
 
     public class KitStat : KitPart
     {
         public TextMeshProUGUI Label; public TextMeshProUGUI Value;
+        public StatMath.Tone Tone;
         public void Set(string value) { if (Value != null) Value.text = value; }
+        public void Set(string value, string hint, StatMath.Tone tone) { Set(value); Tone = tone; }
     }
 
     public class KitToggle : KitPart
@@ -39,11 +63,12 @@ namespace CyriBex.UI
     public class KitProgress : KitPart
     {
         public enum Kind { Bar, Chance }
-        public Kind Style; public float Value;
+        public Kind Style; public float Value; public bool Accent = true;
+        public void Set(float value) => Value = value;
     }
 
     public enum SlotSize { Small, Strip, Large }
-    public class KitSlot : KitPart { public SlotSize Size; public UnityEngine.UI.Image Icon; }
+    public class KitSlot : KitPart { public SlotSize Size; public Sprite Icon; public bool Dimmed; }
 
     public static class Kit
     {
@@ -72,7 +97,7 @@ namespace CyriBex.UI
         public static readonly HashSet<TextMeshProUGUI> Wrapped = new HashSet<TextMeshProUGUI>();
         public static TextMeshProUGUI WrapText(TextMeshProUGUI text) { Wrapped.Add(text); return text; }
 
-        public static KitSection Section(Transform parent, string title, string meta, bool open)
+        public static KitSection Section(Transform parent, string title, string meta = null, bool open = true)
         { var s = Part<KitSection>(parent, title); s.Title = title; s.Meta = meta; s.Open = open; return s; }
 
         public static KitStat Stat(Transform parent, string label, string value)
@@ -88,7 +113,15 @@ namespace CyriBex.UI
 
         public static KitSlot Slot(Transform parent, SlotSize size) { var s = Part<KitSlot>(parent, "Slot"); s.Size = size; return s; }
 
-        public static string Word(string text) => text;
+        public static string Word(string key, string text) => text;
+    }
+
+    // The HUD root the module's windows hang under: a canvas made on first use.
+    public static class Root
+    {
+        private static Canvas _canvas;
+        public static Canvas Canvas => _canvas != null ? _canvas : (_canvas = new GameObject("CyriBex.UI").AddComponent<Canvas>());
+        public static Transform Transform => Canvas.transform;
     }
 
     public static class Glyphs

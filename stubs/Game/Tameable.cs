@@ -36,7 +36,8 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public void DecreaseRemainingTime(float time) { m_remainingTime = Mathf.Max(0f, GetRemainingTime() - time); }
 
     public float GetRemainingTime() => m_remainingTime < 0f ? m_tamingTime : m_remainingTime;
-    public float GetTameness() => m_tamingTime > 0f ? 1f - Mathf.Clamp01(GetRemainingTime() / m_tamingTime) : 1f;
+    // Taming progress in percent.
+    public int GetTameness() => m_tamingTime > 0f ? (int)(100f * (1f - Mathf.Clamp01(GetRemainingTime() / m_tamingTime))) : 100;
 
     public void Tame()
     {
@@ -48,7 +49,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public string GetHoverText()
     {
         string text = GetHoverName();
-        if (!m_character.IsTamed()) text += " ( " + (int)(GetTameness() * 100f) + "% )";
+        if (!m_character.IsTamed()) text += " ( " + GetTameness() + "% )";
         return text;
     }
 
