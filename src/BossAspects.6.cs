@@ -271,7 +271,7 @@ namespace CyriBex.Creatures
             {
                 // On setup the health is refit to the new maximum instead of keeping the current
                 // percentage.
-                try { Refit(__instance, keepPercent: false); }
+                try { Refit(__instance); }
                 catch (Exception exception) { Warn("health", exception); }
             }
 

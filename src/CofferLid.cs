@@ -219,7 +219,7 @@ internal sealed class CofferLid : MonoBehaviour
         zdo.Set(AimKey, aim);
         zdo.Set(Cooldown(move), MW.CofferAttackRules.MoveGate(move, now));
         // Recovery is measured from the end of the windup, not from the start of the move.
-        zdo.Set(ReadyKey, MW.CofferAttackRules.RecoveryGate(move, now + MW.CofferAttackRules.Milliseconds(MW.CofferAttackRules.Timing(move).WindupSeconds)));
+        zdo.Set(ReadyKey, MW.CofferAttackRules.RecoveryGate(move, now + MW.CofferAttackRules.Milliseconds(MW.CofferAttackRules.Timing(move).windup)));
         Publish(zdo, move, now);
     }
 
@@ -296,7 +296,7 @@ internal sealed class CofferLid : MonoBehaviour
             {
                 // After contact, the creature stands still until the move's recovery time has
                 // passed since the hit.
-                if (now < hit + MW.CofferAttackRules.Milliseconds(MW.CofferAttackRules.Timing(_committed).RecoverySeconds))
+                if (now < hit + MW.CofferAttackRules.Milliseconds(MW.CofferAttackRules.Timing(_committed).gap))
                 {
                     monster.StopMoving();
                     return true;
@@ -367,7 +367,7 @@ internal sealed class CofferLid : MonoBehaviour
             Face(aim);
             // The first tick after the windup casts the lash. Contact then sets HitKey, so
             // TickCombat moves to recovery and the lash is not cast again.
-            if (age < MW.CofferAttackRules.Timing(MW.CofferMoveRules.LidMove.Lash).WindupSeconds) return;
+            if (age < MW.CofferAttackRules.Timing(MW.CofferMoveRules.LidMove.Lash).windup) return;
             Vector3 mouth = transform.position + Vector3.up * 0.53f;
             Character victim = CofferAttackPhysics.Lash(_character, mouth, aim, out Vector3 point, out Collider collider);
             // Contact is recorded even on a miss, which ends the move the same way.
@@ -519,7 +519,7 @@ internal sealed class CofferLid : MonoBehaviour
         pose = CofferAttackMotion.Pose(pose, move, age, hit);
         if (move != MW.CofferMoveRules.LidMove.Lash) return default;
         // The tongue extends with the lash; after contact it recoils.
-        float extend = CofferAttackMotion.LashExtension(hit >= 0f ? sinceHit : age - MW.CofferAttackRules.Timing(move).WindupSeconds, confirmed);
+        float extend = CofferAttackMotion.LashExtension(hit >= 0f ? sinceHit : age - MW.CofferAttackRules.Timing(move).windup, confirmed);
         // Example: a contact 1.655 away in local units gives (1.655 - 0.61) / 2.09 = 0.5 of the
         // extension; at 0.61 or less the tongue stays in.
         if (hit >= 0f)

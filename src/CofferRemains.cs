@@ -134,16 +134,16 @@ internal sealed class CofferRemains : MonoBehaviour
             return;
         }
         var motion = CofferDeathRules.Tumble(time);
-        Quaternion rotation = Quaternion.Euler(motion.Pitch, motion.Yaw * _side, motion.Roll * _side);
+        Quaternion rotation = Quaternion.Euler(motion.pitch, motion.yaw * _side, motion.roll * _side);
         Vector3 rotated = Quaternion.Euler(-49, 0, 0) * _center;
         Vector3 pivot = _anchor + rotated;
         // landed is the pivot height that puts the rotated lid's lowest corner 0.005 above the
-        // floor. span scales the chosen slide: motion.Slide = 1.055 moves the pivot half of
-        // _slide. The pivot never drops below landed before Rest is added.
+        // floor. span scales the chosen slide: motion.lid = 1.055 moves the pivot half of
+        // _slide. The pivot never drops below landed before the jaw lift is added.
         float landed = _floor + 0.005f - LowestPoint(rotation);
-        float span = motion.Slide / 2.11f;
+        float span = motion.lid / 2.11f;
         pivot += _slide * span;
-        pivot.y = Mathf.Max(landed, Mathf.Lerp(pivot.y, landed, span) + motion.Settle) + motion.Rest;
+        pivot.y = Mathf.Max(landed, Mathf.Lerp(pivot.y, landed, span) + motion.forward) + motion.jaw;
         _hinge.localPosition = pivot - rotation * _center;
         _hinge.localRotation = rotation;
         if (time >= 1) enabled = false;

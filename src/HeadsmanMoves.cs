@@ -406,8 +406,8 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         HeadsmanMoveRules.RiseStepResult step = RiseOn && Hostile
             ? HeadsmanMoveRules.RiseStep(CofferMoveRules.Elapsed(Now, zdo.GetLong(RiseStartKey, 0L)), seq, _riseLocal, done)
             : HeadsmanMoveRules.RiseStepResult.Cancel;
-        if (step == HeadsmanMoveRules.RiseStepResult.None) return;
-        // Any result other than None closes the sequence before anything is created, so one rise
+        if (step == HeadsmanMoveRules.RiseStepResult.Wait) return;
+        // Any result other than Wait closes the sequence before anything is created, so one rise
         // creates its pair at most once.
         zdo.Set(RiseDoneKey, seq);
         _riseLocal = 0;
@@ -454,7 +454,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         _ai.StopMoving();
         if (HeadsmanMoveRules.PoseDue(_rearLast, elapsed, 0.7f)) StartPose();
         _rearLast = elapsed;
-        if (step == HeadsmanMoveRules.RearStepResult.Continue) return true;
+        if (step == HeadsmanMoveRules.RearStepResult.Wait) return true;
         // Marked struck before the damage is dealt, so each sequence strikes at most once.
         zdo.Set(RearStruckKey, seq);
         _rearLocal = 0;

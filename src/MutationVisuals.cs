@@ -193,9 +193,9 @@ public static class MutationVisuals {
             // A fuse lingers and then bursts through its finale when the linger ends in Tick. The
             // continue skips the burst and the field for fuse ids.
             if (MutationVisualRules.IsFuse(id)) {
-                float seconds = MutationTellRules.FuseSeconds(id, ids);
-                if (seconds > 0) AddLinger(creature, id,
-                    MutationVisualRules.Prefabs(theme, false), position, seconds,
+                float fuse = MutationTellRules.FuseSeconds(id, ids);
+                if (fuse > 0) AddLinger(creature, id,
+                    MutationVisualRules.Prefabs(theme, false), position, fuse,
                     MutationVisualRules.Interval(TellKind.Fuse, density), .3f,
                     MutationVisualRules.Prefabs(theme, true));
                 continue;

@@ -588,7 +588,7 @@ namespace CyriBex.Creatures
                     // BossLine. Dropping the lower edge by that much, scaled to world units, keeps
                     // the gap inside the band.
                     top -= 28f * scale;
-                    entry.Chips.transform.GetWorldCorners(BandCorners);
+                    ((RectTransform)entry.Chips.transform).GetWorldCorners(BandCorners);
                     left = Mathf.Min(left, BandCorners[0].x);
                     right = Mathf.Max(right, BandCorners[3].x);
                     top = Mathf.Min(top, BandCorners[0].y);

@@ -237,7 +237,7 @@ namespace CyriBex.Creatures {
         data.Set(SlamNextKey,(long)(RimehideMoveRules.SlamNext(now,announced)*1e7));
         // If the warning could not be announced, the native attack runs now; otherwise returning
         // false makes the StartAttack prefix report failure while the slam waits for its due time.
-        if(RimehideMoveRules.SlamAfterWarning(announced)==RimehideSlamOutcome.Native) { return true; }
+        if(RimehideMoveRules.SlamAfterWarning(announced)==RimehideSlamChoice.Native) { return true; }
         _slamOwner=data.GetOwner(); _slamTarget=target;
         _slamWeapon=humanoid.GetCurrentWeapon(); _pendingSlam=true;
         Pending.Begin(_character);

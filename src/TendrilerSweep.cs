@@ -94,8 +94,8 @@ namespace CyriBex.Creatures
         {
             // Attaches to characters that already exist, because they were spawned before this
             // code ran. Characters whose view is invalid are skipped.
-            Character[] characters = Character.GetAllCharacters();
-            for (int i = 0; i < characters.Length; i++)
+            List<Character> characters = Character.GetAllCharacters();
+            for (int i = 0; i < characters.Count; i++)
             {
                 Character character = characters[i];
                 ZDO zdo = character != null && character.m_nview != null &&

@@ -1,4 +1,4 @@
-// Stand-in for the CyriBex.Core runtime prefab registry (RuntimePrefabs, RuntimePrefabScope, RuntimePrefabOwnership): named builders, built once on first use under a hidden root.
+// Stand-in for the CyriBex.Core runtime prefab registry (RuntimePrefabRules, RuntimePrefabs, RuntimePrefabScope, RuntimePrefabOwnership): named builders, built once on first use under a hidden root.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -44,6 +44,19 @@ namespace CyriBex.Core
         }
 
         public void Dispose() => Clear();
+    }
+
+    // Names of runtime prefabs: letters, digits and underscores, at most 64, compared by their stable hash.
+    public static class RuntimePrefabRules
+    {
+        public static bool ValidName(string name)
+        {
+            if (string.IsNullOrEmpty(name) || name.Length > 64) return false;
+            foreach (char c in name) if (!char.IsLetterOrDigit(c) && c != '_') return false;
+            return true;
+        }
+
+        public static int Hash(string name) => name.GetStableHashCode();
     }
 
     public static class RuntimePrefabs

@@ -89,11 +89,13 @@ namespace CyriBex.Core
 
     public static class TipParts
     {
-        public static Transform Card(Transform parent, string name, float width)
+        public static RectTransform Card(Transform parent, string name, float width)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
-            return go.transform;
+            var card = (RectTransform)go.transform;
+            card.sizeDelta = new Vector2(width, card.sizeDelta.y);
+            return card;
         }
     }
 }

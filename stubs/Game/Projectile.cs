@@ -8,8 +8,8 @@ public class Projectile : MonoBehaviour
     public HitData.DamageTypes m_damage;
     public float m_aoe;
     public bool m_dodgeable, m_blockable, m_canHitWater, m_hitMidFlight, m_onlyStopOnTerrain, m_stayAfterHitStatic, m_stayAfterHitDynamic;
-    public bool m_attachToRigidBody, m_attachToClosestBone, m_bounce, m_respawnItemOnHit, m_rotateVisual = true;
-    public float m_rotateVisualY, m_rotateVisualZ;
+    public bool m_attachToRigidBody, m_attachToClosestBone, m_bounce, m_respawnItemOnHit;
+    public float m_rotateVisual, m_rotateVisualY, m_rotateVisualZ;
     public float m_attackForce, m_backstabBonus = 4f, m_gravity, m_ttl = 4f, m_rayRadius;
     public string m_statusEffect = "";
     public GameObject m_visual;

@@ -32,8 +32,10 @@ public class StatusEffect : ScriptableObject
     public virtual void Setup(Character character)
     {
         m_character = character;
-        m_startEffects?.Create(character.GetCenterPoint(), character.transform.rotation, character.transform);
+        TriggerStartEffects();
     }
+
+    public void TriggerStartEffects() => m_startEffects?.Create(m_character.GetCenterPoint(), m_character.transform.rotation, m_character.transform);
 
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;

@@ -187,4 +187,19 @@ namespace CyriBex.Creatures.Tests
             Assert.Equal(9f, HostileSlowRules.AttackRestoreTime(9f, 5f, 3f));
         }
     }
+
+    public class TendrilerSweepRuleTests
+    {
+        [Fact]
+        public void A_sweep_commits_then_holds_and_releases_its_own_frame_when_due()
+        {
+            var frame = new CreatureSignatureFrame { Sequence = 4, Phase = CreatureSignaturePhase.Committed, Start = 10, Due = 10.95 };
+            Assert.Equal(TendrilerSweepStep.Native, TendrilerSweepRules.Start(true, frame, 4, 11, false));
+            Assert.Equal(TendrilerSweepStep.Begin, TendrilerSweepRules.Start(false, default, 0, 11, true));
+            Assert.Equal(TendrilerSweepStep.Hold, TendrilerSweepRules.Start(true, frame, 4, 10.5, true));
+            Assert.Equal(TendrilerSweepStep.Hold, TendrilerSweepRules.Start(true, frame, 3, 11, true));
+            Assert.Equal(TendrilerSweepStep.Release, TendrilerSweepRules.Start(true, frame, 4, 11, true));
+            Assert.Equal(2, TendrilerSweepRules.Pulses(10, 10.9, 10.4));
+        }
+    }
 }
