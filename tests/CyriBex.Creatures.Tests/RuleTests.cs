@@ -202,4 +202,79 @@ namespace CyriBex.Creatures.Tests
             Assert.Equal(2, TendrilerSweepRules.Pulses(10, 10.9, 10.4));
         }
     }
+
+    public class LootAndRaidRuleTests
+    {
+        [Fact]
+        public void Trophies_and_runes_keep_their_amount_and_others_scale_within_the_cap()
+        {
+            Assert.True(LootRules.Excluded("TrophyBoar"));
+            Assert.True(LootRules.Excluded("MW_Rune_Fire"));
+            Assert.False(LootRules.Excluded("Coins"));
+            Assert.Equal(8, LootRules.Amount(3, 2.5f));
+            Assert.Equal(9990, LootRules.Amount(5000, 20f));
+        }
+
+        [Fact]
+        public void Raid_elites_stop_at_the_allowance_that_bosses_raise()
+        {
+            Assert.Equal(3, RaidEliteRules.Allowance(5, true));
+            Assert.Equal(1, RaidEliteRules.Allowance(5, false));
+            Assert.Equal(1, RaidEliteRules.Used(true, "x"));
+            var elite = new EliteRules.Elite { Level = 2 };
+            Assert.Equal(2, RaidEliteRules.Limit(elite, true, true, 0, 1).Level);
+            Assert.Equal(0, RaidEliteRules.Limit(elite, true, true, 1, 1).Level);
+            Assert.Equal(0, RaidEliteRules.Limit(elite, true, false, 0, 1).Level);
+        }
+    }
+
+    public class MutationEffectRuleTests
+    {
+        [Fact]
+        public void A_feint_arms_holds_for_its_seconds_and_then_releases()
+        {
+            bool pending = false;
+            float holdFrom = FeintRules.Idle;
+            Assert.True(FeintRules.Arm(ref pending, holdFrom));
+            Assert.Equal(FeintStep.Free, FeintRules.Step(ref pending, ref holdFrom, 1f, false, 1.5f, out _));
+            Assert.Equal(FeintStep.Started, FeintRules.Step(ref pending, ref holdFrom, 2f, true, 1.5f, out _));
+            Assert.False(FeintRules.Arm(ref pending, holdFrom));
+            Assert.Equal(FeintStep.Holding, FeintRules.Step(ref pending, ref holdFrom, 3f, true, 1.5f, out float held));
+            Assert.Equal(1f, held);
+            Assert.Equal(FeintStep.Released, FeintRules.Step(ref pending, ref holdFrom, 3.5f, true, 1.5f, out _));
+        }
+
+        [Fact]
+        public void Every_fourth_counted_strike_pays_and_mud_is_asked_only_by_its_owner_near_the_floor()
+        {
+            Assert.Equal(new[] { 1, 2, 3, 0 }, new[] { StrikeCountRules.NextFlurry(0), StrikeCountRules.NextFlurry(1), StrikeCountRules.NextFlurry(2), StrikeCountRules.NextFlurry(3) });
+            Assert.True(StrikeCountRules.FlurryPays(3));
+            Assert.True(MudboundRules.CanRequest(true, true, 7, 7, true, false, true, 9f, 10f));
+            Assert.False(MudboundRules.CanRequest(true, true, 7, 8, true, false, true, 9f, 10f));
+            Assert.False(MudboundRules.CanRequest(true, true, 7, 7, true, false, true, 8f, 10f));
+        }
+    }
+
+    public class EliteRollRuleTests
+    {
+        [Fact]
+        public void The_roll_walks_the_tier_weights_and_the_preset_sets_the_mutation_count()
+        {
+            Assert.Equal(0, EliteRules.Roll(0.1f, new[] { 70, 25, 5 }, 0.2f, 0.5f).Level);
+            Assert.Equal(3, EliteRules.Roll(0.5f, new[] { 70, 25, 5 }, 0.2f, 0.96f).Level);
+            Assert.Equal(3, EliteRules.Roll(0.5f, new[] { 70, 0, 5 }, 0.2f, 0.96f).Level);
+            Assert.Equal(2, ElitePresetRules.MutationCount(3, 50));
+            Assert.Equal(1, ElitePresetRules.MutationCount(1, 25));
+            Assert.Equal(8, ElitePresetRules.MutationCount(8, 200));
+        }
+
+        [Fact]
+        public void Selection_keeps_its_result_until_the_level_tame_state_or_generation_changes()
+        {
+            var selection = new MutationSelectionRules();
+            string raw = MutationRules.Encode(new[] { "Tough", "M94" });
+            Assert.Equal(2, selection.Resolve(raw, 2, false, 1, _ => true).MutationIds.Length);
+            Assert.Single(selection.Resolve(raw, 2, true, 1, _ => true).MutationIds);
+        }
+    }
 }
