@@ -277,4 +277,53 @@ namespace CyriBex.Creatures.Tests
             Assert.Single(selection.Resolve(raw, 2, true, 1, _ => true).MutationIds);
         }
     }
+
+    public class MoveClearanceRuleTests
+    {
+        // Blocks any sweep that climbs; overlaps report one floor contact and one wall.
+        private sealed class Ceiling : IMoveSpace
+        {
+            public int Sweeps;
+            public int Sweep(MoveVec bottom, MoveVec top, float radius, MoveVec direction, float distance, bool ground) { Sweeps++; return direction.Y > 0f ? 1 : 0; }
+            public int Overlap(MoveVec offset) => 2;
+            public bool Separation(int index, out float up, out float depth) { up = index == 0 ? 1f : 0f; depth = 0.01f; return true; }
+        }
+
+        [Fact]
+        public void A_move_is_swept_leg_by_leg_and_a_landing_fails_on_anything_but_a_floor()
+        {
+            var space = new Ceiling();
+            Assert.True(MoveClearanceRules.PathClear(space, new MoveVec(0, 0, 0), new MoveVec(0, 2, 0), 0.5f, new MoveVec(3, 0, 0)));
+            Assert.Equal(2, space.Sweeps);
+            Assert.False(MoveClearanceRules.PathClear(space, new MoveVec(0, 0, 0), new MoveVec(0, 2, 0), 0.5f, new MoveVec(3, 2, 0)));
+            Assert.False(MoveClearanceRules.LandingClear(space, new MoveVec(3, 0, 0)));
+        }
+    }
+
+    public class CreatureMoveRuleTests
+    {
+        [Fact]
+        public void The_rimehide_slam_warns_once_then_waits_for_its_due_time()
+        {
+            Assert.Equal(RimehideSlamChoice.Warn, RimehideMoveRules.SlamSelect(false, false, false, RimehideMoveRules.SlamName, true, true, true, true, false, true, false, 10, 5));
+            Assert.Equal(RimehideSlamChoice.Refuse, RimehideMoveRules.SlamSelect(false, true, false, RimehideMoveRules.SlamName, true, true, true, true, false, true, false, 10, 5));
+            Assert.Equal(RimehideSlamChoice.Native, RimehideMoveRules.SlamSelect(false, false, false, "Bite", true, true, true, true, false, true, false, 10, 5));
+            Assert.Equal(RimehideSlamStep.Wait, RimehideMoveRules.SlamDue(false, true, 9, 10));
+            Assert.Equal(RimehideSlamStep.Start, RimehideMoveRules.SlamDue(false, true, 10.2, 10));
+            Assert.Equal(RimehideSlamStep.Cancel, RimehideMoveRules.SlamDue(false, true, 10.6, 10));
+        }
+
+        [Fact]
+        public void Every_third_accepted_hit_concusses_unless_cooling_down()
+        {
+            int hits = 0;
+            float last = -100f;
+            Assert.False(AcceptedHitMutationRules.Concussive(ref hits, ref last, 1f, 3, 5f));
+            Assert.False(AcceptedHitMutationRules.Concussive(ref hits, ref last, 2f, 3, 5f));
+            Assert.True(AcceptedHitMutationRules.Concussive(ref hits, ref last, 3f, 3, 5f));
+            for (int i = 0; i < 2; i++) AcceptedHitMutationRules.Concussive(ref hits, ref last, 4f, 3, 5f);
+            Assert.False(AcceptedHitMutationRules.Concussive(ref hits, ref last, 5f, 3, 5f));
+            Assert.Equal(0, hits);
+        }
+    }
 }
