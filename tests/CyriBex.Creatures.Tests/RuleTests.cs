@@ -326,4 +326,33 @@ namespace CyriBex.Creatures.Tests
             Assert.Equal(0, hits);
         }
     }
+
+    public class EliteKinRuleTests
+    {
+        [Fact]
+        public void Offspring_inherit_by_chance_within_the_cap_and_growth_keeps_all()
+        {
+            var parent = new EliteRules.Elite { Level = 5, Mutations = new[] { "Tough", "M37", "Fast", "Regen", "M1" } };
+            var grown = EliteTameRules.Lineage(EliteTameRules.KindGrow, parent, 1, false, () => 1f);
+            Assert.Equal(5, grown.Level);
+            Assert.Equal(5, grown.MutationIds.Length);
+            var born = EliteTameRules.Lineage(EliteTameRules.KindInherit, parent, 2, true, () => 0f, 100);
+            Assert.Equal(2, born.Level);
+            Assert.DoesNotContain("M37", born.MutationIds);
+            Assert.Equal(ElitePresetRules.MutationCount(2, 100), born.MutationIds.Length);
+            Assert.Equal(0, EliteTameRules.Lineage(EliteTameRules.KindInherit, parent, 2, false, () => 0f).Level);
+        }
+
+        [Fact]
+        public void A_gift_is_relayed_only_for_a_dead_wild_elite_that_carried_it_near_its_killer()
+        {
+            var ids = new[] { "M78" };
+            Assert.True(GiftDeliveryRules.MayRelay(true, true, false, 0f, true, ids, "M78", true, 400f));
+            Assert.False(GiftDeliveryRules.MayRelay(true, true, false, 5f, true, ids, "M78", true, 400f));
+            Assert.False(GiftDeliveryRules.MayRelay(true, true, false, 0f, true, ids, "M78", true, 20000f));
+            Assert.False(GiftDeliveryRules.MayRelay(true, true, false, 0f, true, ids, "M103", true, 400f));
+            Assert.True(GiftDeliveryRules.Accept(1, 1, true, true, "M78"));
+            Assert.False(GiftDeliveryRules.Accept(2, 1, true, true, "M78"));
+        }
+    }
 }
