@@ -355,4 +355,35 @@ namespace CyriBex.Creatures.Tests
             Assert.False(GiftDeliveryRules.Accept(2, 1, true, true, "M78"));
         }
     }
+
+    public class CompendiumAndPlateRuleTests
+    {
+        [Fact]
+        public void Kills_are_saved_in_the_player_data_and_read_back_per_rank_and_mutation()
+        {
+            var data = new Dictionary<string, string>();
+            Assert.True(CompendiumRules.RecordSighting(data, "Boar", 3));
+            Assert.False(CompendiumRules.RecordSighting(data, "Boar", 5));
+            CompendiumRules.RecordKill(data, "Boar", 12, new[] { "Tough", " " }, 4);
+            CompendiumRules.RecordKill(data, "Boar", 0, new[] { "Tough" }, 6);
+            CreatureRecord record = CompendiumRules.Load(data, "Boar");
+            Assert.Equal(2, record.Kills);
+            Assert.Equal(1, record.EliteKills);
+            Assert.Equal(1, record.Levels[7]);
+            Assert.Equal(1, record.Mutations["Tough"]);
+            Assert.Equal(4, record.FirstDay);
+            Assert.True(CompendiumRules.IsDiscovered(data, "Boar"));
+            CompendiumRules.Clear(data);
+            Assert.False(CompendiumRules.IsDiscovered(data, "Boar"));
+        }
+
+        [Fact]
+        public void Plate_mutations_skip_blank_ids_and_cut_at_whole_names()
+        {
+            Assert.Equal("Tough · Fast", NameplateRules.FormatMutations(new[] { "Tough", "", "Fast" }));
+            Assert.Equal("Tough · …", NameplateRules.FormatMutations(new[] { "Tough", "Fast", "Regen" }, 9));
+            Assert.Equal("Tough…", NameplateRules.FormatMutations(new[] { "Tough", "Fast", "Regen" }, 8));
+            Assert.Equal("13 / 40", NameplateRules.BossHp(12.2f, 40f));
+        }
+    }
 }
