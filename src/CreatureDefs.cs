@@ -52,7 +52,7 @@ namespace CyriBex.Creatures
         /// Definitions registered since the last ClearDefinitions. It is null before the first load
         /// and after Close, and every reader treats null as having no custom creatures.
         /// </summary>
-        private static List<CreatureDef> _definitions;
+        private static List<Content.CreatureDef> _definitions;
         /// <summary>
         /// Blob channel for the definitions payload, created in Host.Open. Its FromServer and
         /// IsAuthority flags decide whether backups are used and whether a failed build throws.
@@ -141,7 +141,7 @@ namespace CyriBex.Creatures
             // OnPress weighs three facts: the chest is marked (already known here), whether there
             // is a waker and this peer owns the chest, and whether the coffer prefab is spawnable.
             CyriBex.Creatures.Content.CofferChestRules.Press press = CyriBex.Creatures.Content.CofferChestRules.OnPress(true, waker != null && chest.m_nview.IsOwner(), CofferPlacementPrefab() != null);
-            if (press == CyriBex.Creatures.Content.CofferChestRules.Press.Open) return false;
+            if (press == CyriBex.Creatures.Content.CofferChestRules.Press.Native) return false;
             if (press == CyriBex.Creatures.Content.CofferChestRules.Press.Unmark)
             {
                 zdo.Set(CofferMark, false);
@@ -962,7 +962,7 @@ namespace CyriBex.Creatures
             private static void SceneDestroyed()
             {
                 // Backups are dropped with the scene, so the next ReadLocal decodes them again.
-                _backupDefinitions = new CreatureDef[0];
+                _backupDefinitions = new Content.CreatureDef[0];
                 Life.SceneDestroyed();
             }
 
@@ -1063,8 +1063,8 @@ namespace CyriBex.Creatures
                 if (!CreatureSession.Allowed) return;
                 if (_definitions == null || __instance.m_nview == null || !__instance.m_nview.IsOwner()) return;
                 string prefab = Utils.GetPrefabName(__instance.gameObject);
-                List<CreatureDef> eligible = _definitions.FindAll(
-                    delegate(CreatureDef d) { return SpawnEnabled(d) && Array.IndexOf(d.CryptSpawners, prefab) >= 0; });
+                List<Content.CreatureDef> eligible = _definitions.FindAll(
+                    delegate(Content.CreatureDef d) { return SpawnEnabled(d) && Array.IndexOf(d.CryptSpawners, prefab) >= 0; });
                 if (eligible.Count == 0) return;
                 Location location = Location.GetLocation(__instance.transform.position);
                 bool cryptChest = Character.InInterior(__instance.transform.position)
@@ -1074,7 +1074,7 @@ namespace CyriBex.Creatures
                 ZDO dungeon = dungeonView != null ? dungeonView.GetZDO() : null;
                 eligible = CyriBex.Creatures.Content.NewCreatureRules.CryptCandidates(
                     eligible, prefab, cryptChest, dungeon != null && dungeonView.IsOwner(),
-                    delegate(CreatureDef d) { return dungeon != null && dungeon.GetBool(CyriBex.Creatures.Content.NewCreatureRules.ReceiptKey(d.Name)); },
+                    delegate(Content.CreatureDef d) { return dungeon != null && dungeon.GetBool(CyriBex.Creatures.Content.NewCreatureRules.ReceiptKey(d.Name)); },
                     SpawnEnabled);
                 // Parallel lists: index i of prefabs, weights and receipts describes the same
                 // candidate, matching the index PickCrypt returns.
@@ -1082,7 +1082,7 @@ namespace CyriBex.Creatures
                 List<float> weights = new List<float>();
                 List<string> receipts = new List<string>();
                 float vanillaWeight = 0f;
-                foreach (CreatureDef d in eligible)
+                foreach (Content.CreatureDef d in eligible)
                 {
                     GameObject result = Find(d.Name);
                     if (!CreatureBuildRules.Spawnable(result != null, Placeholders, d.Name)) continue;
@@ -1396,10 +1396,10 @@ namespace CyriBex.Creatures
             /// </summary>
             public bool Publish(string payload) { return _channel.TrySet(CreatureDefRules.Pack(payload)); }
             public void ClearDefinitions() { CreatureDefs.ClearDefinitions(); }
-            public void Define(CreatureDef definition) { Register(definition); }
+            public void Define(Content.CreatureDef definition) { Register(definition); }
             public void RegisterTable(string fingerprint) { ModuleSetParity.RegisterTable("creatures", "definitions-v1", fingerprint); }
             public void BuildRequired(string name) { CreatureDefs.BuildRequired(name); }
-            public string Preflight(CreatureDef[] definitions) { return CreatureDefs.Preflight(definitions); }
+            public string Preflight(Content.CreatureDef[] definitions) { return CreatureDefs.Preflight(definitions); }
             public void Warn(string message) { MwLog.Warn(message); }
             public void WarnOnce(string key, string message) { MwLog.WarnOnce(key, message); }
 
@@ -1479,14 +1479,14 @@ namespace CyriBex.Creatures
         {
             if (!Server || !WorldLoaded || _definitions == null || _definitions.Count != 0) _scope.Clear();
             ClearResources();
-            _definitions = new List<CreatureDef>();
+            _definitions = new List<Content.CreatureDef>();
         }
 
         /// <summary>
         /// Definitions decoded from the backup file. They feed backup builds when this peer is the
         /// authority and stay empty when nothing decoded.
         /// </summary>
-        private static CreatureDef[] _backupDefinitions = new CreatureDef[0];
+        private static Content.CreatureDef[] _backupDefinitions = new Content.CreatureDef[0];
         private static string DefinitionFile { get { return Path.Combine(CreatureLoot.Folder, "definitions.json"); } }
         /// <summary>
         /// Reads the backup first and decodes it into _backupDefinitions, which is left empty when
@@ -1494,7 +1494,7 @@ namespace CyriBex.Creatures
         /// may swap in the backup payload after checking donors with Available. If that check
         /// throws, the main payload is kept.
         /// </summary>
-        private static string ReadLocal() { string backup = _files.Backup(DefinitionFile); CreatureDef[] backupRecords; string reason; _backupDefinitions = backup != null && CreatureDefinitionDecodeRules.TryDecode(backup, out backupRecords, out reason) ? CreatureDefinitionDecodeRules.Combine(backupRecords) : new CreatureDef[0]; string payload = _files.Read(DefinitionFile, message => MwLog.Warn(message), null); try
+        private static string ReadLocal() { string backup = _files.Backup(DefinitionFile); Content.CreatureDef[] backupRecords; string reason; _backupDefinitions = backup != null && CreatureDefinitionDecodeRules.TryDecode(backup, out backupRecords, out reason) ? CreatureDefinitionDecodeRules.Combine(backupRecords) : new Content.CreatureDef[0]; string payload = _files.Read(DefinitionFile, message => MwLog.Warn(message), null); try
                 {
                     string selected = CreatureDefinitionDonorRules.SelectPayload(payload, backup, Available);
                     if (selected != payload)
@@ -1603,7 +1603,7 @@ namespace CyriBex.Creatures
         /// scale, health, name, loadout, AI values, drops and looks, and any later failure destroys
         /// the clone.
         /// </summary>
-        private static GameObject Build(CreatureDef definition, Transform parent)
+        private static GameObject Build(Content.CreatureDef definition, Transform parent)
         {
             GameObject original = Find(definition.BasePrefab);
             // The base prefab must be a character.
@@ -2130,7 +2130,7 @@ namespace CyriBex.Creatures
         /// A creature spawns only in an allowed session. Its host switch decides when one exists;
         /// otherwise the definition's Enabled flag decides.
         /// </summary>
-        private static bool SpawnEnabled(CreatureDef definition)
+        private static bool SpawnEnabled(Content.CreatureDef definition)
         {
             if (!CreatureSession.Allowed) return false;
             Setting<bool> setting;
@@ -2175,7 +2175,7 @@ namespace CyriBex.Creatures
                 // throws on an unknown name. The tendriler's entries allow levels up to 4 with a
                 // 25 percent level-up chance; other creatures stay at level 1 with the override at
                 // -1.
-                foreach (CreatureDef definition in _definitions)
+                foreach (Content.CreatureDef definition in _definitions)
                     foreach (CreatureSpawnDef row in definition.Spawns)
                         list.m_spawners.Add(new SpawnSystem.SpawnData
                         {
@@ -2195,7 +2195,7 @@ namespace CyriBex.Creatures
                 SpawnLists.Add(system, list);
             }
             int index = 0;
-            foreach (CreatureDef definition in _definitions)
+            foreach (Content.CreatureDef definition in _definitions)
             {
                 // Definitions without spawn rows added no entries, so skipping them keeps the
                 // index aligned.
@@ -2557,7 +2557,7 @@ namespace CyriBex.Creatures
         /// Donor check passed to SelectPayload. Its callbacks confirm a character donor, an item
         /// donor, an item with an attach child, and any prefab at all. Each warning is logged once.
         /// </summary>
-        private static CreatureDef[] Available(CreatureDef[] definitions)
+        private static Content.CreatureDef[] Available(Content.CreatureDef[] definitions)
         {
             return CreatureDefinitionDonorRules.Filter(definitions, name =>
             {
@@ -2580,7 +2580,7 @@ namespace CyriBex.Creatures
         /// for CreatureDefinitionRegistryRules.Check. When the fields are missing or of another
         /// type, it warns once and returns null.
         /// </summary>
-        private static string Preflight(CreatureDef[] definitions)
+        private static string Preflight(Content.CreatureDef[] definitions)
         {
             System.Reflection.FieldInfo registryField = AccessTools.Field(typeof(RuntimePrefabs), "Ownership");
             System.Reflection.FieldInfo ownersField = AccessTools.Field(typeof(RuntimePrefabOwnership), "owners");
@@ -2615,7 +2615,7 @@ namespace CyriBex.Creatures
         /// placeholder. It uses a backup only when the backup is the same definition and none of
         /// its attacks is a placeholder or missing.
         /// </summary>
-        private static void Register(CreatureDef definition)
+        private static void Register(Content.CreatureDef definition)
         {
             foreach (AttackItemDef attack in definition.Attacks)
                 _scope.Define(attack.Name, parent => CreatureBuildRules.Build(
@@ -2630,7 +2630,7 @@ namespace CyriBex.Creatures
                 return CreatureBuildRules.Build(() => Array.Exists(definition.Attacks, item => Placeholders.Contains(item.Name)) ? null : Build(definition, parent),
                     () =>
                     {
-                        CreatureDef backup = _channel.IsAuthority ? Array.Find(_backupDefinitions, item => item.Name == definition.Name) : null;
+                        Content.CreatureDef backup = _channel.IsAuthority ? Array.Find(_backupDefinitions, item => item.Name == definition.Name) : null;
                         return CreatureBuildRules.SameDefinition(definition, backup)
                             && !Array.Exists(backup.Attacks, item => Placeholders.Contains(item.Name) || Find(item.Name) == null)
                             ? Build(backup, parent) : null;
@@ -2647,9 +2647,9 @@ namespace CyriBex.Creatures
         /// Finds the attack of the same name in a backup that matches the current definition, and
         /// builds it with the backup's values.
         /// </summary>
-        private static GameObject BuildBackupAttack(string name, CreatureDef current, Transform parent)
+        private static GameObject BuildBackupAttack(string name, Content.CreatureDef current, Transform parent)
         {
-            foreach (CreatureDef backup in _backupDefinitions)
+            foreach (Content.CreatureDef backup in _backupDefinitions)
             {
                 if (!CreatureBuildRules.SameDefinition(current, backup)) continue;
                 foreach (AttackItemDef attack in backup.Attacks)

@@ -2,7 +2,7 @@ namespace CyriBex.Creatures.Content
 {using System;using System.Collections.Generic;
 
 public sealed class LookProp{public string Item,Path,Joint;public bool Native;public float X,Y,Z,Pitch,Yaw,Roll;public float Scale=1,ScaleX=1,ScaleY=1,ScaleZ=1;}
-public sealed class WeaponLook{public string Attack,Model;public float Scale=1;}
+public sealed class WeaponLook{public string Attack,Model;public float Scale=1;public float X,Y,Z,Pitch,Yaw,Roll;}
 public sealed class CreatureLook{public string Name;public float R,G,B;public LookProp[] Props=new LookProp[0];public WeaponLook[] Weapons=new WeaponLook[0];}
 public static class CreatureLookRules
 {
@@ -97,6 +97,22 @@ public static class CreatureLookRules
         if(!(jointWorldScale>0)||!(rootWorldScale>0)||float.IsInfinity(jointWorldScale)||float.IsInfinity(rootWorldScale))return 0;
         return wanted*rootWorldScale/jointWorldScale;}
     public static bool ValidScale(float value)=>value>0&&value<=10&&!float.IsNaN(value);
+    /// <summary>
+    /// A weapon has a fit when any offset or angle is set.
+    /// </summary>
+    public static bool HasFit(WeaponLook weapon)
+        => weapon!=null&&(weapon.X!=0||weapon.Y!=0||weapon.Z!=0||weapon.Pitch!=0||weapon.Yaw!=0||weapon.Roll!=0);
+    /// <summary>
+    /// Offsets within 2 and angles within a turn, all finite.
+    /// </summary>
+    public static bool ValidFit(WeaponLook weapon)
+        => weapon!=null&&Math.Abs(weapon.X)<=2&&Math.Abs(weapon.Y)<=2&&Math.Abs(weapon.Z)<=2
+            &&Math.Abs(weapon.Pitch)<=360&&Math.Abs(weapon.Yaw)<=360&&Math.Abs(weapon.Roll)<=360;
+    /// <summary>
+    /// The offset under a scaled held root, so the model moves by the offset itself: .2 under a
+    /// scale of 2 gives .1. A zero, negative or NaN scale gives 0.
+    /// </summary>
+    public static float FitOffset(float offset,float scale)=>scale>0?offset/scale:0;
     public static bool IsGeometry(string componentType)
         => componentType=="Transform"||componentType=="MeshFilter"||componentType=="MeshRenderer";
     /// <summary>

@@ -16,7 +16,7 @@ namespace CyriBex.Core
         public bool IsAuthority => true;
         public bool FromServer => true;
         public event Action<string> Received;
-        public event Action SourceOfTruthChanged;
+        public event Action<bool> SourceOfTruthChanged;
 
         public bool TrySet(string blob)
         {
@@ -26,7 +26,7 @@ namespace CyriBex.Core
             return true;
         }
 
-        internal void SourceChanged() => SourceOfTruthChanged?.Invoke();
+        internal void SourceChanged() => SourceOfTruthChanged?.Invoke(IsAuthority);
 
         public void Dispose() => ServerBlobs.Channels.Remove(Module + "/" + Name);
     }

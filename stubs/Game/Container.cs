@@ -9,6 +9,19 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
     public Inventory m_inventory;
     public bool m_inUse;
+    public GameObject m_open, m_closed;
+    public bool m_loading;
+    public uint m_lastRevision = uint.MaxValue;
+
+    // The inventory is taken as loaded at the object's current revision.
+    public void Load()
+    {
+        var zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+        if (zdo == null || zdo.DataRevision == m_lastRevision) return;
+        m_loading = true;
+        m_lastRevision = zdo.DataRevision;
+        m_loading = false;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()

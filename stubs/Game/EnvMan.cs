@@ -6,6 +6,7 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
     public long m_dayLengthSec = 1200L;
     public bool m_wet;
+    public System.Collections.Generic.List<EnvSetup> m_environments = new System.Collections.Generic.List<EnvSetup>();
     public void Awake() { instance = this; }
     public float GetDayFraction() => (float)((ZNet.instance == null ? Time.timeAsDouble : ZNet.instance.GetTimeSeconds()) % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => GetDay(ZNet.instance == null ? Time.timeAsDouble : ZNet.instance.GetTimeSeconds());

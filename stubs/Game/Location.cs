@@ -6,6 +6,8 @@ public class Location : MonoBehaviour
 {
     static readonly List<Location> s_allLocations = new List<Location>();
     public float m_exteriorRadius = 20f;
+    public bool m_hasInterior;
+    public DungeonGenerator m_generator;
 
     public void Awake() => s_allLocations.Add(this);
     public void OnDestroy() => s_allLocations.Remove(this);

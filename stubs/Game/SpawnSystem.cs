@@ -28,6 +28,8 @@ public class SpawnSystem : MonoBehaviour
         public bool m_huntPlayer;
         public float m_groundOffset = 0.5f;
         public float m_groundOffsetRandom;
+        public bool m_inForest = true, m_outsideForest = true;
+        public float m_minOceanDepth, m_maxOceanDepth;
         public float m_maxTilt = 35f;
         public int m_maxLevel = 1, m_minLevel = 1;
         public float m_levelUpMinCenterDistance;

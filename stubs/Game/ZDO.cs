@@ -78,6 +78,7 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(H(name), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(H(name), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(H(name), defaultValue);
+    public bool GetVec3(string name, out Vector3 value) => GetVec3(H(name), out value);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(H(name), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(H(name), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(H(name), defaultValue);

@@ -1,4 +1,4 @@
-// Stand-in for the game's SoftReferenceableAssets.SoftReference, a lazily loaded asset (the host game is not here).
+// Stand-in for the game's SoftReferenceableAssets.SoftReference, a lazily loaded asset, and its scene load mode (the host game is not here).
 namespace SoftReferenceableAssets
 {
     public struct SoftReference<T> where T : UnityEngine.Object
@@ -11,4 +11,9 @@ namespace SoftReferenceableAssets
         public void Load() => m_loads++;
         public void Release() { if (m_loads > 0) m_loads--; }
     }
+}
+
+namespace SoftReferenceableAssets.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
 }

@@ -15,6 +15,7 @@ namespace UnityEngine
         // The properties the shader declares, in order; none unless a test declares them.
         internal readonly List<KeyValuePair<string, Rendering.ShaderPropertyType>> m_declared = new List<KeyValuePair<string, Rendering.ShaderPropertyType>>();
         public bool isSupported => true;
+        public Rendering.LocalKeywordSpace keywordSpace => new Rendering.LocalKeywordSpace(this);
         public int GetPropertyCount() => m_declared.Count;
         public int GetPropertyNameId(int index) => PropertyToID(m_declared[index].Key);
         public Rendering.ShaderPropertyType GetPropertyType(int index) => m_declared[index].Value;
@@ -100,6 +101,7 @@ namespace UnityEngine
         public Texture GetTexture(string n) => m_props.GetTexture(n);
         public Texture GetTexture(int id) => m_props.GetTexture(id);
         public void EnableKeyword(string k) => m_keywords.Add(k);
+        public void EnableKeyword(in Rendering.LocalKeyword keyword) => m_keywords.Add(keyword.name);
         public void DisableKeyword(string k) => m_keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
     }
@@ -292,5 +294,20 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.Rendering
 {
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+
+    // Every keyword name is taken as declared by the shader.
+    public readonly struct LocalKeywordSpace
+    {
+        private readonly Shader m_shader;
+        public LocalKeywordSpace(Shader shader) { m_shader = shader; }
+        public LocalKeyword FindKeyword(string name) => new LocalKeyword(m_shader, name);
+    }
+
+    public readonly struct LocalKeyword
+    {
+        public LocalKeyword(Shader shader, string name) { this.name = name; isValid = shader != null && !string.IsNullOrEmpty(name); }
+        public string name { get; }
+        public bool isValid { get; }
+    }
     public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21, Metal = 16 }
 }
