@@ -59,23 +59,35 @@ public class SpawnSystem : MonoBehaviour
         if (raid != null && events.IsInsideRandomEventArea(events.m_randomEvent, transform.position)) UpdateSpawnList(raid, now, true);
     }
 
+    // Each row gets as many attempts as its interval allows since its last pass, up to its cap;
+    // an attempt counts the row's objects nearby with those spawned this pass, rolls its chance,
+    // keeps its distance from others of the prefab, and spawns a group within the room left.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners)
     {
+        List<ZDO> nearby = ZDOMan.instance == null ? new List<ZDO>() : new List<ZDO>(ZDOMan.instance.m_objectsByID.Values);
         foreach (SpawnData spawnData in spawners)
         {
             if (!spawnData.m_enabled || spawnData.m_prefab == null) continue;
             string key = (eventSpawners ? "e_" : "b_") + spawnData.m_name;
-            if (m_lastSpawn.TryGetValue(key, out var last) && (currentTime - last).TotalSeconds < spawnData.m_spawnInterval) continue;
+            double elapsed = m_lastSpawn.TryGetValue(key, out var last) ? (currentTime - last).TotalSeconds : int.MaxValue;
+            int attempts = Mathf.Min(spawnData.m_maxSpawned, (int)Math.Min(int.MaxValue, elapsed / spawnData.m_spawnInterval));
+            if (attempts <= 0) continue;
             m_lastSpawn[key] = currentTime;
-            int instances = GetNrOfZDOInstances(spawnData.m_prefab);
-            if (instances >= spawnData.m_maxSpawned) continue;
-            if (UnityEngine.Random.Range(0f, 100f) > spawnData.m_spawnChance) continue;
-            Vector3 point = transform.position + new Vector3(spawnData.m_spawnDistance, 0f, 0f);
-            if (HaveInstanceInRange(spawnData.m_prefab, point, spawnData.m_spawnDistance * 0.5f)) continue;
-            if (!IsSpawnPointGood(spawnData, ref point)) continue;
-            int group = Mathf.Min(UnityEngine.Random.Range(spawnData.m_groupSizeMin, spawnData.m_groupSizeMax + 1), spawnData.m_maxSpawned - instances);
-            for (int i = 0; i < group; i++) Spawn(spawnData, point + new Vector3(i * spawnData.m_groupRadius / Mathf.Max(1, group), 0f, 0f), eventSpawners);
+            int spawnedThisPass = 0;
+            for (int attempt = 0; attempt < attempts; attempt++)
+            {
+                int instances = GetNrOfZDOInstances(spawnData.m_prefab, nearby, eventSpawners);
+                int existing = instances + spawnedThisPass;
+                if (existing >= spawnData.m_maxSpawned) break;
+                if (UnityEngine.Random.Range(0f, 100f) > spawnData.m_spawnChance) continue;
+                Vector3 point = transform.position + new Vector3(spawnData.m_spawnDistance, 0f, 0f);
+                if (HaveInstanceInRange(spawnData.m_prefab, point, spawnData.m_spawnDistance * 0.5f)) continue;
+                if (!IsSpawnPointGood(spawnData, ref point)) continue;
+                int group = Mathf.Min(UnityEngine.Random.Range(spawnData.m_groupSizeMin, spawnData.m_groupSizeMax + 1), spawnData.m_maxSpawned - existing);
+                for (int i = 0; i < group; i++) Spawn(spawnData, point + new Vector3(i * spawnData.m_groupRadius / Mathf.Max(1, group), 0f, 0f), eventSpawners);
+                spawnedThisPass += group;
+            }
         }
     }
 
@@ -89,14 +101,6 @@ public class SpawnSystem : MonoBehaviour
         if (prefab == null || nearby == null) return 0;
         int hash = prefab.name.GetStableHashCode(), count = 0;
         foreach (var zdo in nearby) if (zdo.GetPrefab() == hash && zdo.GetBool(ZDOVars.s_eventCreature, false) == eventSpawners) count++;
-        return count;
-    }
-
-    public static int GetNrOfZDOInstances(GameObject prefab)
-    {
-        if (ZDOMan.instance == null || prefab == null) return 0;
-        int hash = prefab.name.GetStableHashCode(), count = 0;
-        foreach (var zdo in ZDOMan.instance.m_objectsByID.Values) if (zdo.GetPrefab() == hash) count++;
         return count;
     }
 
