@@ -14,15 +14,21 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
+        // A copy of the values alone, for a cloned object; the original keeps its place.
         internal Transform CloneAlone()
         {
             var t = (Transform)System.Activator.CreateInstance(GetType(), true);
-            t.CopyFrom(this);
+            t.CopyValues(this);
             return t;
         }
-        internal virtual void CopyFrom(Transform other)
+        internal virtual void CopyValues(Transform other)
         {
             localPosition = other.localPosition; localRotation = other.localRotation; localScale = other.localScale;
+        }
+        // Takes the other's values and its place among parent and children.
+        internal void CopyFrom(Transform other)
+        {
+            CopyValues(other);
             m_parent = other.m_parent;
             m_children.AddRange(other.m_children);
             if (m_parent != null) m_parent.m_children[m_parent.m_children.IndexOf(other)] = this;
@@ -138,9 +144,9 @@ namespace UnityEngine
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
-        internal override void CopyFrom(Transform other)
+        internal override void CopyValues(Transform other)
         {
-            base.CopyFrom(other);
+            base.CopyValues(other);
             if (other is RectTransform r) { anchorMin = r.anchorMin; anchorMax = r.anchorMax; pivot = r.pivot; sizeDelta = r.sizeDelta; }
         }
     }
