@@ -24,15 +24,10 @@ using UnityEngine;
 internal static class Program
 {
     static readonly List<Character> Spawned = new List<Character>();
-    static Player _player;
-    static OfferingBowl _altar;
-    static Container _chest;
 
     static void Main()
     {
-        BuildWorld();
-        var plugin = new GameObject("BepInEx_Manager").AddComponent<CreaturesPlugin>();
-        EngineLoop.Tick(0.02f);
+        var plugin = World.Start();
         Console.WriteLine(ModuleLife.Running.Contains("creatures") ? "plug-in started" : "plug-in did not start");
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -52,7 +47,7 @@ internal static class Program
         switch (word[0])
         {
             case "spawn":
-                var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(word[1]), _player.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
+                var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(word[1]), World.Player.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
                 var creature = go.GetComponent<Character>();
                 creature.SetLevel(word.Length > 2 ? int.Parse(word[2], CultureInfo.InvariantCulture) : 1);
                 Spawned.Add(creature);
@@ -70,16 +65,16 @@ internal static class Program
                 break;
             case "summon":
                 var known = new HashSet<Character>(Character.GetAllCharacters());
-                _altar.Interact(_player, false, false);
+                World.Altar.Interact(World.Player, false, false);
                 EngineLoop.Tick(0.1f);
                 var boss = Character.GetAllCharacters().FirstOrDefault(c => c.IsBoss() && !known.Contains(c));
                 if (boss != null) Spawned.Add(boss);
                 Console.WriteLine(boss == null ? "the altar refuses the offering" : "#" + (Spawned.Count - 1) + " " + Describe(boss));
                 break;
             case "open":
-                _chest.Interact(_player, false, false);
+                World.Chest.Interact(World.Player, false, false);
                 EngineLoop.Tick(0.1f);
-                Console.WriteLine(_chest.IsInUse() ? "the chest is open" : "the chest did not open");
+                Console.WriteLine(World.Chest.IsInUse() ? "the chest is open" : "the chest did not open");
                 break;
             case "tick":
                 for (float left = float.Parse(word[1], CultureInfo.InvariantCulture); left > 0f; left -= 0.5f) EngineLoop.Tick(Math.Min(0.5f, left));
@@ -114,7 +109,7 @@ internal static class Program
             case "spirit": hit.m_damage.m_spirit = amount; break;
             default: hit.m_damage.m_slash = amount; break;
         }
-        hit.SetAttacker(_player);
+        hit.SetAttacker(World.Player);
         target.Damage(hit);
         EngineLoop.Tick(0.1f);
         Console.WriteLine(Describe(target));
@@ -126,77 +121,5 @@ internal static class Program
         string hud = EnemyHud.instance.m_huds.TryGetValue(c, out var data) && data.m_name != null ? data.m_name.text : "";
         return c.m_name + " level " + c.GetLevel() + " health " + c.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + "/" + c.GetMaxHealth().ToString("0.#", CultureInfo.InvariantCulture)
             + (c.IsDead() ? " dead" : "") + (elite.Is ? " elite " + elite.Level + " [" + string.Join(", ", elite.MutationIds) + "]" : "") + (hud.Length > 0 ? " hud \"" + hud + "\"" : "");
-    }
-
-    // The game's part: singletons, templates under a hidden root, the player, an altar and a chest.
-    static void BuildWorld()
-    {
-        var world = new GameObject("World");
-        world.AddComponent<ZNet>();
-        var scene = world.AddComponent<ZNetScene>();
-        world.AddComponent<ObjectDB>();
-        world.AddComponent<ZoneSystem>();
-        world.AddComponent<EnvMan>();
-        world.AddComponent<RandEventSystem>();
-        world.AddComponent<MessageHud>();
-        world.AddComponent<Hud>();
-        world.AddComponent<Game>();
-        var hud = world.AddComponent<EnemyHud>();
-        var templates = new GameObject("Templates");
-        templates.SetActive(false);
-        hud.m_baseHud = new GameObject("BaseHud");
-        hud.m_baseHud.transform.SetParent(templates.transform, false);
-        var label = new GameObject("Name");
-        label.transform.SetParent(hud.m_baseHud.transform, false);
-        label.AddComponent<TMPro.TextMeshProUGUI>();
-        foreach (var item in new[] { "Coins", "LeatherScraps", "TrophyBoar", "Resin", "BoneFragments", "TrophyEikthyr", "HardAntler" })
-        {
-            var drop = Template(templates, item);
-            drop.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = item;
-            scene.AddPrefab(drop);
-            ObjectDB.instance.m_items.Add(drop);
-        }
-        ObjectDB.instance.UpdateRegisters();
-        Creature(templates, "Boar", 10f, false, "LeatherScraps", "TrophyBoar");
-        Creature(templates, "Greydwarf", 40f, false, "Resin");
-        Creature(templates, "Skeleton", 40f, false, "BoneFragments");
-        Creature(templates, "Eikthyr", 500f, true, "TrophyEikthyr", "HardAntler");
-        var player = Template(templates, "Player");
-        player.AddComponent<ZNetView>();
-        player.AddComponent<Player>();
-        scene.AddPrefab(player);
-        _player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
-        _player.SetLocalPlayer();
-        var altar = new GameObject("offeraltar_deer");
-        altar.AddComponent<ZNetView>();
-        _altar = altar.AddComponent<OfferingBowl>();
-        _altar.m_bossPrefab = scene.GetPrefab("Eikthyr");
-        _altar.m_spawnBossDelay = 1f;
-        var chest = new GameObject("piece_chest_wood");
-        chest.AddComponent<ZNetView>();
-        _chest = chest.AddComponent<Container>();
-    }
-
-    static GameObject Template(GameObject root, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(root.transform, false);
-        return go;
-    }
-
-    static void Creature(GameObject root, string name, float health, bool boss, params string[] drops)
-    {
-        var go = Template(root, name);
-        go.AddComponent<ZNetView>();
-        var humanoid = go.AddComponent<Humanoid>();
-        humanoid.m_name = name;
-        humanoid.m_health = health;
-        humanoid.m_boss = boss;
-        humanoid.m_faction = boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
-        go.AddComponent<MonsterAI>();
-        var drop = go.AddComponent<CharacterDrop>();
-        foreach (string item in drops)
-            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = ZNetScene.instance.GetPrefab(item), m_amountMin = 1, m_amountMax = 2 });
-        ZNetScene.instance.AddPrefab(go);
     }
 }

@@ -106,12 +106,11 @@ namespace CyriBex.Creatures.Tests
         [Fact]
         public void A_guarded_packet_whose_sender_is_not_its_connection_is_dropped()
         {
-            new UnityEngine.GameObject("net").AddComponent<ZNet>();
+            World.Start();
             var peer = new ZNetPeer(7, "guest");
             ZNet.instance.m_peers.Add(peer);
             var from = new List<long>();
             ZRoutedRpc.instance.Register("MW_CreaturesGift", (long sender) => from.Add(sender));
-            RoutedGuard.Init();
             foreach (long claimed in new[] { 9L, 7L })
             {
                 var data = new ZRoutedRpc.RoutedRPCData { m_senderPeerID = claimed, m_targetPeerID = ZRoutedRpc.Everybody, m_targetZDO = ZDOID.None, m_methodHash = "MW_CreaturesGift".GetStableHashCode() };

@@ -13,8 +13,7 @@ namespace CyriBex.Creatures.Tests
         [Fact]
         public void The_plugin_starts_every_module_as_BepInEx_loads_it()
         {
-            var plugin = new UnityEngine.GameObject("BepInEx_Manager").AddComponent<CreaturesPlugin>();
-            UnityEngine.EngineLoop.Tick(0.02f);
+            var plugin = World.Start();
 
             Assert.Contains("creatures", ModuleLife.Running);
             var keys = plugin.Config.Keys.Select(k => k.Key).ToList();
