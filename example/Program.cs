@@ -6,7 +6,7 @@
  *   spawn <prefab> [level]        a creature at the player's side; prints its number
  *   hit <number> <amount> [kind]  the player hits it (blunt, slash, pierce, fire, frost, lightning, poison, spirit)
  *   kill <number>                 the player kills it; prints the drops
- *   summon                        the player offers at the altar; prints the boss that rises
+ *   summon [boss]                 the player offers at the boss's altar (Eikthyr, gd_king); prints the boss that rises
  *   open                          the player opens the chest
  *   tick <seconds>                time passes
  *   compendium                    presses the compendium key
@@ -47,25 +47,22 @@ internal static class Program
         switch (word[0])
         {
             case "spawn":
-                var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(word[1]), World.Player.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
-                var creature = go.GetComponent<Character>();
-                creature.SetLevel(word.Length > 2 ? int.Parse(word[2], CultureInfo.InvariantCulture) : 1);
+                var creature = World.Spawn(word[1], word.Length > 2 ? int.Parse(word[2], CultureInfo.InvariantCulture) : 1);
                 Spawned.Add(creature);
-                EngineLoop.Tick(0.1f);
                 Console.WriteLine("#" + (Spawned.Count - 1) + " " + Describe(creature));
                 break;
             case "hit":
-                Hit(Spawned[int.Parse(word[1], CultureInfo.InvariantCulture)], float.Parse(word[2], CultureInfo.InvariantCulture), word.Length > 3 ? word[3] : "slash");
-                break;
             case "kill":
+                var target = Spawned[int.Parse(word[1], CultureInfo.InvariantCulture)];
                 var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
-                Hit(Spawned[int.Parse(word[1], CultureInfo.InvariantCulture)], 100000f, "slash");
-                var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d)).GroupBy(d => Utils.GetPrefabName(d.gameObject));
-                Console.WriteLine("drops: " + string.Join(", ", drops.Select(g => g.Key + " x" + g.Count())));
+                World.Hit(target, word[0] == "kill" ? 100000f : float.Parse(word[2], CultureInfo.InvariantCulture), word.Length > 3 ? word[3] : "slash");
+                Console.WriteLine(Describe(target));
+                var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d)).GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToList();
+                if (drops.Count > 0) Console.WriteLine("drops: " + string.Join(", ", drops.Select(g => g.Key + " x" + g.Count())));
                 break;
             case "summon":
                 var known = new HashSet<Character>(Character.GetAllCharacters());
-                World.Altar.Interact(World.Player, false, false);
+                World.Altars[word.Length > 1 ? word[1] : "Eikthyr"].Interact(World.Player, false, false);
                 EngineLoop.Tick(0.1f);
                 var boss = Character.GetAllCharacters().FirstOrDefault(c => c.IsBoss() && !known.Contains(c));
                 if (boss != null) Spawned.Add(boss);
@@ -93,26 +90,6 @@ internal static class Program
         }
         foreach (string message in MessageHud.instance.m_messages) Console.WriteLine("message: " + message);
         MessageHud.instance.m_messages.Clear();
-    }
-
-    static void Hit(Character target, float amount, string kind)
-    {
-        var hit = new HitData { m_point = target.GetCenterPoint() };
-        switch (kind)
-        {
-            case "blunt": hit.m_damage.m_blunt = amount; break;
-            case "pierce": hit.m_damage.m_pierce = amount; break;
-            case "fire": hit.m_damage.m_fire = amount; break;
-            case "frost": hit.m_damage.m_frost = amount; break;
-            case "lightning": hit.m_damage.m_lightning = amount; break;
-            case "poison": hit.m_damage.m_poison = amount; break;
-            case "spirit": hit.m_damage.m_spirit = amount; break;
-            default: hit.m_damage.m_slash = amount; break;
-        }
-        hit.SetAttacker(World.Player);
-        target.Damage(hit);
-        EngineLoop.Tick(0.1f);
-        Console.WriteLine(Describe(target));
     }
 
     static string Describe(Character c)

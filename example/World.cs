@@ -1,7 +1,7 @@
 /*
  * The stand-in world the example plays in, and the start of the plug-in as BepInEx does it: the
- * game's singletons, creature and item templates under a hidden root, the local player, Eikthyr's
- * altar and a wooden chest; then a GameObject with CreaturesPlugin, Awake, and Start on the first
+ * game's singletons, creature and item templates under a hidden root, the local player, the altars
+ * of Eikthyr and the Elder, and a wooden chest; then a GameObject with CreaturesPlugin, Awake, and Start on the first
  * tick.
  */
 using CyriBex.Creatures;
@@ -10,7 +10,7 @@ using UnityEngine;
 internal static class World
 {
     internal static Player Player;
-    internal static OfferingBowl Altar;
+    internal static readonly System.Collections.Generic.Dictionary<string, OfferingBowl> Altars = new System.Collections.Generic.Dictionary<string, OfferingBowl>();
     internal static Container Chest;
     static CreaturesPlugin _plugin;
 
@@ -24,6 +24,36 @@ internal static class World
     }
 
     // The game's part: singletons, templates under a hidden root, the player, an altar and a chest.
+    // A creature of the prefab at the player's side, at a star level.
+    internal static Character Spawn(string prefab, int level)
+    {
+        var creature = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Player.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+        creature.SetLevel(level);
+        EngineLoop.Tick(0.1f);
+        return creature;
+    }
+
+    // The player hits the target for an amount of one damage kind.
+    internal static void Hit(Character target, float amount, string kind)
+    {
+        var hit = new HitData { m_point = target.GetCenterPoint() };
+        switch (kind)
+        {
+            case "blunt": hit.m_damage.m_blunt = amount; break;
+            case "pierce": hit.m_damage.m_pierce = amount; break;
+            case "fire": hit.m_damage.m_fire = amount; break;
+            case "frost": hit.m_damage.m_frost = amount; break;
+            case "lightning": hit.m_damage.m_lightning = amount; break;
+            case "poison": hit.m_damage.m_poison = amount; break;
+            case "spirit": hit.m_damage.m_spirit = amount; break;
+            default: hit.m_damage.m_slash = amount; break;
+        }
+        hit.SetAttacker(Player);
+        target.Damage(hit);
+        EngineLoop.Tick(0.1f);
+    }
+
+
     static void BuildWorld()
     {
         var world = new GameObject("World");
@@ -44,7 +74,7 @@ internal static class World
         var label = new GameObject("Name");
         label.transform.SetParent(hud.m_baseHud.transform, false);
         label.AddComponent<TMPro.TextMeshProUGUI>();
-        foreach (var item in new[] { "Coins", "LeatherScraps", "TrophyBoar", "Resin", "BoneFragments", "TrophyEikthyr", "HardAntler" })
+        foreach (var item in new[] { "Coins", "LeatherScraps", "TrophyBoar", "Resin", "BoneFragments", "TrophyEikthyr", "HardAntler", "TrophyTheElder", "CryptKey" })
         {
             var drop = Template(templates, item);
             drop.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = item;
@@ -55,19 +85,17 @@ internal static class World
         Creature(templates, "Boar", 10f, false, "LeatherScraps", "TrophyBoar");
         Creature(templates, "Greydwarf", 40f, false, "Resin");
         Creature(templates, "Skeleton", 40f, false, "BoneFragments");
-        Creature(templates, "Eikthyr", 500f, true, "TrophyEikthyr", "HardAntler");
+        Creature(templates, "Eikthyr", 500f, true, "TrophyEikthyr", "HardAntler").m_defeatSetGlobalKey = "defeated_eikthyr";
+        Creature(templates, "gd_king", 2500f, true, "TrophyTheElder", "CryptKey").m_defeatSetGlobalKey = "defeated_gdking";
         var player = Template(templates, "Player");
         player.AddComponent<ZNetView>();
         player.AddComponent<Player>();
         scene.AddPrefab(player);
         Player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         Player.SetLocalPlayer();
-        var altar = new GameObject("offeraltar_deer");
-        altar.AddComponent<ZNetView>();
-        Altar = altar.AddComponent<OfferingBowl>();
-        Altar.m_bossPrefab = scene.GetPrefab("Eikthyr");
-        Altar.m_spawnBossDelay = 1f;
-        var chest = new GameObject("pieceChest_wood");
+        Altar("offeraltar_deer", "Eikthyr");
+        Altar("offeraltar_elder", "gd_king");
+        var chest = new GameObject("piece_chest_wood");
         chest.AddComponent<ZNetView>();
         Chest = chest.AddComponent<Container>();
     }
@@ -79,7 +107,16 @@ internal static class World
         return go;
     }
 
-    static void Creature(GameObject root, string name, float health, bool boss, params string[] drops)
+    static void Altar(string name, string boss)
+    {
+        var altar = new GameObject(name);
+        altar.AddComponent<ZNetView>();
+        var bowl = altar.AddComponent<OfferingBowl>();
+        bowl.m_bossPrefab = ZNetScene.instance.GetPrefab(boss);
+        Altars[boss] = bowl;
+    }
+
+    static Humanoid Creature(GameObject root, string name, float health, bool boss, params string[] drops)
     {
         var go = Template(root, name);
         go.AddComponent<ZNetView>();
@@ -93,5 +130,6 @@ internal static class World
         foreach (string item in drops)
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = ZNetScene.instance.GetPrefab(item), m_amountMin = 1, m_amountMax = 2 });
         ZNetScene.instance.AddPrefab(go);
+        return humanoid;
     }
 }

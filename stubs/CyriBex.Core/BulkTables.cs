@@ -46,7 +46,8 @@ namespace CyriBex.Core
 
     public static class BulkTables
     {
-        internal static readonly Dictionary<string, object> Tables = new Dictionary<string, object>(StringComparer.Ordinal);
+        // The registered tables by "module/name", where the host loads their rows.
+        public static readonly Dictionary<string, object> Tables = new Dictionary<string, object>(StringComparer.Ordinal);
 
         public static BulkTable<T> Register<T>(string module, string name, BulkRowReader<T> read, BulkTableBounds bounds)
         {

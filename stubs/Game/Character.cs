@@ -205,7 +205,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void SetupMaxHealth()
     {
         int level = GetLevel();
-        SetMaxHealth(m_health * (level > 1 ? level : 1f));
+        SetMaxHealth(GetMaxHealthBase() * (level > 1 ? level : 1f));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -360,6 +360,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_dead) return;
         m_dead = true;
         m_onDeath?.Invoke();
+        // A boss's death sets its key, for the world to know it was defeated.
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         GameObject[] effects = m_deathEffects != null ? m_deathEffects.Create(transform.position, transform.rotation, transform) : new GameObject[0];
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null)

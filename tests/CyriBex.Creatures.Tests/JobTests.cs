@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using CyriBex.Core;
+using Xunit;
+
+namespace CyriBex.Creatures.Tests
+{
+    // The jobs, played in the example's world with the plug-in started as BepInEx starts it.
+    public class JobTests
+    {
+        static void Set(string key, object value) => World.Start().Config["creatures", key].BoxedValue = value;
+
+        [Fact]
+        public void A_boss_is_refused_at_its_altar_until_the_boss_before_it_falls()
+        {
+            World.Start();
+            ZoneSystem.instance.m_globalKeys.Clear();
+            World.Altars["gd_king"].Interact(World.Player, false, false);
+            UnityEngine.EngineLoop.Tick(0.1f);
+            Assert.DoesNotContain(Character.GetAllCharacters(), c => c.m_name == "gd_king");
+            World.Altars["Eikthyr"].Interact(World.Player, false, false);
+            UnityEngine.EngineLoop.Tick(0.1f);
+            World.Hit(Character.GetAllCharacters().First(c => c.m_name == "Eikthyr"), 100000f, "slash");
+            World.Altars["gd_king"].Interact(World.Player, false, false);
+            UnityEngine.EngineLoop.Tick(0.1f);
+            Assert.Contains(Character.GetAllCharacters(), c => c.m_name == "gd_king");
+        }
+
+        [Fact]
+        public void With_a_certain_chance_a_spawned_creature_is_an_elite_with_mutations_and_more_health()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character creature = World.Spawn("Greydwarf", 1);
+            EliteRules.Elite elite = Elites.Of(creature);
+            Assert.True(elite.Is);
+            Assert.NotEmpty(elite.MutationIds);
+            Assert.True(creature.GetMaxHealth() > 40f);
+            Set("elite_chance", 0f);
+        }
+
+        [Fact]
+        public void A_creature_rule_row_sets_the_health_of_its_creature()
+        {
+            World.Start();
+            var table = (BulkTable<CreatureRow>)BulkTables.Tables["creatures/rules"];
+            table.Load(new[] { new Dictionary<string, object> { { "creature", "Boar" }, { "health", 200.0 } } });
+            Assert.Equal(20f, World.Spawn("Boar", 1).GetMaxHealth());
+            table.Load(new Dictionary<string, object>[0]);
+            Assert.Equal(10f, World.Spawn("Boar", 1).GetMaxHealth());
+        }
+
+        [Fact]
+        public void The_day_bonus_grows_with_the_days_passed()
+        {
+            World.Start();
+            Set("day_difficulty", true);
+            int before = DayScale.Bonus;
+            UnityEngine.EngineLoop.Tick(EnvMan.instance.m_dayLengthSec * 20f);
+            Assert.True(DayScale.Bonus > before);
+            Set("day_difficulty", false);
+        }
+    }
+}
