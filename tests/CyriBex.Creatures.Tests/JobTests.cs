@@ -13,7 +13,7 @@ namespace CyriBex.Creatures.Tests
         [Fact]
         public void A_boss_is_refused_at_its_altar_until_the_boss_before_it_falls()
         {
-            World.Start();
+            Set("boss_aspects", false);
             ZoneSystem.instance.m_globalKeys.Clear();
             World.Altars["gd_king"].Interact(World.Player, false, false);
             UnityEngine.EngineLoop.Tick(0.1f);
@@ -24,6 +24,7 @@ namespace CyriBex.Creatures.Tests
             World.Altars["gd_king"].Interact(World.Player, false, false);
             UnityEngine.EngineLoop.Tick(0.1f);
             Assert.Contains(Character.GetAllCharacters(), c => c.m_name == "gd_king");
+            Set("boss_aspects", true);
         }
 
         [Fact]
@@ -36,18 +37,19 @@ namespace CyriBex.Creatures.Tests
             Assert.True(elite.Is);
             Assert.NotEmpty(elite.MutationIds);
             Assert.True(creature.GetMaxHealth() > 40f);
-            Set("elite_chance", 0f);
+            Set("elite_preset", "Normal");
         }
 
         [Fact]
         public void A_creature_rule_row_sets_the_health_of_its_creature()
         {
-            World.Start();
+            Set("elite_preset", "Off");
             var table = (BulkTable<CreatureRow>)BulkTables.Tables["creatures/rules"];
             table.Load(new[] { new Dictionary<string, object> { { "creature", "Boar" }, { "health", 200.0 } } });
             Assert.Equal(20f, World.Spawn("Boar", 1).GetMaxHealth());
             table.Load(new Dictionary<string, object>[0]);
             Assert.Equal(10f, World.Spawn("Boar", 1).GetMaxHealth());
+            Set("elite_preset", "Normal");
         }
 
         [Fact]
@@ -59,6 +61,18 @@ namespace CyriBex.Creatures.Tests
             UnityEngine.EngineLoop.Tick(EnvMan.instance.m_dayLengthSec * 20f);
             Assert.True(DayScale.Bonus > before);
             Set("day_difficulty", false);
+        }
+
+        [Fact]
+        public void Each_boss_key_raises_the_world_tier_and_its_elite_level_cap()
+        {
+            Set("elite_world_tiers", true);
+            ZoneSystem.instance.m_globalKeys.Clear();
+            int before = Elites.CurrentPlan().MaxLevel;
+            foreach (string key in ElitePresetRules.BossKeys) ZRoutedRpc.instance.InvokeRoutedRPC("SetGlobalKey", key);
+            Assert.True(Elites.CurrentPlan().MaxLevel > before);
+            foreach (string key in ElitePresetRules.BossKeys) ZRoutedRpc.instance.InvokeRoutedRPC("RemoveGlobalKey", key);
+            Assert.Equal(before, Elites.CurrentPlan().MaxLevel);
         }
     }
 }
