@@ -74,5 +74,18 @@ namespace CyriBex.Creatures.Tests
             foreach (string key in ElitePresetRules.BossKeys) ZRoutedRpc.instance.InvokeRoutedRPC("RemoveGlobalKey", key);
             Assert.Equal(before, Elites.CurrentPlan().MaxLevel);
         }
+
+        [Fact]
+        public void An_elites_plate_shows_its_mutations()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character creature = World.Spawn("Greydwarf", 1);
+            UnityEngine.EngineLoop.Tick(0.5f);
+            Set("elite_preset", "Normal");
+            var texts = EnemyHud.instance.m_huds[creature].m_gui.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
+            string first = Elites.Of(creature).MutationIds.First(id => id != NameplateRules.VeiledMutationId);
+            Assert.Contains(texts, t => t.Contains(NameplateRules.MutationName(first)));
+        }
     }
 }
