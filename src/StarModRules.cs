@@ -34,11 +34,7 @@ namespace CyriBex.Creatures
         /// The baseline times the mutation factor, divided by a horde multiplier above 1: baseline
         /// 300, factor 1.5 and horde 2 give 225.
         /// </summary>
-        public static float MutationMaximum(float baseline,float factor,float horde)
-        {
-            float maximum=baseline*factor;
-            return horde>1f && !float.IsInfinity(horde) ? maximum/horde : maximum;
-        }
+        public static float MutationMaximum(float baseline,float factor,float horde)=>HordeRules.HealthScale(baseline*factor,horde);
 
         /// <summary>
         /// The other add-on's baseline read from the current maximum: the stored baseline (or the
