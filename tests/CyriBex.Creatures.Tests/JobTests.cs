@@ -8,7 +8,7 @@ namespace CyriBex.Creatures.Tests
     // The jobs, played in the example's world with the plug-in started as BepInEx starts it.
     public class JobTests
     {
-        static void Set(string key, object value) => World.Start().Config["creatures", key].BoxedValue = value;
+        internal static void Set(string key, object value) => World.Start().Config["creatures", key].BoxedValue = value;
 
         [Fact]
         public void A_boss_is_refused_at_its_altar_until_the_boss_before_it_falls()
