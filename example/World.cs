@@ -69,11 +69,8 @@ internal static class World
         var hud = world.AddComponent<EnemyHud>();
         var templates = new GameObject("Templates");
         templates.SetActive(false);
-        hud.m_baseHud = new GameObject("BaseHud");
-        hud.m_baseHud.transform.SetParent(templates.transform, false);
-        var label = new GameObject("Name");
-        label.transform.SetParent(hud.m_baseHud.transform, false);
-        label.AddComponent<TMPro.TextMeshProUGUI>();
+        hud.m_baseHud = HudTemplate(templates, "BaseHud");
+        hud.m_baseHudBoss = HudTemplate(templates, "BaseHudBoss");
         foreach (var item in new[] { "Coins", "LeatherScraps", "TrophyBoar", "Resin", "BoneFragments", "TrophyEikthyr", "HardAntler", "TrophyTheElder", "CryptKey" })
         {
             var drop = Template(templates, item);
@@ -82,7 +79,9 @@ internal static class World
             ObjectDB.instance.m_items.Add(drop);
         }
         ObjectDB.instance.UpdateRegisters();
-        Creature(templates, "Boar", 10f, false, "LeatherScraps", "TrophyBoar");
+        var boar = Creature(templates, "Boar", 10f, false, "LeatherScraps", "TrophyBoar").gameObject;
+        boar.AddComponent<Tameable>();
+        boar.AddComponent<Procreation>().m_offspring = boar;
         Creature(templates, "Greydwarf", 40f, false, "Resin");
         Creature(templates, "Skeleton", 40f, false, "BoneFragments");
         Creature(templates, "Eikthyr", 500f, true, "TrophyEikthyr", "HardAntler").m_defeatSetGlobalKey = "defeated_eikthyr";
@@ -105,6 +104,16 @@ internal static class World
         var go = new GameObject(name);
         go.transform.SetParent(root.transform, false);
         return go;
+    }
+
+    // A creature hud: its name label.
+    static GameObject HudTemplate(GameObject root, string name)
+    {
+        var hud = Template(root, name);
+        var label = new GameObject("Name", typeof(RectTransform));
+        label.transform.SetParent(hud.transform, false);
+        label.AddComponent<TMPro.TextMeshProUGUI>();
+        return hud;
     }
 
     static void Altar(string name, string boss)

@@ -62,7 +62,7 @@ namespace CyriBex.Core
         public UnityEngine.UI.Image Fill => _fill != null ? _fill : (_fill = Layer("Fill"));
         public UnityEngine.UI.Image Border => _border != null ? _border : (_border = Layer("Border"));
         public void Refresh() { Fill.raycastTarget = raycastTarget; Border.raycastTarget = raycastTarget; }
-        private UnityEngine.UI.Image Layer(string name) { var go = new GameObject(name); go.transform.SetParent(transform, false); return go.AddComponent<UnityEngine.UI.Image>(); }
+        private UnityEngine.UI.Image Layer(string name) { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(transform, false); return go.AddComponent<UnityEngine.UI.Image>(); }
         public static RoundedBox Attach(GameObject target, bool raised) { var box = target.AddComponent<RoundedBox>(); box.Raised = raised; box.Radius = Theme.Radius; return box; }
     }
 
@@ -70,7 +70,7 @@ namespace CyriBex.Core
     {
         public static RoundedBox Box(Transform parent, Color fill, Color edge, float radius, float edgeWidth)
         {
-            var go = new GameObject("Box");
+            var go = new GameObject("Box", typeof(RectTransform));
             go.transform.SetParent(parent, false);
             var box = go.AddComponent<RoundedBox>();
             box.Fill.color = fill; box.Border.color = edge; box.Radius = radius;
@@ -79,7 +79,7 @@ namespace CyriBex.Core
 
         public static TextMeshProUGUI Label(Transform parent, string name, string text, float size, float width)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             var label = go.AddComponent<TextMeshProUGUI>();
             label.text = text; label.fontSize = size;

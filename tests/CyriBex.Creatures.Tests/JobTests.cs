@@ -87,5 +87,42 @@ namespace CyriBex.Creatures.Tests
             string first = Elites.Of(creature).MutationIds.First(id => id != NameplateRules.VeiledMutationId);
             Assert.Contains(texts, t => t.Contains(NameplateRules.MutationName(first)));
         }
+
+        [Fact]
+        public void A_thorned_elite_sends_part_of_a_melee_blow_back_at_its_attacker()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character creature = World.Spawn("Greydwarf", 1);
+            Set("elite_preset", "Normal");
+            creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { MutationRules.IdThorned }));
+            World.Player.SetHealth(World.Player.GetMaxHealth());
+            float before = World.Player.GetHealth();
+            World.Hit(creature, 20f, "slash");
+            Assert.True(World.Player.GetHealth() < before);
+        }
+
+        [Fact]
+        public void A_tamed_elite_stays_an_elite_and_passes_it_to_its_offspring_but_one_tamed_otherwise_loses_it()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character tamed = World.Spawn("Boar", 1), ordered = World.Spawn("Boar", 1);
+            Set("elite_preset", "Off");
+            tamed.GetComponent<Tameable>().Tame();
+            ordered.SetTamed(true);
+            Assert.True(Elites.Of(tamed).Is);
+            Assert.False(Elites.Of(ordered).Is);
+            ordered.SetTamed(false);
+            var known = new HashSet<Character>(Character.GetAllCharacters());
+            var procreation = tamed.GetComponent<Procreation>();
+            procreation.m_pregnancyChance = 1f;
+            procreation.m_maxCreatures = int.MaxValue;
+            procreation.m_noPartnerOffspring = procreation.m_offspring;
+            UnityEngine.EngineLoop.Tick(procreation.m_updateInterval);
+            UnityEngine.EngineLoop.Tick(procreation.m_updateInterval + procreation.m_pregnancyDuration);
+            Set("elite_preset", "Normal");
+            Assert.True(Elites.Of(Character.GetAllCharacters().Single(c => !known.Contains(c))).Is);
+        }
     }
 }
