@@ -124,5 +124,23 @@ namespace CyriBex.Creatures.Tests
             Set("elite_preset", "Normal");
             Assert.True(Elites.Of(Character.GetAllCharacters().Single(c => !known.Contains(c))).Is);
         }
+
+        [Fact]
+        public void Beside_another_level_mod_its_health_update_keeps_an_elites_mutation_health()
+        {
+            var mod = new UnityEngine.GameObject("StarLevelSystem").AddComponent<StarLevelSystem.StarLevelSystemPlugin>();
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Elites.StarLevelSystemGuid] = new BepInEx.PluginInfo { Instance = mod };
+            Elites.BindLevelMods();
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character creature = World.Spawn("Greydwarf", 2);
+            Set("elite_preset", "Normal");
+            string[] tough = { MutationRules.IdTough };
+            creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(tough));
+            StarLevelSystem.modules.Health.HealthModifications.ApplyHealthModifications(creature, StarLevelSystem.Data.CompositeLazyCache.GetCacheEntry(creature.GetZDOID()));
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Elites.StarLevelSystemGuid);
+            Elites.BindLevelMods();
+            Assert.Equal(40f * 2 * MutationRules.HealthMultiplier(tough), creature.GetMaxHealth(), 3);
+        }
     }
 }
