@@ -17,8 +17,8 @@ internal static class World
     internal static CreaturesPlugin Start()
     {
         if (_plugin != null) return _plugin;
-        BuildWorld();
         _plugin = new GameObject("BepInEx_Manager").AddComponent<CreaturesPlugin>();
+        BuildWorld();
         EngineLoop.Tick(0.02f);
         return _plugin;
     }
