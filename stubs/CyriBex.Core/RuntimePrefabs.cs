@@ -1,4 +1,4 @@
-// Stand-in for the CyriBex.Core runtime prefab registry (RuntimePrefabRules, RuntimePrefabs, RuntimePrefabScope, RuntimePrefabOwnership): named builders, built once on first use under a hidden root.
+// Stand-in for the CyriBex.Core runtime prefab registry (RuntimePrefabRules, RuntimePrefabs, RuntimePrefabScope, RuntimePrefabOwnership): named builders, built once on first use under a hidden root and entered in the scene and ObjectDB.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -88,6 +88,9 @@ namespace CyriBex.Core
             if (made == null) return null;
             made.name = name;
             Built[name] = made;
+            // The built prefab joins the game's tables as the core registers it: the scene's prefabs, and items in ObjectDB.
+            ZNetScene.instance?.AddPrefab(made);
+            if (ObjectDB.instance != null && made.GetComponent<ItemDrop>() != null) { ObjectDB.instance.m_items.Add(made); ObjectDB.instance.UpdateRegisters(); }
             return made;
         }
 
@@ -100,7 +103,14 @@ namespace CyriBex.Core
 
         internal static void Forget(string name)
         {
-            if (Built.TryGetValue(name, out GameObject made)) { Built.Remove(name); if (made != null) UnityEngine.Object.Destroy(made); }
+            if (Built.TryGetValue(name, out GameObject made)) { Built.Remove(name); Unregister(made); if (made != null) UnityEngine.Object.Destroy(made); }
+        }
+
+        private static void Unregister(GameObject made)
+        {
+            ZNetScene scene = ZNetScene.instance;
+            if (scene != null && scene.m_prefabs.Remove(made) && scene.GetPrefab(made.name) == made) scene.m_namedPrefabs.Remove(made.name.GetStableHashCode());
+            if (ObjectDB.instance != null && ObjectDB.instance.m_items.Remove(made)) ObjectDB.instance.UpdateRegisters();
         }
     }
 }

@@ -60,6 +60,10 @@ public class ZNetScene : MonoBehaviour
         Object.Destroy(go);
     }
 
+    // Each frame the scene creates and removes objects for the loaded ZDOs.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() => CreateDestroyObjects();
+
     // Creates objects for ZDOs that have none (a world just loaded) and removes objects whose ZDO is gone.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateDestroyObjects()

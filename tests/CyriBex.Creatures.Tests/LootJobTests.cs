@@ -25,5 +25,16 @@ namespace CyriBex.Creatures.Tests
             JobTests.Set("elite_preset", "Normal");
             Assert.Equal(8, dropped);
         }
+
+        [Fact]
+        public void A_defined_creature_is_built_from_its_donor_and_spawns_under_its_own_name_and_weapon()
+        {
+            World.Start();
+            var knifer = (Humanoid)World.Spawn("MW_OssuaryKnifer", 1);
+            bool armed = knifer.m_defaultItems.Any(item => item.name == "MW_AtkOssuaryKnifer" && ObjectDB.instance.GetItemPrefab(item.name) == item);
+            ZNetScene.instance.Destroy(knifer.gameObject);
+            Assert.Equal("Ossuary Knifer", knifer.m_name);
+            Assert.True(armed);
+        }
     }
 }
