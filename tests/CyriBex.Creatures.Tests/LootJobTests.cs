@@ -36,5 +36,34 @@ namespace CyriBex.Creatures.Tests
             Assert.Equal("Ossuary Knifer", knifer.m_name);
             Assert.True(armed);
         }
+
+        [Fact]
+        public void A_skeleton_raid_takes_the_ossuary_fighters_into_its_roster_and_makes_no_elites_before_the_biomes_boss_falls()
+        {
+            World.Start();
+            JobTests.Set("elite_preset", "Custom");
+            JobTests.Set("elite_chance", 100f);
+            bool defeated = ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr");
+            var spawner = new UnityEngine.GameObject("spawner");
+            spawner.AddComponent<ZNetView>();
+            spawner.AddComponent<SpawnSystem>();
+            var raid = new RandomEvent { m_name = "skeletons" };
+            raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Skeleton", m_prefab = ZNetScene.instance.GetPrefab("Skeleton"), m_maxSpawned = 4, m_groupSizeMin = 4, m_groupSizeMax = 4, m_spawnDistance = 0f });
+            RandEventSystem.instance.m_events.Add(raid);
+            var before = Character.GetAllCharacters().ToList();
+            RandEventSystem.instance.StartRandomEvent("skeletons", World.Player.transform.position);
+            var rows = RandEventSystem.instance.m_randomEvent.m_spawn.Select(r => r.m_name + ":" + r.m_prefab.name).ToList();
+            var raiders = Character.GetAllCharacters().Except(before).ToList();
+            bool elites = raiders.Any(c => Elites.Of(c).Is);
+            RandEventSystem.instance.SetRandomEvent(null, UnityEngine.Vector3.zero);
+            RandEventSystem.instance.m_events.Remove(raid);
+            foreach (Character raider in raiders) ZNetScene.instance.Destroy(raider.gameObject);
+            UnityEngine.Object.Destroy(spawner);
+            if (defeated) ZoneSystem.instance.m_globalKeys.Add("defeated_eikthyr");
+            JobTests.Set("elite_preset", "Normal");
+            Assert.Contains("MW_RaidKin_MW_OssuaryKnifer:MW_OssuaryKnifer", rows);
+            Assert.Equal(4, raiders.Count);
+            Assert.False(elites);
+        }
     }
 }
