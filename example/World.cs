@@ -1,8 +1,8 @@
 /*
- * The stand-in world the example plays in, and the start of the plug-in as BepInEx does it: the
- * game's singletons, creature and item templates under a hidden root, the local player, the altars
- * of Eikthyr and the Elder, and a wooden chest; then a GameObject with CreaturesPlugin, Awake, and Start on the first
- * tick.
+ * The stand-in world the example plays in, and the start of the plug-in as BepInEx does it: a
+ * GameObject with CreaturesPlugin and Awake before any world loads; then the game's singletons,
+ * creature and item templates under a hidden root, the local player, the altars of Eikthyr and the
+ * Elder, and a wooden chest; Start on the first tick.
  */
 using CyriBex.Creatures;
 using UnityEngine;

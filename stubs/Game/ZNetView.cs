@@ -66,5 +66,5 @@ public class ZNetView : MonoBehaviour
     }
 
     public void OnDestroy() => ZNetScene.instance?.RemoveInstance(m_zdo);
-    public void Destroy() => UnityEngine.Object.Destroy(gameObject);
+    public void Destroy() { if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else UnityEngine.Object.Destroy(gameObject); }
 }
