@@ -43,6 +43,9 @@ public class RandEventSystem : MonoBehaviour
     public bool IsInsideRandomEventArea(RandomEvent re, Vector3 position)
         => re != null && Utils.DistanceXZ(position, re.m_pos) < m_eventRange;
 
+    // Each frame the running raid's time passes and the server sends its state.
+    public void Update() { if (m_randomEvent == null) return; UpdateEvent(Time.deltaTime); SendCurrentRandomEvent(); }
+
     public void UpdateEvent(float dt)
     {
         if (m_randomEvent == null) return;

@@ -43,7 +43,8 @@ public class SpawnSystem : MonoBehaviour
     public ZNetView m_nview;
     public Dictionary<string, DateTime> m_lastSpawn = new Dictionary<string, DateTime>();
 
-    public void Awake() { m_instances.Add(this); m_nview = GetComponent<ZNetView>(); }
+    // Registers itself and, as the game does, runs a spawn pass every four seconds.
+    public void Awake() { m_instances.Add(this); m_nview = GetComponent<ZNetView>(); InvokeRepeating(nameof(UpdateSpawning), 4f, 4f); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy() => m_instances.Remove(this);
