@@ -1,8 +1,8 @@
 /*
- * The stand-in world the example plays in, and the start of the plug-in as BepInEx does it: the
- * game's singletons, creature and item templates under a hidden root, the local player, the altars
- * of Eikthyr and the Elder, and a wooden chest; then a GameObject with CreaturesPlugin, Awake, and Start on the first
- * tick.
+ * The stand-in world the example plays in, and the start of the plug-in as BepInEx does it: a
+ * GameObject with CreaturesPlugin and Awake before any world loads; then the game's singletons,
+ * creature and item templates under a hidden root, the local player, the altars of Eikthyr and the
+ * Elder, and a wooden chest; Start on the first tick.
  */
 using CyriBex.Creatures;
 using UnityEngine;
@@ -17,8 +17,8 @@ internal static class World
     internal static CreaturesPlugin Start()
     {
         if (_plugin != null) return _plugin;
-        BuildWorld();
         _plugin = new GameObject("BepInEx_Manager").AddComponent<CreaturesPlugin>();
+        BuildWorld();
         EngineLoop.Tick(0.02f);
         return _plugin;
     }
@@ -78,6 +78,11 @@ internal static class World
             scene.AddPrefab(drop);
             ObjectDB.instance.m_items.Add(drop);
         }
+        var sword = Template(templates, "skeleton_sword");
+        var weapon = sword.AddComponent<ItemDrop>().m_itemData.m_shared;
+        weapon.m_name = "skeleton_sword"; weapon.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon; weapon.m_attack.m_attackAnimation = "swing_sword"; weapon.m_damages.m_slash = 20f;
+        scene.AddPrefab(sword);
+        ObjectDB.instance.m_items.Add(sword);
         ObjectDB.instance.UpdateRegisters();
         var boar = Creature(templates, "Boar", 10f, false, "LeatherScraps", "TrophyBoar").gameObject;
         boar.AddComponent<Tameable>();

@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace CyriBex.Creatures.Tests
+{
+    // The loot, creature and raid jobs, played in the example's world with the plug-in started.
+    public class LootJobTests
+    {
+        static int Dropped(Character creature, string item)
+        {
+            var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
+            World.Hit(creature, 100000f, "slash");
+            return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => !before.Contains(d) && Utils.GetPrefabName(d.gameObject) == item);
+        }
+
+        [Fact]
+        public void A_creature_drops_more_with_each_star_as_the_loot_rules_keep_its_table()
+        {
+            JobTests.Set("elite_preset", "Off");
+            var resin = ZNetScene.instance.GetPrefab("Greydwarf").GetComponent<CharacterDrop>().m_drops[0];
+            resin.m_amountMin = 2;
+            int dropped = Dropped(World.Spawn("Greydwarf", 3), "Resin");
+            resin.m_amountMin = 1;
+            JobTests.Set("elite_preset", "Normal");
+            Assert.Equal(8, dropped);
+        }
+
+        [Fact]
+        public void A_defined_creature_is_built_from_its_donor_and_spawns_under_its_own_name_and_weapon()
+        {
+            World.Start();
+            var knifer = (Humanoid)World.Spawn("MW_OssuaryKnifer", 1);
+            bool armed = knifer.m_defaultItems.Any(item => item.name == "MW_AtkOssuaryKnifer" && ObjectDB.instance.GetItemPrefab(item.name) == item);
+            ZNetScene.instance.Destroy(knifer.gameObject);
+            Assert.Equal("Ossuary Knifer", knifer.m_name);
+            Assert.True(armed);
+        }
+
+        [Fact]
+        public void A_skeleton_raid_takes_the_ossuary_fighters_into_its_roster_and_makes_no_elites_before_the_biomes_boss_falls()
+        {
+            World.Start();
+            JobTests.Set("elite_preset", "Custom");
+            JobTests.Set("elite_chance", 100f);
+            bool defeated = ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr");
+            var spawner = new UnityEngine.GameObject("spawner");
+            spawner.AddComponent<ZNetView>();
+            spawner.AddComponent<SpawnSystem>();
+            var raid = new RandomEvent { m_name = "skeletons" };
+            raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Skeleton", m_prefab = ZNetScene.instance.GetPrefab("Skeleton"), m_maxSpawned = 4, m_groupSizeMin = 4, m_groupSizeMax = 4, m_spawnDistance = 0f });
+            RandEventSystem.instance.m_events.Add(raid);
+            var before = Character.GetAllCharacters().ToList();
+            RandEventSystem.instance.StartRandomEvent("skeletons", World.Player.transform.position);
+            var rows = RandEventSystem.instance.m_randomEvent.m_spawn.Select(r => r.m_name + ":" + r.m_prefab.name).ToList();
+            var raiders = Character.GetAllCharacters().Except(before).ToList();
+            bool elites = raiders.Any(c => Elites.Of(c).Is);
+            RandEventSystem.instance.SetRandomEvent(null, UnityEngine.Vector3.zero);
+            RandEventSystem.instance.m_events.Remove(raid);
+            foreach (Character raider in raiders) ZNetScene.instance.Destroy(raider.gameObject);
+            UnityEngine.Object.Destroy(spawner);
+            if (defeated) ZoneSystem.instance.m_globalKeys.Add("defeated_eikthyr");
+            JobTests.Set("elite_preset", "Normal");
+            Assert.Contains("MW_RaidKin_MW_OssuaryKnifer:MW_OssuaryKnifer", rows);
+            Assert.Equal(4, raiders.Count);
+            Assert.False(elites);
+        }
+    }
+}
