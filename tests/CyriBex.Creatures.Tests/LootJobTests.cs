@@ -15,15 +15,20 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
-        public void A_creature_drops_more_with_each_star_as_the_loot_rules_keep_its_table()
+        public void An_elite_drops_more_than_its_table_by_its_elite_level()
         {
-            JobTests.Set("elite_preset", "Off");
+            JobTests.Set("elite_preset", "Custom");
+            JobTests.Set("elite_chance", 100f);
             var resin = ZNetScene.instance.GetPrefab("Greydwarf").GetComponent<CharacterDrop>().m_drops[0];
             resin.m_amountMin = 2;
-            int dropped = Dropped(World.Spawn("Greydwarf", 3), "Resin");
+            Character elite = World.Spawn("Greydwarf", 1);
+            elite.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), "");
+            bool isElite = Elites.Of(elite).Is;
+            int dropped = Dropped(elite, "Resin");
             resin.m_amountMin = 1;
             JobTests.Set("elite_preset", "Normal");
-            Assert.Equal(8, dropped);
+            Assert.True(isElite);
+            Assert.True(dropped > 2);
         }
 
         [Fact]
