@@ -60,6 +60,10 @@ public class ZNetScene : MonoBehaviour
         Object.Destroy(go);
     }
 
+    // The game creates and removes objects each frame.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() => CreateDestroyObjects();
+
     // Creates objects for ZDOs that have none (a world just loaded) and removes objects whose ZDO is gone.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateDestroyObjects()

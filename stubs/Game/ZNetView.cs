@@ -66,5 +66,6 @@ public class ZNetView : MonoBehaviour
     }
 
     public void OnDestroy() => ZNetScene.instance?.RemoveInstance(m_zdo);
-    public void Destroy() => UnityEngine.Object.Destroy(gameObject);
+    // The object goes with its ZDO, as the game's ZNetScene.Destroy does.
+    public void Destroy() { if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else UnityEngine.Object.Destroy(gameObject); }
 }

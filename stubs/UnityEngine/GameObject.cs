@@ -85,9 +85,10 @@ namespace UnityEngine
             bool active = activeInHierarchy;
             foreach (var c in m_components.ToArray())
                 if (c is MonoBehaviour mb) { if (active && mb.enabled) mb.CallMessage("OnDisable"); mb.CallMessage("OnDestroy"); mb.StopAllCoroutines(); }
-            m_transform.SetParent(null);
             foreach (var c in m_components) c.m_destroyed = true;
             m_destroyed = true;
+            // Unparented once destroyed, so leaving an inactive parent wakes nothing.
+            m_transform.SetParent(null);
             s_live.Remove(this);
         }
 
