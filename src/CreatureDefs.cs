@@ -35,7 +35,7 @@ namespace CyriBex.Creatures
         /// RPC_OpenResponse, which CofferChestOpened intercepts to decide whether the chest opens
         /// or wakes.
         /// </summary>
-        private const string OpenRequest = "RPC_RequestOpen";
+        private const string OpenRequest = "RequestOpen";
         /// <summary>
         /// First-pass generation for the Generate call running now, or null. The Generate prefix
         /// saves the previous value in __state and the finalizer puts it back, so the field is only
