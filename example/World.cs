@@ -12,6 +12,7 @@ internal static class World
     internal static Player Player;
     internal static readonly System.Collections.Generic.Dictionary<string, OfferingBowl> Altars = new System.Collections.Generic.Dictionary<string, OfferingBowl>();
     internal static Container Chest;
+    internal static DungeonGenerator Crypt;
     static CreaturesPlugin _plugin;
 
     internal static CreaturesPlugin Start()
@@ -20,6 +21,7 @@ internal static class World
         BuildWorld();
         _plugin = new GameObject("BepInEx_Manager").AddComponent<CreaturesPlugin>();
         EngineLoop.Tick(0.02f);
+        BuildCrypt();
         return _plugin;
     }
 
@@ -98,6 +100,63 @@ internal static class World
         var chest = new GameObject("piece_chest_wood");
         chest.AddComponent<ZNetView>();
         Chest = chest.AddComponent<Container>();
+        // Donors of the plug-in's own creatures: a draugr with its sword, and the parts of the wooden chest.
+        Creature(templates, "Draugr", 100f, false);
+        Weapon(templates, "draugr_sword", 20f);
+        var wood = Template(templates, "piece_chest_wood");
+        Mesh(wood, "New/woodchest");
+        Mesh(wood, "New/woodchesttop_closed");
+        scene.AddPrefab(wood);
+    }
+
+    // A forest crypt as the game places it once the world runs: a location with its interior high above,
+    // one room holding a crypt chest, generated with a fixed seed.
+    static void BuildCrypt()
+    {
+        ZNetView.m_forceDisableInit = true;
+        var room = new GameObject("forestcrypt_room");
+        room.AddComponent<Room>().m_theme = Room.Theme.ForestCrypt;
+        var chest = new GameObject("TreasureChest_forestcrypt");
+        chest.transform.SetParent(room.transform, false);
+        chest.transform.localPosition = new Vector3(0f, 0f, 4f);
+        chest.AddComponent<ZNetView>();
+        chest.AddComponent<Container>();
+        ZNetView.m_forceDisableInit = false;
+        var db = new GameObject("DungeonDB").AddComponent<DungeonDB>();
+        db.m_rooms.Add(new DungeonDB.RoomData { m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(room), m_theme = Room.Theme.ForestCrypt });
+        var location = new GameObject("Crypt2");
+        location.transform.position = new Vector3(200f, 0f, 0f);
+        var site = location.AddComponent<Location>();
+        site.m_hasInterior = true;
+        var dungeon = new GameObject("Interior");
+        dungeon.transform.SetParent(location.transform, false);
+        dungeon.transform.localPosition = new Vector3(0f, 5000f, 0f);
+        dungeon.AddComponent<ZNetView>();
+        Crypt = site.m_generator = dungeon.AddComponent<DungeonGenerator>();
+        Crypt.m_themes = Room.Theme.ForestCrypt;
+        Crypt.Generate(14, ZoneSystem.SpawnMode.Full);
+        EngineLoop.Tick(0.02f);
+    }
+
+    static void Weapon(GameObject root, string name, float slash)
+    {
+        var item = Template(root, name).AddComponent<ItemDrop>();
+        item.m_itemData.m_shared.m_name = name;
+        item.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        item.m_itemData.m_shared.m_damages.m_slash = slash;
+        item.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
+        ZNetScene.instance.AddPrefab(item.gameObject);
+        ObjectDB.instance.m_items.Add(item.gameObject);
+        ObjectDB.instance.UpdateRegisters();
+    }
+
+    static void Mesh(GameObject root, string path)
+    {
+        var part = root.transform;
+        foreach (string name in path.Split('/'))
+            part = part.Find(name) ?? Template(part.gameObject, name).transform;
+        part.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.5f, 0f, -0.3f), new Vector3(0.5f, 0.6f, 0.3f) } };
+        part.gameObject.AddComponent<MeshRenderer>();
     }
 
     static GameObject Template(GameObject root, string name)

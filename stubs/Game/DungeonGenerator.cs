@@ -30,6 +30,8 @@ public class DungeonGenerator : MonoBehaviour
     public void GenerateRooms(ZoneSystem.SpawnMode mode)
     {
         var rooms = DungeonDB.GetRooms().FindAll(r => r.m_enabled && (r.m_theme & m_themes) != 0);
+        // The available rooms are loaded for the whole pass, as the game does.
+        foreach (var room in rooms) room.m_prefab.Load();
         Vector3 pos = transform.position; RoomConnection from = null;
         for (int i = 0; i < rooms.Count && i < m_maxRooms; i++)
         {
@@ -38,6 +40,7 @@ public class DungeonGenerator : MonoBehaviour
             pos += new Vector3(0f, 0f, 16f);
             var exits = room.GetConnections(); from = exits.Length > 0 ? exits[exits.Length - 1] : null;
         }
+        foreach (var room in rooms) room.m_prefab.Release();
         foreach (var room in m_placedRooms)
             foreach (var random in room.GetComponentsInChildren<RandomSpawn>(true)) random.Randomize(room.transform.position, null, this);
     }
@@ -45,16 +48,11 @@ public class DungeonGenerator : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Room PlaceRoom(DungeonDB.RoomData roomData, Vector3 pos, Quaternion rot, RoomConnection fromConnection, ZoneSystem.SpawnMode mode)
     {
-        roomData.m_prefab.Load();
-        try
-        {
-            var prefab = roomData.m_prefab.Asset;
-            if (prefab == null) return null;
-            var room = Object.Instantiate(prefab, pos, rot, transform).GetComponent<Room>();
-            if (room != null) m_placedRooms.Add(room);
-            return room;
-        }
-        finally { roomData.m_prefab.Release(); }
+        var prefab = roomData.m_prefab.Asset;
+        if (prefab == null) return null;
+        var room = Object.Instantiate(prefab, pos, rot, transform).GetComponent<Room>();
+        if (room != null) m_placedRooms.Add(room);
+        return room;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -103,7 +103,6 @@ public class Humanoid : Character
         m_currentAttackIsSecondary = secondaryAttack;
         m_lastCombatTimer = 0f;
         m_timeSinceLastAttack = 0f;
-        OnAttackTrigger();
         return true;
     }
 
@@ -124,6 +123,8 @@ public class Humanoid : Character
 
     public override void Update()
     {
+        // The attack animation's hit event: the trigger comes on the frame after the start.
+        if (m_currentAttack != null) OnAttackTrigger();
         m_timeSinceLastAttack += Time.deltaTime;
         m_lastCombatTimer += Time.deltaTime;
         base.Update();

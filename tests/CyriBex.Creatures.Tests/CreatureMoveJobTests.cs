@@ -1,0 +1,35 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace CyriBex.Creatures.Tests
+{
+    // The new creatures' moves, played in the example's world with the plug-in started as BepInEx starts it.
+    public class CreatureMoveJobTests
+    {
+        [Fact]
+        public void A_crypt_chest_opened_wakes_as_a_coffer_that_bites_and_drops_the_chests_loot()
+        {
+            JobTests.Set("elite_preset", "Off");
+            var chest = World.Crypt.GetComponentInChildren<Container>();
+            var coins = ZNetScene.instance.GetPrefab("Coins");
+            chest.GetInventory().AddItem(coins.GetComponent<ItemDrop>().m_itemData.Clone());
+            chest.GetInventory().GetAllItems()[0].m_dropPrefab = coins;
+            Vector3 home = World.Player.transform.position;
+            World.Player.transform.position = chest.transform.position + chest.transform.forward;
+            World.Player.SetMaxHealth(100f);
+            World.Player.SetHealth(100f);
+            chest.Interact(World.Player, false, false);
+            for (int i = 0; i < 10; i++) EngineLoop.Tick(0.1f);
+            float health = World.Player.GetHealth();
+            World.Player.SetMaxHealth(World.Player.m_health);
+            World.Player.transform.position = home;
+            JobTests.Set("elite_preset", "Normal");
+            Character coffer = Character.GetAllCharacters().Single(c => c.m_name == "Coffer Lurker");
+            Assert.True(health < 100f);
+            int before = Object.FindObjectsOfType<ItemDrop>().Count(d => d.m_itemData.m_shared.m_name == "Coins");
+            World.Hit(coffer, 100000f, "slash");
+            Assert.Equal(before + 1, Object.FindObjectsOfType<ItemDrop>().Count(d => d.m_itemData.m_shared.m_name == "Coins"));
+        }
+    }
+}
