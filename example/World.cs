@@ -100,9 +100,12 @@ internal static class World
         var chest = new GameObject("piece_chest_wood");
         chest.AddComponent<ZNetView>();
         Chest = chest.AddComponent<Container>();
-        // Donors of the plug-in's own creatures: a draugr with its sword, and the parts of the wooden chest.
+        // Donors of the plug-in's own creatures: a draugr with its sword, a goblin brute with its attack, and the
+        // parts of the wooden chest.
         Creature(templates, "Draugr", 100f, false);
         Weapon(templates, "draugr_sword", 20f);
+        Creature(templates, "GoblinBrute", 800f, false);
+        Weapon(templates, "GoblinBrute_Attack", 60f);
         var wood = Template(templates, "piece_chest_wood");
         Mesh(wood, "New/woodchest");
         Mesh(wood, "New/woodchesttop_closed");
