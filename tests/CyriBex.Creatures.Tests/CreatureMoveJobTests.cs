@@ -36,12 +36,14 @@ namespace CyriBex.Creatures.Tests
         public void A_rimehide_jotuns_frost_plates_soften_a_blow()
         {
             JobTests.Set("elite_preset", "Off");
-            var jotun = Object.Instantiate(CyriBex.Core.RuntimePrefabs.Get("MW_RimehideJotun"), World.Player.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            var jotun = Object.Instantiate(CyriBex.Core.RuntimePrefabs.Get("MW_RimehideJotun"), World.Player.transform.position + new Vector3(10f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
             EngineLoop.Tick(0.1f);
             JobTests.Set("elite_preset", "Normal");
             float full = jotun.GetHealth();
             World.Hit(jotun, 100f, "slash");
-            Assert.Equal(full - 40f, jotun.GetHealth());
+            float health = jotun.GetHealth();
+            ZNetScene.instance.Destroy(jotun.gameObject);
+            Assert.Equal(full - 40f, health);
         }
     }
 }
