@@ -123,8 +123,9 @@ namespace UnityEngine
         {
             var map = new Dictionary<Object, Object>();
             var copy = CopyInto(parent, map, name + "(Clone)");
+            var copied = new Dictionary<object, object>();
             foreach (var pair in map)
-                if (pair.Value is Component c && c is not Transform) Remap(c, map);
+                if (pair.Value is Component c && c is not Transform) { Remap(c, map); CopyData(c, copied); }
             if (copy.activeInHierarchy) copy.Notify(true);
             return copy;
         }
@@ -148,6 +149,23 @@ namespace UnityEngine
             if (parent != null) copy.m_transform.SetParent(parent, false);
             foreach (var child in m_transform.m_children) child.gameObject.CopyInto(copy.m_transform, map, child.gameObject.name);
             return copy;
+        }
+
+        // The plain [Serializable] objects a component holds are copied with it, as Instantiate does.
+        private static void CopyData(object owner, Dictionary<object, object> copied)
+        {
+            for (var type = owner.GetType(); type != null && type != typeof(Component) && type != typeof(object); type = type.BaseType)
+                foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object value = f.FieldType.IsValueType ? null : f.GetValue(owner);
+                    if (value == null || value is Object || value is string || value is Delegate || value is System.Collections.IEnumerable || !value.GetType().IsSerializable) continue;
+                    if (!copied.TryGetValue(value, out object copy))
+                    {
+                        copied[value] = copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
+                        CopyData(copy, copied);
+                    }
+                    f.SetValue(owner, copy);
+                }
         }
 
         private static void Remap(Component c, Dictionary<Object, Object> map)
