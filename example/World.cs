@@ -100,12 +100,19 @@ internal static class World
         var chest = new GameObject("piece_chest_wood");
         chest.AddComponent<ZNetView>();
         Chest = chest.AddComponent<Container>();
-        // Donors of the plug-in's own creatures: a draugr with its sword, a goblin brute with its attack, and the
-        // parts of the wooden chest.
+        // Donors of the plug-in's own creatures: a draugr with its sword, a goblin brute with its attack, an elite
+        // draugr with its axe and iron, a serpent with its bite, and the parts of the wooden chest.
         Creature(templates, "Draugr", 100f, false);
         Weapon(templates, "draugr_sword", 20f);
         Creature(templates, "GoblinBrute", 800f, false);
         Weapon(templates, "GoblinBrute_Attack", 60f);
+        Creature(templates, "Draugr_Elite", 200f, false);
+        Weapon(templates, "draugr_axe", 30f);
+        var iron = Template(templates, "Iron").AddComponent<ItemDrop>();
+        iron.m_itemData.m_shared.m_name = "Iron";
+        scene.AddPrefab(iron.gameObject);
+        Creature(templates, "Serpent", 400f, false);
+        Weapon(templates, "serpent_bite", 40f);
         var wood = Template(templates, "piece_chest_wood");
         Mesh(wood, "New/woodchest");
         Mesh(wood, "New/woodchesttop_closed");

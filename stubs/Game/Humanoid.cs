@@ -85,9 +85,20 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
     {
+        // A weapon whose angle check holds for the target in its range (outside its angle when inverted) and that
+        // is prioritized for it comes first, then a prioritized weapon, then the first one.
+        ItemDrop.ItemData best = null;
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
-            if (item.IsWeapon()) { EquipItem(item); return true; }
-        return false;
+        {
+            if (!item.IsWeapon()) continue;
+            Vector3 to = targetCreature != null ? targetCreature.transform.position - transform.position : Vector3.zero;
+            to.y = 0f;
+            bool angle = targetCreature != null && to.magnitude - targetCreature.GetRadius() <= item.m_shared.m_aiAttackRange
+                && (Vector3.Angle(transform.forward, to) <= item.m_shared.m_aiAttackMaxAngle) != item.m_shared.m_aiInvertAngleCheck;
+            if (angle && item.m_shared.m_aiPrioritizedIfAngleCheckValid) { best = item; break; }
+            if (best == null || item.m_shared.m_aiPrioritized && !best.m_shared.m_aiPrioritized) best = item;
+        }
+        return best != null && EquipItem(best);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

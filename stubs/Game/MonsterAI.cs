@@ -35,7 +35,7 @@ public class MonsterAI : BaseAI
             return true;
         }
         ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
-        if (weapon == null && humanoid != null) { humanoid.EquipBestWeapon(m_targetCreature, m_targetStatic, null, null); weapon = humanoid.GetCurrentWeapon(); }
+        if (humanoid != null && !humanoid.InAttack()) { humanoid.EquipBestWeapon(m_targetCreature, m_targetStatic, null, null); weapon = humanoid.GetCurrentWeapon(); }
         float range = weapon != null ? weapon.m_shared.m_aiAttackRange : 2f;
         Vector3 targetPos = m_targetCreature.transform.position;
         m_lastKnownTargetPos = targetPos;
