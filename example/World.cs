@@ -2,7 +2,7 @@
  * The stand-in world the example plays in, and the start of the plug-in as BepInEx does it: the
  * game's singletons, creature and item templates under a hidden root, the local player, the altars
  * of Eikthyr and the Elder, and a wooden chest; then a GameObject with CreaturesPlugin, Awake, and Start on the first
- * tick.
+ * tick; then a forest crypt generated with its chest.
  */
 using CyriBex.Creatures;
 using UnityEngine;
