@@ -78,6 +78,7 @@ public class EnemyHud : MonoBehaviour
             HudData hud = pair.Value;
             hud.m_hoverTimer += dt;
             if (pair.Key == null || pair.Key.IsDead() || !TestShow(pair.Key, true) && hud.m_hoverTimer > m_hoverShowDuration) { removed.Add(pair.Key); continue; }
+            if (hud.m_name != null) hud.m_name.text = pair.Key.GetHoverName();
             if (hud.m_healthFast != null) hud.m_healthFast.SetValue(pair.Key.GetHealthPercentage());
             if (hud.m_healthSlow != null) hud.m_healthSlow.SetValue(pair.Key.GetHealthPercentage());
             if (hud.m_alerted != null) hud.m_alerted.gameObject.SetActive(hud.m_ai != null && hud.m_ai.IsAlerted());
