@@ -43,6 +43,19 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
+        public void A_defined_creature_with_spawn_rows_joins_the_spawn_lists_of_each_spawn_system()
+        {
+            World.Start();
+            var spawner = new UnityEngine.GameObject("spawner");
+            spawner.AddComponent<ZNetView>();
+            var system = spawner.AddComponent<SpawnSystem>();
+            UnityEngine.EngineLoop.Tick(4f);
+            var row = system.m_spawnLists.SelectMany(list => list.m_spawners).FirstOrDefault(r => r.m_name == "MW_AbyssalTendriler");
+            UnityEngine.Object.Destroy(spawner);
+            Assert.True(row != null && row.m_enabled && row.m_prefab == ZNetScene.instance.GetPrefab("MW_AbyssalTendriler"));
+        }
+
+        [Fact]
         public void A_skeleton_raid_takes_the_ossuary_fighters_into_its_roster_and_makes_no_elites_before_the_biomes_boss_falls()
         {
             World.Start();
