@@ -66,6 +66,7 @@ internal static class World
         world.AddComponent<MessageHud>();
         world.AddComponent<Hud>();
         world.AddComponent<Game>();
+        world.AddComponent<DamageText>();
         var hud = world.AddComponent<EnemyHud>();
         var templates = new GameObject("Templates");
         templates.SetActive(false);
