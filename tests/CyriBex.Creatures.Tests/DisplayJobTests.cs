@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Linq;
+using CyriBex.Core;
+using CyriBex.UI;
+using TMPro;
+using Xunit;
+
+namespace CyriBex.Creatures.Tests
+{
+    // The display jobs, played in the example's world with the plug-in started as BepInEx starts it.
+    public class DisplayJobTests
+    {
+        static void Set(string key, object value) => JobTests.Set(key, value);
+
+        // The damage numbers now on screen.
+        static List<TextMeshProUGUI> Numbers() => Root.Canvas.GetComponentsInChildren<TextMeshProUGUI>(false).Where(t => t.transform.parent.name == "DmgNum").ToList();
+
+        [Fact]
+        public void A_hit_on_a_creature_shows_a_number_with_the_glyph_and_colour_of_its_kind()
+        {
+            Set("elite_preset", "Off");
+            Character creature = World.Spawn("Skeleton", 1);
+            var before = Numbers();
+            World.Hit(creature, 13f, "frost");
+            Set("elite_preset", "Normal");
+            TextMeshProUGUI number = Assert.Single(Numbers().Except(before));
+            Assert.Equal("13", number.text);
+            Assert.Equal((Theme.Heading.r, Theme.Heading.g, Theme.Heading.b), (number.color.r, number.color.g, number.color.b));
+            Assert.True(number.transform.parent.Find("Glyph").gameObject.activeSelf);
+            Assert.DoesNotContain(DamageText.instance.m_worldTexts, t => t.m_text == "13");
+        }
+
+        // The colour the creature's body is painted with, white when unpainted.
+        static UnityEngine.Color Paint(Character creature)
+        {
+            var block = new UnityEngine.MaterialPropertyBlock();
+            creature.GetComponentInChildren<UnityEngine.SkinnedMeshRenderer>(true).GetPropertyBlock(block, 0);
+            return block.HasColor(UnityEngine.Shader.PropertyToID("_Color")) ? block.GetColor("_Color") : UnityEngine.Color.white;
+        }
+
+        [Fact]
+        public void An_elite_is_painted_in_the_colour_of_its_lead_mutation_and_a_plain_creature_is_not()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character elite = null;
+            // The first mutation rolled may be one without a colour of its own (as Tough is); the next elite is taken then.
+            for (int i = 0; i < 30 && elite == null; i++)
+            {
+                Character c = World.Spawn("Greydwarf", 1);
+                if (EliteVisualRules.CategoryRgb(EliteVisualRules.LeadCategory(Elites.Of(c).MutationIds)) >= 0) elite = c;
+                else World.Hit(c, 100000f, "slash");
+            }
+            Set("elite_preset", "Off");
+            Character plain = World.Spawn("Greydwarf", 1);
+            Set("elite_preset", "Normal");
+            UnityEngine.EngineLoop.Tick(0.3f);
+            UnityEngine.EngineLoop.Tick(0.3f);
+            EliteVisualRules.TryCategoryColor(EliteVisualRules.LeadCategory(Elites.Of(elite).MutationIds), out float r, out float g, out float b);
+            UnityEngine.Color paint = Paint(elite);
+            Assert.NotEqual(UnityEngine.Color.white, paint);
+            // Each channel moves from white towards the colour.
+            foreach (var (got, want) in new[] { (paint.r, r), (paint.g, g), (paint.b, b) })
+                Assert.InRange(got, System.Math.Min(1f, want), System.Math.Max(1f, want));
+            Assert.Equal(UnityEngine.Color.white, Paint(plain));
+        }
+    }
+}
