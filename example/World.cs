@@ -107,7 +107,8 @@ internal static class World
         chest.AddComponent<ZNetView>();
         Chest = chest.AddComponent<Container>();
         // Donors of the plug-in's own creatures: a draugr with its sword, a goblin brute with its attack, an elite
-        // draugr with its axe and iron, a serpent with its bite, and the parts of the wooden chest.
+        // draugr with its axe and iron, a serpent with its bite and head, the root staff whose tendrils it wears, and the parts of
+        // the wooden chest.
         Creature(templates, "Draugr", 100f, false);
         Weapon(templates, "draugr_sword", 20f);
         Creature(templates, "GoblinBrute", 800f, false);
@@ -117,8 +118,12 @@ internal static class World
         var iron = Template(templates, "Iron").AddComponent<ItemDrop>();
         iron.m_itemData.m_shared.m_name = "Iron";
         scene.AddPrefab(iron.gameObject);
-        Creature(templates, "Serpent", 400f, false);
+        var head = Creature(templates, "Serpent", 400f, false).m_visual;
+        foreach (string bone in new[] { "Armature", "Root", "Main", "Tail2", "Tail1", "Head" }) head = Template(head.gameObject, bone).transform;
         Weapon(templates, "serpent_bite", 40f);
+        var staff = Template(templates, "staff_greenroots_tentaroot");
+        Template(staff, "tentaroot").AddComponent<SkinnedMeshRenderer>();
+        scene.AddPrefab(staff);
         var wood = Template(templates, "piece_chest_wood");
         Mesh(wood, "New/woodchest");
         Mesh(wood, "New/woodchesttop_closed");

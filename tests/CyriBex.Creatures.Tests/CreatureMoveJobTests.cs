@@ -5,7 +5,7 @@ using Xunit;
 namespace CyriBex.Creatures.Tests
 {
     // The new creatures' moves, played in the example's world with the plug-in started as BepInEx starts it.
-    public class CreatureMoveJobTests
+    public class CreatureMoveJobTests : WorldTests
     {
         [Fact]
         public void A_crypt_chest_opened_wakes_as_a_coffer_that_bites_and_drops_the_chests_loot()

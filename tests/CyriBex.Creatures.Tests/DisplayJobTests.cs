@@ -8,7 +8,7 @@ using Xunit;
 namespace CyriBex.Creatures.Tests
 {
     // The display jobs, played in the example's world with the plug-in started as BepInEx starts it.
-    public class DisplayJobTests
+    public class DisplayJobTests : WorldTests
     {
         static void Set(string key, object value) => JobTests.Set(key, value);
 

@@ -5,8 +5,19 @@ using Xunit;
 
 namespace CyriBex.Creatures.Tests
 {
+    // Each job starts in a calm world: the plug-in started, no creature left from another job, the player at full health.
+    public abstract class WorldTests
+    {
+        protected WorldTests()
+        {
+            World.Start();
+            foreach (Character creature in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(creature.gameObject);
+            World.Player.SetHealth(World.Player.GetMaxHealth());
+        }
+    }
+
     // The jobs, played in the example's world with the plug-in started as BepInEx starts it.
-    public class JobTests
+    public class JobTests : WorldTests
     {
         internal static void Set(string key, object value) => World.Start().Config["creatures", key].BoxedValue = value;
 

@@ -5,7 +5,7 @@ using Xunit;
 namespace CyriBex.Creatures.Tests
 {
     // The loot, creature and raid jobs, played in the example's world with the plug-in started.
-    public class LootJobTests
+    public class LootJobTests : WorldTests
     {
         static int Dropped(Character creature, string item)
         {
