@@ -67,6 +67,7 @@ internal static class World
         world.AddComponent<Hud>();
         world.AddComponent<Game>();
         world.AddComponent<DamageText>();
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
         var hud = world.AddComponent<EnemyHud>();
         var templates = new GameObject("Templates");
         templates.SetActive(false);
@@ -126,6 +127,8 @@ internal static class World
         humanoid.m_health = health;
         humanoid.m_boss = boss;
         humanoid.m_faction = boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
+        humanoid.m_visual = Template(go, "Visual").transform;
+        humanoid.m_visual.gameObject.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Creature"));
         go.AddComponent<MonsterAI>();
         var drop = go.AddComponent<CharacterDrop>();
         foreach (string item in drops)

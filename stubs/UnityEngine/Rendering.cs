@@ -21,10 +21,10 @@ namespace UnityEngine
         public Rendering.ShaderPropertyType GetPropertyType(int index) => m_declared[index].Value;
     }
 
-    // Nothing is drawn, so the graphics device is the null device.
+    // Nothing is drawn, so the graphics device is the null device unless the host sets the one a game client has.
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Null;
     }
 
     // Property values held by name; shared by Material and MaterialPropertyBlock.
@@ -161,7 +161,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private readonly MaterialPropertyBlock m_block = new MaterialPropertyBlock();
+        private MaterialPropertyBlock m_block = new MaterialPropertyBlock();
         private Material[] m_materials = new Material[0];
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
@@ -183,7 +183,17 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock properties) => m_block.CopyTo(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) m_block.Clear(); else properties.CopyTo(m_block); }
         // One block per material slot.
-        private readonly Dictionary<int, MaterialPropertyBlock> m_slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
+        private Dictionary<int, MaterialPropertyBlock> m_slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
+        // A copy gets its own material list and blocks, copied from the original's.
+        internal override Component CloneAlone()
+        {
+            var copy = (Renderer)base.CloneAlone();
+            copy.m_materials = (Material[])m_materials.Clone();
+            copy.m_block = new MaterialPropertyBlock(); m_block.CopyTo(copy.m_block);
+            copy.m_slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
+            foreach (var p in m_slotBlocks) { var b = new MaterialPropertyBlock(); p.Value.CopyTo(b); copy.m_slotBlocks[p.Key] = b; }
+            return copy;
+        }
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { if (m_slotBlocks.TryGetValue(materialIndex, out var b)) b.CopyTo(properties); else properties.Clear(); }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {

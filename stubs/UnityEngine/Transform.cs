@@ -15,7 +15,7 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         // A copy of the values alone, for a cloned object; the original keeps its place.
-        internal Transform CloneAlone()
+        internal new Transform CloneAlone()
         {
             var t = (Transform)System.Activator.CreateInstance(GetType(), true);
             t.CopyValues(this);

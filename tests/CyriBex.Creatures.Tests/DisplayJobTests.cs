@@ -29,5 +29,36 @@ namespace CyriBex.Creatures.Tests
             Assert.True(number.transform.parent.Find("Glyph").gameObject.activeSelf);
             Assert.DoesNotContain(DamageText.instance.m_worldTexts, t => t.m_text == "13");
         }
+
+        // The colour the creature's body is painted with, white when unpainted.
+        static UnityEngine.Color Paint(Character creature)
+        {
+            var block = new UnityEngine.MaterialPropertyBlock();
+            creature.GetComponentInChildren<UnityEngine.SkinnedMeshRenderer>(true).GetPropertyBlock(block, 0);
+            return block.HasColor(UnityEngine.Shader.PropertyToID("_Color")) ? block.GetColor("_Color") : UnityEngine.Color.white;
+        }
+
+        [Fact]
+        public void An_elite_is_painted_in_the_colour_of_its_lead_mutation_and_a_plain_creature_is_not()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character elite = World.Spawn("Skeleton", 1);
+            Set("elite_preset", "Off");
+            Character plain = World.Spawn("Skeleton", 1);
+            Set("elite_preset", "Normal");
+            UnityEngine.EngineLoop.Tick(0.3f);
+            UnityEngine.EngineLoop.Tick(0.3f);
+            // A lead mutation without a colour of its own (as Tough) leaves the body white.
+            bool coloured = EliteVisualRules.TryCategoryColor(EliteVisualRules.LeadCategory(Elites.Of(elite).MutationIds), out float r, out float g, out float b);
+            UnityEngine.Color paint = Paint(elite), unpainted = Paint(plain);
+            World.Hit(elite, 100000f, "slash");
+            World.Hit(plain, 100000f, "slash");
+            Assert.Equal(coloured, paint != UnityEngine.Color.white);
+            // Each channel moves from white towards the colour.
+            foreach (var (got, want) in new[] { (paint.r, r), (paint.g, g), (paint.b, b) })
+                Assert.InRange(got, System.Math.Min(1f, want), System.Math.Max(1f, want));
+            Assert.Equal(UnityEngine.Color.white, unpainted);
+        }
     }
 }
