@@ -95,6 +95,9 @@ internal static class World
         scene.AddPrefab(player);
         Player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         Player.SetLocalPlayer();
+        // The game's camera, behind the player and facing the spot where creatures are spawned at its side.
+        Camera.main = new GameObject("Main Camera").AddComponent<Camera>();
+        Camera.main.transform.position = new Vector3(3f, 1.6f, -6f);
         Altar("offeraltar_deer", "Eikthyr");
         Altar("offeraltar_elder", "gd_king");
         var chest = new GameObject("piece_chest_wood");

@@ -60,5 +60,20 @@ namespace CyriBex.Creatures.Tests
                 Assert.InRange(got, System.Math.Min(1f, want), System.Math.Max(1f, want));
             Assert.Equal(UnityEngine.Color.white, unpainted);
         }
+
+        [Fact]
+        public void A_creature_met_is_recorded_and_the_compendium_key_opens_the_catalog_with_it()
+        {
+            Set("elite_preset", "Off");
+            World.Spawn("Boar", 1);
+            UnityEngine.EngineLoop.Tick(0.6f);
+            Set("elite_preset", "Normal");
+            Keys.Bound["creatures.compendium"].Value();
+            Assert.True(CompendiumHost.IsOpen);
+            List<BookEntry> entries = CompendiumHost.Tabs.Find(t => t.Id == CompendiumHost.OpenTab).Entries();
+            Keys.Bound["creatures.compendium"].Value();
+            Assert.Contains(entries, e => e.Prefab == "Boar" && e.Known);
+            Assert.False(CompendiumHost.IsOpen);
+        }
     }
 }
