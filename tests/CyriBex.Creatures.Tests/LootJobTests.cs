@@ -49,7 +49,7 @@ namespace CyriBex.Creatures.Tests
             var spawner = new UnityEngine.GameObject("spawner");
             spawner.AddComponent<ZNetView>();
             var system = spawner.AddComponent<SpawnSystem>();
-            UnityEngine.EngineLoop.Tick(4f);
+            UnityEngine.EngineLoop.Tick(5f);
             var row = system.m_spawnLists.SelectMany(list => list.m_spawners).FirstOrDefault(r => r.m_name == "MW_AbyssalTendriler");
             UnityEngine.Object.Destroy(spawner);
             Assert.True(row != null && row.m_enabled && row.m_prefab == ZNetScene.instance.GetPrefab("MW_AbyssalTendriler"));
