@@ -39,7 +39,7 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
-        public void An_elite_is_painted_in_the_colour_of_its_lead_mutation_and_a_plain_creature_is_not()
+        public void An_elite_is_painted_in_the_colour_of_its_lead_mutation_until_it_is_no_elite_and_a_plain_creature_is_not()
         {
             Set("elite_preset", "Custom");
             Set("elite_chance", 100f);
@@ -63,6 +63,10 @@ namespace CyriBex.Creatures.Tests
             foreach (var (got, want) in new[] { (paint.r, r), (paint.g, g), (paint.b, b) })
                 Assert.InRange(got, System.Math.Min(1f, want), System.Math.Max(1f, want));
             Assert.Equal(UnityEngine.Color.white, Paint(plain));
+            // Tamed by order, it is no elite any more and loses the paint.
+            elite.SetTamed(true);
+            UnityEngine.EngineLoop.Tick(0.3f);
+            Assert.Equal(UnityEngine.Color.white, Paint(elite));
         }
 
         [Fact]
