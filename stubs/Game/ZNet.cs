@@ -39,7 +39,16 @@ public class ZNet : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public void Update() { UpdatePlayerList(); }
+
+    // The server's player list, as the game lists it each frame: its own local player (it is not dedicated), then each ready peer.
+    void UpdatePlayerList()
+    {
+        m_players.Clear();
+        Player local = Player.m_localPlayer;
+        if (local != null) m_players.Add(new PlayerInfo { m_name = Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : local.GetPlayerName(), m_characterID = local.GetZDOID(), m_position = local.transform.position, m_publicPosition = true });
+        foreach (ZNetPeer peer in m_peers) if (peer.IsReady()) m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID, m_position = peer.m_refPos });
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(bool sync) => SaveWorld(sync);
