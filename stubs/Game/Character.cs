@@ -213,7 +213,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health);
         if (GetHealth() > health) SetHealth(health);
-        else if (GetHealth() <= 0f && !IsDead()) SetHealth(health);
+        else if (GetHealth() <= 0f && !m_dead) SetHealth(health);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -249,7 +249,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (showText && DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Heal, GetTopPoint(), GetHealth() - before, IsPlayer());
     }
 
-    public bool IsDead() => m_dead;
+    // Dead once the synced health is gone, so the death handlers already see it; m_dead marks the death handled.
+    public bool IsDead() => m_dead || m_nview != null && m_nview.IsValid() && GetHealth() <= 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
@@ -350,7 +351,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckDeath()
     {
-        if (IsDead()) return;
+        if (m_dead) return;
         if (GetHealth() <= 0f) OnDeath();
     }
 
