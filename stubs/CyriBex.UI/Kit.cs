@@ -74,7 +74,7 @@ namespace CyriBex.UI
     {
         private static T Part<T>(Transform parent, string name) where T : Component
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name, typeof(RectTransform));
             if (parent != null) go.transform.SetParent(parent, false);
             return go.AddComponent<T>();
         }
