@@ -309,7 +309,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (total <= 0f) return;
         SetHealth(GetHealth() - total);
         if (triggerEffects) m_hitEffects?.Create(hit.m_point, Quaternion.identity, transform);
-        if (GetHealth() <= 0f) OnDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -6,7 +6,7 @@ using Xunit;
 namespace CyriBex.Creatures.Tests
 {
     // The boss jobs, played in the example's world: a boss summoned at Eikthyr's altar, hit and killed by the player.
-    public class BossJobTests
+    public class BossJobTests : WorldTests
     {
         static Character Summon()
         {
