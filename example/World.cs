@@ -101,6 +101,9 @@ internal static class World
         scene.AddPrefab(player);
         Player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         Player.SetLocalPlayer();
+        // As the game spawns the player: its id from the profile, on its object too.
+        Player.m_playerID = Game.instance.GetPlayerProfile().GetPlayerID();
+        Player.m_nview.GetZDO().Set(ZDOVars.s_playerID, Player.m_playerID);
         // The game's camera, behind the player and facing the spot where creatures are spawned at its side.
         Camera.main = new GameObject("Main Camera").AddComponent<Camera>();
         Camera.main.transform.position = new Vector3(3f, 1.6f, -6f);

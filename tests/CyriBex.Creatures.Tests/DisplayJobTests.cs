@@ -70,12 +70,16 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
-        public void A_creature_met_is_recorded_and_the_compendium_key_opens_the_catalog_with_it()
+        public void A_creature_met_and_killed_is_recorded_and_the_compendium_key_opens_the_catalog_with_it()
         {
             Set("elite_preset", "Off");
-            World.Spawn("MW_CryptHeadsman", 1);
+            Character headsman = World.Spawn("MW_CryptHeadsman", 1);
             UnityEngine.EngineLoop.Tick(0.6f);
+            bool met = CompendiumRules.IsDiscovered(World.Player.m_customData, "MW_CryptHeadsman");
+            World.Hit(headsman, 100000f, "slash");
             Set("elite_preset", "Normal");
+            Assert.True(met);
+            Assert.Equal(1, CompendiumRules.Load(World.Player.m_customData, "MW_CryptHeadsman").Kills);
             Keys.Bound["creatures.compendium"].Value();
             Assert.True(CompendiumHost.IsOpen);
             List<BookEntry> entries = CompendiumHost.Tabs.Find(t => t.Id == CompendiumHost.OpenTab).Entries();

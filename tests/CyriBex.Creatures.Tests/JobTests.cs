@@ -5,14 +5,16 @@ using Xunit;
 
 namespace CyriBex.Creatures.Tests
 {
-    // Each job starts in a calm world: the plug-in started, no creature left from another job, the player at full health.
+    // Each job starts in a calm world: the plug-in started, no creature left from another job, the player sturdy enough
+    // that the creatures' blows during a job don't end it, at full health.
     public abstract class WorldTests
     {
         protected WorldTests()
         {
             World.Start();
             foreach (Character creature in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(creature.gameObject);
-            World.Player.SetHealth(World.Player.GetMaxHealth());
+            World.Player.SetMaxHealth(1000f);
+            World.Player.SetHealth(1000f);
         }
     }
 
@@ -107,7 +109,8 @@ namespace CyriBex.Creatures.Tests
             Character creature = World.Spawn("Greydwarf", 1);
             Set("elite_preset", "Normal");
             creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { MutationRules.IdThorned }));
-            World.Player.SetHealth(World.Player.GetMaxHealth());
+            World.Player.SetMaxHealth(1000f);
+            World.Player.SetHealth(1000f);
             float before = World.Player.GetHealth();
             World.Hit(creature, 20f, "slash");
             Assert.True(World.Player.GetHealth() < before);
