@@ -130,6 +130,8 @@ internal static class World
         var staff = Template(templates, "staff_greenroots_tentaroot");
         Template(staff, "tentaroot").AddComponent<SkinnedMeshRenderer>();
         scene.AddPrefab(staff);
+        // The game's effects that mutations play, blank.
+        foreach (string effect in MutationVisualRules.AllPrefabNames()) scene.AddPrefab(Template(templates, effect));
         var wood = Template(templates, "piece_chest_wood");
         Mesh(wood, "New/woodchest");
         Mesh(wood, "New/woodchesttop_closed");

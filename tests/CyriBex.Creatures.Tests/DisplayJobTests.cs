@@ -87,5 +87,24 @@ namespace CyriBex.Creatures.Tests
             Assert.Contains(entries, e => e.Prefab == "MW_CryptHeadsman" && e.Known);
             Assert.False(CompendiumHost.IsOpen);
         }
+
+        [Fact]
+        public void An_elites_aura_pulses_its_effect_at_it_while_it_lives()
+        {
+            string aura = MutationCatalog.All.Select(m => m.Id).First(id => MutationVisualRules.IsAura(id) && MutationVisualRules.Theme(id) != TellTheme.None);
+            string[] effects = MutationVisualRules.Prefabs(MutationVisualRules.Theme(aura), false);
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character elite = World.Spawn("Greydwarf", 1);
+            Set("elite_preset", "Normal");
+            elite.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { aura }));
+            int Pulses() => UnityEngine.Object.FindObjectsOfType<UnityEngine.Transform>().Count(t => effects.Contains(t.name.Replace("(Clone)", "")) && t.gameObject.activeInHierarchy);
+            for (int i = 0; i < 10; i++) UnityEngine.EngineLoop.Tick(0.5f);
+            int living = Pulses();
+            World.Hit(elite, 100000f, "slash");
+            for (int i = 0; i < 10; i++) UnityEngine.EngineLoop.Tick(0.5f);
+            Assert.True(living > 0);
+            Assert.Equal(0, Pulses());
+        }
     }
 }
