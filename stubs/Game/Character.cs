@@ -250,7 +250,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     // Dead once the synced health is gone, so the death handlers already see it; m_dead marks the death handled.
-    public bool IsDead() => m_dead || m_nview != null && m_nview.IsValid() && GetHealth() <= 0f;
+    public bool IsDead() => m_dead || m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_health, 1f) <= 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
