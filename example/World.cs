@@ -82,12 +82,8 @@ internal static class World
             scene.AddPrefab(drop);
             ObjectDB.instance.m_items.Add(drop);
         }
-        var sword = Template(templates, "skeleton_sword");
-        var weapon = sword.AddComponent<ItemDrop>().m_itemData.m_shared;
-        weapon.m_name = "skeleton_sword"; weapon.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon; weapon.m_attack.m_attackAnimation = "swing_sword"; weapon.m_damages.m_slash = 20f;
-        scene.AddPrefab(sword);
-        ObjectDB.instance.m_items.Add(sword);
         ObjectDB.instance.UpdateRegisters();
+        Weapon(templates, "skeleton_sword", 20f);
         var boar = Creature(templates, "Boar", 10f, false, "LeatherScraps", "TrophyBoar").gameObject;
         boar.AddComponent<Tameable>();
         boar.AddComponent<Procreation>().m_offspring = boar;

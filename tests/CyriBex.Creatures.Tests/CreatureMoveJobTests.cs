@@ -42,7 +42,6 @@ namespace CyriBex.Creatures.Tests
             float full = jotun.GetHealth();
             World.Hit(jotun, 100f, "slash");
             float health = jotun.GetHealth();
-            ZNetScene.instance.Destroy(jotun.gameObject);
             Assert.Equal(full - 40f, health);
         }
     }

@@ -37,7 +37,6 @@ namespace CyriBex.Creatures.Tests
             World.Start();
             var knifer = (Humanoid)World.Spawn("MW_OssuaryKnifer", 1);
             bool armed = knifer.m_defaultItems.Any(item => item.name == "MW_AtkOssuaryKnifer" && ObjectDB.instance.GetItemPrefab(item.name) == item);
-            ZNetScene.instance.Destroy(knifer.gameObject);
             Assert.Equal("Ossuary Knifer", knifer.m_name);
             Assert.True(armed);
         }
@@ -75,7 +74,6 @@ namespace CyriBex.Creatures.Tests
             bool elites = raiders.Any(c => Elites.Of(c).Is);
             RandEventSystem.instance.SetRandomEvent(null, UnityEngine.Vector3.zero);
             RandEventSystem.instance.m_events.Remove(raid);
-            foreach (Character raider in raiders) ZNetScene.instance.Destroy(raider.gameObject);
             UnityEngine.Object.Destroy(spawner);
             if (defeated) ZoneSystem.instance.m_globalKeys.Add("defeated_eikthyr");
             JobTests.Set("elite_preset", "Normal");
