@@ -311,7 +311,10 @@ namespace CyriBex.Creatures
                 if (maximum <= 0f) return true;
                 // Record the full value before the weakened investment takes it down.
                 if (_starMod) zdo.Set(EliteHealthRules.FullEliteMaximumKey, Hordes.WeakenedMaximum(zdo, maximum));
+                // A creature that was at full health stays at full health under the new maximum.
+                bool wasWhole = !_inRefit && __instance.GetHealth() >= __instance.GetMaxHealth();
                 __instance.SetMaxHealth(maximum);
+                if (wasWhole) DayScale.WriteHealth(__instance, zdo, __instance.GetMaxHealth());
                 // The health note is skipped during a refit, leaving the refit to handle health.
                 if (!_inRefit) NoteHealth(__instance, zdo);
                 return false;

@@ -54,6 +54,17 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
+        public void An_elite_spawned_above_the_first_star_starts_at_full_health()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character creature = World.Spawn("Skeleton", 3);
+            Set("elite_preset", "Normal");
+            Assert.True(Elites.Of(creature).Is);
+            Assert.Equal(creature.GetMaxHealth(), creature.GetHealth());
+        }
+
+        [Fact]
         public void A_creature_rule_row_sets_the_health_of_its_creature()
         {
             Set("elite_preset", "Off");
