@@ -56,11 +56,22 @@ public class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(string name) => ZRoutedRpc.instance.InvokeRoutedRPC("RemoveGlobalKey", name);
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
+    // A key name holds one value: setting "name value" replaces the one it had, and removing the name drops it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_SetGlobalKey(long sender, string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void RPC_SetGlobalKey(long sender, string name)
+    {
+        Drop(name);
+        m_globalKeys.Add(name.ToLowerInvariant());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_RemoveGlobalKey(long sender, string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+    public void RPC_RemoveGlobalKey(long sender, string name) => Drop(name);
+
+    private void Drop(string name)
+    {
+        string keyName = name.ToLowerInvariant().Split(' ')[0];
+        m_globalKeys.RemoveWhere(key => key.Split(' ')[0] == keyName);
+    }
 }
 
 // The game's world modifier keys that the plug-in reads.

@@ -54,32 +54,53 @@ namespace CyriBex.Creatures.Tests
             Assert.True(row != null && row.m_enabled && row.m_prefab == ZNetScene.instance.GetPrefab("MW_AbyssalTendriler"));
         }
 
-        [Fact]
-        public void A_skeleton_raid_takes_the_ossuary_fighters_into_its_roster_and_makes_no_elites_before_the_biomes_boss_falls()
+        // A raid of skeletons around the player, every creature it spawns rolled as an elite; gives the raid's spawn rows and its creatures.
+        static List<Character> SkeletonRaid(int size, out List<string> rows)
         {
-            World.Start();
             JobTests.Set("elite_preset", "Custom");
             JobTests.Set("elite_chance", 100f);
-            bool defeated = ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr");
             var spawner = new UnityEngine.GameObject("spawner");
             spawner.AddComponent<ZNetView>();
             spawner.AddComponent<SpawnSystem>();
             var raid = new RandomEvent { m_name = "skeletons" };
-            raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Skeleton", m_prefab = ZNetScene.instance.GetPrefab("Skeleton"), m_maxSpawned = 4, m_groupSizeMin = 4, m_groupSizeMax = 4, m_spawnDistance = 0f });
+            raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = "Skeleton", m_prefab = ZNetScene.instance.GetPrefab("Skeleton"), m_maxSpawned = size, m_groupSizeMin = size, m_groupSizeMax = size, m_spawnDistance = 0f });
             RandEventSystem.instance.m_events.Add(raid);
             var before = Character.GetAllCharacters().ToList();
             RandEventSystem.instance.StartRandomEvent("skeletons", World.Player.transform.position);
-            var rows = RandEventSystem.instance.m_randomEvent.m_spawn.Select(r => r.m_name + ":" + r.m_prefab.name).ToList();
+            rows = RandEventSystem.instance.m_randomEvent.m_spawn.Select(r => r.m_name + ":" + r.m_prefab.name).ToList();
             var raiders = Character.GetAllCharacters().Except(before).ToList();
-            bool elites = raiders.Any(c => Elites.Of(c).Is);
             RandEventSystem.instance.SetRandomEvent(null, UnityEngine.Vector3.zero);
             RandEventSystem.instance.m_events.Remove(raid);
             UnityEngine.Object.Destroy(spawner);
-            if (defeated) ZoneSystem.instance.m_globalKeys.Add("defeated_eikthyr");
             JobTests.Set("elite_preset", "Normal");
+            return raiders;
+        }
+
+        [Fact]
+        public void A_skeleton_raid_takes_the_ossuary_fighters_into_its_roster_and_makes_no_elites_before_the_biomes_boss_falls()
+        {
+            World.Start();
+            bool defeated = ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr");
+            var raiders = SkeletonRaid(4, out var rows);
+            if (defeated) ZoneSystem.instance.m_globalKeys.Add("defeated_eikthyr");
             Assert.Contains("MW_RaidKin_MW_OssuaryKnifer:MW_OssuaryKnifer", rows);
             Assert.Equal(4, raiders.Count);
-            Assert.False(elites);
+            Assert.DoesNotContain(raiders, c => Elites.Of(c).Is);
+        }
+
+        [Fact]
+        public void After_the_biomes_boss_falls_each_raid_makes_elites_up_to_its_allowance()
+        {
+            World.Start();
+            var keys = new HashSet<string>(ZoneSystem.instance.m_globalKeys);
+            ZoneSystem.instance.m_globalKeys.UnionWith(new[] { "defeated_eikthyr", "defeated_gdking" });
+            int allowance = RaidEliteRules.Allowance(Elites.DefeatedBosses(), Elites.HarderRaids);
+            int first = SkeletonRaid(6, out _).Count(c => Elites.Of(c).Is);
+            foreach (Character raider in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(raider.gameObject);
+            int second = SkeletonRaid(6, out _).Count(c => Elites.Of(c).Is);
+            ZoneSystem.instance.m_globalKeys.IntersectWith(keys);
+            Assert.Equal(allowance, first);
+            Assert.Equal(allowance, second);
         }
     }
 }
