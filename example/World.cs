@@ -93,6 +93,7 @@ internal static class World
         Creature(templates, "gd_king", 2500f, true, "TrophyTheElder", "CryptKey").m_defeatSetGlobalKey = "defeated_gdking";
         var player = Template(templates, "Player");
         player.AddComponent<ZNetView>();
+        player.AddComponent<CapsuleCollider>();
         player.AddComponent<Player>();
         scene.AddPrefab(player);
         Player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
@@ -126,6 +127,27 @@ internal static class World
         var staff = Template(templates, "staff_greenroots_tentaroot");
         Template(staff, "tentaroot").AddComponent<SkinnedMeshRenderer>();
         scene.AddPrefab(staff);
+        // More donors: the skeleton's bow and mace, the greydwarf shaman and its thrown stone, the flint spear's projectile
+        // (the one projectile of this small world, which the bow and the stone fire too) and the battleaxe whose head the
+        // headsman's thrown axe wears.
+        var spear = Template(templates, "flintspear_projectile");
+        spear.AddComponent<ZNetView>();
+        spear.AddComponent<Projectile>();
+        scene.AddPrefab(spear);
+        Mesh(Weapon(templates, "skeleton_bow", 20f, spear), "attach/bow/Cube");
+        Weapon(templates, "skeleton_mace", 25f);
+        Creature(templates, "Greydwarf_Shaman", 60f, false);
+        Weapon(templates, "Greydwarf_throw", 10f, spear);
+        Mesh(Weapon(templates, "Battleaxe", 50f), "attach");
+        // The game's damage over time that fire, poison and spirit damage start.
+        string[] kinds = { "Burning", "Poison", "Spirit" };
+        StatusEffect[] overTime = { ScriptableObject.CreateInstance<SE_Burning>(), ScriptableObject.CreateInstance<SE_Poison>(), ScriptableObject.CreateInstance<SE_Burning>() };
+        for (int i = 0; i < kinds.Length; i++)
+        {
+            overTime[i].name = kinds[i];
+            overTime[i].m_ttl = 5f;
+            ObjectDB.instance.m_StatusEffects.Add(overTime[i]);
+        }
         // The game's effects that mutations play, blank.
         foreach (string effect in MutationVisualRules.AllPrefabNames()) scene.AddPrefab(Template(templates, effect));
         var wood = Template(templates, "piece_chest_wood");
@@ -163,16 +185,23 @@ internal static class World
         EngineLoop.Tick(0.02f);
     }
 
-    static void Weapon(GameObject root, string name, float slash)
+    // A weapon; with a projectile, one that fires it.
+    static GameObject Weapon(GameObject root, string name, float slash, GameObject projectile = null)
     {
         var item = Template(root, name).AddComponent<ItemDrop>();
         item.m_itemData.m_shared.m_name = name;
         item.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
         item.m_itemData.m_shared.m_damages.m_slash = slash;
         item.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
+        if (projectile != null)
+        {
+            item.m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+            item.m_itemData.m_shared.m_attack.m_attackProjectile = projectile;
+        }
         ZNetScene.instance.AddPrefab(item.gameObject);
         ObjectDB.instance.m_items.Add(item.gameObject);
         ObjectDB.instance.UpdateRegisters();
+        return item.gameObject;
     }
 
     static void Mesh(GameObject root, string path)

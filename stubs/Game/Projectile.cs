@@ -51,14 +51,23 @@ public class Projectile : MonoBehaviour
         if (m_didHit || m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         float dt = Time.deltaTime;
         m_vel += Vector3.down * m_gravity * dt;
+        Vector3 from = transform.position;
         transform.position += m_vel * dt;
         m_ttl -= dt;
+        // A character is hit where this frame's path comes nearest its upright body, feet to top.
+        Vector3 step = transform.position - from;
+        float across = step.x * step.x + step.z * step.z;
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
             if (c == m_owner || c.IsDead()) continue;
-            if (Vector3.Distance(c.GetCenterPoint(), transform.position) <= c.GetRadius() + m_rayRadius + 0.1f)
+            Vector3 body = c.transform.position;
+            float t = across > 0f ? Mathf.Clamp01(((body.x - from.x) * step.x + (body.z - from.z) * step.z) / across) : 1f;
+            Vector3 point = from + step * t;
+            float height = point.y - body.y;
+            if (Utils.DistanceXZ(point, body) <= c.GetRadius() + m_rayRadius + 0.1f && height >= -m_rayRadius && height <= c.GetHeight() + m_rayRadius)
             {
-                OnHit(c.GetCollider(), transform.position, false, -m_vel.normalized);
+                transform.position = point;
+                OnHit(c.GetCollider(), point, false, -m_vel.normalized);
                 return;
             }
         }

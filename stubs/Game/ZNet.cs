@@ -13,12 +13,12 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public byte[] m_savedWorld;
-    static readonly DateTime s_epoch = new DateTime(2000, 1, 1);
 
     public static long GetUID() => s_uid;
     public bool IsServer() => true;
     public bool IsDedicated() => false;
-    public DateTime GetTime() => s_epoch.AddSeconds(Time.timeAsDouble);
+    // The network time: the seconds the world has run, as a date counted from the first day.
+    public DateTime GetTime() => new DateTime((long)(Time.timeAsDouble * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => Time.timeAsDouble;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);

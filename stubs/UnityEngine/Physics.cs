@@ -1,4 +1,4 @@
-// Stand-in for the engine's physics (colliders, rigidbodies, queries). No physics world runs here: queries find nothing unless colliders are registered.
+// Stand-in for the engine's physics (colliders, rigidbodies, queries). No physics world runs here: rays and line checks find the world's flat ground, on the terrain layer at the height the zone system reports, and nothing else.
 using System;
 using System.Collections.Generic;
 
@@ -120,13 +120,27 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => Ground(origin, direction, maxDistance, layerMask, out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
+            => Ground(origin, direction, maxDistance, ~0, out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Ground(origin, direction, maxDistance, layerMask, out _);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Ground(start, end - start, (end - start).magnitude, layerMask, out _);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Ground(start, end - start, (end - start).magnitude, layerMask, out hitInfo);
+        // A downward ray from above the ground that reaches it within its length hits it.
+        private static bool Ground(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            Vector3 way = direction.normalized;
+            if (ZoneSystem.instance == null || way.y >= 0f || (layerMask & (1 << LayerMask.NameToLayer("terrain"))) == 0) return false;
+            float distance = (origin.y - ZoneSystem.instance.m_groundHeight) / -way.y;
+            if (distance < 0f || distance > maxDistance) return false;
+            hitInfo = new RaycastHit { point = origin + way * distance, normal = Vector3.up, distance = distance };
+            return true;
+        }
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;

@@ -33,6 +33,28 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
+        public void A_rimehide_jotuns_slam_warns_then_lands_on_a_player_inside_its_ring()
+        {
+            JobTests.Set("elite_preset", "Off");
+            var jotun = Object.Instantiate(CyriBex.Core.RuntimePrefabs.Get("MW_RimehideJotun"), World.Player.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            JobTests.Set("elite_preset", "Normal");
+            for (int i = 0; i < 30; i++) EngineLoop.Tick(0.1f);
+            Assert.NotEqual(0L, jotun.m_nview.GetZDO().GetLong("cyribex.rimehide.slam.wave".GetStableHashCode(), 0L));
+            Assert.True(World.Player.GetHealth() < 1000f);
+        }
+
+        [Fact]
+        public void A_crypt_headsman_throws_its_axe_at_a_player_at_range()
+        {
+            JobTests.Set("elite_preset", "Off");
+            var headsman = Object.Instantiate(ZNetScene.instance.GetPrefab("MW_CryptHeadsman"), World.Player.transform.position + new Vector3(8f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            JobTests.Set("elite_preset", "Normal");
+            for (int i = 0; i < 16; i++) EngineLoop.Tick(0.1f);
+            Assert.True(World.Player.GetHealth() < 1000f);
+            Assert.True(Vector3.Distance(headsman.transform.position, World.Player.transform.position) > 4f);
+        }
+
+        [Fact]
         public void A_rimehide_jotuns_frost_plates_soften_a_blow()
         {
             JobTests.Set("elite_preset", "Off");

@@ -54,7 +54,7 @@ namespace CyriBex.Creatures.Tests
             Assert.True(row != null && row.m_enabled && row.m_prefab == ZNetScene.instance.GetPrefab("MW_AbyssalTendriler"));
         }
 
-        // A raid of skeletons around the player, every creature it spawns rolled as an elite; gives the raid's spawn rows and its creatures.
+        // A raid of skeletons around the player, every creature it spawns rolled as an elite; gives the raid's spawn rows and the creatures it spawned.
         static List<Character> SkeletonRaid(int size, out List<string> rows)
         {
             JobTests.Set("elite_preset", "Custom");
@@ -68,7 +68,7 @@ namespace CyriBex.Creatures.Tests
             var before = Character.GetAllCharacters().ToList();
             RandEventSystem.instance.StartRandomEvent("skeletons", World.Player.transform.position);
             rows = RandEventSystem.instance.m_randomEvent.m_spawn.Select(r => r.m_name + ":" + r.m_prefab.name).ToList();
-            var raiders = Character.GetAllCharacters().Except(before).ToList();
+            var raiders = Character.GetAllCharacters().Except(before).Where(c => c.m_nview.GetZDO().GetBool(ZDOVars.s_eventCreature, false)).ToList();
             RandEventSystem.instance.SetRandomEvent(null, UnityEngine.Vector3.zero);
             RandEventSystem.instance.m_events.Remove(raid);
             UnityEngine.Object.Destroy(spawner);
