@@ -9,7 +9,12 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     public readonly List<string> m_messages = new List<string>();
 
-    public void Awake() { instance = this; }
+    // As the game's, it answers the routed message that any peer sends to show.
+    public void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance?.Register<int, string>("ShowMessage", (sender, type, text) => ShowMessage((MessageType)type, text));
+    }
     public void OnDestroy() { if (instance == this) instance = null; }
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
