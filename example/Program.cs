@@ -7,8 +7,8 @@
  *   hit <number> <amount> [kind]  the player hits it (blunt, slash, pierce, fire, frost, lightning, poison, spirit)
  *   kill <number>                 the player kills it; prints the drops
  *   summon [boss]                 the player offers at the boss's altar (Eikthyr, gd_king); prints the boss that rises
- *   open                          the player opens the chest
- *   tick <seconds>                time passes
+ *   open [crypt]                  the player opens the chest, or steps up to the forest crypt's chest and opens it; prints what woke
+ *   tick <seconds>                time passes; prints the player's health
  *   compendium                    presses the compendium key
  *   list                          every creature: name, level, health, elite level, mutations, hud text
  *   quit
@@ -47,6 +47,11 @@ internal static class Program
         switch (word[0])
         {
             case "spawn":
+                if (ZNetScene.instance.GetPrefab(word[1])?.GetComponent<Character>() == null)
+                {
+                    Console.WriteLine("no creature is called " + word[1]);
+                    break;
+                }
                 var creature = World.Spawn(word[1], word.Length > 2 ? int.Parse(word[2], CultureInfo.InvariantCulture) : 1);
                 Spawned.Add(creature);
                 Console.WriteLine("#" + (Spawned.Count - 1) + " " + Describe(creature));
@@ -69,12 +74,23 @@ internal static class Program
                 Console.WriteLine(boss == null ? "the altar refuses the offering" : "#" + (Spawned.Count - 1) + " " + Describe(boss));
                 break;
             case "open":
-                World.Chest.Interact(World.Player, false, false);
+                var sleepers = new HashSet<Character>(Character.GetAllCharacters());
+                var chest = World.Chest;
+                if (word.Length > 1 && word[1] == "crypt")
+                {
+                    // The player steps up to the crypt's chest first.
+                    chest = World.Crypt.GetComponentInChildren<Container>();
+                    World.Player.transform.position = chest.transform.position + chest.transform.forward;
+                }
+                chest.Interact(World.Player, false, false);
                 EngineLoop.Tick(0.1f);
-                Console.WriteLine(World.Chest.IsInUse() ? "the chest is open" : "the chest did not open");
+                var woke = Character.GetAllCharacters().FirstOrDefault(c => !sleepers.Contains(c));
+                if (woke != null) Spawned.Add(woke);
+                Console.WriteLine(woke != null ? "#" + (Spawned.Count - 1) + " woke from the chest: " + Describe(woke) : chest.IsInUse() ? "the chest is open" : "the chest did not open");
                 break;
             case "tick":
-                for (float left = float.Parse(word[1], CultureInfo.InvariantCulture); left > 0f; left -= 0.5f) EngineLoop.Tick(Math.Min(0.5f, left));
+                for (float left = float.Parse(word[1], CultureInfo.InvariantCulture); left > 0f; left -= 0.1f) EngineLoop.Tick(Math.Min(0.1f, left));
+                Console.WriteLine("player health " + World.Player.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + "/" + World.Player.GetMaxHealth().ToString("0.#", CultureInfo.InvariantCulture));
                 break;
             case "compendium":
                 Keys.Bound["creatures.compendium"].Value();

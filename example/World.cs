@@ -94,7 +94,8 @@ internal static class World
         var player = Template(templates, "Player");
         player.AddComponent<ZNetView>();
         player.AddComponent<CapsuleCollider>();
-        player.AddComponent<Player>();
+        // Well fed, the player stands a few blows.
+        player.AddComponent<Player>().m_health = 200f;
         scene.AddPrefab(player);
         Player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         Player.SetLocalPlayer();
