@@ -12,9 +12,14 @@ namespace CyriBex.Creatures.Tests
         protected WorldTests()
         {
             World.Start();
-            foreach (Character creature in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(creature.gameObject);
+            ClearCreatures();
             World.Player.SetMaxHealth(1000f);
             World.Player.SetHealth(1000f);
+        }
+
+        internal static void ClearCreatures()
+        {
+            foreach (Character creature in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(creature.gameObject);
         }
     }
 

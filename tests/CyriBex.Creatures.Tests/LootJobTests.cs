@@ -96,7 +96,7 @@ namespace CyriBex.Creatures.Tests
             ZoneSystem.instance.m_globalKeys.UnionWith(new[] { "defeated_eikthyr", "defeated_gdking" });
             int allowance = RaidEliteRules.Allowance(Elites.DefeatedBosses(), Elites.HarderRaids);
             int first = SkeletonRaid(6, out _).Count(c => Elites.Of(c).Is);
-            foreach (Character raider in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(raider.gameObject);
+            ClearCreatures();
             int second = SkeletonRaid(6, out _).Count(c => Elites.Of(c).Is);
             ZoneSystem.instance.m_globalKeys.IntersectWith(keys);
             Assert.Equal(allowance, first);
