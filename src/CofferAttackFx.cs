@@ -165,10 +165,11 @@ internal static class CofferAttackFx
                 ?.GetComponent<ParticleSystemRenderer>()?.sharedMaterial;
         if (material == null) return;
         Burst burst = null;
-        // The first free slot wins. A null slot gets a fresh emitter pair stored at its index. The
-        // loop stops at the first match, so that index is the first null.
+        // The first free slot wins. A null slot, or one whose emitters were destroyed, gets a fresh
+        // emitter pair stored at its index. The loop stops at the first match, so that index is
+        // the first such slot.
         foreach (Burst candidate in Bursts)
-            if (candidate == null || candidate.Until <= Time.time) { burst = candidate ?? (Bursts[Array.IndexOf(Bursts, candidate)] = new() { Dust = Emitter(false), Chips = Emitter(true) }); break; }
+            if (candidate == null || candidate.Dust == null || candidate.Chips == null || candidate.Until <= Time.time) { burst = candidate != null && candidate.Dust != null && candidate.Chips != null ? candidate : (Bursts[Array.IndexOf(Bursts, candidate)] = new() { Dust = Emitter(false), Chips = Emitter(true) }); break; }
         if (burst == null) return;
         burst.Until = Time.time + .65f;
         burst.Dust.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
