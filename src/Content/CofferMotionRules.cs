@@ -51,7 +51,7 @@ namespace CyriBex.Creatures.Content
         /// Rest is the default pose; Closed shuts the lid to 0 and sets curl to 1, and is what a
         /// sleeping coffer returns.
         /// </summary>
-        static readonly Pose Rest = new Pose(), Closed = new Pose(0, 0, 0, 1, 0, 1);
+        static readonly Pose Rest = new Pose(RestAngle), Closed = new Pose(0, 0, 0, 1, 0, 1);
 
         /// <summary>
         /// The last key is at .84 s, equal to RevealTime, so the reveal window in Sample spans the

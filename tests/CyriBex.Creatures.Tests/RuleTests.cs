@@ -324,6 +324,13 @@ namespace CyriBex.Creatures.Tests
             Assert.False(AcceptedHitMutationRules.Concussive(ref hits, ref last, 5f, 3, 5f));
             Assert.Equal(0, hits);
         }
+
+        [Fact]
+        public void A_coffer_goes_from_its_reveal_and_into_its_flinch_at_its_full_height()
+        {
+            foreach (var (reveal, flinch) in new[] { (0.8f, -1f), (-1f, 0.02f) })
+                Assert.InRange(Content.CofferMotionRules.Sample(true, 1, 0, reveal, -1, -1, false, flinch, false, Content.CofferMoveRules.LidMove.None, -1, -1, 0, 20).Stretch, 0.9f, 1.1f);
+        }
     }
 
     public class EliteKinRuleTests
