@@ -91,9 +91,9 @@ namespace CyriBex.Creatures
             ZDO? z = ZDOMan.instance.GetZDO(hit.m_attacker);
             if (z == null) return;
             int prefab = z.GetPrefab();
-            // Starts at the attacker prefab's rule factor, 1 without a row; e.g. a damage of 50
-            // halves the hit.
-            float factor = _index.Damage(prefab);
+            // Starts at the attacker prefab's rule factor, 1 without a row or when the session
+            // disallows rules; e.g. a damage of 50 halves the hit.
+            float factor = CreatureSession.Allowed ? _index.Damage(prefab) : 1f;
             if (dayBonus > 0)
             {
                 Character? attacker = hit.GetAttacker();
