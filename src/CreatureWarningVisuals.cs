@@ -115,6 +115,7 @@ internal sealed class CreatureWarningVisuals
         }
         if (marker == null)
         {
+            if (material != null) { UnityEngine.Object.Destroy(material); }
             material = ResolveMaterial();
             if (material == null)
             {
