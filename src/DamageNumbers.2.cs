@@ -268,6 +268,7 @@ namespace CyriBex.Creatures
                 if (total <= 0.1f) return;
 
                 var elite = !__instance.IsPlayer() && Elites.Read(__instance.m_nview?.GetZDO()).Level > 0;
+                if (!pendingValid) _pending = default;
 
                 // Take the larger of the values seen at Damage and at ApplyDamage, so an element
                 // present at either point still sets the hit's kind.
@@ -280,7 +281,7 @@ namespace CyriBex.Creatures
                 var isCrit = _pending.IsCrit || (__instance.IsStaggering() && !__instance.IsPlayer());
 
                 var kind = DamageNumberRules.ClassifyHit(fire, frost, lightning, poison, spirit, isCrit);
-                Spawn(hit.m_point, kind, total, elite, __instance == player);
+                Spawn(hit.m_point != Vector3.zero ? hit.m_point : __instance.transform.position, kind, total, elite, __instance == player);
                 // Cleared after use so this data cannot attach to a later hit on the same victim.
                 _pending = default;
             }

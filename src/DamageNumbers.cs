@@ -569,9 +569,10 @@ namespace CyriBex.Creatures {
                 if (total <= 0.1f) return;
 
                 bool isElite = !__instance.IsPlayer() && Elites.Read(__instance.m_nview?.GetZDO()).Level > 0;
+                if (!pendingMatch) _pending = default;
 
                 // Each element takes the larger of its value here and its value from the snapshot;
-                // with no snapshot pending, the defaults are zero and the current values are used.
+                // with no matching snapshot, the defaults are zero and the current values are used.
                 float f = Mathf.Max(hit.m_damage.m_fire, _pending.Fire);
                 float fr = Mathf.Max(hit.m_damage.m_frost, _pending.Frost);
                 float l = Mathf.Max(hit.m_damage.m_lightning, _pending.Lightning);
@@ -584,7 +585,7 @@ namespace CyriBex.Creatures {
                 // A number on the local player is coloured as damage taken.
                 bool taken = __instance == localPlayer;
 
-                Spawn(hit.m_point, kind, total, isElite, taken);
+                Spawn(hit.m_point != Vector3.zero ? hit.m_point : __instance.transform.position, kind, total, isElite, taken);
                 // Clearing the snapshot keeps it from pairing with another ApplyDamage call.
                 _pending = default;
             }
