@@ -531,15 +531,17 @@ public static class EliteVisuals
         if (!c || body == null) return;
         // A synced creature owned here has its applied growth taken back through the replicated scale; the look's own factor is then divided out of the local scale.
         if (c.m_nview != null && c.m_nview.IsValid() && c.m_nview.IsOwner() && ScaleSynced(c)) FitSyncedGrowth(c, c.m_nview.GetZDO(), 1f);
-        // Here the transform is written directly. Factor goes back to 1 so a later Fit rescales
-        // from unscaled.
+        // Here the scale is set through the netview when there is one. Factor goes back to 1 so a
+        // later Fit rescales from unscaled.
         if (!Mathf.Approximately(body.Factor, 1f))
         {
             Vector3 scale = c.transform.localScale;
-            c.transform.localScale = new Vector3(
+            Vector3 restored = new Vector3(
                 EliteVisualRules.Rescale(scale.x, body.Factor, 1f),
                 EliteVisualRules.Rescale(scale.y, body.Factor, 1f),
                 EliteVisualRules.Rescale(scale.z, body.Factor, 1f));
+            if (c.m_nview != null) c.m_nview.SetLocalScale(restored);
+            else c.transform.localScale = restored;
             body.Factor = 1f;
         }
         RestoreColor(c, body);
