@@ -406,6 +406,7 @@ namespace CyriBex.Creatures
                     charge.m_point = attacker.GetCenterPoint();
                     charge.m_hitType = HitData.HitType.EnemyHit;
                     charge.SetAttacker(__instance);
+                    StampMutationHit(charge, __instance, false, false);
                     _reflecting = true;
                     try { attacker.Damage(charge); }
                     finally { _reflecting = false; }
@@ -432,6 +433,7 @@ namespace CyriBex.Creatures
                 reflect.m_hitType = HitData.HitType.EnemyHit;
                 reflect.m_pushForce = MutationRules.ThornedKnockback(ids);
                 reflect.SetAttacker(__instance);
+                StampMutationHit(reflect, __instance, false, false);
                 _reflecting = true;
                 try { attacker.Damage(reflect); }
                 finally { _reflecting = false; }
