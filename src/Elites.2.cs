@@ -150,7 +150,7 @@ namespace CyriBex.Creatures
             var read = Read(zdo);
             if (zdo == null || !read.Is) return read;
             // no stored selection: legacy elite with live config
-            if (!zdo.GetString(MutationsKey, out string encoded)) { var legacy = Live(read); legacy.Mutations = EliteTameRules.ActiveMutations(zdo.GetBool(ZDOVars.s_tamed, false), read.MutationIds); return legacy; }
+            if (!zdo.GetString(MutationsKey, out string encoded)) { var legacy = Live(read); legacy.Mutations = EliteTameRules.ActiveMutations(zdo.GetBool(ZDOVars.s_tamed, false), legacy.MutationIds); return legacy; }
             // Stored selections resolve against the level, the tamed state and
             // _mutationGeneration, so the same record can give a different active set after a
             // generation change.
