@@ -508,6 +508,9 @@ namespace CyriBex.Creatures
             UnregisterRpc();
             // Any handler left under the same hash is removed first, so registering again does not
             // collide with an existing entry.
+            routed.m_functions.Remove(MudLegacyRequestRpc.GetStableHashCode());
+            routed.m_functions.Remove(MudRequestRpc.GetStableHashCode());
+            routed.m_functions.Remove(MudSnapshotRpc.GetStableHashCode());
             routed.m_functions.Remove(FrostRpc.GetStableHashCode());
             routed.m_functions.Remove(SlowRpc.GetStableHashCode());
             routed.m_functions.Remove(SlowRequestRpc.GetStableHashCode());
@@ -538,10 +541,10 @@ namespace CyriBex.Creatures
             routed.Register<ZDOID, long>(DeathRattleRpc, OnDeathRattle);
             routed.Register<ZDOID, int, int, long>(StrikeRequestRpc, RelayStrike);
             routed.Register<ZDOID, int, int, long>(StrikeRpc, OnStrike);
-            _rpc = routed;
             routed.Register<ZDOID>(MudLegacyRequestRpc, IgnoreLegacyMud);
             routed.Register<ZDOID, float>(MudRequestRpc, RequestMud);
             routed.Register<ZPackage>(MudSnapshotRpc, ReceiveMud);
+            _rpc = routed;
         }
 
         /// <summary>

@@ -78,6 +78,8 @@ namespace CyriBex.Creatures
             // one is set up.
             UnregisterRpc();
             // a previous install's routes must not survive it: Register throws on a repeat
+            rpc.m_functions.Remove(MudRequestRpc.GetStableHashCode());
+            rpc.m_functions.Remove(MudSnapshotRpc.GetStableHashCode());
             rpc.m_functions.Remove(FrostRpc.GetStableHashCode());
             rpc.m_functions.Remove(SlowRpc.GetStableHashCode());
             rpc.m_functions.Remove(SlowRequestRpc.GetStableHashCode());
@@ -121,11 +123,11 @@ namespace CyriBex.Creatures
             rpc.Register<ZDOID, ZDOID, ZDOID>(CloneRevealRpc, OnCloneReveal);
             rpc.Register<ZDOID, ZDOID>(AcceptedMutationHitRequestRpc, RelayAcceptedMutationHit);
             rpc.Register<ZDOID, ZDOID>(AcceptedMutationHitRpc, OnAcceptedMutationHit);
+            rpc.Register<ZDOID, float>(MudRequestRpc, RequestMud);
+            rpc.Register<ZPackage>(MudSnapshotRpc, ReceiveMud);
             // Remembering this instance is what later makes repeated RegisterRpc calls return
             // early.
             _rpc = rpc;
-            rpc.Register<ZDOID, float>(MudRequestRpc, RequestMud);
-            rpc.Register<ZPackage>(MudSnapshotRpc, ReceiveMud);
         }
 
         /// <summary>
