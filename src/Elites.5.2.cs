@@ -525,7 +525,7 @@ namespace CyriBex.Creatures
                 RaycastHit hit;
                 // Hits whose normal has y below 0.65 are skipped. That is ground steeper than
                 // about 49 degrees.
-                if (!Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out hit, FrostSeconds, mask,
+                if (!Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out hit, 1f, mask,
                     QueryTriggerInteraction.Ignore) || hit.normal.y < 0.65f) continue;
                 // The server calls the handler directly with its own peer id, which the sender
                 // check accepts through MudHost.
