@@ -122,7 +122,7 @@ public static partial class Elites
             // The ray starts half a metre above the feet, and hits whose normal.y is below 0.65
             // (slopes steeper than about 49 degrees) are rejected, so patches only form on fairly
             // flat ground.
-            if (!Physics.Raycast(here + Vector3.up * .5f, Vector3.down, out var hit, FrostSeconds, mask,
+            if (!Physics.Raycast(here + Vector3.up * .5f, Vector3.down, out var hit, 1f, mask,
                     QueryTriggerInteraction.Ignore) || hit.normal.y < .65f) continue;
             // On the host the request is handled directly with its own server peer id instead of
             // routing an RPC to itself.
