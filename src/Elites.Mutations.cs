@@ -586,6 +586,7 @@ namespace CyriBex.Creatures
                     strike.m_point = attacker.GetCenterPoint();
                     strike.m_hitType = HitData.HitType.EnemyHit;
                     strike.SetAttacker(__instance);
+                    StampMutationHit(strike, __instance, false, false);
                     // The flag is reset in finally, so an exception in Damage cannot leave scaling
                     // switched off.
                     _reflecting = true;
@@ -609,6 +610,7 @@ namespace CyriBex.Creatures
                 back.m_hitType = HitData.HitType.EnemyHit;
                 back.m_pushForce = MutationRules.ThornedKnockback(muts);
                 back.SetAttacker(__instance);
+                StampMutationHit(back, __instance, false, false);
                 _reflecting = true;
                 try { attacker.Damage(back); } finally { _reflecting = false; }
             }
