@@ -463,7 +463,7 @@ namespace CyriBex.Creatures
                     });
                 }
 
-                // the hardy: stretch burning, poison and frost, shorten pending dots.
+                // the hardy: shorten burning, poison and frost, and pending dots.
                 if (MutationRules.Has(ids, "M50"))
                 {
                     float keep = MutationRules.HardyDurationReduction(ids);
@@ -478,10 +478,11 @@ namespace CyriBex.Creatures
                                 int id = se.NameHash();
                                 if (id != SEMan.s_statusEffectBurning && id != SEMan.s_statusEffectPoison && id != SEMan.s_statusEffectFrost)
                                     continue;
-                                // Each tick adds keep/(1-keep) seconds to burning, poison and
-                                // frost. Example: keep 0.25 adds about 0.33 s a tick. The 0.01
-                                // floor keeps keep near 1 from dividing by zero.
-                                se.SetDuration(se.GetDuration() + keep / Mathf.Max(0.01f, 1f - keep));
+                                // Each tick takes keep/(1-keep) seconds off burning, poison and
+                                // frost, so they run out in (1-keep) of their time. Example: keep
+                                // 0.25 takes about 0.33 s a tick. The 0.01 floor keeps keep near 1
+                                // from dividing by zero.
+                                se.SetDuration(se.GetDuration() - keep / Mathf.Max(0.01f, 1f - keep));
                             }
                         }
                         for (int i = 0; i < PendingDots.Count; i++)

@@ -447,7 +447,7 @@ public static partial class Elites
                             var h = stf.NameHash();
                             if (h != SEMan.s_statusEffectBurning && h != SEMan.s_statusEffectPoison
                                 && h != SEMan.s_statusEffectFrost) continue;
-                            stf.SetDuration(stf.GetDuration() + frac / Mathf.Max(0.01f, 1f - frac));
+                            stf.SetDuration(stf.GetDuration() - frac / Mathf.Max(0.01f, 1f - frac));
                         }
                     for (int i = 0; i < PendingDots.Count; i++)
                     {

@@ -133,6 +133,21 @@ namespace CyriBex.Creatures.Tests
         }
 
         [Fact]
+        public void A_hardy_elite_shakes_off_burning_before_its_time_is_up()
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character creature = World.Spawn("Greydwarf", 1);
+            Set("elite_preset", "Normal");
+            creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { MutationRules.IdHardy }));
+            var burning = (SE_Burning)creature.GetSEMan().AddStatusEffect(SEMan.s_statusEffectBurning);
+            burning.AddFireDamage(10f);
+            float time = burning.m_ttl;
+            for (float passed = 0f; passed < time * 0.75f; passed += 0.1f) UnityEngine.EngineLoop.Tick(0.1f);
+            Assert.False(creature.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
+        }
+
+        [Fact]
         public void A_tamed_elite_stays_an_elite_and_passes_it_to_its_offspring_but_one_tamed_otherwise_loses_it()
         {
             Set("elite_preset", "Custom");
