@@ -27,7 +27,7 @@ namespace CyriBex.Creatures
         public static long Expiry(long nowMs) => nowMs + Millis(Seconds);
         // A negative replicated window must not make the node permanent; zero is the
         // ordinary real-node and cleared-node value.
-        public static bool Marked(long expiryMs) => expiryMs > 0L;
+        public static bool Marked(long expiryMs) => expiryMs != 0L;
         /// <summary>
         /// Horizontal only: within 30 units means a squared distance of up to 900.
         /// </summary>
