@@ -22,8 +22,10 @@ namespace CyriBex.Creatures {
         /// a raycast target so pointer events reach this object.
         /// </summary>
         internal static void Attach (GameObject target, System.Func<IList<string>> read) {
-            MutationTooltip hover = target.GetComponent<MutationTooltip>() ?? target.AddComponent<MutationTooltip>();
-            Graphic graphic = target.GetComponent<Graphic>() ?? target.GetComponentInChildren<Graphic>();
+            MutationTooltip hover = target.GetComponent<MutationTooltip>();
+            if (hover == null) hover = target.AddComponent<MutationTooltip>();
+            Graphic graphic = target.GetComponent<Graphic>();
+            if (graphic == null) graphic = target.GetComponentInChildren<Graphic>();
             if (graphic != null) graphic.raycastTarget = true;
             hover.Hide();
             hover.read = read;
