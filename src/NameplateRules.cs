@@ -228,7 +228,7 @@ namespace CyriBex.Creatures
                 // Unknown ids leave neither a mark nor an extra space.
                 if (!MutationCatalog.TryGet(id, out var def)) continue;
                 if (b.Length > 0) b.Append(' ');
-                string hex = EliteVisualRules.CategoryHex(def.Category);
+                string hex = EliteVisualRules.CategoryHex(def.DisplayCategory);
                 b.Append(Colored("◆", hex.Length == 0 ? "A0B0C4" : hex));
             }
             return b.ToString();
