@@ -1,4 +1,4 @@
-// Stand-in for the maker's CyriBex.Shared module: BossAspects.6.cs names the namespace but calls nothing in it, so only the namespace is declared here.
+// Stand-in for the maker's CyriBex.Shared module: BossAspects.AspectPatches.cs names the namespace but calls nothing in it, so only the namespace is declared here.
 namespace CyriBex.Shared
 {
     internal static class Namespace { }

@@ -1,4 +1,4 @@
-// Stand-in for the game's GUIFramework namespace: BossAspects.7.cs names it but calls nothing in it, so only the namespace is declared here.
+// Stand-in for the game's GUIFramework namespace: BossAspects.SpawnAndStarPatches.cs names it but calls nothing in it, so only the namespace is declared here.
 namespace GUIFramework
 {
     internal static class Namespace { }
