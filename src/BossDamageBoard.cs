@@ -324,7 +324,7 @@ internal static class BossDamageBoard {
                 var data = new ZPackage();
                 z.Serialize(data);
                 var pkg = new ZPackage();
-                pkg.Write((int)0); pkg.Write(z.m_uid); pkg.Write(z.OwnerRevision); pkg.Write(z.DataRevision); pkg.Write(z.GetOwner()); pkg.Write(z.GetPosition()); pkg.Write(data); pkg.Write(ZDOID.None);
+                pkg.Write(0); pkg.Write(z.m_uid); pkg.Write(z.OwnerRevision); pkg.Write(z.DataRevision); pkg.Write(z.GetOwner()); pkg.Write(z.GetPosition()); pkg.Write(data); pkg.Write(ZDOID.None);
                 peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
             }
             _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), DeathRpc, z.m_uid);

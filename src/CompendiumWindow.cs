@@ -203,7 +203,7 @@ namespace CyriBex.Creatures
             GameObject box = new GameObject(name, typeof(RectTransform));
             box.transform.SetParent(parent, false);
             HorizontalOrVerticalLayoutGroup layout = horizontal
-                ? (HorizontalOrVerticalLayoutGroup)box.AddComponent<HorizontalLayoutGroup>()
+                ? box.AddComponent<HorizontalLayoutGroup>()
                 : box.AddComponent<VerticalLayoutGroup>();
             layout.spacing = spacing;
             layout.childAlignment = horizontal ? TextAnchor.MiddleLeft : TextAnchor.UpperLeft;

@@ -1121,7 +1121,7 @@ namespace CyriBex.Creatures
                 WorldGenerator world = WorldGenerator.instance;
                 // The biome is taken at the location's position when the creature is inside one,
                 // and at the creature itself otherwise.
-                Heightmap.Biome? biome = world == null ? null : (Heightmap.Biome?)world.GetBiome(location != null ? location.transform.position : position);
+                Heightmap.Biome? biome = world == null ? null : world.GetBiome(location != null ? location.transform.position : position);
                 bool swamp = CyriBex.Creatures.Content.NewCreatureRules.HeadsmanInSwamp(locationPrefab,
                     biome == Heightmap.Biome.Swamp);
                 int bosses = CyriBex.Core.LootProgression.Bosses(delegate(string key) { return ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(key); });
@@ -1205,7 +1205,7 @@ namespace CyriBex.Creatures
             {
                 if (!__runOriginal) return false;
                 if (!CreatureSession.Allowed || HeadsmanMoves.Bodies.Count == 0
-                    || !(((BaseAI)__instance).m_character is Humanoid humanoid)
+                    || !(__instance.m_character is Humanoid humanoid)
                     || !HeadsmanMoves.Bodies.TryGetValue(humanoid, out HeadsmanMoves head)) return true;
                 ZNetView view = __instance.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || !view.IsOwner()) return true;
@@ -1558,7 +1558,7 @@ namespace CyriBex.Creatures
                 foreach (GameObject item in human.m_randomWeapon ?? new GameObject[0]) yield return item;
                 foreach (GameObject item in human.m_randomShield ?? new GameObject[0]) yield return item;
                 foreach (Humanoid.ItemSet set in human.m_randomSets ?? new Humanoid.ItemSet[0])
-                    foreach (GameObject item in ((object)set == null ? null : set.m_items) ?? new GameObject[0]) yield return item;
+                    foreach (GameObject item in (set == null ? null : set.m_items) ?? new GameObject[0]) yield return item;
             }
         }
 

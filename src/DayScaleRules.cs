@@ -11,7 +11,7 @@ namespace CyriBex.Creatures {
         /// gives 125, capped to 100. The long arithmetic avoids int overflow.
         /// </summary>
         public static int Bonus(bool enabled, int day, int growth, int cap)
-            => enabled ? (int)System.Math.Min((long)cap, (long)growth * (System.Math.Max(0, day) / 10)) : 0;
+            => enabled ? (int)System.Math.Min(cap, (long)growth * (System.Math.Max(0, day) / 10)) : 0;
 
         public static float Factor(int bonus) => 1f + bonus / 100f;
 

@@ -165,7 +165,7 @@ public static class EliteRules
         double shaved = Math.Max(0d, (double)perLevel) * clamped;
         // Level 3 at 0.15 per level keeps 1 - 0.45 = 0.55. Level 8 at 0.15 would go negative and
         // is held at the 0.1 floor.
-        return (float)Math.Max((double)DamageTakenFloor, 1d - shaved);
+        return (float)Math.Max(DamageTakenFloor, 1d - shaved);
     }
 
     public static float DamageTaken(float damage, int level, float perLevel,

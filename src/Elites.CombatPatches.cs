@@ -205,7 +205,7 @@ namespace CyriBex.Creatures
                 // The original range is saved before any early exit, so the postfix restores it
                 // even when no reach was added; a null instance yields a null state and nothing is
                 // restored.
-                __state = __instance == null ? (float?)null : __instance.m_attackRange;
+                __state = __instance == null ? null : __instance.m_attackRange;
                 if (!Enabled || __instance == null || __instance.m_character == null) return;
                 Humanoid attacker = __instance.m_character;
                 // Players and creatures without a valid network view keep their normal reach.

@@ -151,7 +151,7 @@ namespace CyriBex.Creatures
                 __state = _gildedDropPoint;
                 Character creature = __instance.GetComponent<Character>();
                 // A non-carrier sets null, so its DropItems during this death is not split.
-                _gildedDropPoint = GildedLootCarrier(creature) ? (Vector3?)creature.transform.position : null;
+                _gildedDropPoint = GildedLootCarrier(creature) ? creature.transform.position : null;
             }
 
             // Marks the ragdoll of a gilded carrier so its loot is split at the death point later.
@@ -181,7 +181,7 @@ namespace CyriBex.Creatures
                 ZDO zdo = view != null && view.IsValid() && view.IsOwner() ? view.GetZDO() : null;
                 // Falls back to the ragdoll's own position when no point was stored.
                 _gildedDropPoint = zdo != null && zdo.GetBool(GildedLootKey)
-                    ? (Vector3?)zdo.GetVec3(GildedPointKey, __instance.transform.position) : null;
+                    ? zdo.GetVec3(GildedPointKey, __instance.transform.position) : null;
                 // _gildedRagdoll is set only together with a point, so paid and done tracking
                 // exist only for marked ragdolls; a direct death leaves it null.
                 _gildedRagdoll = _gildedDropPoint.HasValue ? zdo : null;

@@ -438,7 +438,7 @@ namespace CyriBex.Creatures
             {
                 // The jump force is saved before the other checks, so the postfix restores it
                 // whenever the instance exists, even when nothing was scaled.
-                __state = __instance == null ? (float?)null : __instance.m_jumpForce;
+                __state = __instance == null ? null : __instance.m_jumpForce;
                 if (!Enabled || __instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid()) return;
                 if (__instance.IsPlayer()) return;
                 EliteRules.Elite e = Of(__instance);

@@ -27,7 +27,7 @@ public static partial class Elites
     private static EliteRules.Elite TamedLineage(ZDO zdo, long sender)
     {
         // Kind 0 means no lineage was stamped, so the creature rolls normally.
-        int kind = zdo.GetInt(LineageKindKey, 0); if (kind == 0 || (object)ZDOMan.instance == null) return default;
+        int kind = zdo.GetInt(LineageKindKey, 0); if (kind == 0 || ZDOMan.instance == null) return default;
         // The parent id is rebuilt from two stored longs; the id half is cast back to uint.
         ZDOID source = new ZDOID(zdo.GetLong(LineageUserKey, 0L), (uint)zdo.GetLong(LineageIdKey, 0L));
         // A missing or self-referencing parent id cannot be a lineage source.
@@ -173,11 +173,11 @@ public static partial class Elites
     private static void ValidateReplicatedRoll(ZDO zdo, long sender)
     {
         // Runs only on the server, and never for a ZDO already listed as dead.
-        if (!ServerAuthority || (UnityEngine.Object)ZNetScene.instance == null || (object)ZDOMan.instance == null || ZDOMan.instance.m_deadZDOs.ContainsKey(zdo.m_uid)) return;
+        if (!ServerAuthority || ZNetScene.instance == null || ZDOMan.instance == null || ZDOMan.instance.m_deadZDOs.ContainsKey(zdo.m_uid)) return;
         // An ineligible prefab leaves the character null and the stamp default, so such creatures
         // are held to level 0 below.
         int prefab = zdo.GetPrefab(); Character character = EligiblePrefab(prefab); EliteAuthorityRules<ZDOID>.Stamp hostStamp = default;
-        if ((UnityEngine.Object)character != null && !Authority.TryReadStamp(zdo.m_uid, prefab, out hostStamp))
+        if (character != null && !Authority.TryReadStamp(zdo.m_uid, prefab, out hostStamp))
         {
             // A tamed creature grown from a cub waits while Growth.WaitForDestruction holds it for
             // the cub's destruction; meanwhile it is given the default stamp's values and nothing
@@ -201,7 +201,7 @@ public static partial class Elites
         bool luckyEnabled = Enabled && MutationOn("M115");
         // A missing level reads as -1 for eligible creatures and 0 for ineligible ones. When the
         // replicated values already match the stamp, nothing is written or sent.
-        if (hostStamp.Matches(zdo.GetInt(LevelKey, (UnityEngine.Object)character == null ? 0 : -1), zdo.GetString(MutationsKey, ""),
+        if (hostStamp.Matches(zdo.GetInt(LevelKey, character == null ? 0 : -1), zdo.GetString(MutationsKey, ""),
             zdo.GetBool(LuckyKey, false), zdo.GetInt(AffixKey, 0), luckyEnabled)) return;
         // The public data is overwritten from the stamp, and then the owner gets the stamp so its
         // local copy matches.
@@ -229,23 +229,23 @@ public static partial class Elites
         long owner = zdo.GetOwner();
         // Nothing is sent for an unowned creature or one the server owns, since the server already
         // applied the stamp.
-        if ((object)_rpc != null && owner != 0 && owner != _rpc.GetServerPeerID()) _rpc.InvokeRoutedRPC(owner, RollRpc, zdo.m_uid, zdo.GetPrefab(), stamp.Level, stamp.Mutations);
+        if (_rpc != null && owner != 0 && owner != _rpc.GetServerPeerID()) _rpc.InvokeRoutedRPC(owner, RollRpc, zdo.m_uid, zdo.GetPrefab(), stamp.Level, stamp.Mutations);
     }
     private static void RequestOwnerRoll(Character character, ZDO zdo)
     {
         // Only a non-server owner of an eligible, non-player, non-boss creature asks for its roll.
-        if (ServerAuthority || (object)zdo == null || !zdo.IsOwner() || character.IsPlayer() || character.IsBoss() || (UnityEngine.Object)EligiblePrefab(zdo.GetPrefab()) == null) return;
-        RegisterRpc(); long server = (object)_rpc == null ? 0L : _rpc.GetServerPeerID(); if (server == 0L) return; SelectionState state = Selection(zdo);
+        if (ServerAuthority || zdo == null || !zdo.IsOwner() || character.IsPlayer() || character.IsBoss() || EligiblePrefab(zdo.GetPrefab()) == null) return;
+        RegisterRpc(); long server = _rpc == null ? 0L : _rpc.GetServerPeerID(); if (server == 0L) return; SelectionState state = Selection(zdo);
         // The reconcile state is created on first use; RequestDue is given the owner revision and
         // current time, so the same ownership is not asked about on every call.
         if ((state.RollReconcile ?? (state.RollReconcile = new EliteReconcileRules())).RequestDue(zdo.OwnerRevision, Time.time)) _rpc?.InvokeRoutedRPC(server, RollRequestRpc, zdo.m_uid);
     }
     private static void OnRollRequest(long sender, ZDOID id)
     {
-        if (!ServerAuthority || (object)_rpc == null || (object)ZDOMan.instance == null) return;
+        if (!ServerAuthority || _rpc == null || ZDOMan.instance == null) return;
         // The server answers only when MaySupplyRoll accepts the sender as the creature's owner,
         // given whether that sender has announced itself as a gift receiver.
-        ZDO zdo = ZDOMan.instance.GetZDO(id); if ((object)zdo == null || !EliteReconcileRules.MaySupplyRoll(sender, zdo.GetOwner(), GiftReceiver(sender))) return;
+        ZDO zdo = ZDOMan.instance.GetZDO(id); if (zdo == null || !EliteReconcileRules.MaySupplyRoll(sender, zdo.GetOwner(), GiftReceiver(sender))) return;
         // Without a stamp there is nothing to send, so the request is dropped.
         if (Authority.TryReadStamp(id, zdo.GetPrefab(), out EliteAuthorityRules<ZDOID>.Stamp stamp)) SendOwnerRoll(zdo, stamp);
     }
@@ -254,14 +254,14 @@ public static partial class Elites
         if (!CreatureSession.Allowed) return;
         try
         {
-            if ((object)_rpc == null || (object)ZDOMan.instance == null) return;
+            if (_rpc == null || ZDOMan.instance == null) return;
             ZDO zdo = ZDOMan.instance.GetZDO(id);
             // The prefab must match the one the stamp was made for, and CanApplyStamp decides from
             // the sender, server id and ownership whether this stamp may be applied.
-            if ((object)zdo == null || zdo.GetPrefab() != prefab || !EliteAuthorityRules<ZDOID>.CanApplyStamp(sender, _rpc.GetServerPeerID(), zdo.IsOwner(), ServerAuthority)) return;
+            if (zdo == null || zdo.GetPrefab() != prefab || !EliteAuthorityRules<ZDOID>.CanApplyStamp(sender, _rpc.GetServerPeerID(), zdo.IsOwner(), ServerAuthority)) return;
             EliteRules.Elite elite = new() { Level = EliteRules.ClampLevel(level), Mutations = MutationRules.Decode(mutations) };
             bool hadLevel = zdo.GetInt(LevelKey, 0) > 0;
-            GameObject instance = (UnityEngine.Object)ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(id);
+            GameObject instance = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(id);
             Character character = instance == null ? null : instance.GetComponent<Character>();
             // The old max health is read before Write changes the level, so ReconcileOwnerHealth
             // can rescale current health; it is 0 when the creature had no level or is not owned
@@ -284,9 +284,9 @@ public static partial class Elites
     private static bool TryRelay(long sender, ZDOID creature, ZDOID target, out ZDO source, out ZDO player, out EliteRules.Elite elite, out float distanceSq)
     {
         source = player = null; elite = default; distanceSq = 0f;
-        if (!Enabled || !ServerAuthority || (object)_rpc == null || (object)ZDOMan.instance == null || (UnityEngine.Object)ZNetScene.instance == null) return false;
+        if (!Enabled || !ServerAuthority || _rpc == null || ZDOMan.instance == null || ZNetScene.instance == null) return false;
         source = ZDOMan.instance.GetZDO(creature); player = ZDOMan.instance.GetZDO(target);
-        if ((object)source == null || (object)player == null || player.GetOwner() == 0 || !EliteAuthorityRules<ZDOID>.CanRequest(sender, _rpc.GetServerPeerID(), source.GetOwner())) return false;
+        if (source == null || player == null || player.GetOwner() == 0 || !EliteAuthorityRules<ZDOID>.CanRequest(sender, _rpc.GetServerPeerID(), source.GetOwner())) return false;
         GameObject playerPrefab = ZNetScene.instance.GetPrefab(player.GetPrefab());
         if (playerPrefab == null || playerPrefab.GetComponent<Player>() == null || player.GetFloat(ZDOVars.s_health, 1f) <= 0f) return false;
         GameObject prefab = ZNetScene.instance.GetPrefab(source.GetPrefab());
@@ -311,14 +311,14 @@ public static partial class Elites
     /// <summary>
     /// A source counts as destroyed only when no live ZDO exists and it is listed among dead ZDOs.
     /// </summary>
-    private static bool IsDestroyedSunderSource(ZDOID id) => (object)ZDOMan.instance.GetZDO(id) == null && ZDOMan.instance.m_deadZDOs.ContainsKey(id);
+    private static bool IsDestroyedSunderSource(ZDOID id) => ZDOMan.instance.GetZDO(id) == null && ZDOMan.instance.m_deadZDOs.ContainsKey(id);
     private static void SendSunder(Character target, Character source)
     {
     // Returns at once when the creature session does not allow elite features.
     if (!CreatureSession.Allowed) return;
         ZDO attacker = SourceData(source), struck = SourceData(target);
-        if ((object)attacker == null || (object)struck == null || struck.GetOwner() == 0) return;
-        RegisterRpc(); if ((object)_rpc == null) return;
+        if (attacker == null || struck == null || struck.GetOwner() == 0) return;
+        RegisterRpc(); if (_rpc == null) return;
         // The server relays directly, naming itself as sender; a client routes the request to the
         // server instead.
         if (ServerAuthority) RelaySunder(_rpc.GetServerPeerID(), attacker.m_uid, struck.m_uid);
@@ -330,11 +330,11 @@ public static partial class Elites
     {
         try
         {
-            if (!Enabled || !ServerAuthority || (object)_rpc == null || (object)ZDOMan.instance == null || (UnityEngine.Object)ZNetScene.instance == null) return;
+            if (!Enabled || !ServerAuthority || _rpc == null || ZDOMan.instance == null || ZNetScene.instance == null) return;
             // A source already listed as dead gets no new relay.
             if (ZDOMan.instance.m_deadZDOs.ContainsKey(creature)) return;
             ZDO source = ZDOMan.instance.GetZDO(creature), struck = ZDOMan.instance.GetZDO(target);
-            if ((object)source == null || (object)struck == null || struck.GetOwner() == 0) return;
+            if (source == null || struck == null || struck.GetOwner() == 0) return;
             GameObject sp = ZNetScene.instance.GetPrefab(source.GetPrefab()); Character sourceCharacter = sp == null ? null : sp.GetComponent<Character>();
             GameObject tp = ZNetScene.instance.GetPrefab(struck.GetPrefab());
             if (!Authority.TryRead(creature, source.GetPrefab(), out EliteRules.Elite elite)) return;
@@ -359,7 +359,7 @@ public static partial class Elites
         try
         {
             // The receiving side ignores the message when its own M71 effect is off.
-            if (!EffectOn("M71") || (object)_rpc == null || (UnityEngine.Object)ZNetScene.instance == null) return;
+            if (!EffectOn("M71") || _rpc == null || ZNetScene.instance == null) return;
             GameObject instance = ZNetScene.instance.FindInstance(target);
             Character source = instance == null ? null : instance.GetComponent<Character>();
             if (!Owned(source)) return;
@@ -389,10 +389,10 @@ public static partial class Elites
         try
         {
             // A zero sender cannot be checked against the attacker's owner, so it is dropped.
-            if (!Enabled || !ServerAuthority || (object)_rpc == null || (object)ZDOMan.instance == null || sender == 0L) return;
+            if (!Enabled || !ServerAuthority || _rpc == null || ZDOMan.instance == null || sender == 0L) return;
             // A message from the attacker's own owner is ignored; strike counts are meant for that
             // owner.
-            ZDO attacker = ZDOMan.instance.GetZDO(attackerId); if ((object)attacker == null || sender == attacker.GetOwner()) return;
+            ZDO attacker = ZDOMan.instance.GetZDO(attackerId); if (attacker == null || sender == attacker.GetOwner()) return;
             // When the server owns the attacker it handles the count itself instead of routing to
             // itself.
             if (attacker.IsOwner()) OnStrike(_rpc.GetServerPeerID(), attackerId, flurry, opening, last);
@@ -404,14 +404,14 @@ public static partial class Elites
     {
         try
         {
-            if (!Enabled || !ServerAuthority || (object)_rpc == null || (object)ZDOMan.instance == null || (UnityEngine.Object)ZNet.instance == null) return;
+            if (!Enabled || !ServerAuthority || _rpc == null || ZDOMan.instance == null || ZNet.instance == null) return;
             ZDO source = ZDOMan.instance.GetZDO(sourceId), ally = ZDOMan.instance.GetZDO(allyId);
-            if ((object)source == null || (object)ally == null || ally.GetOwner() == 0) return;
+            if (source == null || ally == null || ally.GetOwner() == 0) return;
             // Effective gives the source's current elite; the distance is squared and passed to
             // HostGrant with 15.
             EliteRules.Elite elite = Effective(source); float distance = (source.GetPosition() - ally.GetPosition()).sqrMagnitude;
-            GameObject sp = (UnityEngine.Object)ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(source.GetPrefab());
-            GameObject ap = (UnityEngine.Object)ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(ally.GetPrefab());
+            GameObject sp = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(source.GetPrefab());
+            GameObject ap = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(ally.GetPrefab());
             Character sc = sp == null ? null : sp.GetComponent<Character>(), ac = ap == null ? null : ap.GetComponent<Character>();
             bool eligible = sc != null && ac != null && MutationTargetRules.IsAlly(source.GetBool(ZDOVars.s_tamed, false),
                 sc.m_faction == ac.m_faction, ap.GetComponent<Player>() != null, ally.GetBool(ZDOVars.s_tamed, false));
@@ -443,9 +443,9 @@ public static partial class Elites
     /// </summary>
     private static void OnGiftReady(long sender)
     {
-        if (!ServerAuthority || (UnityEngine.Object)ZNet.instance == null) return;
+        if (!ServerAuthority || ZNet.instance == null) return;
         ZNetPeer peer = ZNet.instance.GetPeer(sender);
-        if ((object)peer != null) GiftPeers.GetValue(peer.m_rpc, _ => new object());
+        if (peer != null) GiftPeers.GetValue(peer.m_rpc, _ => new object());
     }
     /// <summary>
     /// The server counts as a gift receiver; another peer counts only after it has announced itself
@@ -455,9 +455,9 @@ public static partial class Elites
     {
         if (owner == _rpc.GetServerPeerID()) return true;
         ZNetPeer peer = ZNet.instance.GetPeer(owner);
-        return (object)peer != null && GiftPeers.TryGetValue(peer.m_rpc, out _);
+        return peer != null && GiftPeers.TryGetValue(peer.m_rpc, out _);
     }
-    private static bool DestroyedKillSource(ZDOID source) => (object)ZDOMan.instance.GetZDO(source) == null && ZDOMan.instance.m_deadZDOs.ContainsKey(source);
+    private static bool DestroyedKillSource(ZDOID source) => ZDOMan.instance.GetZDO(source) == null && ZDOMan.instance.m_deadZDOs.ContainsKey(source);
     /// <summary>
     /// Sends the dying creature's current ZDO straight to the server through the ZDOData RPC, so
     /// the server has its latest state when the gift request arrives. The package holds a leading
@@ -466,7 +466,7 @@ public static partial class Elites
     /// </summary>
     private static void PushDyingSource(ZDO source)
     {
-        ZDOMan.ZDOPeer peer = ZDOMan.instance.GetPeer(_rpc.GetServerPeerID()); if ((object)peer == null) return;
+        ZDOMan.ZDOPeer peer = ZDOMan.instance.GetPeer(_rpc.GetServerPeerID()); if (peer == null) return;
         ZPackage value = new(); source.Serialize(value); ZPackage package = new(); package.Write(0);
         package.Write(source.m_uid); package.Write(source.OwnerRevision); package.Write(source.DataRevision);
         package.Write(source.GetOwner()); package.Write(source.GetPosition()); package.Write(value); package.Write(ZDOID.None);
@@ -478,14 +478,14 @@ public static partial class Elites
     /// </summary>
     private static void SendGifts(Character dying, Character killer, IList<string> ids)
     {
-        if (!CreatureSession.Allowed || (UnityEngine.Object)killer == null || !killer.IsPlayer()) return;
+        if (!CreatureSession.Allowed || killer == null || !killer.IsPlayer()) return;
         ZDO myth = SourceData(dying), attacker = SourceData(killer);
-        if ((object)myth == null || (object)attacker == null || attacker.GetOwner() == 0) return;
+        if (myth == null || attacker == null || attacker.GetOwner() == 0) return;
         // The dying creature is pushed at most once per call, before the first request, however
         // many gift ids match.
         bool dyingPushed = false; foreach (string id in GiftDeliveryRules.Ids) if (MutationRules.Has(ids, id))
         {
-            RegisterRpc(); if ((object)_rpc == null || (object)ZDOMan.instance == null) return;
+            RegisterRpc(); if (_rpc == null || ZDOMan.instance == null) return;
             if (ServerAuthority) RelayGift(_rpc.GetServerPeerID(), myth.m_uid, attacker.m_uid, id);
             else { if (!dyingPushed) { dyingPushed = true; PushDyingSource(myth); } _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), GiftRequestRpc, myth.m_uid, attacker.m_uid, id); }
         }

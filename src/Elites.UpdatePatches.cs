@@ -526,7 +526,7 @@ namespace CyriBex.Creatures
                 // The regen value is saved before any change and handed to the postfix through
                 // Harmony's __state. It is saved even when the mod is disabled, so the restore
                 // always sees the value from before this frame's prefix.
-                __state = __instance != null ? (float?)__instance.m_staminaRegen : null;
+                __state = __instance != null ? __instance.m_staminaRegen : null;
                 if (!Enabled || __instance == null)
                     return;
                 float cut = BestPlayerAura(__instance, MutationRules.DreadStaminaRegenCut, MutationRules.DreadRadius);
@@ -619,7 +619,7 @@ namespace CyriBex.Creatures
                 string[] ids = elite.MutationIds;
                 // The killer is whatever the last hit's attacker is as a Character, or null. The
                 // effects below check for null before using it.
-                Character killer = __instance.m_lastHit != null ? __instance.m_lastHit.GetAttacker() as Character : null;
+                Character killer = __instance.m_lastHit != null ? __instance.m_lastHit.GetAttacker() : null;
                 // -- the gifts and the death visuals.
                 SendGifts(__instance, killer, ids);
                 MutationVisuals.Died(__instance, ids);

@@ -297,7 +297,7 @@ namespace CyriBex.Creatures
                 {
                     // Limits nesting to 16 levels, which bounds the recursion.
                     if (++_depth > 16) throw new FormatException("nested too deep");
-                    object value = c == '{' ? Map() : (object)List();
+                    object value = c == '{' ? Map() : List();
                     _depth--;
                     return value;
                 }

@@ -68,7 +68,7 @@ namespace CyriBex.Creatures
             // A clock that goes backwards is refused without moving at.
             if (now < at) return false;
             // Refills one token per 0.25 s up to Burst: 0.5 s idle restores 2.
-            tokens = Math.Min((double)Burst, tokens + Math.Max(0, (now - at)) / Spacing);
+            tokens = Math.Min(Burst, tokens + Math.Max(0, (now - at)) / Spacing);
             at = now;
             if (tokens < 1) return false;
             tokens--;
