@@ -377,15 +377,15 @@ namespace CyriBex.Creatures
                 Character attacker = hit?.GetAttacker();
                 bool mutationHit = IsMutationHit(hit);
                 bool tamedAttacker = attacker != null && TamedNow(attacker, SourceData(attacker), false);
-                // AcceptHit gets each gate as a flag: add-on enabled, mutation hit, the -21001
+                // AcceptHit gets each gate as a flag: add-on enabled, mutation hit, the TamedMutationHit
                 // tool tier, an attacker id, a resolved attacker, and the taming checks. The ||
                 // forms short-circuit, so MayAffect is only called for a tamed attacker and
                 // TameMayHit only for a mutation hit with that tier. A false result skips the
                 // game's damage entirely.
                 if (!MutationTargetRules.AcceptHit(Enabled, mutationHit,
-                        hit != null && hit.m_toolTier == -21001, hit != null && hit.HaveAttacker(), attacker != null, tamedAttacker,
+                        hit != null && hit.m_toolTier == TamedMutationHit, hit != null && hit.HaveAttacker(), attacker != null, tamedAttacker,
                         !tamedAttacker || MayAffect(attacker, __instance),
-                        !mutationHit || hit.m_toolTier != -21001 || TameMayHit(__instance),
+                        !mutationHit || hit.m_toolTier != TamedMutationHit || TameMayHit(__instance),
                         out bool damageSelf))
                     return false;
                 // When AcceptHit reports damageSelf, the hit goes through without ScaleOutgoing or
