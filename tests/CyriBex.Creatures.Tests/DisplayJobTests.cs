@@ -93,11 +93,7 @@ namespace CyriBex.Creatures.Tests
         {
             string aura = MutationCatalog.All.Select(m => m.Id).First(id => MutationVisualRules.IsAura(id) && MutationVisualRules.Theme(id) != TellTheme.None);
             string[] effects = MutationVisualRules.Prefabs(MutationVisualRules.Theme(aura), false);
-            Set("elite_preset", "Custom");
-            Set("elite_chance", 100f);
-            Character elite = World.Spawn("Greydwarf", 1);
-            Set("elite_preset", "Normal");
-            elite.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { aura }));
+            Character elite = JobTests.Elite("Greydwarf", 1, aura);
             int Pulses() => UnityEngine.Object.FindObjectsOfType<UnityEngine.Transform>().Count(t => effects.Contains(t.name.Replace("(Clone)", "")) && t.gameObject.activeInHierarchy);
             for (int i = 0; i < 10; i++) UnityEngine.EngineLoop.Tick(0.5f);
             int living = Pulses();

@@ -28,6 +28,17 @@ namespace CyriBex.Creatures.Tests
     {
         internal static void Set(string key, object value) => World.Start().Config["creatures", key].BoxedValue = value;
 
+        // An elite of this creature and level that carries just these mutations.
+        internal static Character Elite(string creature, int level, params string[] mutations)
+        {
+            Set("elite_preset", "Custom");
+            Set("elite_chance", 100f);
+            Character elite = World.Spawn(creature, level);
+            Set("elite_preset", "Normal");
+            elite.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(mutations));
+            return elite;
+        }
+
         [Fact]
         public void A_boss_is_refused_at_its_altar_until_the_boss_before_it_falls()
         {
@@ -120,11 +131,7 @@ namespace CyriBex.Creatures.Tests
         [Fact]
         public void A_thorned_elite_sends_part_of_a_melee_blow_back_at_its_attacker()
         {
-            Set("elite_preset", "Custom");
-            Set("elite_chance", 100f);
-            Character creature = World.Spawn("Greydwarf", 1);
-            Set("elite_preset", "Normal");
-            creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { MutationRules.IdThorned }));
+            Character creature = Elite("Greydwarf", 1, MutationRules.IdThorned);
             World.Player.SetMaxHealth(1000f);
             World.Player.SetHealth(1000f);
             float before = World.Player.GetHealth();
@@ -135,11 +142,7 @@ namespace CyriBex.Creatures.Tests
         [Fact]
         public void A_hardy_elite_shakes_off_burning_before_its_time_is_up()
         {
-            Set("elite_preset", "Custom");
-            Set("elite_chance", 100f);
-            Character creature = World.Spawn("Greydwarf", 1);
-            Set("elite_preset", "Normal");
-            creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(new[] { MutationRules.IdHardy }));
+            Character creature = Elite("Greydwarf", 1, MutationRules.IdHardy);
             var burning = (SE_Burning)creature.GetSEMan().AddStatusEffect(SEMan.s_statusEffectBurning);
             burning.AddFireDamage(10f);
             float time = burning.m_ttl;
@@ -176,12 +179,8 @@ namespace CyriBex.Creatures.Tests
             var mod = new UnityEngine.GameObject("StarLevelSystem").AddComponent<StarLevelSystem.StarLevelSystemPlugin>();
             BepInEx.Bootstrap.Chainloader.PluginInfos[Elites.StarLevelSystemGuid] = new BepInEx.PluginInfo { Instance = mod };
             Elites.BindLevelMods();
-            Set("elite_preset", "Custom");
-            Set("elite_chance", 100f);
-            Character creature = World.Spawn("Greydwarf", 2);
-            Set("elite_preset", "Normal");
             string[] tough = { MutationRules.IdTough };
-            creature.m_nview.GetZDO().Set("cyribex.elite_mutations".GetStableHashCode(), MutationRules.Encode(tough));
+            Character creature = Elite("Greydwarf", 2, tough);
             StarLevelSystem.modules.Health.HealthModifications.ApplyHealthModifications(creature, StarLevelSystem.Data.CompositeLazyCache.GetCacheEntry(creature.GetZDOID()));
             BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Elites.StarLevelSystemGuid);
             Elites.BindLevelMods();
