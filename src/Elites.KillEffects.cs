@@ -498,7 +498,7 @@ namespace CyriBex.Creatures
             // The out value is preset so every early false still assigns it; on success it becomes
             // the adjusted point.
             landed = to;
-            // 13-11 #2: no simulation means no authority, body, or ZDO write.
+            // No simulation means no authority, body, or ZDO write.
             if (!CreatureSession.Allowed) return false;
             if (character == null || character.m_nview == null || !character.m_nview.IsValid()) return false;
             ZDO zdo = character.m_nview.GetZDO();
@@ -519,7 +519,7 @@ namespace CyriBex.Creatures
                 // The probe point is lifted 2 units above the planned y; water is sampled only
                 // when solid ground was found.
                 bool dry = ZoneSystem.instance.GetSolidHeight(new Vector3(to.x, to.y + 2f, to.z), out ground, 0);
-                // 13-01 #2: the dry ground probe cannot see lake and river
+                // The dry ground probe cannot see lake and river
                 // water, so a swimmer whose plan would stand at the surface
                 // is refused before the body and its ZDO are written.
                 float water = dry ? Floating.GetLiquidLevel(new Vector3(to.x, ground, to.z), 0f, LiquidType.All) : 0f;
