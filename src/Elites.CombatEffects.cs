@@ -230,7 +230,7 @@ namespace CyriBex.Creatures
             Vector3 ground = source - c.transform.position;
             // MoveBody can refuse the destination. In that case no visual is shown and the blink
             // reports failure.
-            if (!MoveBody(c, destination, 0, out Vector3 after))
+            if (!MoveBody(c, destination, MutationMoveRules.KindBlink, out Vector3 after))
                 return false;
             MutationVisuals.Blink(c, source, after + ground);
             return true;
@@ -255,7 +255,7 @@ namespace CyriBex.Creatures
             delta.Normalize();
 
             // Mode 1 is used here and mode 0 for Blink. The resulting position is discarded.
-            return MoveBody(c, c.transform.position + delta * travel, 1, out _);
+            return MoveBody(c, c.transform.position + delta * travel, MutationMoveRules.KindLunge, out _);
         }
 
         private static void Brood(Character c, int copies, float hpFraction, float areaCap, int generation)

@@ -423,7 +423,7 @@ namespace CyriBex.Creatures
                     // retried each tick while health stays under the threshold.
                     if (MoveBody(character,
                         character.transform.position + side * MutationRules.BurrowerResurfaceDistance(ids),
-                        4, out _))
+                        MutationMoveRules.KindBurrower, out _))
                         tc2.BurrowerUsed = true;
                 }
 
