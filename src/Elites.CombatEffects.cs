@@ -538,7 +538,7 @@ namespace CyriBex.Creatures
         {
             // Passes 60 as the third argument to SavedMealBonus, together with the stored health
             // bonus and the current meal count.
-            return EliteMutationRules.SavedMealBonus(zdo.GetFloat(DevourHealthKey, 0f), DevouringMeals(zdo, elite), 60f);
+            return EliteMutationRules.SavedMealBonus(zdo.GetFloat(DevourHealthKey, 0f), DevouringMeals(zdo, elite), EliteMutationRules.DevourMaxHealthPerMeal);
         }
 
         internal static float MealHealth(Character creature)
@@ -552,7 +552,7 @@ namespace CyriBex.Creatures
         internal static float DevouringGrowth(Character creature)
         {
             // Example: three meals give a scale of 1 + 3 × 0.08 = 1.24.
-            return 1f + DevouringMeals(MutationData(creature), Of(creature)) * 0.08f;
+            return 1f + DevouringMeals(MutationData(creature), Of(creature)) * EliteMutationRules.DevourGrowthPerMeal;
         }
 
         internal static string DevouredName(Character creature)
@@ -575,12 +575,12 @@ namespace CyriBex.Creatures
                 return;
             // After two meals the carrier does not stop to eat while it targets a
             // player, and a world setting suppresses meals too.
-            if (meals >= 2 && ai.GetTargetCreature() is Player ||
+            if (meals >= EliteMutationRules.DevourHuntMeals && ai.GetTargetCreature() is Player ||
                 ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.SkipFrenzies))
                 return;
             // The search reaches 2 m beyond the carrier's own radius. A carrier of radius 1 looks
             // 3 m out, or 9 squared.
-            float radius = carrier.GetRadius() + 2f;
+            float radius = carrier.GetRadius() + EliteMutationRules.DevourReach;
             // The shared list is cleared before and after use so no stale or retained characters
             // remain between calls.
             MealCandidates.Clear();
@@ -609,7 +609,7 @@ namespace CyriBex.Creatures
 
             MutationDef def = MutationCatalog.Get("M130");
             // Stored base health, never the live value.
-            float healthBonus = EliteMutationRules.MealBonus(DayScale.StoredHealth(selected, selected.GetMaxHealth()), def.A, 60f);
+            float healthBonus = EliteMutationRules.MealBonus(DayScale.StoredHealth(selected, selected.GetMaxHealth()), def.A, EliteMutationRules.DevourMaxHealthPerMeal);
             float damageBonus;
             ItemDrop.ItemData meleeWeapon = (selected as Humanoid)?.GetCurrentWeapon();
             if (meleeWeapon == null)
@@ -618,7 +618,7 @@ namespace CyriBex.Creatures
                 damageBonus = meleeWeapon.GetDamage().GetTotalDamage();
             // A prey without a current weapon adds no damage. Otherwise its weapon's total damage
             // is fed to MealBonus with M130's B value and 12.
-            damageBonus = EliteMutationRules.MealBonus(damageBonus, def.B, 12f);
+            damageBonus = EliteMutationRules.MealBonus(damageBonus, def.B, EliteMutationRules.DevourMaxDamagePerMeal);
             // The prey's prefab hash, read before Destroy.
             int preyPrefab = MutationData(selected).GetPrefab();
             // Health is read before Refit so the fraction can be kept once the pool grows.
@@ -628,7 +628,7 @@ namespace CyriBex.Creatures
             // SavedMealHealth still sees the old meal count here, because the count is only raised
             // two lines below.
             data.Set(DevourHealthKey, SavedMealHealth(data, elite) + healthBonus);
-            data.Set(DevourDamageKey, EliteMutationRules.SavedMealBonus(data.GetFloat(DevourDamageKey, 0f), meals, 12f) + damageBonus);
+            data.Set(DevourDamageKey, EliteMutationRules.SavedMealBonus(data.GetFloat(DevourDamageKey, 0f), meals, EliteMutationRules.DevourMaxDamagePerMeal) + damageBonus);
             data.Set(DevourCountKey, meals + 1);
             // Refit applies the new meal totals to the carrier's stats.
             Refit(carrier, 0f, false);
@@ -682,7 +682,7 @@ namespace CyriBex.Creatures
                 return;
 
             // The next clone comes no sooner than twelve seconds from now.
-            parent.Set(CloneReadyKey, (long)((now + 12d) * 1000d));
+            parent.Set(CloneReadyKey, (long)((now + EliteMutationRules.CloneCooldown) * 1000d));
             // _cloning is set only for the duration of Instantiate. The finally block clears it
             // even if Instantiate throws.
             _cloning = carrier;
@@ -709,7 +709,7 @@ namespace CyriBex.Creatures
                 Physics.IgnoreCollision(copy.m_collider, carrier.m_collider);
             // The decoy gets 15% of the carrier's stored base health, at least 1. Example: a
             // stored 400 gives 60.
-            copy.SetMaxHealth(Mathf.Max(1f, DayScale.StoredHealth(carrier, carrier.GetMaxHealth()) * 0.15f));
+            copy.SetMaxHealth(Mathf.Max(1f, DayScale.StoredHealth(carrier, carrier.GetMaxHealth()) * EliteMutationRules.CloneHealthShare));
             copy.SetHealth(copy.GetMaxHealth());
             // The decoy and its parent both carry the deadline.
             long deadline = (long)((now + MutationCatalog.Get("M132").A) * 1000d);

@@ -513,7 +513,7 @@ namespace CyriBex.Creatures
                 // The saved meal bonus is flat damage turned into a factor: a meal of 12 on a 40
                 // damage hit multiplies by 1.3, which adds 12 before the other factors scale it.
                 // The total > 0 check avoids dividing by zero.
-                float meal = EliteMutationRules.SavedMealBonus(zdo.GetFloat(DevourDamageKey, 0f), DevouringMeals(zdo, elite), 12f);
+                float meal = EliteMutationRules.SavedMealBonus(zdo.GetFloat(DevourDamageKey, 0f), DevouringMeals(zdo, elite), EliteMutationRules.DevourMaxDamagePerMeal);
                 float total = hit.m_damage.GetTotalDamage();
                 if (meal > 0f && total > 0f) mult *= 1f + meal / total;
 

@@ -118,7 +118,7 @@ namespace CyriBex.Creatures
                     && !ZoneSystem.instance.GetGlobalKey((GlobalKeys)30))
                 {
                     // Two or more devouring meals force the creature to hunt players.
-                    __result = DevouringMeals(MutationData(c), Of(c)) >= 2;
+                    __result = DevouringMeals(MutationData(c), Of(c)) >= EliteMutationRules.DevourHuntMeals;
                 }
             }
             [HarmonyPatch(typeof(ZNetView), "Awake")]

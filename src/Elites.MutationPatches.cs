@@ -405,7 +405,7 @@ namespace CyriBex.Creatures
                 float multiplier = EliteRules.SpeedMultiplier(e.Level, e.MutationIds);
                 // Each devoured meal takes 4% off the multiplier. Three meals give 1 − 0.12 =
                 // 0.88.
-                multiplier *= 1f - DevouringMeals(c.m_nview.GetZDO(), e) * 0.04f;
+                multiplier *= 1f - DevouringMeals(c.m_nview.GetZDO(), e) * EliteMutationRules.DevourSlowPerMeal;
                 string[] mutations = e.MutationIds;
                 CombatState state = Combats.GetOrCreateValue(c);
                 // M98 value 0 is the health-fraction threshold and value 1 is the bonus. At or
