@@ -276,7 +276,7 @@ namespace CyriBex.Creatures
             // The expiry is ten seconds past the network time. Without ZNet the current time
             // counts as 0. An expiry of zero or less grants nothing.
             var until = AllyOutgoingRules.Expiry(
-                ZNet.instance == null ? 0d : ZNet.instance.GetTimeSeconds(), 10f);
+                ZNet.instance == null ? 0d : ZNet.instance.GetTimeSeconds(), AllyOutgoingRules.DeathRattleSeconds);
             if (until <= 0L) return;
             // The owner writes directly. Later keeps the greater of the stored and the new expiry,
             // so a shorter grant never cuts a longer one.
@@ -732,7 +732,7 @@ namespace CyriBex.Creatures
                 if (entry.Slow.Live.Left <= 0f && entry.Slow.Death.Left <= 0f
                     && entry.HamperLeft <= 0f
                     && entry.Sunder.Live.Left <= 0f && entry.Sunder.Death.Left <= 0f
-                    && entry.RootLeft <= 0f && Time.time - entry.RootEndedAt >= 4f)
+                    && entry.RootLeft <= 0f && Time.time - entry.RootEndedAt >= MutationRules.RootLockoutSeconds)
                     PendingDebuffs.RemoveAt(i);
             }
         }

@@ -162,7 +162,7 @@ namespace CyriBex.Creatures
                     // The victim's host wards the listeners, like any other effect its wearer's
                     // blows carry. Anywhere else, the blow just lands.
                     if (victim.m_nview == null || !victim.m_nview.IsValid() || !victim.m_nview.IsOwner()) continue;
-                    sess.ScreechNext = Time.time + 10f;
+                    sess.ScreechNext = Time.time + MutationRules.ScreechCooldownSeconds;
                     float radius = MutationRules.ScreechRadius(ids, warded);
                     foreach (Character listener in Character.GetAllCharacters())
                     {

@@ -418,7 +418,7 @@ public static partial class Elites
             // HostGrant also gets whether this source was already granted, so each death rattle
             // carrier gets at most one grant from the server.
             if (!AllyOutgoingRules.HostGrant(true, sender, source.GetOwner(), elite.Is && MutationRules.Has(elite.MutationIds, "M69"),
-                eligible, distance, 15f, GrantedCarriers.Contains(sourceId)))
+                eligible, distance, AllyOutgoingRules.DeathRattleRadius, GrantedCarriers.Contains(sourceId)))
             {
                 // The log shows the square root so the real distance is readable.
                 MwLog.Debug("death rattle: host refused, sender=" + sender + " carrierOwner=" + source.GetOwner() + " elite=" + elite.Is
@@ -428,7 +428,7 @@ public static partial class Elites
             GrantedCarriers.Add(sourceId); MwLog.Debug("death rattle: host sends the grant to owner " + ally.GetOwner());
             // The grant carries an absolute expiry 10 seconds from the server's time, and a
             // non-positive expiry is not sent.
-            long expiry = AllyOutgoingRules.Expiry(ZNet.instance.GetTimeSeconds(), 10f); if (expiry <= 0L) return;
+            long expiry = AllyOutgoingRules.Expiry(ZNet.instance.GetTimeSeconds(), AllyOutgoingRules.DeathRattleSeconds); if (expiry <= 0L) return;
             _rpc.InvokeRoutedRPC(ally.GetOwner(), DeathRattleRpc, allyId, expiry);
         }
         catch (Exception exception) { MwLog.WarnOnce("elites.deathrattle", "Death Rattle relay failed: " + exception.Message); }

@@ -293,7 +293,7 @@ namespace CyriBex.Creatures
                     // and z from the last drop, with 2.5 as the step. HaveTrail starts false, so
                     // the first drop has no previous point. The position is recorded only when a
                     // field is laid.
-                    if (MutationRules.TrailDropDue(tc.HaveTrail, tc.TrailPos.x, tc.TrailPos.z, p.x, p.z, 2.5f))
+                    if (MutationRules.TrailDropDue(tc.HaveTrail, tc.TrailPos.x, tc.TrailPos.z, p.x, p.z, MutationRules.MiasmicTrailSpacing))
                     {
                         tc.TrailPos = p;
                         tc.HaveTrail = true;
@@ -319,7 +319,7 @@ namespace CyriBex.Creatures
                     AddField(character, "M82", 4f, 6, MutationRules.FlameIgniteDamage(ids), true);
                 if (MutationRules.Has(ids, "M83"))
                 {
-                    AddField(character, "M83", 3f, 6, 0f, true);
+                    AddField(character, "M83", MutationRules.FrostFieldSeconds, 6, 0f, true);
                     float frostHeal = MutationRules.FrostHeal(character.GetHealth(),
                         character.GetMaxHealth(), InOwnField(character, "M83"));
                     if (frostHeal > 0f)
@@ -656,7 +656,7 @@ namespace CyriBex.Creatures
                     float odist = Vector3.Distance(other.transform.position, __instance.transform.position);
                     // the death rattle reaches living allies within 15m.
                     if (!other.IsDead() && other.m_nview != null && other.m_nview.IsValid()
-                        && MutationRules.Has(ids, "M69") && odist <= 15f
+                        && MutationRules.Has(ids, "M69") && odist <= AllyOutgoingRules.DeathRattleRadius
                         && MutationTargetRules.IsAlly(tamedSource, other.m_faction == __instance.m_faction,
                             otherPlayer, other.IsTamed()))
                         GrantDeathRattle(__instance, other);
@@ -721,7 +721,7 @@ namespace CyriBex.Creatures
                     PendingBursts.Add(new BurstState
                     {
                         Position = __instance.GetCenterPoint(),
-                        FireAt = Time.time + 0.5f,
+                        FireAt = Time.time + MutationRules.BloatedFuseSeconds,
                         Id = "M125", Source = __instance,
                         SourceZdo = SourceIdentity(__instance), SourceTamed = tamedSource,
                         Damage = bloat, Radius = MutationRules.BloatedRadius(ids),

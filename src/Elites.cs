@@ -378,12 +378,12 @@ namespace CyriBex.Creatures {
                             if (c != null && !c.IsDead()
                                 && (c.transform.position - field.Position).sqrMagnitude <= poisonRange
                                 && FieldMayAffect(field, c))
-                                HurtCharacter(c, 2f, DotKind.Poison, field.Source, true, false);
+                                HurtCharacter(c, MutationRules.MiasmicCloudDamage, DotKind.Poison, field.Source, true, false);
                     } else {
                         foreach (Player p in Player.GetAllPlayers())
                             if (p != null && !p.IsDead()
                                 && (p.transform.position - field.Position).sqrMagnitude <= poisonRange)
-                                HurtCharacter(p, 2f, DotKind.Poison, field.Source, false, false);
+                                HurtCharacter(p, MutationRules.MiasmicCloudDamage, DotKind.Poison, field.Source, false, false);
                     }
                     continue;
                 }
