@@ -370,7 +370,7 @@ namespace CyriBex.Creatures
                     // After every reduction, a hit keeps at least a tenth of its pre-defence
                     // damage. From 200, the floor is 20, and a hit cut to 5 is scaled by 4. A hit
                     // already at 0 stays 0.
-                    float floor = defenseBefore * 0.10f;
+                    float floor = defenseBefore * EliteRules.DamageTakenFloor;
                     if (after > 0f && after < floor) hit.m_damage.Modify(floor / after);
                 }
             }

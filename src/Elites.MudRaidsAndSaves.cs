@@ -229,7 +229,7 @@ public static partial class Elites
     {
         if (!ServerAuthority || !Enabled || _tiers == null) return;
         var level = WorldTierRules.Rise(true, _tiers.Value, _preset == null ? "Normal" : _preset.Value,
-            _chance == null ? 5f : _chance.Value, _maxLevel == null ? 3 : Mathf.RoundToInt(_maxLevel.Value),
+            _chance == null ? 5f : _chance.Value, _maxLevel == null ? EliteRules.DefaultMaxLevel : Mathf.RoundToInt(_maxLevel.Value),
             before, DefeatedBosses());
         var rpc = ZRoutedRpc.instance;
         if (level <= 0 || rpc == null) return;

@@ -101,7 +101,7 @@ namespace CyriBex.Creatures
         /// Health, damage and drop steps fall back to 1, 0.25 and 1 when their settings are
         /// unbound, and each passes through StarModRules.Step with the stand-down state.
         /// </summary>
-        internal static float HealthStep => StarModRules.Step(_health != null ? _health.Value : 1f, StandingDown);
+        internal static float HealthStep => StarModRules.Step(_health != null ? _health.Value : EliteRules.DefaultHealthStep, StandingDown);
         // clamped to 0..25%; 15% when the setting is not bound
         internal static float DefenseFraction() { if (_defense == null) return 0.15f; var raw = EliteRules.ServerOrDefault(ZNet.instance != null && ZNet.instance.IsServer(), _defense.ServerInEffect, CyriBex.Core.ModuleSetParity.ServerLacksCyriBex, _defense.Value, _defense.Default); if (raw < 0f) raw = 0f; if (raw > 25f) raw = 25f; return raw / 100f; }
         internal static float DamageStep => StarModRules.Step(_damage != null ? _damage.Value : 0.25f, StandingDown);

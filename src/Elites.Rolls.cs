@@ -113,7 +113,7 @@ public static partial class Elites
     {
         bool boss = _tiers != null && _tiers.Value;
         return ElitePresetRules.Resolve(preset, _chance == null ? 5f : _chance.Value, _customWeights == null ? "" : _customWeights.Value,
-            _customMutations == null ? 100f : _customMutations.Value, _maxLevel == null ? 3 : Mathf.RoundToInt(_maxLevel.Value), boss, boss ? DefeatedBosses() : 0);
+            _customMutations == null ? ElitePresetRules.DefaultMutationPercent : _customMutations.Value, _maxLevel == null ? EliteRules.DefaultMaxLevel : Mathf.RoundToInt(_maxLevel.Value), boss, boss ? DefeatedBosses() : 0);
     }
     /// <summary>
     /// Returns 0 before the zone system exists; otherwise the count comes from looking up global

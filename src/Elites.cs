@@ -205,7 +205,7 @@ namespace CyriBex.Creatures {
                 var current = StarModRules.CurrentBaseline(zdo.GetFloat(ZDOVars.s_maxHealth),
                     zdo.GetFloat(EliteHealthRules.AppliedHealthKey), 0f, mutation);
                 float full = zdo.GetFloat(EliteHealthRules.FullEliteMaximumKey);
-                float hordes = Hordes.WeakenedMaximum(zdo, EliteMaximum(c, 1, _health != null ? _health.Value : 1f));
+                float hordes = Hordes.WeakenedMaximum(zdo, EliteMaximum(c, 1, _health != null ? _health.Value : EliteRules.DefaultHealthStep));
                 baseline = StarModRules.UntrackedSetupBaseline(current, selectedNative, full, hordes, level);
             }
             return StarModRules.SetupBaseline(baseline, selectedNative,
@@ -501,7 +501,7 @@ namespace CyriBex.Creatures {
             _on = page.Toggle("elites", "Elite creatures", true);
             _chance = page.Slider("elite_chance", "Elite chance %", 15f, 0f, 100f, 1f, SettingPolicy.Host);
             _preset = page.Choice("elite_preset", "Elite difficulty", "Normal", ElitePresetRules.Names);
-            _maxLevel = page.Slider("elite_max_level", "Max elite level", 3f, 1f, 8f, 1f, SettingPolicy.Host);
+            _maxLevel = page.Slider("elite_max_level", "Max elite level", EliteRules.DefaultMaxLevel, 1f, EliteRules.MaxLevel, 1f, SettingPolicy.Host);
             // These two settings only take effect under the Custom preset, like the custom weights
             // and mutation count below.
             page.Depends(_chance, _preset, "Custom"); page.Depends(_maxLevel, _preset, "Custom");
@@ -511,11 +511,11 @@ namespace CyriBex.Creatures {
             _customWeights = page.Text("elite_custom_weights", "Custom level weights",
                 ElitePresetRules.FormatWeights(ElitePresetRules.NormalWeights), SettingPolicy.Host, true);
             _customMutations = page.Slider("elite_custom_mutations", "Custom mutation count %",
-                100f, 25f, 200f, 5f, SettingPolicy.Host);
+                ElitePresetRules.DefaultMutationPercent, ElitePresetRules.MinMutationPercent, ElitePresetRules.MaxMutationPercent, 5f, SettingPolicy.Host);
             page.Depends(_customWeights, _preset, "Custom");
             page.Depends(_customMutations, _preset, "Custom");
-            _health = page.Slider("elite_health_step", "Health per level", 1f, 0f, 3f, 0.05f);
-            _defense = page.Slider("elite_defense_step", "Defense per level", 15f, 0f, 25f, 1f);
+            _health = page.Slider("elite_health_step", "Health per level", EliteRules.DefaultHealthStep, 0f, 3f, 0.05f);
+            _defense = page.Slider("elite_defense_step", "Defense per level", EliteRules.DefaultDefensePercent, 0f, 25f, 1f);
             _damage = page.Slider("elite_damage_step", "Damage per level", 0.25f, 0f, 3f, 0.05f);
             _drops = page.Slider("elite_drop_step", "Drops per level", 1f, 0f, 5f, 0.1f);
             _inherit = page.Toggle("elite_tame_inherit", "Offspring inherit elite", true, SettingPolicy.Host, true);
