@@ -42,27 +42,27 @@ namespace CyriBex.Creatures
 
                 // on ownership transition re-baseline the cached cap:
                 // MaxHealth survives a regift and goes stale.
-                CombatState gc = Combats.GetOrCreateValue(character);
+                CombatState combat = Combats.GetOrCreateValue(character);
                 // The ownership check reads the network object directly. SeenOwner starts out
                 // different from the live owner, so the first frame a creature is seen also
                 // reconciles its health.
-                ZDO gz = character.m_nview.GetZDO();
-                if (gz != null)
+                ZDO zdo = character.m_nview.GetZDO();
+                if (zdo != null)
                 {
-                    long gowner = gz.GetOwner();
-                    if (gowner != gc.SeenOwner)
+                    long owner = zdo.GetOwner();
+                    if (owner != combat.SeenOwner)
                     {
-                        long prev = gc.SeenOwner;
-                        gc.SeenOwner = gowner;
-                        ReconcileOwnerHealth(character, gz, false, 0f);
-                        // prev is zero on the first sighting, so the debug line appears only for
+                        long previousOwner = combat.SeenOwner;
+                        combat.SeenOwner = owner;
+                        ReconcileOwnerHealth(character, zdo, false, 0f);
+                        // previousOwner is zero on the first sighting, so the debug line appears only for
                         // real hand-overs that land on this peer.
-                        if (prev != 0 && character.m_nview.IsOwner())
+                        if (previousOwner != 0 && character.m_nview.IsOwner())
                         {
-                            EliteRules.Elite ge = Read(gz);
-                            if (ge.Is)
-                                MwLog.Debug("elite owner: peer=" + ZNet.GetUID() + " owner=" + gowner
-                                    + " level=" + ge.Level + " hp=" + character.GetHealth().ToString("0.##")
+                            EliteRules.Elite handedOver = Read(zdo);
+                            if (handedOver.Is)
+                                MwLog.Debug("elite owner: peer=" + ZNet.GetUID() + " owner=" + owner
+                                    + " level=" + handedOver.Level + " hp=" + character.GetHealth().ToString("0.##")
                                     + " max=" + character.GetMaxHealth().ToString("0.##"));
                         }
                     }
@@ -70,7 +70,7 @@ namespace CyriBex.Creatures
 
                 // Called every frame with a ZDO that may be null; it is given no ownership or
                 // elite check here.
-                RequestOwnerRoll(character, gz);
+                RequestOwnerRoll(character, zdo);
 
                 // the beacon: a light on the carrier.
                 {
@@ -79,23 +79,23 @@ namespace CyriBex.Creatures
                     // BeaconLights. Losing M114 or dying destroys it; Unity's overloaded null
                     // check then treats the destroyed object as null, so the light can be rebuilt
                     // if the mutation returns.
-                    EliteRules.Elite be = Of(character);
-                    if (MutationRules.Has(be.MutationIds, "M114") && !character.IsDead())
+                    EliteRules.Elite beaconCarrier = Of(character);
+                    if (MutationRules.Has(beaconCarrier.MutationIds, "M114") && !character.IsDead())
                     {
-                        if (gc.Beacon == null)
+                        if (combat.Beacon == null)
                         {
-                            GameObject b = new GameObject("CyriBex Beacon");
-                            b.transform.SetParent(character.transform, false);
-                            Light lt = b.AddComponent<Light>();
-                            lt.color = new Color(1f, 0.7f, 0.25f);
-                            lt.range = 12f;
-                            lt.intensity = 2f;
-                            gc.Beacon = b;
-                            BeaconLights.Add(b);
+                            GameObject beacon = new GameObject("CyriBex Beacon");
+                            beacon.transform.SetParent(character.transform, false);
+                            Light light = beacon.AddComponent<Light>();
+                            light.color = new Color(1f, 0.7f, 0.25f);
+                            light.range = 12f;
+                            light.intensity = 2f;
+                            combat.Beacon = beacon;
+                            BeaconLights.Add(beacon);
                         }
                     }
-                    else if (gc.Beacon != null)
-                        Object.Destroy(gc.Beacon);
+                    else if (combat.Beacon != null)
+                        Object.Destroy(combat.Beacon);
                 }
 
                 // the revive: a pending reprieve brings the elite back at a fraction of its health.
@@ -106,20 +106,20 @@ namespace CyriBex.Creatures
                     // agrees, a living creature is lifted to at least 20% of its cap. Example: max
                     // 500 and health 3 gives 100, while health 150 stays 150. Both the flag and
                     // the timer are then cleared so this fires once.
-                    ZDO rz = character.m_nview.GetZDO();
-                    if (rz != null && MutationRules.RecoverRevive(
-                        rz.GetBool(RevivePendingKey, false), gc.ReviveAt > 0f,
-                        Time.time >= gc.ReviveAt, Enabled))
+                    ZDO reviveZdo = character.m_nview.GetZDO();
+                    if (reviveZdo != null && MutationRules.RecoverRevive(
+                        reviveZdo.GetBool(RevivePendingKey, false), combat.ReviveAt > 0f,
+                        Time.time >= combat.ReviveAt, Enabled))
                     {
                         if (!character.IsDead())
                             character.SetHealth(Mathf.Max(character.GetHealth(),
                                 character.GetMaxHealth() * 0.2f));
-                        rz.Set(RevivePendingKey, false);
-                        gc.ReviveAt = 0f;
+                        reviveZdo.Set(RevivePendingKey, false);
+                        combat.ReviveAt = 0f;
                     }
                 }
                 else
-                    gc.ReviveAt = 0f;
+                    combat.ReviveAt = 0f;
 
                 // the ping: the area around beacon carriers near the local player is explored.
                 if (Enabled && Player.m_localPlayer == character && Time.time >= _beaconNext)
@@ -131,10 +131,10 @@ namespace CyriBex.Creatures
                     {
                         if (other == null || other.IsDead())
                             continue;
-                        EliteRules.Elite oe = Of(other);
+                        EliteRules.Elite otherElite = Of(other);
                         // 1600 is 40 squared, so carriers within 40 m of the player are counted.
                         // The area explored is centred on the carrier, not the player.
-                        if (MutationRules.Has(oe.MutationIds, "M114")
+                        if (MutationRules.Has(otherElite.MutationIds, "M114")
                             && (other.transform.position - character.transform.position).sqrMagnitude <= 1600f)
                             ExploreAround(other.transform.position, 40f);
                     }
@@ -147,11 +147,11 @@ namespace CyriBex.Creatures
                 // the feast clears cold and freezing.
                 if (Owned(character) && character.IsPlayer() && NearGift(character, "M116", 12f, false))
                 {
-                    SEMan fseman = character.GetSEMan();
-                    if (fseman != null)
+                    SEMan statusEffects = character.GetSEMan();
+                    if (statusEffects != null)
                     {
-                        fseman.RemoveStatusEffect(ColdHash, true);
-                        fseman.RemoveStatusEffect(FreezingHash, true);
+                        statusEffects.RemoveStatusEffect(ColdHash, true);
+                        statusEffects.RemoveStatusEffect(FreezingHash, true);
                     }
                 }
 
@@ -242,26 +242,26 @@ namespace CyriBex.Creatures
                 float vitality = MutationRules.VitalityHealPerSecond(elite.MutationIds);
                 if (vitality > 0f)
                 {
-                    float vradius = MutationRules.VitalityRadius(elite.MutationIds);
-                    float vsq = vradius * vradius;
+                    float vitalityRadius = MutationRules.VitalityRadius(elite.MutationIds);
+                    float vitalityRadiusSq = vitalityRadius * vitalityRadius;
                     // Players are healed here with no faction or tamed check; only distance and
                     // being alive count.
                     foreach (Player player in Player.GetAllPlayers())
                     {
                         if (player == null || player.IsDead())
                             continue;
-                        if ((player.transform.position - character.transform.position).sqrMagnitude > vsq)
+                        if ((player.transform.position - character.transform.position).sqrMagnitude > vitalityRadiusSq)
                             continue;
                         player.Heal(vitality, false);
                     }
                 }
 
                 string[] ids = elite.MutationIds;
-                float pest = MutationRules.PestilentDamagePerSecond(ids);
-                if (pest > 0f)
+                float pestilence = MutationRules.PestilentDamagePerSecond(ids);
+                if (pestilence > 0f)
                 {
-                    float pestRadius = MutationRules.PestilentRadius(ids);
-                    float psq = pestRadius * pestRadius;
+                    float pestilenceRadius = MutationRules.PestilentRadius(ids);
+                    float pestilenceRadiusSq = pestilenceRadius * pestilenceRadius;
                     foreach (Character target in Character.GetAllCharacters())
                     {
                         if (target == null || target.IsDead())
@@ -270,33 +270,33 @@ namespace CyriBex.Creatures
                         // one hurts only players, so wild creatures never poison each other.
                         if (TamedNow(character, SourceData(character), false) ? !MayAffect(character, target) : !target.IsPlayer())
                             continue;
-                        if ((target.transform.position - character.transform.position).sqrMagnitude > psq)
+                        if ((target.transform.position - character.transform.position).sqrMagnitude > pestilenceRadiusSq)
                             continue;
-                        HurtCharacter(target, pest, DotKind.Poison, character, false, false);
+                        HurtCharacter(target, pestilence, DotKind.Poison, character, false, false);
                     }
                 }
 
                 // LeechingIdleHeal receives current and max health, the rate and whether the
                 // creature has a target, and decides the idle heal from those.
-                float mireIdle = MutationRules.LeechingIdleHeal(character.GetHealth(),
+                float idleHeal = MutationRules.LeechingIdleHeal(character.GetHealth(),
                     character.GetMaxHealth(), MutationRules.LeechingIdleRate(ids),
                     TargetOf(character) != null);
-                if (mireIdle > 0f)
-                    character.Heal(mireIdle, false);
+                if (idleHeal > 0f)
+                    character.Heal(idleHeal, false);
 
                 float trail = MutationRules.MiasmicTrailSeconds(ids);
                 if (trail > 0f)
                 {
-                    Vector3 p = character.transform.position;
-                    CombatState tc = Combats.GetOrCreateValue(character);
+                    Vector3 position = character.transform.position;
+                    CombatState trailState = Combats.GetOrCreateValue(character);
                     // A new trail field is laid only when TrailDropDue accepts the distance in x
                     // and z from the last drop, with 2.5 as the step. HaveTrail starts false, so
                     // the first drop has no previous point. The position is recorded only when a
                     // field is laid.
-                    if (MutationRules.TrailDropDue(tc.HaveTrail, tc.TrailPos.x, tc.TrailPos.z, p.x, p.z, MutationRules.MiasmicTrailSpacing))
+                    if (MutationRules.TrailDropDue(trailState.HaveTrail, trailState.TrailPos.x, trailState.TrailPos.z, position.x, position.z, MutationRules.MiasmicTrailSpacing))
                     {
-                        tc.TrailPos = p;
-                        tc.HaveTrail = true;
+                        trailState.TrailPos = position;
+                        trailState.HaveTrail = true;
                         AddField(character, "M12", trail, 8, 0f, true);
                     }
                 }
@@ -332,86 +332,86 @@ namespace CyriBex.Creatures
                     character.Heal(character.GetMaxHealth() * 0.005f, false);
 
                 // -- timed guards lapse.
-                CombatState tc2 = Combats.GetOrCreateValue(character);
+                CombatState state = Combats.GetOrCreateValue(character);
                 // Expired guards are zeroed, so other code can treat a non-zero value as active.
-                if (Time.time >= tc2.TumblerInvulnUntil)
-                    tc2.TumblerInvulnUntil = 0f;
-                if (Time.time >= tc2.LastStandUntil)
-                    tc2.LastStandUntil = 0f;
+                if (Time.time >= state.TumblerInvulnUntil)
+                    state.TumblerInvulnUntil = 0f;
+                if (Time.time >= state.LastStandUntil)
+                    state.LastStandUntil = 0f;
                 // -- remember the creature's spawn point.
-                EnsureSpawnPos(character, tc2);
+                EnsureSpawnPos(character, state);
                 // -- M87 and M88 shake off burning and frost.
                 if (MutationRules.Has(ids, "M87"))
                 {
-                    SEMan vseman = character.GetSEMan();
-                    if (vseman != null && vseman.HaveStatusEffect(SEMan.s_statusEffectBurning))
-                        vseman.RemoveStatusEffect(SEMan.s_statusEffectBurning, true);
+                    SEMan statusEffects = character.GetSEMan();
+                    if (statusEffects != null && statusEffects.HaveStatusEffect(SEMan.s_statusEffectBurning))
+                        statusEffects.RemoveStatusEffect(SEMan.s_statusEffectBurning, true);
                 }
                 if (MutationRules.Has(ids, "M88"))
                 {
-                    SEMan vseman = character.GetSEMan();
-                    if (vseman != null && vseman.HaveStatusEffect(SEMan.s_statusEffectFrost))
-                        vseman.RemoveStatusEffect(SEMan.s_statusEffectFrost, true);
+                    SEMan statusEffects = character.GetSEMan();
+                    if (statusEffects != null && statusEffects.HaveStatusEffect(SEMan.s_statusEffectFrost))
+                        statusEffects.RemoveStatusEffect(SEMan.s_statusEffectFrost, true);
                 }
                 // The three M91 values are read as damage, reach and cooldown. The cooldown is set
                 // only when a hit lands, so a target out of reach is tried again on the next tick.
-                if (MutationRules.Has(ids, "M91") && now >= tc2.CinderNext)
+                if (MutationRules.Has(ids, "M91") && now >= state.CinderNext)
                 {
-                    Character ctgt = TargetOf(character);
-                    float cradius = MutationRules.Value(ids, "M91", 1);
-                    if (ctgt != null && MayAffect(character, ctgt)
-                        && (ctgt.transform.position - character.transform.position).sqrMagnitude <= cradius * cradius)
+                    Character cinderTarget = TargetOf(character);
+                    float cinderRadius = MutationRules.Value(ids, "M91", 1);
+                    if (cinderTarget != null && MayAffect(character, cinderTarget)
+                        && (cinderTarget.transform.position - character.transform.position).sqrMagnitude <= cinderRadius * cinderRadius)
                     {
-                        tc2.CinderNext = now + MutationRules.Value(ids, "M91", 2);
-                        HurtCharacter(ctgt, MutationRules.Value(ids, "M91", 0), DotKind.Fire, character, false, false);
+                        state.CinderNext = now + MutationRules.Value(ids, "M91", 2);
+                        HurtCharacter(cinderTarget, MutationRules.Value(ids, "M91", 0), DotKind.Fire, character, false, false);
                     }
                 }
                 // -- cowing: the pulse staggers the targets in reach every few seconds.
-                if (MutationRules.Has(ids, "M96") && now >= tc2.CowingNext)
+                if (MutationRules.Has(ids, "M96") && now >= state.CowingNext)
                 {
                     // The cooldown restarts as soon as the pulse is due, even if nobody is in
                     // reach.
-                    tc2.CowingNext = now + MutationRules.Value(ids, "M96", 2);
-                    float ccow = MutationRules.Value(ids, "M96", 1);
-                    foreach (Character t in Character.GetAllCharacters())
+                    state.CowingNext = now + MutationRules.Value(ids, "M96", 2);
+                    float cowingRadius = MutationRules.Value(ids, "M96", 1);
+                    foreach (Character target in Character.GetAllCharacters())
                     {
-                        if (t == null || t.IsDead())
+                        if (target == null || target.IsDead())
                             continue;
-                        if (TamedNow(character, SourceData(character), false) ? !MayAffect(character, t) : !t.IsPlayer())
+                        if (TamedNow(character, SourceData(character), false) ? !MayAffect(character, target) : !target.IsPlayer())
                             continue;
-                        if ((t.transform.position - character.transform.position).sqrMagnitude > ccow * ccow)
+                        if ((target.transform.position - character.transform.position).sqrMagnitude > cowingRadius * cowingRadius)
                             continue;
                         // Blocking targets are not staggered. The push direction points from the
                         // carrier to the target.
-                        if (!t.IsBlocking())
-                            t.Stagger(t.transform.position - character.transform.position);
+                        if (!target.IsBlocking())
+                            target.Stagger(target.transform.position - character.transform.position);
                     }
                 }
 
-                if (MutationRules.Has(ids, "M7") && now >= tc2.StampedeNext)
+                if (MutationRules.Has(ids, "M7") && now >= state.StampedeNext)
                 {
                     // This opens a two-second stampede window each cooldown. The window itself is
                     // read outside this method.
-                    tc2.StampedeUntil = now + 2f;
-                    tc2.StampedeNext = now + MutationRules.StampedeCooldownSeconds(ids);
+                    state.StampedeUntil = now + 2f;
+                    state.StampedeNext = now + MutationRules.StampedeCooldownSeconds(ids);
                 }
                 // blink and lunge each use their own cooldown.
                 if (MutationRules.Has(ids, "M6"))
                 {
-                    Character ctarget = TargetOf(character);
-                    float cdist = ctarget != null
-                        ? Vector3.Distance(character.transform.position, ctarget.transform.position) : 0f;
+                    Character blinkTarget = TargetOf(character);
+                    float blinkDistance = blinkTarget != null
+                        ? Vector3.Distance(character.transform.position, blinkTarget.transform.position) : 0f;
                     // For both blink and lunge, the cooldown starts only when the move reports
                     // success. A failed attempt is tried again on the next tick.
-                    if (MutationRules.BlinkerDue(ctarget != null, cdist, now, tc2.BlinkNext,
+                    if (MutationRules.BlinkerDue(blinkTarget != null, blinkDistance, now, state.BlinkNext,
                             MutationRules.BlinkerMinRange(ids))
                         && Blink(character, MutationRules.BlinkerDistance(ids)))
-                        tc2.BlinkNext = now + MutationRules.BlinkerCooldownSeconds(ids);
+                        state.BlinkNext = now + MutationRules.BlinkerCooldownSeconds(ids);
                 }
-                if (MutationRules.Has(ids, "M5") && now >= tc2.LungNext
+                if (MutationRules.Has(ids, "M5") && now >= state.LungNext
                     && Lunge(character, MutationRules.LungingDistance(ids)))
-                    tc2.LungNext = now + MutationRules.LungingCooldownSeconds(ids);
-                if (MutationRules.Has(ids, "M33") && !tc2.BurrowerUsed
+                    state.LungNext = now + MutationRules.LungingCooldownSeconds(ids);
+                if (MutationRules.Has(ids, "M33") && !state.BurrowerUsed
                     && character.GetHealth() <= character.GetMaxHealth() * MutationRules.BurrowerHealthThreshold(ids))
                 {
                     // A random horizontal direction. The near-zero guard keeps Normalize from
@@ -424,42 +424,42 @@ namespace CyriBex.Creatures
                     if (MoveBody(character,
                         character.transform.position + side * MutationRules.BurrowerResurfaceDistance(ids),
                         MutationMoveRules.KindBurrower, out _))
-                        tc2.BurrowerUsed = true;
+                        state.BurrowerUsed = true;
                 }
 
                 // dug in: standing still counts the seconds, moving resets.
                 if (MutationRules.Has(ids, "M51"))
                 {
-                    Vector3 fp = character.transform.position;
-                    if (!tc2.DugInHavePos)
+                    Vector3 position = character.transform.position;
+                    if (!state.DugInHavePos)
                     {
-                        tc2.DugInLastPos = fp;
-                        tc2.DugInHavePos = true;
-                        tc2.DugInStill = 0f;
+                        state.DugInLastPos = position;
+                        state.DugInHavePos = true;
+                        state.DugInStill = 0f;
                     }
-                    else if ((fp - tc2.DugInLastPos).sqrMagnitude < 0.01f)
-                        tc2.DugInStill += 1;
+                    else if ((position - state.DugInLastPos).sqrMagnitude < 0.01f)
+                        state.DugInStill += 1;
                     else
                     {
-                        tc2.DugInStill = 0f;
-                        tc2.DugInLastPos = fp;
+                        state.DugInStill = 0f;
+                        state.DugInLastPos = position;
                     }
-                    tc2.DugInLastPos = fp;
+                    state.DugInLastPos = position;
                 }
 
                 // the second wind: once, under the threshold, a heal spread over a few seconds.
-                if (MutationRules.Has(ids, "M46") && !tc2.SecondWindUsed
+                if (MutationRules.Has(ids, "M46") && !state.SecondWindUsed
                     && character.GetHealth() <= character.GetMaxHealth() * MutationRules.SecondWindThreshold(ids))
                 {
                     // The flag is set before the heal is queued, so the second wind fires once per
                     // life. Example: max 1000, fraction 0.3 over 5 s gives 60 a second. The 0.1
                     // floor keeps the division off zero.
-                    tc2.SecondWindUsed = true;
-                    float wSeconds = Mathf.Max(0.1f, MutationRules.SecondWindSeconds(ids));
+                    state.SecondWindUsed = true;
+                    float windSeconds = Mathf.Max(0.1f, MutationRules.SecondWindSeconds(ids));
                     PendingHots.Add(new HotState
                     {
-                        Id = "M46", Target = character, Left = wSeconds,
-                        PerSecond = character.GetMaxHealth() * MutationRules.SecondWindHealFraction(ids) / wSeconds,
+                        Id = "M46", Target = character, Left = windSeconds,
+                        PerSecond = character.GetMaxHealth() * MutationRules.SecondWindHealFraction(ids) / windSeconds,
                     });
                 }
 
@@ -469,20 +469,20 @@ namespace CyriBex.Creatures
                     float keep = MutationRules.HardyDurationReduction(ids);
                     if (keep > 0f)
                     {
-                        SEMan hseman = character.GetSEMan();
-                        if (hseman != null)
+                        SEMan statusEffects = character.GetSEMan();
+                        if (statusEffects != null)
                         {
-                            foreach (StatusEffect se in hseman.GetStatusEffects())
+                            foreach (StatusEffect effect in statusEffects.GetStatusEffects())
                             {
-                                if (se == null) continue;
-                                int id = se.NameHash();
-                                if (id != SEMan.s_statusEffectBurning && id != SEMan.s_statusEffectPoison && id != SEMan.s_statusEffectFrost)
+                                if (effect == null) continue;
+                                int hash = effect.NameHash();
+                                if (hash != SEMan.s_statusEffectBurning && hash != SEMan.s_statusEffectPoison && hash != SEMan.s_statusEffectFrost)
                                     continue;
                                 // Each tick takes keep/(1-keep) seconds off burning, poison and
                                 // frost, so they run out in (1-keep) of their time. Example: keep
                                 // 0.25 takes about 0.33 s a tick. The 0.01 floor keeps keep near 1
                                 // from dividing by zero.
-                                se.SetDuration(se.GetDuration() - keep / Mathf.Max(0.01f, 1f - keep));
+                                effect.SetDuration(effect.GetDuration() - keep / Mathf.Max(0.01f, 1f - keep));
                             }
                         }
                         for (int i = 0; i < PendingDots.Count; i++)
@@ -500,11 +500,11 @@ namespace CyriBex.Creatures
                 }
 
                 // the renewing: heal the allies in reach.
-                float pulse = MutationRules.RenewingHealFraction(ids);
-                if (pulse > 0f)
+                float renewFraction = MutationRules.RenewingHealFraction(ids);
+                if (renewFraction > 0f)
                 {
-                    float pradius = MutationRules.RenewingRadius(ids);
-                    float pradiusSq = pradius * pradius;
+                    float renewRadius = MutationRules.RenewingRadius(ids);
+                    float renewRadiusSq = renewRadius * renewRadius;
                     // Each ally is healed by a share of its own cap, not the carrier's. The
                     // carrier itself and players are excluded.
                     foreach (Character ally in Character.GetAllCharacters())
@@ -512,9 +512,9 @@ namespace CyriBex.Creatures
                         if (ally == null || ally == character || ally.IsPlayer() || ally.IsDead()) continue;
                         if (!AllyOf(character, ally))
                             continue;
-                        if ((ally.transform.position - character.transform.position).sqrMagnitude > pradiusSq)
+                        if ((ally.transform.position - character.transform.position).sqrMagnitude > renewRadiusSq)
                             continue;
-                        ally.Heal(ally.GetMaxHealth() * pulse, false);
+                        ally.Heal(ally.GetMaxHealth() * renewFraction, false);
                     }
                 }
             }
@@ -578,23 +578,23 @@ namespace CyriBex.Creatures
                     return;
 
                 // -- grieving: allied M55 elites in reach get their grieving window.
-                foreach (Character gp in Character.GetAllCharacters())
+                foreach (Character griever in Character.GetAllCharacters())
                 {
                     // Each allied M55 elite uses its own grieving radius, measured from the dead
                     // creature.
-                    if (gp == null || gp == __instance || gp.IsPlayer() || gp.IsDead() || gp.m_nview == null
-                        || !gp.m_nview.IsValid())
+                    if (griever == null || griever == __instance || griever.IsPlayer() || griever.IsDead() || griever.m_nview == null
+                        || !griever.m_nview.IsValid())
                         continue;
-                    if (!AllyOf(gp, __instance))
+                    if (!AllyOf(griever, __instance))
                         continue;
-                    EliteRules.Elite gpe = Of(gp);
-                    if (!gpe.Is || !MutationRules.Has(gpe.MutationIds, "M55"))
+                    EliteRules.Elite grieverElite = Of(griever);
+                    if (!grieverElite.Is || !MutationRules.Has(grieverElite.MutationIds, "M55"))
                         continue;
-                    float gr = MutationRules.GrievingRadius(gpe.MutationIds);
-                    if ((gp.transform.position - __instance.transform.position).sqrMagnitude > gr * gr)
+                    float griefRadius = MutationRules.GrievingRadius(grieverElite.MutationIds);
+                    if ((griever.transform.position - __instance.transform.position).sqrMagnitude > griefRadius * griefRadius)
                         continue;
-                    Combats.GetOrCreateValue(gp).GrievingUntil
-                        = Time.time + MutationRules.GrievingSeconds(gpe.MutationIds);
+                    Combats.GetOrCreateValue(griever).GrievingUntil
+                        = Time.time + MutationRules.GrievingSeconds(grieverElite.MutationIds);
                 }
 
                 ZDO zdo = __instance.m_nview.GetZDO();
@@ -602,16 +602,16 @@ namespace CyriBex.Creatures
                 // The splinter generation is read from the dead creature's network data. A
                 // non-elite with a generation above zero was itself spawned as brood and may split
                 // again, using BroodIds and its generation.
-                int span = zdo.GetInt(SplinterGenKey, 0);
+                int generation = zdo.GetInt(SplinterGenKey, 0);
                 if (!elite.Is)
                 {
                     // a base creature can still carry a splinter generation.
-                    if (span > 0 && MutationOn("M14"))
+                    if (generation > 0 && MutationOn("M14"))
                     {
-                        int vc = MutationRules.SplinterCopies(BroodIds, span);
-                        if (vc > 0)
-                            Brood(__instance, vc, MutationRules.SplinterHealthFraction(BroodIds, span),
-                                MutationRules.BroodAreaCap(BroodIds), span);
+                        int copies = MutationRules.SplinterCopies(BroodIds, generation);
+                        if (copies > 0)
+                            Brood(__instance, copies, MutationRules.SplinterHealthFraction(BroodIds, generation),
+                                MutationRules.BroodAreaCap(BroodIds), generation);
                     }
                     return;
                 }
@@ -653,10 +653,10 @@ namespace CyriBex.Creatures
                     if (other == null || other == __instance)
                         continue;
                     bool otherPlayer = other.IsPlayer();
-                    float odist = Vector3.Distance(other.transform.position, __instance.transform.position);
+                    float distance = Vector3.Distance(other.transform.position, __instance.transform.position);
                     // the death rattle reaches living allies within 15m.
                     if (!other.IsDead() && other.m_nview != null && other.m_nview.IsValid()
-                        && MutationRules.Has(ids, "M69") && odist <= AllyOutgoingRules.DeathRattleRadius
+                        && MutationRules.Has(ids, "M69") && distance <= AllyOutgoingRules.DeathRattleRadius
                         && MutationTargetRules.IsAlly(tamedSource, other.m_faction == __instance.m_faction,
                             otherPlayer, other.IsTamed()))
                         GrantDeathRattle(__instance, other);
@@ -669,19 +669,19 @@ namespace CyriBex.Creatures
                     bool sameFaction = other.m_faction == __instance.m_faction;
                     // Allies within 12 m get 15% of their own cap. Example: max 200 heals 30.
                     if (MutationTargetRules.IsAlly(tamedSource, sameFaction, otherPlayer, other.IsTamed())
-                        && MutationRules.Has(ids, "M72") && odist <= 12f)
+                        && MutationRules.Has(ids, "M72") && distance <= 12f)
                         other.Heal(other.GetMaxHealth() * 0.15f, false);
-                    if (MutationRules.Has(ids, "M73") && odist <= 5f && MayAffect(__instance, other))
+                    if (MutationRules.Has(ids, "M73") && distance <= 5f && MayAffect(__instance, other))
                         SetSlow(other, 0.3f, 3f, __instance, "M73");
-                    if (MutationRules.Has(ids, "M74") && odist <= 5f && Owned(other) && MayAffect(__instance, other))
+                    if (MutationRules.Has(ids, "M74") && distance <= 5f && Owned(other) && MayAffect(__instance, other))
                         other.Stagger(other.transform.position - __instance.transform.position);
                     // -- M75: the survivors turn on the killer.
-                    if (MutationRules.Has(ids, "M75") && odist <= 40f && killer != null
+                    if (MutationRules.Has(ids, "M75") && distance <= 40f && killer != null
                         && (!tamedSource || (other.IsTamed() && MayAffect(__instance, killer))))
                     {
-                        MonsterAI mai = other.GetComponent<MonsterAI>();
-                        if (mai != null && mai.CanSeeTarget(killer))
-                            mai.SetTarget(killer);
+                        MonsterAI ai = other.GetComponent<MonsterAI>();
+                        if (ai != null && ai.CanSeeTarget(killer))
+                            ai.SetTarget(killer);
                     }
                 }
 
@@ -692,39 +692,39 @@ namespace CyriBex.Creatures
                 {
                     // The gift is spread over its duration. Example: gift 0.2 over 4 s for a max
                     // of 200 heals 10 a second. The 0.1 floor keeps the division off zero.
-                    float gsecs = Mathf.Max(0.1f, MutationRules.HealersGiftSeconds(ids));
+                    float giftSeconds = Mathf.Max(0.1f, MutationRules.HealersGiftSeconds(ids));
                     PendingHots.Add(new HotState
                     {
-                        Id = "M106", Target = killer, Left = gsecs,
-                        PerSecond = killer.GetMaxHealth() * gift / gsecs,
+                        Id = "M106", Target = killer, Left = giftSeconds,
+                        PerSecond = killer.GetMaxHealth() * gift / giftSeconds,
                     });
                 }
                 // -- M13: the corpse bursts after a fuse.
-                float bang = MutationRules.VolatileDamage(ids);
-                if (bang > 0f)
+                float volatileDamage = MutationRules.VolatileDamage(ids);
+                if (volatileDamage > 0f)
                     PendingBursts.Add(new BurstState
                     {
                         Position = __instance.GetCenterPoint(),
                         FireAt = Time.time + Mathf.Max(0.1f, MutationRules.VolatileFuseSeconds(ids)),
                         Id = "M13", Source = __instance,
                         SourceZdo = SourceIdentity(__instance), SourceTamed = tamedSource,
-                        Damage = bang, Radius = MutationRules.VolatileRadius(ids),
+                        Damage = volatileDamage, Radius = MutationRules.VolatileRadius(ids),
                     });
                 // -- M14: the carrier's brood.
-                int self = MutationRules.SplinterCopies(ids, 0);
-                if (self > 0)
-                    Brood(__instance, self, MutationRules.SplinterHealthFraction(ids, 0),
+                int broodCopies = MutationRules.SplinterCopies(ids, 0);
+                if (broodCopies > 0)
+                    Brood(__instance, broodCopies, MutationRules.SplinterHealthFraction(ids, 0),
                         MutationRules.BroodAreaCap(ids), 0);
                 // -- M125: the bursting carrier, damage only, fused half a second.
-                float bloat = MutationRules.BloatedDamage(ids);
-                if (bloat > 0f)
+                float bloatedDamage = MutationRules.BloatedDamage(ids);
+                if (bloatedDamage > 0f)
                     PendingBursts.Add(new BurstState
                     {
                         Position = __instance.GetCenterPoint(),
                         FireAt = Time.time + MutationRules.BloatedFuseSeconds,
                         Id = "M125", Source = __instance,
                         SourceZdo = SourceIdentity(__instance), SourceTamed = tamedSource,
-                        Damage = bloat, Radius = MutationRules.BloatedRadius(ids),
+                        Damage = bloatedDamage, Radius = MutationRules.BloatedRadius(ids),
                     });
             }
 
