@@ -30,8 +30,8 @@ namespace CyriBex.Creatures
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null || c.IsPlayer() || c.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) continue;
-                var z = c.m_nview.GetZDO();
-                if (z != null) z.Set("cyribex.lucky", Read(z).Is && MutationRules.EffectiveLucky(Enabled, MutationOn("M115"), MutationRules.Decode(z.GetString(MutationsKey, ""))));
+                var zdo = c.m_nview.GetZDO();
+                if (zdo != null) zdo.Set("cyribex.lucky", Read(zdo).Is && MutationRules.EffectiveLucky(Enabled, MutationOn("M115"), MutationRules.Decode(zdo.GetString(MutationsKey, ""))));
             }
         }
         private static bool EffectOn(string id) => MutationPendingRules.Effective(Enabled, MutationOn(id));
@@ -60,10 +60,10 @@ namespace CyriBex.Creatures
             // Debuff slots are filtered with an elapsed time of 0f, so the pass only applies the
             // per-slot test. A slot with no recorded source is judged by the M4 switch for slows
             // and the M21 switch for sunder.
-            foreach (var d in PendingDebuffs)
+            foreach (var debuff in PendingDebuffs)
             {
-                d.Slow.Tick(0f, slot => MutationOn(slot.Source?.Id ?? "M4"));
-                d.Sunder.Tick(0f, slot => MutationOn(slot.Source?.Id ?? "M21"));
+                debuff.Slow.Tick(0f, slot => MutationOn(slot.Source?.Id ?? "M4"));
+                debuff.Sunder.Tick(0f, slot => MutationOn(slot.Source?.Id ?? "M21"));
             }
         }
 
@@ -71,7 +71,7 @@ namespace CyriBex.Creatures
         /// Narrows the stored mutation ids to those whose switch is currently on and puts the
         /// result in Mutations.
         /// </summary>
-        internal static EliteRules.Elite Live(EliteRules.Elite e) { e.Mutations = MutationRules.Active(e.MutationIds, MutationOn); return e; }
+        internal static EliteRules.Elite Live(EliteRules.Elite elite) { elite.Mutations = MutationRules.Active(elite.MutationIds, MutationOn); return elite; }
 
         /// <summary>
         /// An unbound defer setting counts as false. StarModRules decides whether the detected star
@@ -116,20 +116,20 @@ namespace CyriBex.Creatures
             if (zdo == null) return new EliteRules.Elite { Mutations = new string[0] };
             // A level of 0 or below after clamping means the creature was rolled and came out
             // ordinary.
-            var lvl = EliteRules.ClampLevel(zdo.GetInt(LevelKey, 0));
-            if (lvl <= 0) return new EliteRules.Elite { Mutations = new string[0] };
+            var level = EliteRules.ClampLevel(zdo.GetInt(LevelKey, 0));
+            if (level <= 0) return new EliteRules.Elite { Mutations = new string[0] };
             // If no encoded selection is stored, the ids are rebuilt from the older record by
             // ReadLegacySelection.
             bool stored = zdo.GetString(MutationsKey, out string encoded);
             var ids = stored ? SelectionRules(zdo).Decode(encoded)
-                             : ReadLegacySelection(zdo, lvl);
+                             : ReadLegacySelection(zdo, level);
             // Migration: the owner writes the rebuilt list and zeroes AffixKey, so later reads
             // take the stored path.
             if (!stored && zdo.IsOwner()) { zdo.Set(MutationsKey, MutationRules.Encode(ids)); zdo.Set(AffixKey, 0, false); }
             // The lucky flag is rewritten on every owner read, so it follows switch changes
             // without a separate pass.
             if (zdo.IsOwner()) zdo.Set("cyribex.lucky", MutationRules.EffectiveLucky(Enabled, MutationOn("M115"), ids));
-            return new EliteRules.Elite { Level = lvl, Mutations = ids };
+            return new EliteRules.Elite { Level = level, Mutations = ids };
         }
 
         internal static EliteRules.Elite Of(Character c)
@@ -195,35 +195,35 @@ namespace CyriBex.Creatures
         {
             if (!CreatureSession.Allowed) return;
             if (c == null || c.m_nview == null || !c.m_nview.IsValid() || c.m_nview.GetZDO() == null) return;
-            var z = c.m_nview.GetZDO();
-            if (z == null || !c.m_nview.IsOwner()) return;
+            var zdo = c.m_nview.GetZDO();
+            if (zdo == null || !c.m_nview.IsOwner()) return;
             // A positive projected-health value takes the restore path below instead of plain
             // rescaling, and it is scaled by the day factor before being used as the old maximum.
-            var hurt = z.GetFloat(EliteHealthRules.ProjectedHealthKey, 0f);
+            var projected = zdo.GetFloat(EliteHealthRules.ProjectedHealthKey, 0f);
             float dayFactor = DayScale.HealthFactor(c);
             // A caller-supplied previous maximum, such as Untier's value captured before the level
             // change, wins over the live one.
-            float oldMax = EliteRules.RefitOldMaximum(hurt * dayFactor, previousMaximum > 0f ? previousMaximum : c.GetMaxHealth());
+            float oldMax = EliteRules.RefitOldMaximum(projected * dayFactor, previousMaximum > 0f ? previousMaximum : c.GetMaxHealth());
             // When no health is stored, the creature is taken to be at full old maximum.
-            float current = z.GetFloat(ZDOVars.s_health, out float live) ? DayScaleRules.DisplayHealth(live, dayFactor) : oldMax;
+            float current = zdo.GetFloat(ZDOVars.s_health, out float stored) ? DayScaleRules.DisplayHealth(stored, dayFactor) : oldMax;
             // The projected value is consumed here, so a second Refit falls back to rescaling.
-            if (hurt > 0f) z.Set(EliteHealthRules.ProjectedHealthKey, 0f);
+            if (projected > 0f) zdo.Set(EliteHealthRules.ProjectedHealthKey, 0f);
             // _inRefit marks the SetupMaxHealth call as internal. The finally block clears it even
             // if setup throws, so the flag cannot stay set.
             _inRefit = true;
             try
             {
                 c.SetupMaxHealth();
-                if (refreshStarBaseline) RefreshUnconfirmedStarMaximum(c, z);
+                if (refreshStarBaseline) RefreshUnconfirmedStarMaximum(c, zdo);
             }
             finally { _inRefit = false; }
             float newMax = c.GetMaxHealth();
             // Projected health is restored with the tame health factor; otherwise current health
             // is rescaled from the old maximum to the new one.
-            float next = hurt > 0f ? EliteRules.RestoreProjectedHealth(current, oldMax, newMax, TameHealthFactor(c))
+            float next = projected > 0f ? EliteRules.RestoreProjectedHealth(current, oldMax, newMax, TameHealthFactor(c))
                                    : EliteRules.RescaleHealth(current, oldMax, newMax);
-            DayScale.WriteHealth(c, z, next);
-            NoteHealth(c, z);
+            DayScale.WriteHealth(c, zdo, next);
+            NoteHealth(c, zdo);
         }
 
         private static void NoteHealth(Character c, ZDO zdo)
@@ -236,7 +236,7 @@ namespace CyriBex.Creatures
             CyriBex.Core.MwLog.Debug("elite health: peer=" + ZNet.GetUID() + " owner=" + zdo.GetOwner() + " level=" + read.Level + " base=" + c.GetMaxHealthBase().ToString("0.##") + " mult=" + EliteRules.HealthMultiplier(read.Level, read.MutationIds, HealthStep).ToString("0.##") + " max=" + c.GetMaxHealth().ToString("0.##") + " hp=" + c.GetHealth().ToString("0.##"));
         }
 
-        private static void Write(ZDO zdo, EliteRules.Elite e)
+        private static void Write(ZDO zdo, EliteRules.Elite elite)
         {
             if (!CreatureSession.Allowed) return;
             // Under server authority the authority record is dropped and observed again, so it
@@ -244,30 +244,30 @@ namespace CyriBex.Creatures
             if (ServerAuthority)
             {
                 Authority.Remove(zdo.m_uid);
-                Authority.Observe(zdo.m_uid, zdo.GetPrefab(), e, false, true);
+                Authority.Observe(zdo.m_uid, zdo.GetPrefab(), elite, false, true);
                 ObserveCub(zdo, false);
             }
-            zdo.Set(LevelKey, e.Level);
-            zdo.Set(MutationsKey, MutationRules.Encode(e.MutationIds));
-            zdo.Set("cyribex.lucky", e.Is && MutationRules.EffectiveLucky(Enabled, MutationOn("M115"), e.MutationIds));
+            zdo.Set(LevelKey, elite.Level);
+            zdo.Set(MutationsKey, MutationRules.Encode(elite.MutationIds));
+            zdo.Set("cyribex.lucky", elite.Is && MutationRules.EffectiveLucky(Enabled, MutationOn("M115"), elite.MutationIds));
             // AffixKey is zeroed on every write, the same as in Read's migration step.
             zdo.Set(AffixKey, 0, false);
 
             // An aura-capable elite changes what the aura scan finds, so its cached result is
             // invalidated.
-            if (e.Is && IsAuraCandidate(zdo, out _)) AuraScan.Invalidate();
+            if (elite.Is && IsAuraCandidate(zdo, out _)) AuraScan.Invalidate();
         }
-        private static void EnsureSpawnPos(Character c, CombatState st)
+        private static void EnsureSpawnPos(Character c, CombatState state)
         {
             if (!CreatureSession.Allowed) return;
-            if (st.HaveSpawn || c == null || c.m_nview == null || !c.m_nview.IsValid()) return;
+            if (state.HaveSpawn || c == null || c.m_nview == null || !c.m_nview.IsValid()) return;
             var zdo = c.m_nview.GetZDO();
             if (zdo == null) return;
             // A stored zero vector counts as unset. A new spawn point comes from the current
             // position and is persisted only by the owner.
-            if (zdo.GetVec3(SpawnPosKey, out Vector3 p) && p != Vector3.zero) st.SpawnPos = p;
-            else { st.SpawnPos = c.transform.position; if (zdo.IsOwner()) zdo.Set(SpawnPosKey, st.SpawnPos); }
-            st.HaveSpawn = true;
+            if (zdo.GetVec3(SpawnPosKey, out Vector3 stored) && stored != Vector3.zero) state.SpawnPos = stored;
+            else { state.SpawnPos = c.transform.position; if (zdo.IsOwner()) zdo.Set(SpawnPosKey, state.SpawnPos); }
+            state.HaveSpawn = true;
         }
 
         // concealed elite stays hidden beyond its range until revealed.
@@ -286,20 +286,20 @@ namespace CyriBex.Creatures
         private static double VeiledRevealUntil(Character c)
         {
             if (c == null || c.m_nview == null || !c.m_nview.IsValid()) return 0;
-            var z = c.m_nview.GetZDO();
+            var zdo = c.m_nview.GetZDO();
             // The deadline is stored as whole milliseconds, so 125500 reads back as 125.5 seconds.
             // A missing key reads as 0, meaning not revealed.
-            return z == null ? 0 : z.GetLong(VeiledUntilKey, 0) / 1000.0;
+            return zdo == null ? 0 : zdo.GetLong(VeiledUntilKey, 0) / 1000.0;
         }
         private static void RevealVeiled(Character c, float seconds)
         {
             if (!CreatureSession.Allowed) return;
             if (c == null || c.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) return;
-            var z = c.m_nview.GetZDO();
-            if (z == null || ZNet.instance == null) return;
+            var zdo = c.m_nview.GetZDO();
+            if (zdo == null || ZNet.instance == null) return;
             // Writes the new deadline in milliseconds, truncated to a long. Only the owner writes
             // it.
-            z.Set(VeiledUntilKey, (long)(EliteRules.RevealDeadline(ZNet.instance.GetTimeSeconds(), seconds) * 1000.0));
+            zdo.Set(VeiledUntilKey, (long)(EliteRules.RevealDeadline(ZNet.instance.GetTimeSeconds(), seconds) * 1000.0));
         }
 
         private static void ExploreAround(Vector3 pos, float radius)
@@ -318,14 +318,14 @@ namespace CyriBex.Creatures
             // The list is walked backwards so RemoveAt does not skip the next entry.
             for (int i = PendingEchoes.Count - 1; i >= 0; i--)
             {
-                var p = PendingEchoes[i];
-                if (now < p.FireAt) continue;
+                var echo = PendingEchoes[i];
+                if (now < echo.FireAt) continue;
                 // An echo is removed before its checks, so one blocked by a switch or by
                 // PendingMayAffect is dropped, not kept for later.
                 PendingEchoes.RemoveAt(i);
-                var t = p.Target;
-                if (EffectOn("M100") && PendingMayAffect(p.Source, p.SourceTamed, t, p.SourceZdo))
-                    if (t != null && !t.IsDead() && t.m_nview != null && t.m_nview.IsValid()) HurtCharacter(t, p.Damage, DotKind.Bleed, p.Source, p.SourceTamed);
+                var target = echo.Target;
+                if (EffectOn("M100") && PendingMayAffect(echo.Source, echo.SourceTamed, target, echo.SourceZdo))
+                    if (target != null && !target.IsDead() && target.m_nview != null && target.m_nview.IsValid()) HurtCharacter(target, echo.Damage, DotKind.Bleed, echo.Source, echo.SourceTamed);
             }
         }
 
@@ -360,13 +360,13 @@ namespace CyriBex.Creatures
             foreach (var c in Character.GetAllCharacters())
             {
                 if (!Owned(c) || c.IsPlayer() || c.IsDead()) continue;
-                var e = Of(c);
-                if (!e.Is || !MutationRules.Has(e.MutationIds, "M109")) continue;
-                float r = MutationRules.Value(e.MutationIds, "M109", 2);
+                var elite = Of(c);
+                if (!elite.Is || !MutationRules.Has(elite.MutationIds, "M109")) continue;
+                float radius = MutationRules.Value(elite.MutationIds, "M109", 2);
                 // Distances are compared squared. For example, a radius of 8 admits a squared
                 // distance up to 64.
-                if ((c.transform.position - player.transform.position).sqrMagnitude > r * r) continue;
-                best = Mathf.Max(best, MutationRules.Value(e.MutationIds, "M109", 0));
+                if ((c.transform.position - player.transform.position).sqrMagnitude > radius * radius) continue;
+                best = Mathf.Max(best, MutationRules.Value(elite.MutationIds, "M109", 0));
             }
             return best;
         }
@@ -375,23 +375,23 @@ namespace CyriBex.Creatures
         {
             if (!ServerAuthority || !Eligible(c)) return;
             if (!c.m_nview.IsOwner()) return;
-            var z = c.m_nview.GetZDO();
-            if (z == null) return;
+            var zdo = c.m_nview.GetZDO();
+            if (zdo == null) return;
             // -1 means never rolled, while 0 means rolled and ordinary. A creature that was
             // already rolled is only re-read, which lets Read migrate its record.
-            if (z.GetInt(LevelKey, -1) != -1) { Read(z); return; }
-            EliteRules.Elite e;
+            if (zdo.GetInt(LevelKey, -1) != -1) { Read(zdo); return; }
+            EliteRules.Elite elite;
             // A forced elite is applied even while the mod is off. A normal roll needs the mod
             // enabled.
-            if (Forced.HasValue) e = Forced.Value;
-            else { if (!Enabled) return; e = RollNew(c.transform.position, z.GetPrefab(), _raidSpawn || RaidCandidate(z)); }
+            if (Forced.HasValue) elite = Forced.Value;
+            else { if (!Enabled) return; elite = RollNew(c.transform.position, zdo.GetPrefab(), _raidSpawn || RaidCandidate(zdo)); }
             // Forced elites still pass through the raid limit, and rolled ones are assumed to come
             // out of RollNew already limited.
-            if (Forced.HasValue) e = LimitRaid(e, c.transform.position, _raidSpawn || RaidCandidate(z));
-            if (e.Mutations == null) e.Mutations = new string[0];
-            Write(z, e);
+            if (Forced.HasValue) elite = LimitRaid(elite, c.transform.position, _raidSpawn || RaidCandidate(zdo));
+            if (elite.Mutations == null) elite.Mutations = new string[0];
+            Write(zdo, elite);
             // Only elites record a spawn point and get their health re-fit here.
-            if (e.Is) { z.Set(SpawnPosKey, c.transform.position); Refit(c); }
+            if (elite.Is) { zdo.Set(SpawnPosKey, c.transform.position); Refit(c); }
         }
 
         private static void ApplyLineage(Character child, Character parent, int kind)
@@ -399,19 +399,19 @@ namespace CyriBex.Creatures
             if (!Enabled) return;
             if (child.m_nview == null || !child.m_nview.IsValid() || !child.m_nview.IsOwner()) return;
             if (parent.m_nview == null || !parent.m_nview.IsValid()) return;
-            var zc = child.m_nview.GetZDO(); var zp = parent.m_nview.GetZDO();
+            var childZdo = child.m_nview.GetZDO(); var parentZdo = parent.m_nview.GetZDO();
             // The parent's id is stored as its user part and its numeric part, which is cast to
             // long, along with the lineage kind. Any owner writes these, but only server authority
             // rolls the inherited elite below.
-            zc.Set(LineageUserKey, zp.m_uid.UserID);
-            zc.Set(LineageIdKey, (long)zp.m_uid.ID);
-            zc.Set(LineageKindKey, kind);
+            childZdo.Set(LineageUserKey, parentZdo.m_uid.UserID);
+            childZdo.Set(LineageIdKey, (long)parentZdo.m_uid.ID);
+            childZdo.Set(LineageKindKey, kind);
             if (!ServerAuthority) return;
             var plan = CurrentPlan();
             // The child's elite comes from the parent's stored record, the current plan's level
             // cap and mutation percent, the inherit setting and a Unity random source.
-            Write(zc, EliteTameRules.Lineage(
-                kind, Read(zp), plan.MaxLevel, InheritOn,
+            Write(childZdo, EliteTameRules.Lineage(
+                kind, Read(parentZdo), plan.MaxLevel, InheritOn,
                 () => UnityEngine.Random.value, plan.MutationPercent));
             Refit(child);
         }
@@ -420,13 +420,13 @@ namespace CyriBex.Creatures
         private static void Untier(Character c)
         {
             if (c.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) return;
-            var z = c.m_nview.GetZDO();
+            var zdo = c.m_nview.GetZDO();
             // Creatures that were never rolled or are already ordinary are left alone.
-            if (z == null || z.GetInt(LevelKey, 0) <= 0) return;
+            if (zdo == null || zdo.GetInt(LevelKey, 0) <= 0) return;
             // The maximum is captured before the write so that Refit rescales from the elite's
             // maximum.
             var previousMax = c.GetMaxHealth();
-            Write(z, new EliteRules.Elite { Level = 0, Mutations = new string[0] });
+            Write(zdo, new EliteRules.Elite { Level = 0, Mutations = new string[0] });
             // Drops the creature from the rally cache now that it has no mutations.
             NoteRally(c);
             Refit(c, previousMax);
@@ -436,21 +436,21 @@ namespace CyriBex.Creatures
         internal static string Describe(Character c)
         {
             if (c == null || c.m_nview == null || !c.m_nview.IsValid()) return "invalid";
-            var z = c.m_nview.GetZDO(); var e = Read(z); var muts = e.MutationIds;
+            var zdo = c.m_nview.GetZDO(); var elite = Read(zdo); var mutations = elite.MutationIds;
             return Utils.GetPrefabName(c.gameObject) + " type=" + c.GetType().Name
-                + " elite=" + e.Level + " mutations=" + MutationRules.DescribeIds(muts)
-                + " names=" + MutationRules.DescribeNames(muts)
+                + " elite=" + elite.Level + " mutations=" + MutationRules.DescribeIds(mutations)
+                + " names=" + MutationRules.DescribeNames(mutations)
                 + " stars=" + (c.GetLevel() - 1)
                 + " tamed=" + c.IsTamed()
                 + " hp=" + c.GetHealth().ToString("0") + "/" + c.GetMaxHealth().ToString("0")
                 + " full=" + (c.GetHealth() >= c.GetMaxHealth())
-                + " stored=" + (z.GetFloat(ZDOVars.s_health, -1f) >= 0f)
+                + " stored=" + (zdo.GetFloat(ZDOVars.s_health, -1f) >= 0f)
                 + " hpx=" + (c.GetMaxHealth() / (c.GetMaxHealthBase() * c.GetLevel())).ToString("0.00")
-                + " speed=" + EliteRules.SpeedMultiplier(e.Level, muts).ToString("0.00")
+                + " speed=" + EliteRules.SpeedMultiplier(elite.Level, mutations).ToString("0.00")
                 + " move=" + c.GetAttackSpeedFactorMovement().ToString("0.00")
                 + " flies=" + c.IsFlying()
-                + " damage=" + EliteRules.DamageMultiplier(e.Level, DamageStep).ToString("0.00")
-                + " drops=" + EliteRules.DropMultiplier(e.Level, DropStep).ToString("0.00")
+                + " damage=" + EliteRules.DamageMultiplier(elite.Level, DamageStep).ToString("0.00")
+                + " drops=" + EliteRules.DropMultiplier(elite.Level, DropStep).ToString("0.00")
                 + " active=" + Enabled;
         }
 
@@ -470,9 +470,9 @@ namespace CyriBex.Creatures
                 && AllyOutgoingRules.RallyCarrier(
                     Enabled, !c.IsDead(), Of(c).MutationIds);
             // The IndexOf check keeps each character in the cache at most once.
-            int i = RallyCarriers.IndexOf(c);
-            if (carries) { if (i < 0) RallyCarriers.Add(c); }
-            else if (i >= 0) RallyCarriers.RemoveAt(i);
+            int index = RallyCarriers.IndexOf(c);
+            if (carries) { if (index < 0) RallyCarriers.Add(c); }
+            else if (index >= 0) RallyCarriers.RemoveAt(index);
         }
         /// <summary>
         /// Removes the character from the rally cache directly, with no mutation check.
@@ -492,11 +492,11 @@ namespace CyriBex.Creatures
                 // A carrier never boosts itself or a player, and only allies of the attacker
                 // count.
                 if (c == attacker || c.IsPlayer() || !AllyOf(c, attacker)) continue;
-                var muts = Of(c).MutationIds;
-                float bonus = MutationRules.RallyingDamageBonus(muts);
+                var mutations = Of(c).MutationIds;
+                float bonus = MutationRules.RallyingDamageBonus(mutations);
                 if (bonus <= 0f) { RallyCarriers.RemoveAt(i); continue; }
-                float r = MutationRules.RallyingRadius(muts);
-                if ((c.transform.position - attacker.transform.position).sqrMagnitude > r * r) continue;
+                float radius = MutationRules.RallyingRadius(mutations);
+                if ((c.transform.position - attacker.transform.position).sqrMagnitude > radius * radius) continue;
                 if (bonus > best) best = bonus;
             }
             return best;
@@ -514,12 +514,12 @@ namespace CyriBex.Creatures
             foreach (var c in NearbyAuraCarriers())
             {
                 if (c == null || c == subject || c.IsPlayer() || c.IsDead() || c.m_nview == null || !c.m_nview.IsValid() || !AllyOf(c, subject)) continue;
-                var e = Of(c);
-                if (!e.Is) continue;
-                var muts = e.MutationIds;
-                float value = valueOf(muts); if (value <= 0f) continue;
-                float r = radiusOf(muts); if (r <= 0f) continue;
-                if ((c.transform.position - subject.transform.position).sqrMagnitude > r * r) continue;
+                var elite = Of(c);
+                if (!elite.Is) continue;
+                var mutations = elite.MutationIds;
+                float value = valueOf(mutations); if (value <= 0f) continue;
+                float radius = radiusOf(mutations); if (radius <= 0f) continue;
+                if ((c.transform.position - subject.transform.position).sqrMagnitude > radius * radius) continue;
                 if (value > best) best = value;
             }
             return best;
@@ -537,12 +537,12 @@ namespace CyriBex.Creatures
             {
                 if (c == null || c.IsPlayer() || c.IsDead() || !MayAffect(c, player)
                     || c.m_nview == null || !c.m_nview.IsValid()) continue;
-                var e = Of(c);
-                if (!e.Is) continue;
-                var muts = e.MutationIds;
-                float value = valueOf(muts); if (value <= 0f) continue;
-                float r = radiusOf(muts); if (r <= 0f) continue;
-                if ((c.transform.position - player.transform.position).sqrMagnitude > r * r) continue;
+                var elite = Of(c);
+                if (!elite.Is) continue;
+                var mutations = elite.MutationIds;
+                float value = valueOf(mutations); if (value <= 0f) continue;
+                float radius = radiusOf(mutations); if (radius <= 0f) continue;
+                if ((c.transform.position - player.transform.position).sqrMagnitude > radius * radius) continue;
                 if (value > best) best = value;
             }
             return best;
@@ -558,10 +558,10 @@ namespace CyriBex.Creatures
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null || c == subject || c.IsPlayer() || c.IsDead() || c.m_nview == null || !c.m_nview.IsValid() || !AllyOf(c, subject)) continue;
-                var e = Of(c);
-                if (!e.Is) continue;
-                float r = MutationRules.VigilRadius(e.MutationIds); if (r <= 0f) continue;
-                if ((c.transform.position - subject.transform.position).sqrMagnitude <= r * r) return true;
+                var elite = Of(c);
+                if (!elite.Is) continue;
+                float radius = MutationRules.VigilRadius(elite.MutationIds); if (radius <= 0f) continue;
+                if ((c.transform.position - subject.transform.position).sqrMagnitude <= radius * radius) return true;
             }
             return false;
         }
@@ -581,25 +581,25 @@ namespace CyriBex.Creatures
                 // The cheap squared-distance test runs before MayAffect and the view checks.
                 if ((c.transform.position - subject.transform.position).sqrMagnitude > rangeSqr
                     || !MayAffect(c, subject) || c.m_nview == null || !c.m_nview.IsValid()) continue;
-                var e = Of(c);
-                if (!e.Is) continue;
-                float cut = MutationRules.VeiledPackDetectionCut(e.MutationIds);
+                var elite = Of(c);
+                if (!elite.Is) continue;
+                float cut = MutationRules.VeiledPackDetectionCut(elite.MutationIds);
                 if (cut > best) best = cut;
             }
             return best;
         }
 
-        private static void EnsureShield(Character c, EliteRules.Elite e)
+        private static void EnsureShield(Character c, EliteRules.Elite elite)
         {
             // The shield pool equals maximum health times the shield fraction, so 1000 health with
             // a fraction of 0.2 gives 200.
-            float frac = MutationRules.ShieldFraction(e.MutationIds);
-            if (frac <= 0f) return;
-            var st = Shields.GetOrCreateValue(c);
-            float max = c.GetMaxHealth() * frac;
+            float fraction = MutationRules.ShieldFraction(elite.MutationIds);
+            if (fraction <= 0f) return;
+            var shield = Shields.GetOrCreateValue(c);
+            float max = c.GetMaxHealth() * fraction;
             // A change in maximum, for example after Refit moves 1000 to 1200, refills the shield
             // to the new size of 240 and restarts its last-hit time.
-            if (!st.Ready || st.Max != max) { st.Max = max; st.Remaining = max; st.Ready = true; st.LastHit = UnityEngine.Time.time; }
+            if (!shield.Ready || shield.Max != max) { shield.Max = max; shield.Remaining = max; shield.Ready = true; shield.LastHit = UnityEngine.Time.time; }
         }
 
         /// <summary>
@@ -609,9 +609,9 @@ namespace CyriBex.Creatures
         private static DebuffState Debuff(Character target)
         {
             for (int i = 0; i < PendingDebuffs.Count; i++) if (PendingDebuffs[i].Target == target) return PendingDebuffs[i];
-            var d = new DebuffState { Target = target };
-            PendingDebuffs.Add(d);
-            return d;
+            var state = new DebuffState { Target = target };
+            PendingDebuffs.Add(state);
+            return state;
         }
 
         private static void SetSlow(Character target, float factor, float seconds, Character source = null, string id = "M4")
@@ -619,15 +619,15 @@ namespace CyriBex.Creatures
             if (!EffectOn(id) || target == null || factor <= 0f || seconds <= 0f) return;
             // Players other than the local one get the slow sent to them instead of being tracked
             // here.
-            if (target is Player tp && tp != Player.m_localPlayer) { SendSlow(tp, source, factor, seconds); return; }
+            if (target is Player player && player != Player.m_localPlayer) { SendSlow(player, source, factor, seconds); return; }
             var toughness = Of(target);
             // Unyielding shortens the duration by its reduction fraction: with 0.3, a 10 second
             // slow becomes 7 seconds.
             if (toughness.Is && MutationRules.Has(toughness.MutationIds, "M53")) seconds *= 1f - MutationRules.UnyieldingDurationReduction(toughness.MutationIds);
-            var d = Debuff(target);
+            var state = Debuff(target);
             // A creature slowing itself through M77 is recorded with no source form.
             var form = source == target && id == "M77" ? null : source;
-            d.Slow.Grant(MutationPendingRules.DeathDebuff(id), CaptureDebuffSource(form, id),
+            state.Slow.Grant(MutationPendingRules.DeathDebuff(id), CaptureDebuffSource(form, id),
                   factor, seconds);
         }
 
@@ -636,13 +636,13 @@ namespace CyriBex.Creatures
             if (!EffectOn("M17") || target == null || seconds <= 0f) return;
             var toughness = Of(target);
             if (toughness.Is && MutationRules.Has(toughness.MutationIds, "M53")) seconds *= 1f - MutationRules.UnyieldingDurationReduction(toughness.MutationIds);
-            var d = Debuff(target);
+            var state = Debuff(target);
             // The newest hamper replaces the source, its identity, its tamed flag and the slow
             // amount.
-            d.HamperSource = source; d.HamperZdo = SourceIdentity(source); d.HamperTamed = source != null && source.IsTamed();
-            d.HamperSlow = slow;
+            state.HamperSource = source; state.HamperZdo = SourceIdentity(source); state.HamperTamed = source != null && source.IsTamed();
+            state.HamperSlow = slow;
             // The remaining time only grows: 3 seconds left plus a new 2 second hamper stays at 3.
-            d.HamperLeft = Mathf.Max(d.HamperLeft, seconds);
+            state.HamperLeft = Mathf.Max(state.HamperLeft, seconds);
         }
     }
 }
