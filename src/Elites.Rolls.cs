@@ -32,10 +32,10 @@ public static partial class Elites
         ZDOID source = new ZDOID(zdo.GetLong(LineageUserKey, 0L), (uint)zdo.GetLong(LineageIdKey, 0L));
         // A missing or self-referencing parent id cannot be a lineage source.
         if (source == ZDOID.None || source == zdo.m_uid) return default;
-        EliteRules.Elite parent; Vector3 p = zdo.GetPosition();
+        EliteRules.Elite parent; Vector3 position = zdo.GetPosition();
         if (kind == 2)
         {
-            if (!Growth.TryConsume(source, zdo.GetPrefab(), Time.timeAsDouble, p.x, p.y, p.z, sender, out parent)) return default;
+            if (!Growth.TryConsume(source, zdo.GetPrefab(), Time.timeAsDouble, position.x, position.y, position.z, sender, out parent)) return default;
         }
         else
         {
@@ -45,7 +45,7 @@ public static partial class Elites
             // and fails.
             if (kind != 1 || parentZdo == null || !Authority.TryRead(source, parentZdo.GetPrefab(), out parent)
                 || !parentZdo.GetBool(ZDOVars.s_tamed, false) || !EliteTameRules.Alive(parentZdo.GetFloat(ZDOVars.s_health, float.PositiveInfinity))
-                || (parentZdo.GetPosition() - p).sqrMagnitude > 100f)
+                || (parentZdo.GetPosition() - position).sqrMagnitude > 100f)
                 return default;
             // The parent's prefab must have a Procreation whose partnered or partnerless offspring
             // prefab is this creature, which rules out ids pointing at unrelated creatures.
@@ -72,8 +72,8 @@ public static partial class Elites
     {
         Character prefabCharacter = EligiblePrefab(zdo.GetPrefab()); Growup growup = prefabCharacter == null ? null : prefabCharacter.GetComponent<Growup>();
         if (growup == null || !growup.m_inheritTame || !Authority.TryRead(zdo.m_uid, zdo.GetPrefab(), out EliteRules.Elite source)) return;
-        Vector3 p = zdo.GetPosition(); bool tamed = zdo.GetBool(ZDOVars.s_tamed, false); bool alive = EliteTameRules.Alive(zdo.GetFloat(ZDOVars.s_health, float.PositiveInfinity));
-        if (Growth.Update(zdo.m_uid, p.x, p.y, p.z, tamed, alive, source)) return;
+        Vector3 position = zdo.GetPosition(); bool tamed = zdo.GetBool(ZDOVars.s_tamed, false); bool alive = EliteTameRules.Alive(zdo.GetFloat(ZDOVars.s_health, float.PositiveInfinity));
+        if (Growth.Update(zdo.m_uid, position.x, position.y, position.z, tamed, alive, source)) return;
         var grown = new List<int>();
         // Alternative grown prefabs replace the single grown prefab when any are listed; null
         // branch prefabs are skipped.
@@ -83,7 +83,7 @@ public static partial class Elites
         // 10,000,000 gives seconds. A cub spawned 300 seconds ago with a 3000-second grow time is
         // due in 2700 seconds, and an overdue cub is due now instead of in the past.
         double elapsed = 0.0; if (disk) { long spawned = zdo.GetLong(ZDOVars.s_spawnTime, 0L); if (spawned > 0L) elapsed = Math.Max(0.0, (ZNet.instance.GetTime().Ticks - spawned) / 10000000.0); }
-        Growth.Observe(zdo.m_uid, zdo.GetPrefab(), grown.ToArray(), Time.timeAsDouble + Math.Max(0.0, growup.m_growTime - elapsed), p.x, p.y, p.z, tamed, alive, source);
+        Growth.Observe(zdo.m_uid, zdo.GetPrefab(), grown.ToArray(), Time.timeAsDouble + Math.Max(0.0, growup.m_growTime - elapsed), position.x, position.y, position.z, tamed, alive, source);
     }
 
     /// <summary>Roll an elite for a freshly spawned creature.</summary>
@@ -126,11 +126,11 @@ public static partial class Elites
     /// </summary>
     internal static string DescribePlan()
     {
-        var p = CurrentPlan();
-        return "preset=" + (_preset == null ? "?" : _preset.Value) + " chance=" + (p.Chance * 100f).ToString("0.#")
-            + " maxLevel=" + p.MaxLevel + " slider=" + (_maxLevel == null ? "?" : _maxLevel.Value.ToString("0"))
+        var plan = CurrentPlan();
+        return "preset=" + (_preset == null ? "?" : _preset.Value) + " chance=" + (plan.Chance * 100f).ToString("0.#")
+            + " maxLevel=" + plan.MaxLevel + " slider=" + (_maxLevel == null ? "?" : _maxLevel.Value.ToString("0"))
             + " tiers=" + (_tiers != null && _tiers.Value) + " bosses=" + DefeatedBosses()
-            + " weights=" + ElitePresetRules.FormatWeights(p.Weights) + " mutations%=" + p.MutationPercent;
+            + " weights=" + ElitePresetRules.FormatWeights(plan.Weights) + " mutations%=" + plan.MutationPercent;
     }
     /// <summary>Only the server creates the durable, protected authority record. Host clients consume that
     /// record; dedicated clients create none, letting their owning host create the record on adoption.</summary>
@@ -185,8 +185,8 @@ public static partial class Elites
             if (zdo.GetInt(LineageKindKey, 0) == 2 && zdo.GetBool(ZDOVars.s_tamed, false))
             {
                 ZDOID parentId = new ZDOID(zdo.GetLong(LineageUserKey, 0L), (uint)zdo.GetLong(LineageIdKey, 0L));
-                Vector3 p = zdo.GetPosition(); long parentOwner = ZDOMan.instance.GetZDO(parentId)?.GetOwner() ?? 0L;
-                if (Growth.WaitForDestruction(parentId, zdo.m_uid, zdo.GetPrefab(), Time.timeAsDouble, p.x, p.y, p.z, sender, parentOwner))
+                Vector3 position = zdo.GetPosition(); long parentOwner = ZDOMan.instance.GetZDO(parentId)?.GetOwner() ?? 0L;
+                if (Growth.WaitForDestruction(parentId, zdo.m_uid, zdo.GetPrefab(), Time.timeAsDouble, position.x, position.y, position.z, sender, parentOwner))
                 { ApplyReplicatedStamp(zdo, default, false); return; }
             }
             // A creature seen for the first time is enrolled with the roll its owner reported,
@@ -335,8 +335,8 @@ public static partial class Elites
             if (ZDOMan.instance.m_deadZDOs.ContainsKey(creature)) return;
             ZDO source = ZDOMan.instance.GetZDO(creature), struck = ZDOMan.instance.GetZDO(target);
             if (source == null || struck == null || struck.GetOwner() == 0) return;
-            GameObject sp = ZNetScene.instance.GetPrefab(source.GetPrefab()); Character sourceCharacter = sp == null ? null : sp.GetComponent<Character>();
-            GameObject tp = ZNetScene.instance.GetPrefab(struck.GetPrefab());
+            GameObject sourcePrefab = ZNetScene.instance.GetPrefab(source.GetPrefab()); Character sourceCharacter = sourcePrefab == null ? null : sourcePrefab.GetComponent<Character>();
+            GameObject targetPrefab = ZNetScene.instance.GetPrefab(struck.GetPrefab());
             if (!Authority.TryRead(creature, source.GetPrefab(), out EliteRules.Elite elite)) return;
             elite = Live(elite);
             bool tamedSource = source.GetBool(ZDOVars.s_tamed, false); bool tameMayHit = true;
@@ -348,7 +348,7 @@ public static partial class Elites
             // distance, and records the grant per source and target pair.
             if (!SunderRelay.TryConsume(creature, target, Time.time, EliteAuthorityRules<ZDOID>.CanRequest(sender, _rpc.GetServerPeerID(), source.GetOwner()),
                 sourceCharacter != null && !sourceCharacter.IsPlayer(), elite.Is && MutationRules.Has(elite.MutationIds, "M71"),
-                tp != null && tp.GetComponent<Character>() != null && EliteTameRules.Alive(struck.GetFloat(ZDOVars.s_health, float.PositiveInfinity)), tameMayHit,
+                targetPrefab != null && targetPrefab.GetComponent<Character>() != null && EliteTameRules.Alive(struck.GetFloat(ZDOVars.s_health, float.PositiveInfinity)), tameMayHit,
                 (source.GetPosition() - struck.GetPosition()).sqrMagnitude, IsDestroyedSunderSource, WarnSunderCapacity)) return;
 	            // The grant goes to the struck creature's owner, who applies it locally.
 	            _rpc.InvokeRoutedRPC(struck.GetOwner(), SunderRpc, creature, target, tamedSource);
@@ -361,15 +361,15 @@ public static partial class Elites
             // The receiving side ignores the message when its own M71 effect is off.
             if (!EffectOn("M71") || _rpc == null || ZNetScene.instance == null) return;
             GameObject instance = ZNetScene.instance.FindInstance(target);
-            Character source = instance == null ? null : instance.GetComponent<Character>();
-            if (!Owned(source)) return;
+            Character struck = instance == null ? null : instance.GetComponent<Character>();
+            if (!Owned(struck)) return;
             // Accept checks that the message came through the server, names a source, targets a
             // creature owned here and, for a tamed source, that tames may hit this target.
-            if (!SunderDeliveryRules.Accept(sender, _rpc.GetServerPeerID(), creature != ZDOID.None, Owned(source), !tamed || TameMayHit(source))) return;
+            if (!SunderDeliveryRules.Accept(sender, _rpc.GetServerPeerID(), creature != ZDOID.None, Owned(struck), !tamed || TameMayHit(struck))) return;
             // SunderReceived.TryGrant is checked per target with the current time before any
             // debuff is applied.
             if (!SunderReceived.TryGrant(target, Time.time)) return;
-            Debuff(source).Sunder.Grant(true, new DebuffSource { Zdo = creature, Tamed = tamed, Id = "M71" }, 0.2f, 15f);
+            Debuff(struck).Sunder.Grant(true, new DebuffSource { Zdo = creature, Tamed = tamed, Id = "M71" }, 0.2f, 15f);
         } catch (Exception exception) { MwLog.WarnOnce("elites.sunder.receive", "Elite sunder receive failed: " + exception.Message); }
     }
     private static void RelayFrost(long sender, ZDOID creature, ZDOID target, float seconds)
@@ -410,11 +410,11 @@ public static partial class Elites
             // Effective gives the source's current elite; the distance is squared and passed to
             // HostGrant with 15.
             EliteRules.Elite elite = Effective(source); float distance = (source.GetPosition() - ally.GetPosition()).sqrMagnitude;
-            GameObject sp = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(source.GetPrefab());
-            GameObject ap = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(ally.GetPrefab());
-            Character sc = sp == null ? null : sp.GetComponent<Character>(), ac = ap == null ? null : ap.GetComponent<Character>();
-            bool eligible = sc != null && ac != null && MutationTargetRules.IsAlly(source.GetBool(ZDOVars.s_tamed, false),
-                sc.m_faction == ac.m_faction, ap.GetComponent<Player>() != null, ally.GetBool(ZDOVars.s_tamed, false));
+            GameObject sourcePrefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(source.GetPrefab());
+            GameObject allyPrefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(ally.GetPrefab());
+            Character sourceCharacter = sourcePrefab == null ? null : sourcePrefab.GetComponent<Character>(), allyCharacter = allyPrefab == null ? null : allyPrefab.GetComponent<Character>();
+            bool eligible = sourceCharacter != null && allyCharacter != null && MutationTargetRules.IsAlly(source.GetBool(ZDOVars.s_tamed, false),
+                sourceCharacter.m_faction == allyCharacter.m_faction, allyPrefab.GetComponent<Player>() != null, ally.GetBool(ZDOVars.s_tamed, false));
             // HostGrant also gets whether this source was already granted, so each death rattle
             // carrier gets at most one grant from the server.
             if (!AllyOutgoingRules.HostGrant(true, sender, source.GetOwner(), elite.Is && MutationRules.Has(elite.MutationIds, "M69"),
@@ -479,15 +479,15 @@ public static partial class Elites
     private static void SendGifts(Character dying, Character killer, IList<string> ids)
     {
         if (!CreatureSession.Allowed || killer == null || !killer.IsPlayer()) return;
-        ZDO myth = SourceData(dying), attacker = SourceData(killer);
-        if (myth == null || attacker == null || attacker.GetOwner() == 0) return;
+        ZDO dyingZdo = SourceData(dying), attacker = SourceData(killer);
+        if (dyingZdo == null || attacker == null || attacker.GetOwner() == 0) return;
         // The dying creature is pushed at most once per call, before the first request, however
         // many gift ids match.
         bool dyingPushed = false; foreach (string id in GiftDeliveryRules.Ids) if (MutationRules.Has(ids, id))
         {
             RegisterRpc(); if (_rpc == null || ZDOMan.instance == null) return;
-            if (ServerAuthority) RelayGift(_rpc.GetServerPeerID(), myth.m_uid, attacker.m_uid, id);
-            else { if (!dyingPushed) { dyingPushed = true; PushDyingSource(myth); } _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), GiftRequestRpc, myth.m_uid, attacker.m_uid, id); }
+            if (ServerAuthority) RelayGift(_rpc.GetServerPeerID(), dyingZdo.m_uid, attacker.m_uid, id);
+            else { if (!dyingPushed) { dyingPushed = true; PushDyingSource(dyingZdo); } _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), GiftRequestRpc, dyingZdo.m_uid, attacker.m_uid, id); }
         }
     }
 }
