@@ -31,11 +31,11 @@ namespace CyriBex.Creatures
                 if (sunder > 0f) hit.m_damage.Modify(1f + sunder);
                 if (!victim.IsPlayer())
                 {
-                    float hum = BestAllyAura(victim, MutationRules.WardingHumDamageReduction,
+                    float wardingHum = BestAllyAura(victim, MutationRules.WardingHumDamageReduction,
                         MutationRules.WardingHumRadius);
                     // The cap of 0.99 means an aura never cancels a hit outright. For example, an
                     // aura of 0.3 gives ×0.7.
-                    if (hum > 0f) hit.m_damage.Modify(1f - Mathf.Min(hum, 0.99f));
+                    if (wardingHum > 0f) hit.m_damage.Modify(1f - Mathf.Min(wardingHum, 0.99f));
                 }
                 // Rallying: an ally of the victim within reach takes a share of the blow on itself.
                 if (!_reflecting && !victim.IsPlayer())
@@ -69,7 +69,7 @@ namespace CyriBex.Creatures
 
                 // The session entry per victim holds the cooldowns, counters and windows that
                 // persist between hits.
-                var sess = Combats.GetOrCreateValue(victim);
+                var combat = Combats.GetOrCreateValue(victim);
                 float defenseBefore = 0f;
                 // defenseBefore stays 0 unless the defence step runs and the hit does some damage.
                 // In that case the floor at the end is skipped.
@@ -109,18 +109,18 @@ namespace CyriBex.Creatures
                 // While ReviveAt lies ahead, the hit is zeroed and the method returns at once. No
                 // later step runs, including shield drain, adaptive stacking and the defence
                 // floor.
-                if (MutationRules.Has(ids, "M77") && Time.time < sess.ReviveAt)
+                if (MutationRules.Has(ids, "M77") && Time.time < combat.ReviveAt)
                 {
                     hit.m_damage.Modify(0f);
                     return;
                 }
                 // Reflex: when off cooldown, a melee blow is shrugged off entirely. Ranged hits are not.
                 if (MutationRules.Has(ids, "M56") && !hit.m_ranged &&
-                    Time.time >= sess.ReflexNext)
+                    Time.time >= combat.ReflexNext)
                 {
                     // Unlike M77, this path does not return. Later steps still run on the zeroed
                     // hit, and the floor at the end leaves 0 damage at 0.
-                    sess.ReflexNext = Time.time + MutationRules.ReflexCooldownSeconds(ids);
+                    combat.ReflexNext = Time.time + MutationRules.ReflexCooldownSeconds(ids);
                     hit.m_damage.Modify(0f);
                 }
                 // Plated: blunt, slash and pierce are cut to what the plating lets through.
@@ -158,11 +158,11 @@ namespace CyriBex.Creatures
                     if (!MutationRules.Has(ids, warded)) continue;
                     if (!MutationRules.ScreechTriggered(hit.GetTotalDamage(), victim.GetMaxHealth(),
                         MutationRules.ScreechThreshold(ids, warded), Time.time,
-                        sess.ScreechNext)) continue;
+                        combat.ScreechNext)) continue;
                     // The victim's host wards the listeners, like any other effect its wearer's
                     // blows carry. Anywhere else, the blow just lands.
                     if (victim.m_nview == null || !victim.m_nview.IsValid() || !victim.m_nview.IsOwner()) continue;
-                    sess.ScreechNext = Time.time + MutationRules.ScreechCooldownSeconds;
+                    combat.ScreechNext = Time.time + MutationRules.ScreechCooldownSeconds;
                     float radius = MutationRules.ScreechRadius(ids, warded);
                     foreach (Character listener in Character.GetAllCharacters())
                     {
@@ -170,9 +170,9 @@ namespace CyriBex.Creatures
                         // listener that MayAffect allows.
                         if (listener == null || (!victim.IsTamed() && !listener.IsPlayer())) continue;
                         if (!MayAffect(victim, listener) || listener == null || listener.IsDead()) continue;
-                        Vector3 hm = listener.transform.position - victim.transform.position;
+                        Vector3 toListener = listener.transform.position - victim.transform.position;
                         // Squared distances are compared here, so a radius of 5 tests against 25.
-                        if (hm.sqrMagnitude > radius * radius) continue;
+                        if (toListener.sqrMagnitude > radius * radius) continue;
 
                         var warding = new HitData();
                         // The token 0.1 blunt lets the hit register while doing almost no damage.
@@ -193,25 +193,25 @@ namespace CyriBex.Creatures
                 if (MutationRules.Has(ids, "M53"))
                     hit.m_staggerMultiplier *= 1f - MutationRules.UnyieldingDurationReduction(ids);
                 if (MutationRules.Has(ids, "M51") &&
-                    sess.DugInStill >= MutationRules.DugInStillSeconds(ids))
+                    combat.DugInStill >= MutationRules.DugInStillSeconds(ids))
                     hit.m_damage.Modify(1f - MutationRules.DugInDamageReduction(ids));
-                if (MutationRules.Has(ids, "M55") && Time.time < sess.GrievingUntil)
+                if (MutationRules.Has(ids, "M55") && Time.time < combat.GrievingUntil)
                     hit.m_damage.Modify(1f - MutationRules.GrievingDamageReduction(ids));
-                if (MutationRules.Has(ids, "M52") && sess.AdaptiveResist > 0f &&
-                    hit.m_damage.GetMajorityDamageType() == sess.AdaptiveType)
-                    hit.m_damage.Modify(1f - sess.AdaptiveResist);
+                if (MutationRules.Has(ids, "M52") && combat.AdaptiveResist > 0f &&
+                    hit.m_damage.GetMajorityDamageType() == combat.AdaptiveType)
+                    hit.m_damage.Modify(1f - combat.AdaptiveResist);
                 if (MutationRules.Has(ids, "M47"))
                 {
                     float maxHp = victim.GetMaxHealth();
                     // LastStandUsed is not cleared anywhere in this method, so the window opens
                     // once per session.
-                    if (!sess.LastStandUsed && maxHp > 0f &&
+                    if (!combat.LastStandUsed && maxHp > 0f &&
                         victim.GetHealth() / maxHp <= MutationRules.LastStandThreshold(ids))
                     {
-                        sess.LastStandUsed = true;
-                        sess.LastStandUntil = Time.time + MutationRules.LastStandSeconds(ids);
+                        combat.LastStandUsed = true;
+                        combat.LastStandUntil = Time.time + MutationRules.LastStandSeconds(ids);
                     }
-                    if (Time.time < sess.LastStandUntil)
+                    if (Time.time < combat.LastStandUntil)
                     {
                         float floor = MutationRules.LastStandFloor(ids);
                         float healthBefore = victim.GetHealth();
@@ -233,7 +233,7 @@ namespace CyriBex.Creatures
                 // Shadowstep: a heavy enough blow sends the wearer away from the striker.
                 if (MutationRules.Has(ids, "M38") &&
                     (!victim.IsTamed() || MayAffect(victim, hit.GetAttacker())) &&
-                    Time.time >= sess.ShadowstepNext &&
+                    Time.time >= combat.ShadowstepNext &&
                     hit.GetTotalDamage() >= victim.GetMaxHealth() *
                         MutationRules.ShadowstepHealthThreshold(ids))
                 {
@@ -251,23 +251,23 @@ namespace CyriBex.Creatures
                         MovementContext.Shadowstep, out _);
                     // The next allowed time is passed through NextAfter along with whether
                     // MoveBody succeeded and the previous value.
-                    sess.ShadowstepNext = MutationMoveRules.NextAfter(moved, Time.time,
-                        MutationRules.ShadowstepCooldownSeconds(ids), sess.ShadowstepNext);
+                    combat.ShadowstepNext = MutationMoveRules.NextAfter(moved, Time.time,
+                        MutationRules.ShadowstepCooldownSeconds(ids), combat.ShadowstepNext);
                 }
                 if (MutationRules.Has(ids, "M40"))
                 {
-                    if (Time.time < sess.TumblerInvulnUntil)
+                    if (Time.time < combat.TumblerInvulnUntil)
                         hit.m_damage.Modify(0f);
                     else
                     {
                         // Hits more than 4 seconds apart reset the count. With a TumblerHits of 3,
                         // the third hit inside that span triggers the tumble.
-                        if (Time.time - sess.TumblerLastHit > 4f)
-                            sess.TumblerHits = 0;
-                        sess.TumblerHits++;
-                        sess.TumblerLastHit = Time.time;
-                        if (sess.TumblerHits >= (int)MutationRules.TumblerHits(ids) &&
-                            Time.time >= sess.TumblerNext)
+                        if (Time.time - combat.TumblerLastHit > 4f)
+                            combat.TumblerHits = 0;
+                        combat.TumblerHits++;
+                        combat.TumblerLastHit = Time.time;
+                        if (combat.TumblerHits >= (int)MutationRules.TumblerHits(ids) &&
+                            Time.time >= combat.TumblerNext)
                         {
                             // The body tries 2 units to the right first, then to the left. If both
                             // moves fail, the count is not reset, so the next hit tries again.
@@ -276,9 +276,9 @@ namespace CyriBex.Creatures
                             if (MoveBody(victim, victim.transform.position + side, MovementContext.ShadowstepPlayer, out _) ||
                                 MoveBody(victim, victim.transform.position - side, MovementContext.ShadowstepPlayer, out _))
                             {
-                                sess.TumblerNext = Time.time + MutationRules.TumblerCooldownSeconds(ids);
-                                sess.TumblerHits = 0;
-                                sess.TumblerInvulnUntil = Time.time + MutationRules.TumblerInvulnSeconds(ids);
+                                combat.TumblerNext = Time.time + MutationRules.TumblerCooldownSeconds(ids);
+                                combat.TumblerHits = 0;
+                                combat.TumblerInvulnUntil = Time.time + MutationRules.TumblerInvulnSeconds(ids);
                             }
                         }
                     }
@@ -309,9 +309,9 @@ namespace CyriBex.Creatures
                 if (hit.m_ranged && MutationRules.Has(ids, "M23"))
                     Combats.GetOrCreateValue(victim).SpitefulUntil =
                         Time.time + MutationRules.SpitefulSeconds(ids);
-                float outgoingRule = MutationRules.IncomingDamageMultiplier(ids);
+                float incomingMultiplier = MutationRules.IncomingDamageMultiplier(ids);
                 // A multiplier of exactly 1 is skipped.
-                if (outgoingRule != 1f) hit.m_damage.Modify(outgoingRule);
+                if (incomingMultiplier != 1f) hit.m_damage.Modify(incomingMultiplier);
                 float bulwarkReduction = MutationRules.BulwarkFrontReduction(ids);
                 if (bulwarkReduction > 0f)
                 {
@@ -336,16 +336,16 @@ namespace CyriBex.Creatures
                 // refreshed for this victim.
                 EnsureShield(victim, victimElite);
                 if (MutationRules.ShieldFraction(ids) > 0f &&
-                    Shields.TryGetValue(victim, out var sh) && sh.Remaining > 0f)
+                    Shields.TryGetValue(victim, out var shield) && shield.Remaining > 0f)
                 {
                     float total = hit.GetTotalDamage();
                     if (total > 0f)
                     {
                         // The shield soaks up to its remaining amount. With 30 left and a 50 hit,
                         // it drops to 0 and the hit is scaled by 0.4, leaving 20.
-                        float absorbed = Mathf.Min(sh.Remaining, total);
-                        sh.Remaining -= absorbed;
-                        sh.LastHit = Time.time;
+                        float absorbed = Mathf.Min(shield.Remaining, total);
+                        shield.Remaining -= absorbed;
+                        shield.LastHit = Time.time;
                         if (total > 0.0001f)
                             hit.m_damage.Modify(Mathf.Max(0f, 1f - absorbed / total));
                     }
@@ -355,13 +355,13 @@ namespace CyriBex.Creatures
                     HitData.DamageType type = hit.m_damage.GetMajorityDamageType();
                     // The same majority type stacks up to AdaptiveMax. A new type restarts at one
                     // step. With a step of 0.1 and a max of 0.4, four same-type hits reach 0.4.
-                    if (type == sess.AdaptiveType)
-                        sess.AdaptiveResist = Mathf.Min(MutationRules.AdaptiveMax(ids),
-                            sess.AdaptiveResist + MutationRules.AdaptivePerHit(ids));
+                    if (type == combat.AdaptiveType)
+                        combat.AdaptiveResist = Mathf.Min(MutationRules.AdaptiveMax(ids),
+                            combat.AdaptiveResist + MutationRules.AdaptivePerHit(ids));
                     else
                     {
-                        sess.AdaptiveType = type;
-                        sess.AdaptiveResist = MutationRules.AdaptivePerHit(ids);
+                        combat.AdaptiveType = type;
+                        combat.AdaptiveResist = MutationRules.AdaptivePerHit(ids);
                     }
                 }
                 if (defenseBefore > 0f)
@@ -495,8 +495,8 @@ namespace CyriBex.Creatures
                         MwLog.Debug("elite contact: skipped, attacker not found for " + __instance.name);
                     return;
                 }
-                EliteRules.Elite aElite = Of(attacker);
-                if (!aElite.Is)
+                EliteRules.Elite attackerElite = Of(attacker);
+                if (!attackerElite.Is)
                 {
                     SkipNote(__instance, hit, "attacker is not an elite here");
                     return;
@@ -508,7 +508,7 @@ namespace CyriBex.Creatures
                     return;
                 }
 
-                string[] ids = aElite.MutationIds;
+                string[] ids = attackerElite.MutationIds;
                 // Whether the blow counts as a landed melee contact comes from HitAccepted and
                 // BlockHeld together. BlockHeld is set in Blocked below.
                 bool landedMeleeContact = HitAcceptanceRules.ContactDebuff(HitAccepted, BlockHeld);
@@ -577,10 +577,10 @@ namespace CyriBex.Creatures
                 // Soaking: a landed connect leaves the victim wet.
                 if (landedMeleeContact && MutationRules.Has(ids, "M92"))
                 {
-                    var soaking = __instance.GetSEMan();
-                    if (soaking != null)
+                    var statusEffects = __instance.GetSEMan();
+                    if (statusEffects != null)
                     {
-                        StatusEffect wet = soaking.AddStatusEffect(SEMan.s_statusEffectWet, true);
+                        StatusEffect wet = statusEffects.AddStatusEffect(SEMan.s_statusEffectWet, true);
                         // The wet effect's duration is set to Value index 0, and when
                         // AddStatusEffect returns no effect, nothing is set.
                         if (wet != null) wet.SetDuration(MutationRules.Value(ids, "M92", 0));
@@ -667,14 +667,14 @@ namespace CyriBex.Creatures
                 EliteRules.Elite elite = Of(attacker);
                 if (!elite.Is) return;
                 // Crushing: a blow turned by a shield drains the blocking player's stamina.
-                float breaks = MutationRules.CrushingStamina(elite.MutationIds);
-                if (breaks <= 0f) return;
+                float stamina = MutationRules.CrushingStamina(elite.MutationIds);
+                if (stamina <= 0f) return;
                 Player target = __instance as Player;
                 // Stamina is drained only on the instance that owns the blocking player, so it is
                 // spent once.
                 if (target == null || target.m_nview == null || !target.m_nview.IsValid() ||
                     !target.m_nview.IsOwner()) return;
-                target.UseStamina(breaks);
+                target.UseStamina(stamina);
             }
         }
     }
