@@ -101,8 +101,8 @@ namespace CyriBex.Creatures
             {
                 if (!Enabled || __instance == null || __instance.IsDead() || __instance.IsPlayer()) return;
                 if (__instance.m_nview == null || !__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner()) return;
-                EliteRules.Elite e = Of(__instance);
-                if (!e.Is || !MutationRules.Has(e.MutationIds, "M77")) return;
+                EliteRules.Elite elite = Of(__instance);
+                if (!elite.Is || !MutationRules.Has(elite.MutationIds, "M77")) return;
                 ZDO zdo = __instance.m_nview.GetZDO();
                 if (zdo == null) return;
                 CombatState state = Combats.GetOrCreateValue(__instance);
@@ -297,10 +297,10 @@ namespace CyriBex.Creatures
                 if (StandingDown) return true;
                 // Prefers the level stored in the ZDO and falls back to the character's own level.
                 int level = zdo.GetInt(ZDOVars.s_level, __instance.GetLevel());
-                if (TryFullStarHealth(__instance, out float fullStarMaximum))
+                if (TryFullStarHealth(__instance, out float fullStarFactor))
                 {
-                    var (fullStarBaseline, storedFullStarBaseline) = FullStarSetupBaseline(__instance, zdo, level);
-                    WriteFullStarMaximum(__instance, zdo, fullStarBaseline, fullStarMaximum, level, storedFullStarBaseline);
+                    var (fullStarBaseline, confirmed) = FullStarSetupBaseline(__instance, zdo, level);
+                    WriteFullStarMaximum(__instance, zdo, fullStarBaseline, fullStarFactor, level, confirmed);
                     return false;
                 }
                 float maximum = EliteMaximum(__instance, level, HealthStep);
@@ -333,7 +333,7 @@ namespace CyriBex.Creatures
                 // Passes the value through unchanged unless a stand-down mutation supplies a
                 // baseline, or stand-down is active for an owned creature with a positive applied
                 // value.
-                if (!TryStandDownMutation(c, out float baseline) && (!StandingDown || !Owned(c) || zdo.GetFloat(EliteHealthRules.AppliedHealthKey, 0f) <= 0f))
+                if (!TryStandDownMutation(c, out float mutation) && (!StandingDown || !Owned(c) || zdo.GetFloat(EliteHealthRules.AppliedHealthKey, 0f) <= 0f))
                 { c.SetMaxHealth(maximum); return; }
                 // Measured before the write: only a creature already at full health is topped up below.
                 bool wasWhole = !_inRefit && c.GetHealth() >= c.GetMaxHealth();
@@ -341,8 +341,8 @@ namespace CyriBex.Creatures
                 int level = _inRefit ? zdo.GetInt(ZDOVars.s_level, c.GetLevel()) : c.GetLevel();
                 // Works out the baseline the mutations own, then writes the star maximum from it
                 // at the chosen level.
-                var (mutationOwnedBaseline, mutationOwned) = StarSetupBaseline(c, zdo, baseline, level);
-                SetStarMaximum(c, zdo, mutationOwnedBaseline, baseline, level, mutationOwned);
+                var (mutationOwnedBaseline, confirmed) = StarSetupBaseline(c, zdo, mutation, level);
+                SetStarMaximum(c, zdo, mutationOwnedBaseline, mutation, level, confirmed);
                 // A creature that was at full health stays at full health under the new maximum.
                 if (wasWhole) DayScale.WriteHealth(c, zdo, c.GetMaxHealth());
                 if (!_inRefit) NoteHealth(c, zdo);
@@ -354,15 +354,15 @@ namespace CyriBex.Creatures
                 if (c == null || c.IsPlayer() || c.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) return;
                 float meal = MealHealth(c);
                 if (meal <= 0f) return;
-                EliteRules.Elite e = Of(c);
+                EliteRules.Elite elite = Of(c);
                 // The native maximum is built from the base maximum, the character level and the
                 // elite health multiplier, without any meal health.
-                float native = EliteMutationRules.NativeMaximum(c.GetMaxHealthBase(), c.GetLevel(), EliteRules.HealthMultiplier(e.Level, e.MutationIds, HealthStep));
+                float native = EliteMutationRules.NativeMaximum(c.GetMaxHealthBase(), c.GetLevel(), EliteRules.HealthMultiplier(elite.Level, elite.MutationIds, HealthStep));
                 ZDO zdo = c.m_nview.GetZDO();
                 float maximum = zdo.GetFloat(ZDOVars.s_maxHealth, 0f);
                 // Counts as applied only when the applied key exists and equals the stored maximum
                 // exactly.
-                bool applied = zdo.GetFloat(EliteHealthRules.AppliedHealthKey, out float siegeBaseline) && maximum.Equals(siegeBaseline);
+                bool applied = zdo.GetFloat(EliteHealthRules.AppliedHealthKey, out float appliedHealth) && maximum.Equals(appliedHealth);
                 bool standDown = StandingDown;
                 // Since && binds tighter than ||, this returns when stand-down is active with a
                 // star baseline, or when any confirmed full-star baseline exists.
@@ -400,13 +400,13 @@ namespace CyriBex.Creatures
                 if (c.IsPlayer()) return;
                 float quickening = BestAllyAura(c, MutationRules.QuickeningSpeedBonus, MutationRules.QuickeningRadius);
                 if (quickening > 0f) result *= 1f + quickening;
-                EliteRules.Elite e = Of(c);
-                if (!e.Is) return;
-                float multiplier = EliteRules.SpeedMultiplier(e.Level, e.MutationIds);
+                EliteRules.Elite elite = Of(c);
+                if (!elite.Is) return;
+                float multiplier = EliteRules.SpeedMultiplier(elite.Level, elite.MutationIds);
                 // Each devoured meal takes 4% off the multiplier. Three meals give 1 − 0.12 =
                 // 0.88.
-                multiplier *= 1f - DevouringMeals(c.m_nview.GetZDO(), e) * EliteMutationRules.DevourSlowPerMeal;
-                string[] mutations = e.MutationIds;
+                multiplier *= 1f - DevouringMeals(c.m_nview.GetZDO(), elite) * EliteMutationRules.DevourSlowPerMeal;
+                string[] mutations = elite.MutationIds;
                 CombatState state = Combats.GetOrCreateValue(c);
                 // M98 value 0 is the health-fraction threshold and value 1 is the bonus. At or
                 // below the threshold, the speed gains 1 plus the bonus.
@@ -441,9 +441,9 @@ namespace CyriBex.Creatures
                 __state = __instance == null ? null : __instance.m_jumpForce;
                 if (!Enabled || __instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid()) return;
                 if (__instance.IsPlayer()) return;
-                EliteRules.Elite e = Of(__instance);
-                if (!e.Is) return;
-                float multiplier = MutationRules.SkyboundJumpMultiplier(e.MutationIds);
+                EliteRules.Elite elite = Of(__instance);
+                if (!elite.Is) return;
+                float multiplier = MutationRules.SkyboundJumpMultiplier(elite.MutationIds);
                 // A multiplier of zero or less leaves the jump force unchanged.
                 if (multiplier > 0f) __instance.m_jumpForce *= multiplier;
             }
@@ -476,21 +476,21 @@ namespace CyriBex.Creatures
                 if (veil > 0f && !Of(c).Is || veil > 0f && !MutationRules.Has(Of(c).MutationIds, "M65")) __instance.m_viewRange *= 1f - Mathf.Min(veil, 0.99f);
                 // Within 15 m of an M118 gift, both sight and hearing are halved.
                 if (NearGift(c, "M118", 15f, false)) { __instance.m_viewRange *= 0.5f; __instance.m_hearRange *= 0.5f; }
-                EliteRules.Elite e = Of(c);
-                if (!e.Is) return;
-                float tracking = MutationRules.PursuerTrackingRange(e.MutationIds);
+                EliteRules.Elite elite = Of(c);
+                if (!elite.Is) return;
+                float tracking = MutationRules.PursuerTrackingRange(elite.MutationIds);
                 // Tracking only raises sight to a floor after all the cuts above. The M95 value
                 // then scales the result.
                 if (tracking > __instance.m_viewRange) __instance.m_viewRange = tracking;
-                if (MutationRules.Has(e.MutationIds, "M95")) __instance.m_viewRange *= MutationRules.Value(e.MutationIds, "M95", 0);
+                if (MutationRules.Has(elite.MutationIds, "M95")) __instance.m_viewRange *= MutationRules.Value(elite.MutationIds, "M95", 0);
             }
             [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.CanSeeTarget), new[] { typeof(Character) }), HarmonyPostfix]
             private static void VeiledSight(BaseAI __instance, Character target, ref bool __result)
             {
                 // Only turns a positive sighting into a miss, and never hides players.
                 if (!__result || !Enabled || __instance == null || target == null || target.IsPlayer()) return;
-                EliteRules.Elite e = Of(target);
-                if (e.Is && MutationRules.Has(e.MutationIds, "M94") && VeiledHiddenFrom(target, __instance)) __result = false;
+                EliteRules.Elite elite = Of(target);
+                if (elite.Is && MutationRules.Has(elite.MutationIds, "M94") && VeiledHiddenFrom(target, __instance)) __result = false;
             }
             [HarmonyPatch(typeof(MonsterAI), "UpdateAI"), HarmonyPrefix]
             private static void GildedFlightPrefix(MonsterAI __instance, out FlightState? __state)
@@ -499,10 +499,10 @@ namespace CyriBex.Creatures
                 if (!Enabled || __instance == null) return;
                 Character c = __instance.m_character;
                 if (!Owned(c) || c.IsTamed()) return;
-                EliteRules.Elite e = Of(c);
-                if (!e.Is || !MutationRules.Has(e.MutationIds, "M127")) return;
+                EliteRules.Elite elite = Of(c);
+                if (!elite.Is || !MutationRules.Has(elite.MutationIds, "M127")) return;
                 __state = new FlightState { Health = __instance.m_fleeIfLowHealth, Seconds = __instance.m_fleeTimeSinceHurt };
-                MutationRules.GildedFlight(e.MutationIds, __instance.m_fleeIfLowHealth, __instance.m_fleeTimeSinceHurt, out float health, out float seconds);
+                MutationRules.GildedFlight(elite.MutationIds, __instance.m_fleeIfLowHealth, __instance.m_fleeTimeSinceHurt, out float health, out float seconds);
                 __instance.m_fleeIfLowHealth = health;
                 __instance.m_fleeTimeSinceHurt = seconds;
             }
@@ -521,8 +521,8 @@ namespace CyriBex.Creatures
             {
                 if (!__runOriginal) return false;
                 if (!Enabled || __instance == null || __instance.m_character == null) return true;
-                EliteRules.Elite e = Of(__instance.m_character);
-                return !e.Is || MutationRules.Has(e.MutationIds, "M113") || !MutationRules.Has(e.MutationIds, "M102");
+                EliteRules.Elite elite = Of(__instance.m_character);
+                return !elite.Is || MutationRules.Has(elite.MutationIds, "M113") || !MutationRules.Has(elite.MutationIds, "M102");
             }
             // Docile (M102) elites are tamed faster.
             [HarmonyPatch(typeof(Tameable), "DecreaseRemainingTime"), HarmonyPrefix]
@@ -533,8 +533,8 @@ namespace CyriBex.Creatures
                 if (!Enabled || __instance == null) return;
                 Character c = __instance.GetComponent<Character>();
                 if (c == null) return;
-                EliteRules.Elite e = Of(c);
-                if (e.Is && MutationRules.Has(e.MutationIds, "M102")) time *= 1f + MutationRules.Value(e.MutationIds, "M102", 0);
+                EliteRules.Elite elite = Of(c);
+                if (elite.Is && MutationRules.Has(elite.MutationIds, "M102")) time *= 1f + MutationRules.Value(elite.MutationIds, "M102", 0);
             }
         }
     }
