@@ -33,28 +33,28 @@ namespace CyriBex.Creatures
             // visited yet.
             for (int i = PendingBursts.Count - 1; i >= 0; i--)
             {
-                Elites.BurstState b = PendingBursts[i];
+                Elites.BurstState burst = PendingBursts[i];
                 // A burst whose effect has been switched off is discarded rather than kept
                 // waiting, so turning the effect back on does not release a stale backlog.
-                if (!EffectOn(b.Id)) { PendingBursts.RemoveAt(i); continue; }
-                if (now < b.FireAt) continue;
+                if (!EffectOn(burst.Id)) { PendingBursts.RemoveAt(i); continue; }
+                if (now < burst.FireAt) continue;
                 // The burst leaves the queue before any damage is dealt, so it fires at most once
                 // per queue entry.
                 PendingBursts.RemoveAt(i);
 
-                // Distances are compared squared to avoid square roots. With radius 4, r2 is 16,
+                // Distances are compared squared to avoid square roots. With radius 4, radiusSquared is 16,
                 // and a character 3.5 m away (12.25) is hit while one at 4.1 m (16.81) is not.
                 // Exactly 4 m still counts because the test is strictly greater-than.
-                float r2 = b.Radius * b.Radius;
+                float radiusSquared = burst.Radius * burst.Radius;
                 foreach (Character c in Character.GetAllCharacters())
                 {
                     if (c == null || c.IsDead()) continue;
-                    if ((c.transform.position - b.Position).sqrMagnitude > r2) continue;
+                    if ((c.transform.position - burst.Position).sqrMagnitude > radiusSquared) continue;
                     // Passes posthumous as true because the source may have died or unloaded since
                     // the burst was queued. The saved tamed flag and source ZDO id then decide
                     // whether the hit may land.
-                    if (!PendingMayAffect(b.Source, b.SourceTamed, c, b.SourceZdo, true)) continue;
-                    HurtCharacter(c, b.Damage, DotKind.Fire, b.Source, b.SourceTamed, true);
+                    if (!PendingMayAffect(burst.Source, burst.SourceTamed, c, burst.SourceZdo, true)) continue;
+                    HurtCharacter(c, burst.Damage, DotKind.Fire, burst.Source, burst.SourceTamed, true);
                 }
             }
         }
@@ -76,7 +76,7 @@ namespace CyriBex.Creatures
             // The search starts at radius squared and only accepts strictly smaller distances, so
             // a target exactly on the edge is excluded. Distance is measured from the victim, not
             // from the attacker.
-            float bestD = radius * radius;
+            float bestDistance = radius * radius;
             foreach (Character c in Character.GetAllCharacters())
             {
                 if (c == null || c == victim || c == source || c.IsDead()) continue;
@@ -84,9 +84,9 @@ namespace CyriBex.Creatures
                 // one only onto players. Never on itself (above).
                 if (tamed ? !MayAffect(source, c) : !c.IsPlayer()) continue;
                 if (c.m_nview == null || !c.m_nview.IsValid()) continue;
-                float d = (c.transform.position - victim.transform.position).sqrMagnitude;
-                if (d >= bestD) continue;
-                bestD = d;
+                float distance = (c.transform.position - victim.transform.position).sqrMagnitude;
+                if (distance >= bestDistance) continue;
+                bestDistance = distance;
                 best = c;
             }
             // Example: a 100-damage hit with fraction 0.3 sends 30 bleed damage to the single
@@ -279,11 +279,11 @@ namespace CyriBex.Creatures
                 // Counts living characters of the same prefab within areaCap metres, excluding the
                 // splitter itself.
                 int nearby = 0;
-                foreach (Character o in Character.GetAllCharacters())
+                foreach (Character other in Character.GetAllCharacters())
                 {
-                    if (o == null || o == c || o.IsDead()) continue;
-                    if ((o.transform.position - c.transform.position).sqrMagnitude > areaCap * areaCap) continue;
-                    if (global::Utils.GetPrefabName(o.gameObject) != prefabName) continue;
+                    if (other == null || other == c || other.IsDead()) continue;
+                    if ((other.transform.position - c.transform.position).sqrMagnitude > areaCap * areaCap) continue;
+                    if (global::Utils.GetPrefabName(other.gameObject) != prefabName) continue;
                     nearby++;
                 }
                 // Example: with copies = 2, finding 4 or more same-prefab creatures nearby cancels
@@ -455,7 +455,7 @@ namespace CyriBex.Creatures
         /// <summary>
         /// Returns true while a feint holds the creature back from attacking.
         /// </summary>
-        private static bool FeintHolds(MonsterAI ai, Humanoid c, CombatState st)
+        private static bool FeintHolds(MonsterAI ai, Humanoid c, CombatState state)
         {
             // Players and creatures owned by another peer get no mutation list, so they never
             // feint.
@@ -464,8 +464,8 @@ namespace CyriBex.Creatures
             {
                 // Without M97 any armed feint and hold timer are reset, so a creature that loses
                 // the mutation cannot keep a leftover hold.
-                st.FeintPending = false;
-                st.FeintHoldFrom = float.NegativeInfinity;
+                state.FeintPending = false;
+                state.FeintHoldFrom = float.NegativeInfinity;
                 return false;
             }
 
@@ -480,8 +480,8 @@ namespace CyriBex.Creatures
             // Value 1 of M97 is passed to Step as its own number. Step updates the pending flag
             // and hold start through refs.
             FeintStep step = FeintRules.Step(
-                ref st.FeintPending,
-                ref st.FeintHoldFrom,
+                ref state.FeintPending,
+                ref state.FeintHoldFrom,
                 now,
                 ready,
                 MutationRules.Value(mutations, "M97", 1),

@@ -65,14 +65,14 @@ namespace CyriBex.Creatures
                 foreach (Character c in Character.GetAllCharacters())
                 {
                     if (!Owned(c) || c.IsPlayer() || c.IsDead()) continue;
-                    EliteRules.Elite e = Of(c);
-                    if (!e.Is || !MutationRules.Has(e.MutationIds, "M109")) continue;
+                    EliteRules.Elite elite = Of(c);
+                    if (!elite.Is || !MutationRules.Has(elite.MutationIds, "M109")) continue;
                     // The radius is the M109 value at index 2 and the strength the one at index 1;
                     // comparing squared distances avoids a square root, so radius 8 accepts any
                     // squared distance up to 64.
-                    float radius = MutationRules.Value(e.MutationIds, "M109", 2);
+                    float radius = MutationRules.Value(elite.MutationIds, "M109", 2);
                     if ((c.transform.position - player.transform.position).sqrMagnitude > radius * radius) continue;
-                    best = Mathf.Max(best, MutationRules.Value(e.MutationIds, "M109", 1));
+                    best = Mathf.Max(best, MutationRules.Value(elite.MutationIds, "M109", 1));
                 }
                 // The timer is multiplied by one plus the best strength, so a strength of 0.5
                 // turns a 600 second rested effect into 900 seconds.
@@ -91,12 +91,12 @@ namespace CyriBex.Creatures
                 if (!Enabled || __instance == null || __instance.m_character == null) return;
                 Character sentry = __instance.m_character;
                 if (!Owned(sentry)) return;
-                EliteRules.Elite e = Of(sentry);
-                if (!e.Is || !MutationRules.Has(e.MutationIds, "M93")) return;
+                EliteRules.Elite elite = Of(sentry);
+                if (!elite.Is || !MutationRules.Has(elite.MutationIds, "M93")) return;
 
                 // The M93 value at index 0 is the howl range, handed to HowlReaches together with
                 // the squared distance to each candidate.
-                float range = MutationRules.Value(e.MutationIds, "M93", 0);
+                float range = MutationRules.Value(elite.MutationIds, "M93", 0);
                 foreach (Character ally in Character.GetAllCharacters())
                 {
                     if (ally == null || ally == sentry || ally.IsDead()) continue;
@@ -145,10 +145,10 @@ namespace CyriBex.Creatures
                 // unchanged.
                 if (!Enabled || __instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid())
                     return true;
-                EliteRules.Elite e = Of(__instance);
+                EliteRules.Elite elite = Of(__instance);
                 // Returning false skips ApplyPushback, so a resolute elite is not moved by this
                 // hit at all.
-                return !e.Is || !MutationRules.ResoluteBlocksKnockback(e.MutationIds);
+                return !elite.Is || !MutationRules.ResoluteBlocksKnockback(elite.MutationIds);
             }
 
             /// <summary>
@@ -186,10 +186,10 @@ namespace CyriBex.Creatures
                 if (!__runOriginal) return false;
                 if (!Enabled || __instance == null || __instance.m_nview == null || !__instance.m_nview.IsValid())
                     return true;
-                EliteRules.Elite e = Of(__instance);
+                EliteRules.Elite elite = Of(__instance);
                 // Health is read at the moment of the stagger, so whether ResoluteBlocksStagger
                 // protects the elite follows the damage it has taken.
-                if (e.Is && MutationRules.ResoluteBlocksStagger(e.MutationIds, __instance.GetHealth(), __instance.GetMaxHealth()))
+                if (elite.Is && MutationRules.ResoluteBlocksStagger(elite.MutationIds, __instance.GetHealth(), __instance.GetMaxHealth()))
                     return false;
                 // The vigil check applies to any character, elite or not.
                 if (NearVigil(__instance))
@@ -256,24 +256,24 @@ namespace CyriBex.Creatures
                 // time and the creature's hostile attack delay.
                 __result = HostileSlowRules.AttackElapsed(__result, HostileAttackDelay(__instance));
 
-                EliteRules.Elite e = Of(__instance);
+                EliteRules.Elite elite = Of(__instance);
 
                 // Attack delay: slows the windup, never the damage.
-                if (e.Is)
+                if (elite.Is)
                 {
                     // Dividing the elapsed time makes the attack ready later: with a factor of 2,
                     // four real seconds read as two. Factors at or below zero or close to 1 are
                     // skipped, which also avoids dividing by zero.
-                    float factor = MutationRules.AttackDelayFactor(e.MutationIds);
+                    float factor = MutationRules.AttackDelayFactor(elite.MutationIds);
                     if (factor > 0f && !Mathf.Approximately(factor, 1f))
                         __result /= factor;
 
                     // M29 Frenzied: attacks come faster while the frenzy lasts.
-                    CombatState cs = Combats.GetOrCreateValue(__instance);
+                    CombatState combat = Combats.GetOrCreateValue(__instance);
                     // The frenzy window is the FrenziedUntil time that ScaleOutgoing sets, and
                     // GetOrCreateValue gives every elite asked here a combat state entry.
-                    if (EffectOn("M29") && Time.time < cs.FrenziedUntil)
-                        __result /= 1f + MutationRules.FrenziedSpeedBonus(e.MutationIds);
+                    if (EffectOn("M29") && Time.time < combat.FrenziedUntil)
+                        __result /= 1f + MutationRules.FrenziedSpeedBonus(elite.MutationIds);
                 }
             }
 
@@ -289,14 +289,14 @@ namespace CyriBex.Creatures
                 // Looks the attacker up without creating a state, so creatures that never feinted
                 // gain no entry here.
                 Humanoid attacker = __instance == null ? null : __instance.m_character as Humanoid;
-                CombatState cs;
+                CombatState combat;
                 if (attacker == null
-                    || !Combats.TryGetValue(attacker, out cs)
-                    || !FeintRules.Waiting(cs.FeintPending, cs.FeintHoldFrom)) return true;
+                    || !Combats.TryGetValue(attacker, out combat)
+                    || !FeintRules.Waiting(combat.FeintPending, combat.FeintHoldFrom)) return true;
 
                 // Even with a waiting feint, FeintHolds decides whether the hold applies; if it
                 // does not, the attack goes ahead.
-                if (!FeintHolds(__instance, attacker, cs)) return true;
+                if (!FeintHolds(__instance, attacker, combat)) return true;
 
                 // A held feint must not enter the swing path at all.
                 __result = false;
@@ -319,17 +319,17 @@ namespace CyriBex.Creatures
                 if (c == null || c.m_nview == null || !c.m_nview.IsValid()
                     || c.m_nview.GetZDO() == null) return;
 
-                EliteRules.Elite e = Of(c);
+                EliteRules.Elite elite = Of(c);
                 // The elite factor and the hostile delay multiply, so 1.5 and 1.2 give 1.8; a
                 // combined factor at or below zero or near 1 leaves the weapons alone.
-                float factor = MutationRules.AttackDelayFactor(e.MutationIds) * HostileAttackDelay(c);
+                float factor = MutationRules.AttackDelayFactor(elite.MutationIds) * HostileAttackDelay(c);
                 if (factor <= 0f || Mathf.Approximately(factor, 1f)) return;
 
-                Humanoid h = c as Humanoid;
-                Inventory inv = h != null ? h.GetInventory() : null;
-                if (inv == null) return;
+                Humanoid humanoid = c as Humanoid;
+                Inventory inventory = humanoid != null ? humanoid.GetInventory() : null;
+                if (inventory == null) return;
 
-                foreach (ItemDrop.ItemData item in inv.GetAllItems())
+                foreach (ItemDrop.ItemData item in inventory.GetAllItems())
                 {
                     if (item == null || item.m_shared == null) continue;
                     // Each item keeps its original and shifted times so the postfix can compare
@@ -595,7 +595,7 @@ namespace CyriBex.Creatures
                 {
                     // Combats keeps this state between hits, and this block also runs for
                     // structural hits.
-                    CombatState cs = Combats.GetOrCreateValue(attacker);
+                    CombatState combat = Combats.GetOrCreateValue(attacker);
                     float now = Time.time;
                     // M19 pays when OpeningPays accepts the stored opening flag and the time since
                     // the last strike; the stored value is divided by 1000 to match the seconds
@@ -611,20 +611,20 @@ namespace CyriBex.Creatures
                         // A gap longer than the reset time clears the stacks, and the bonus uses
                         // the count before this hit is added: with 0.1 per hit and a cap of 3,
                         // successive hits give 1.0, 1.1, 1.2, 1.3, 1.3.
-                        if (now - cs.RampantLastHit > MutationRules.RampantResetSeconds(ids))
-                            cs.RampantStacks = 0;
-                        mult *= 1f + Mathf.Min(cs.RampantStacks, MutationRules.RampantMaxStacks(ids)) * MutationRules.RampantPerHit(ids);
-                        cs.RampantStacks = (int)Mathf.Min(cs.RampantStacks + 1f, MutationRules.RampantMaxStacks(ids));
-                        cs.RampantLastHit = now;
+                        if (now - combat.RampantLastHit > MutationRules.RampantResetSeconds(ids))
+                            combat.RampantStacks = 0;
+                        mult *= 1f + Mathf.Min(combat.RampantStacks, MutationRules.RampantMaxStacks(ids)) * MutationRules.RampantPerHit(ids);
+                        combat.RampantStacks = (int)Mathf.Min(combat.RampantStacks + 1f, MutationRules.RampantMaxStacks(ids));
+                        combat.RampantLastHit = now;
                     }
-                    if (MutationRules.Has(ids, "M23") && now < cs.SpitefulUntil)
+                    if (MutationRules.Has(ids, "M23") && now < combat.SpitefulUntil)
                         mult *= 1f + MutationRules.SpitefulBonus(ids);
                     // M20 multiplies by hits times fraction, so 3 hits at 0.4 give 1.2.
                     if (MutationRules.Has(ids, "M20") && StrikeCountRules.FlurryPays(zdo.GetInt(FlurryKey, 0)))
                         mult *= MutationRules.FlurryHits(ids) * MutationRules.FlurryFraction(ids);
                     // During the stampede window M7 raises push force to at least 40 times the
                     // knockback value, never lowering a stronger push.
-                    if (MutationRules.Has(ids, "M7") && now < cs.StampedeUntil)
+                    if (MutationRules.Has(ids, "M7") && now < combat.StampedeUntil)
                         hit.m_pushForce = Mathf.Max(hit.m_pushForce, 40f * MutationRules.StampedeKnockback(ids));
                     if (MutationRules.Has(ids, "M30") && victim != null)
                     {
@@ -638,9 +638,9 @@ namespace CyriBex.Creatures
                     }
                     // Marking the state as struck pays the first-strike bonus once per combat
                     // state.
-                    if (MutationRules.Has(ids, "M32") && !cs.AmbushStruck)
+                    if (MutationRules.Has(ids, "M32") && !combat.AmbushStruck)
                     {
-                        cs.AmbushStruck = true;
+                        combat.AmbushStruck = true;
                         mult *= 1f + MutationRules.AmbushFirstStrikeBonus(ids);
                     }
                     if (MutationRules.Has(ids, "M29"))
@@ -649,16 +649,16 @@ namespace CyriBex.Creatures
                         // window resets the sum; reaching the threshold while not frenzied starts
                         // a frenzy that AttackClock reads. The gap check needs the previous hit's
                         // time, which is why LastHitTime is updated after it.
-                        if (now - cs.LastHitTime > MutationRules.FrenziedSeconds(ids))
-                            cs.FrenzyDamage = 0f;
-                        cs.FrenzyDamage += hit.GetTotalDamage();
-                        if (now >= cs.FrenziedUntil && cs.FrenzyDamage >= MutationRules.FrenziedDamageThreshold(ids))
+                        if (now - combat.LastHitTime > MutationRules.FrenziedSeconds(ids))
+                            combat.FrenzyDamage = 0f;
+                        combat.FrenzyDamage += hit.GetTotalDamage();
+                        if (now >= combat.FrenziedUntil && combat.FrenzyDamage >= MutationRules.FrenziedDamageThreshold(ids))
                         {
-                            cs.FrenziedUntil = now + MutationRules.FrenziedSeconds(ids);
-                            cs.FrenzyDamage = 0f;
+                            combat.FrenziedUntil = now + MutationRules.FrenziedSeconds(ids);
+                            combat.FrenzyDamage = 0f;
                         }
                     }
-                    cs.LastHitTime = now;
+                    combat.LastHitTime = now;
                 }
 
                 // One Modify call scales every damage type by the combined factor.
