@@ -290,17 +290,17 @@ namespace CyriBex.Creatures
                 MwLog.Debug($"death rattle: granted on the owner to {ally.name} until={until}");
                 return;
             }
-            var srcView = source.m_nview;
+            var sourceView = source.m_nview;
             var allyZdo = ally.m_nview.GetZDO();
             // An ally whose ZDO has no owner has no peer to deliver to, so the request is dropped.
-            if (srcView == null || !srcView.IsValid() || allyZdo == null
+            if (sourceView == null || !sourceView.IsValid() || allyZdo == null
                 || allyZdo.GetOwner() == 0L)
             {
                 MwLog.Debug($"death rattle: grant dropped, ally {ally.name} has no owner here");
                 return;
             }
-            var zdov = srcView.GetZDO();
-            if (zdov == null) return;
+            var sourceZdo = sourceView.GetZDO();
+            if (sourceZdo == null) return;
             RegisterRpc();
             if (_rpc == null)
             {
@@ -311,9 +311,9 @@ namespace CyriBex.Creatures
             // The request carries the id of the dying source and of the ally. The relay on the
             // server decides which peer receives the downcall.
             if (ServerAuthority)
-                RelayDeathRattle(_rpc.GetServerPeerID(), zdov.m_uid, allyZdo.m_uid);
+                RelayDeathRattle(_rpc.GetServerPeerID(), sourceZdo.m_uid, allyZdo.m_uid);
             else _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), DeathRattleRequestRpc,
-                zdov.m_uid, allyZdo.m_uid);
+                sourceZdo.m_uid, allyZdo.m_uid);
         }
 
         /// <summary>
@@ -379,10 +379,10 @@ namespace CyriBex.Creatures
             if (!TryCreatureSource(zdo, out var source)) return;
             // The squared distance from the creature's ZDO position to the player is passed to
             // TryDelivery, so no square root is needed.
-            var sqr = (zdo.GetPosition() - player.transform.position).sqrMagnitude;
+            var squaredDistance = (zdo.GetPosition() - player.transform.position).sqrMagnitude;
             // Only creature sources lay a trail.
             if (!FrostTrailRules.TryDelivery(sender, _rpc.GetServerPeerID(), true, false,
-                    zdo.GetOwner(), source.Is, source.MutationIds, sqr))
+                    zdo.GetOwner(), source.Is, source.MutationIds, squaredDistance))
                 return;
             // Only one trail source is kept. A later delivery replaces the source and extends the
             // expiry from the current time by the delivered seconds.
@@ -425,9 +425,9 @@ namespace CyriBex.Creatures
             if (player == null || player.IsDead()) return;
             var zdo = ZDOMan.instance.GetZDO(creature);
             if (!TryCreatureSource(zdo, out var source)) return;
-            var sqr = (zdo.GetPosition() - player.transform.position).sqrMagnitude;
+            var squaredDistance = (zdo.GetPosition() - player.transform.position).sqrMagnitude;
             if (!SlowDeliveryRules.TryDelivery(sender, _rpc.GetServerPeerID(), true,
-                zdo.GetOwner(), source.Is, source.MutationIds, sqr, factor, seconds,
+                zdo.GetOwner(), source.Is, source.MutationIds, squaredDistance, factor, seconds,
                 out var clampedFactor, out var clampedSeconds,
                 out var slowId)) return;
             // TryCreatureSource has already returned false when ZNetScene.instance is null, so

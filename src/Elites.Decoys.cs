@@ -98,9 +98,9 @@ namespace CyriBex.Creatures
                 bool clone = MutationRules.Has(info.MutationIds, "M132");
                 if (!devour && !clone) { return; }
                 // Ticks holds each carrier's next allowed check time.
-                var live = Ticks.GetOrCreateValue(c);
-                if (Time.time < live.Next) { return; }
-                live.Next = Time.time + 1f;
+                var tick = Ticks.GetOrCreateValue(c);
+                if (Time.time < tick.Next) { return; }
+                tick.Next = Time.time + 1f;
                 ZDO data = MutationData(c);
                 if (devour) { TryDevour(c, data, __instance, info); }
                 Character target = __instance.GetTargetCreature();

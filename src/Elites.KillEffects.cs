@@ -506,9 +506,9 @@ namespace CyriBex.Creatures
             // Each kind has its own slot in the character's MoveRefused array. The slot is stamped
             // with the attempt time before trying and reset to negative infinity after success, so
             // only failed attempts delay the next try of that kind.
-            float[] memory = Combats.GetOrCreateValue(character).MoveRefused;
-            if (!MutationMoveRules.MayRetry(Time.time, memory[kind])) return false;
-            memory[kind] = Time.time;
+            float[] refused = Combats.GetOrCreateValue(character).MoveRefused;
+            if (!MutationMoveRules.MayRetry(Time.time, refused[kind])) return false;
+            refused[kind] = Time.time;
 
             Vector3 start = character.transform.position;
             Vector3 point = to;
@@ -548,8 +548,8 @@ namespace CyriBex.Creatures
             MutationMoveRules.CapsuleSize(capsule.height, capsule.radius, size, width, depth, out radius, out span);
             // Written as !(radius > 0f) so a NaN radius is refused as well.
             if (!(radius > 0f)) return false;
-            Vector3 point0 = provider.TransformPoint(capsule.center);
-            Vector3 bottom = point0 - axis * span, top = point0 + axis * span;
+            Vector3 center = provider.TransformPoint(capsule.center);
+            Vector3 bottom = center - axis * span, top = center + axis * span;
             Vector3 delta = point - start;
             MoveVec step = new MoveVec(delta.x, delta.y, delta.z);
             // MoveQueries is bound to this character's transform, body and capsule for the checks
@@ -581,7 +581,7 @@ namespace CyriBex.Creatures
             if (!moved) return false;
             // Success clears this kind's retry stamp, so the next request of the same kind is not
             // delayed.
-            memory[kind] = float.NegativeInfinity;
+            refused[kind] = float.NegativeInfinity;
             landed = point;
             BaseAI ai = character.GetBaseAI();
             if (ai != null)

@@ -131,8 +131,8 @@ public static partial class Elites
         }
         // The host draws its authoritative list and a client draws its last received copy, each
         // with the remaining lifetime Until minus MudNow.
-        IReadOnlyList<MudboundPatches<ZDOID>.Patch> sheets = ServerAuthority ? MudPatches.Active : MudReceived;
-        foreach (var patch in sheets)
+        IReadOnlyList<MudboundPatches<ZDOID>.Patch> patches = ServerAuthority ? MudPatches.Active : MudReceived;
+        foreach (var patch in patches)
             MutationVisuals.Mud(patch.Source, patch.Sequence, new Vector3(patch.X, patch.Y, patch.Z), patch.Until - MudNow);
     }
 
@@ -427,7 +427,7 @@ public static partial class Elites
         {
             var data = __instance.m_saveData; var scene = ZNetScene.instance;
             if (!ServerAuthority || !CreatureSession.Allowed || data?.m_objectsByChunk == null || scene == null) return;
-            var calmed = StandingDown;
+            var standingDown = StandingDown;
             var projections = new Dictionary<ZDOID, HealthProjection>();
             foreach (var chunk in data.m_objectsByChunk)
                 foreach (var zdo in chunk.Item2)
@@ -437,7 +437,7 @@ public static partial class Elites
                     var stored = zdo.GetFloat(ZDOVars.s_maxHealth, 0f);
                     // While standing down, only ZDOs whose stored maximum equals the applied
                     // health value are projected.
-                    if (stored <= 0f || calmed && !stored.Equals(zdo.GetFloat(EliteHealthRules.AppliedHealthKey, 0f))) continue;
+                    if (stored <= 0f || standingDown && !stored.Equals(zdo.GetFloat(EliteHealthRules.AppliedHealthKey, 0f))) continue;
                     var prefab = scene.GetPrefab(zdo.GetPrefab());
                     if (prefab == null || prefab.name.StartsWith("MW_", StringComparison.Ordinal)
                         || RuntimePrefabs.Defined(prefab.name)) continue;
@@ -445,12 +445,12 @@ public static partial class Elites
                     // Levels of zero or below are treated as 1, so the plain maximum is never zero
                     // from the level alone.
                     var level = Math.Max(1, zdo.GetInt(ZDOVars.s_level, 1));
-                    var starBaseline = calmed ? zdo.GetFloat(EliteHealthRules.StarBaselineKey, 0f) : ConfirmedFullStarBaseline(zdo, level);
+                    var starBaseline = standingDown ? zdo.GetFloat(EliteHealthRules.StarBaselineKey, 0f) : ConfirmedFullStarBaseline(zdo, level);
                     var plain = starBaseline > 0f ? starBaseline : defaults.GetMaxHealthBase() * level;
                     var meal = StoredMeal(zdo);
                     var measured = meal > 0f ? EliteRules.MeasuredHealthMaximum(stored, starBaseline > 0f ? stored : FormulaMaximum(zdo, defaults, level), meal) : stored;
                     float savedHealth; var hasHealth = zdo.GetFloat(ZDOVars.s_health, out savedHealth);
-                    if (EliteRules.SaveProjectsHealth(calmed, true, stored, plain, meal, hasHealth, savedHealth))
+                    if (EliteRules.SaveProjectsHealth(standingDown, true, stored, plain, meal, hasHealth, savedHealth))
                         projections[zdo.m_uid] = new HealthProjection { Plain = plain, Measured = measured };
                 }
             // Nothing is attached for an empty plan. ConditionalWeakTable.Add throws if this save
@@ -474,7 +474,7 @@ public static partial class Elites
             HitAccepted = false; BlockHeld = false; HitSender = sender; }
 
         static bool PlayerHitByCreature(Character victim, HitData hit)
-            => victim != null && hit != null && victim.IsPlayer() && hit.GetAttacker() is var a && a != null && !a.IsPlayer();
+            => victim != null && hit != null && victim.IsPlayer() && hit.GetAttacker() is var attacker && attacker != null && !attacker.IsPlayer();
         static void SkipNote(Character victim, HitData hit, string reason)
         {
             if (PlayerHitByCreature(victim, hit)) MwLog.Debug($"elite contact: skipped, {reason}, victim={victim.name} attacker={hit.GetAttacker().name}");
