@@ -46,8 +46,7 @@ namespace CyriBex.Creatures
                     {
                         if (!Owned(other) || other == victim) continue;
                         if (!AllyOf(other, victim)) continue;
-                        EliteRules.Elite rallier = Of(other);
-                        if (!MutationRules.Has(rallier.MutationIds, "M67")) continue;
+                        if (!MutationRules.Has(Of(other).MutationIds, "M67")) continue;
                         if (Vector3.Distance(other.transform.position,
                                 victim.transform.position) > 6f) continue;
 

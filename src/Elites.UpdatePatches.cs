@@ -79,8 +79,7 @@ namespace CyriBex.Creatures
                     // BeaconLights. Losing M114 or dying destroys it; Unity's overloaded null
                     // check then treats the destroyed object as null, so the light can be rebuilt
                     // if the mutation returns.
-                    EliteRules.Elite beaconCarrier = Of(character);
-                    if (MutationRules.Has(beaconCarrier.MutationIds, "M114") && !character.IsDead())
+                    if (MutationRules.Has(Of(character).MutationIds, "M114") && !character.IsDead())
                     {
                         if (combat.Beacon == null)
                         {

@@ -226,8 +226,7 @@ namespace CyriBex.Creatures
                 __state = default(RollState);
                 try
                 {
-                    GameObject instance = ZNetScene.instance?.FindInstance(__instance.m_uid);
-                    Character character = instance?.GetComponent<Character>();
+                    Character character = ZNetScene.instance?.FindInstance(__instance.m_uid)?.GetComponent<Character>();
                     if (character == null || character.IsPlayer()) return;
                     int level = __instance.GetInt(LevelKey, 0);
                     __state = new RollState
