@@ -26,7 +26,7 @@ namespace CyriBex.Creatures
         {
             // A configured value of zero or less disables aspects. Otherwise the result is always
             // capped at 2. For example, configured 1 with 3 stars gives min(2, 4) = 2.
-            return configured > 0 ? Math.Min(2, Math.Min(2, configured) + Math.Max(0, Math.Min(5, stars))) : 0;
+            return configured > 0 ? Math.Min(MaximumSlots, Math.Min(MaximumSlots, configured) + Math.Max(0, Math.Min(5, stars))) : 0;
         }
 
         public static string Roll(int slots, Func<string, bool> enabled, Func<float> random)
@@ -37,7 +37,7 @@ namespace CyriBex.Creatures
                     pool.Add(aspect);
             List<string> chosen = new List<string>();
             // The slot count is clamped to 0..2, and rolling stops early once the pool is empty.
-            for (int slot = 0; slot < Math.Min(2, Math.Max(0, slots)) && pool.Count > 0; slot++)
+            for (int slot = 0; slot < Math.Min(MaximumSlots, Math.Max(0, slots)) && pool.Count > 0; slot++)
             {
                 int index = Index(random(), pool.Count);
                 string id = pool[index];
@@ -103,7 +103,7 @@ namespace CyriBex.Creatures
                 // Pairs are kept as written. Clashes are filtered only in Roll. For example,
                 // "Brutal,Brutal,Colossal,Twin" becomes "Brutal,Colossal".
                 result.Add(entry);
-                if (result.Count == 2)
+                if (result.Count == MaximumSlots)
                     break;
             }
             return string.Join(",", result);
