@@ -40,14 +40,14 @@ namespace CyriBex.Creatures
                 // keeping the full warning lead instead of striking at once. Otherwise the stomp
                 // is published 0.8 s before it is due.
                 double due = zdo.GetLong(EarthshakerNextKey) / 1e7;
-                if (due == 0d) zdo.Set(EarthshakerNextKey, (long)((now + 18) * 1e7));
-                else if (due < now + .8 - 18) zdo.Set(EarthshakerNextKey, (long)((now + .8) * 1e7));
-                else if (now >= due - .8)
+                if (due == 0d) zdo.Set(EarthshakerNextKey, (long)((now + BossEarthshakerRules.Interval) * 1e7));
+                else if (due < now + BossEarthshakerRules.Windup - BossEarthshakerRules.Interval) zdo.Set(EarthshakerNextKey, (long)((now + BossEarthshakerRules.Windup) * 1e7));
+                else if (now >= due - BossEarthshakerRules.Windup)
                 {
                     // Example: due = 118 is published at now ≥ 117.2, and the next stomp moves to
                     // 136.
                     zdo.Set(EarthshakerDueKey, (long)(due * 1e7));
-                    zdo.Set(EarthshakerNextKey, (long)((due + 18) * 1e7));
+                    zdo.Set(EarthshakerNextKey, (long)((due + BossEarthshakerRules.Interval) * 1e7));
                 }
             }
             // Non-owners act only on this published stamp, so every peer keys its warning and
@@ -67,14 +67,14 @@ namespace CyriBex.Creatures
             // late is dropped for good rather than retried.
             if (now < dueSeconds || seen.Impact == stamp) return;
             seen.Impact = stamp;
-            if (now - dueSeconds > .5) return;
+            if (now - dueSeconds > BossEarthshakerRules.ImpactGrace) return;
             AspectEffect("vfx_ghost_death", boss.transform.position, 2);
             // Each peer tests only its own local player, so a stagger is applied once, by the
             // client that owns that player.
             var player = Player.m_localPlayer;
-            if (!Owned(player) || !BossEarthshakerRules.Hit((player.transform.position - boss.transform.position).sqrMagnitude, player.IsOnGround(), player.m_jumpTimer < .2f, !player.IsDead(), player.IsTeleporting() || player.InCutscene() || player.IsAttached())) return;
+            if (!Owned(player) || !BossEarthshakerRules.Hit((player.transform.position - boss.transform.position).sqrMagnitude, player.IsOnGround(), player.m_jumpTimer < BossEarthshakerRules.JumpGrace, !player.IsDead(), player.IsTeleporting() || player.InCutscene() || player.IsAttached())) return;
             player.Stagger(player.transform.position - boss.transform.position);
-            _knockedUntil = now + 1;
+            _knockedUntil = now + BossEarthshakerRules.Knockdown;
         }
         static int[] EchoKeys(string kind)
         {
