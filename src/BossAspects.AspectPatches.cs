@@ -659,7 +659,7 @@ namespace CyriBex.Creatures
                     // Echo area damage is halved only when the Aoe uses its own damage values
                     // rather than the attack's hit data.
                     if (!__instance.m_useAttackSettings || __instance.m_hitData == null)
-                        __result.Modify(0.5f);
+                        __result.Modify(BossEchoRules.DamageScale);
                 }
             }
 
@@ -670,7 +670,7 @@ namespace CyriBex.Creatures
                 // Only projectiles set up without hit data have their own damage halved.
                 if (hitData == null && __instance.m_nview != null &&
                     __instance.m_nview.IsValid() && EchoSpawn(__instance.m_nview.GetZDO()))
-                    __instance.m_damage.Modify(0.5f);
+                    __instance.m_damage.Modify(BossEchoRules.DamageScale);
             }
         }
 

@@ -80,7 +80,7 @@ namespace CyriBex.Creatures
         {
             // Stable hashes give the same eight keys on every peer, so the ZDO slots line up
             // across the network.
-            var keys = new int[8];
+            var keys = new int[EchoSlots];
             for (int i = 0; i < keys.Length; i++) keys[i] = ("cyribex.boss.echo." + kind + "." + i).GetStableHashCode();
             return keys;
         }
@@ -154,7 +154,7 @@ namespace CyriBex.Creatures
             packet.Write(boss.GetZDOID());
             packet.Write(slot);
             packet.Write(stamp);
-            packet.Write(Now + 1.5);
+            packet.Write(Now + BossEchoRules.Delay);
             packet.Write(original.m_weapon.m_dropPrefab.name);
             packet.Write(original.m_attackAnimation);
             packet.Write(projectile);
@@ -164,7 +164,7 @@ namespace CyriBex.Creatures
             // The local copy is matched later by slot and stamp. Any stale copy for the same slot
             // is replaced.
             echoes.RemoveAll(e => e.Slot == slot);
-            echoes.Add(new EchoAttack { Attack = CopyEcho(original), Projectile = projectile, Due = Now + 1.5, Stamp = stamp, Slot = slot });
+            echoes.Add(new EchoAttack { Attack = CopyEcho(original), Projectile = projectile, Due = Now + BossEchoRules.Delay, Stamp = stamp, Slot = slot });
         }
         static void ReceiveEcho(long sender, ZPackage packet)
         {
@@ -185,7 +185,7 @@ namespace CyriBex.Creatures
                 // 2.5 s past due, or more than 1 s early, are rejected.
                 if (slot < 0 || slot >= EchoPendingKeys.Length || zdo == null || zdo.GetFloat(ZDOVars.s_health, 1) <= 0
                     || !BossAspectRules.Has(Selection(zdo), "Echoing") || double.IsNaN(due) || double.IsInfinity(due)
-                    || due < Now - 1.5 - 1 || due > Now + 1 || drop.Length > 128 || animation.Length > 128
+                    || due < Now - BossEchoRules.Delay - 1 || due > Now + 1 || drop.Length > 128 || animation.Length > 128
                     || float.IsNaN(damage) || float.IsInfinity(damage)) return;
                 // Server side: the request is checked against the highest stamp granted so far
                 // (memory or ZDO), the owner, and windows of 5 s and 1 s written in 100 ns ticks.

@@ -506,7 +506,7 @@ namespace CyriBex.Creatures
             if (attacker == null) return;
             // Multipliers stack in order: echo spawns are halved first, then star damage, then the
             // aspect and fixation bonus.
-            if (EchoSpawn(attacker)) hit.m_damage.Modify(0.5f);
+            if (EchoSpawn(attacker)) hit.m_damage.Modify(BossEchoRules.DamageScale);
             hit.m_damage.Modify(BossStarRules.Damage(Stars(attacker)));
             string selection = Selection(attacker);
             if (selection.Length == 0) return;
