@@ -679,8 +679,8 @@ namespace CyriBex.Creatures
             /// <summary>
             /// Both arrays are indexed by the same slot, and a creature has at most eight of them.
             /// </summary>
-            public readonly GameObject[] Objects = new GameObject[8];
-            public readonly long[] Stamps = new long[8];
+            public readonly GameObject[] Objects = new GameObject[BossEmberRules.HazardLimit];
+            public readonly long[] Stamps = new long[BossEmberRules.HazardLimit];
         }
 
         private static class EncounterPatches

@@ -390,7 +390,7 @@ namespace CyriBex.Creatures
         }
         static int[] EmberKeys(string kind)
         {
-            var keys = new int[8];
+            var keys = new int[BossEmberRules.HazardLimit];
             for (int index = 0; index < keys.Length; index++) keys[index] = ("cyribex.boss.ember." + kind + "." + index).GetStableHashCode();
             return keys;
         }
@@ -457,7 +457,7 @@ namespace CyriBex.Creatures
                 // per second, and only when horizontal movement passes the threshold.
                 if (next == 0 || now >= next)
                 {
-                    zdo.Set(EmberNextKey, (long)((now + 1) * 1e7));
+                    zdo.Set(EmberNextKey, (long)((now + BossEmberRules.Interval) * 1e7));
                     var position = boss.transform.position;
                     var last = zdo.GetVec3(EmberLastKey, position);
                     var horizontal = position - last;
@@ -497,7 +497,7 @@ namespace CyriBex.Creatures
             int slot = BossEmberRules.Slot(zdo.GetInt(EmberSlotKey));
             zdo.Set(EmberPoints[slot], position);
             zdo.Set(EmberElements[slot], element);
-            zdo.Set(EmberUntils[slot], (long)((now + 4) * 1e7));
+            zdo.Set(EmberUntils[slot], (long)((now + BossEmberRules.Duration) * 1e7));
             zdo.Set(EmberSlotKey, BossEmberRules.NextSlot(slot));
         }
         static void DamageEmber(Character boss, double now)
@@ -518,9 +518,9 @@ namespace CyriBex.Creatures
                     var hit = new HitData { m_point = player.GetPosition(), m_hitType = HitData.HitType.Self, m_ranged = true, m_toolTier = -32768 };
                     switch ((BossEmberRules.Element)zdo.GetInt(EmberElements[slot]))
                     {
-                        case BossEmberRules.Element.Frost: hit.m_damage.m_frost = 10; break;
-                        case BossEmberRules.Element.Poison: hit.m_damage.m_poison = 10; break;
-                        default: hit.m_damage.m_fire = 10; break;
+                        case BossEmberRules.Element.Frost: hit.m_damage.m_frost = BossEmberRules.Damage; break;
+                        case BossEmberRules.Element.Poison: hit.m_damage.m_poison = BossEmberRules.Damage; break;
+                        default: hit.m_damage.m_fire = BossEmberRules.Damage; break;
                     }
                     hit.SetAttacker(boss);
                     var rpc = ZRoutedRpc.instance;
