@@ -164,7 +164,7 @@ namespace CyriBex.Creatures
                     if (!Owned(player) || player.GetSEMan() != __instance) return;
 
                     if (__instance.GetStatusEffect(HexHash) is ArenaHex hex && hex.Active())
-                        staminaMultiplier *= 0.5f;
+                        staminaMultiplier *= BossAspectArenaRules.HexStaminaRegen;
                 }
                 catch (Exception exception) { Warn("hex-regen", exception); }
             }
@@ -179,7 +179,7 @@ namespace CyriBex.Creatures
                     // active. An active warcall makes an ally move 15% faster.
                     if (WarcallAllies.Count == 0 || !WarcallAllies.Contains(__instance) || !Owned(__instance)) return;
                     if (__instance.GetSEMan().GetStatusEffect(WarcallHash) is ArenaWarcall warcall && warcall.Active())
-                        __result *= 1.15f;
+                        __result *= BossAspectArenaRules.WarcallerSpeed;
                 }
                 catch (Exception exception) { Warn("warcall-movement", exception); }
             }

@@ -298,7 +298,7 @@ namespace CyriBex.Creatures
                 double next = source.GetLong(HexNextKey, 0L) / 10000000.0;
                 if (next == 0.0 || BossAspectArenaRules.Due(now, next))
                 {
-                    source.Set(HexNextKey, (long)((now + 20.0) * 10000000.0));
+                    source.Set(HexNextKey, (long)((now + BossAspectArenaRules.HexInterval) * 10000000.0));
                     // The first due tick only schedules the next one; the first hex is cast 20 s
                     // later.
                     if (next != 0.0)
@@ -311,7 +311,7 @@ namespace CyriBex.Creatures
                         {
                             ZDO target = candidates[UnityEngine.Random.Range(0, candidates.Count)];
                             source.Set(HexTargetKey, target.m_uid);
-                            source.Set(HexUntilKey, (long)((now + 8.0) * 10000000.0));
+                            source.Set(HexUntilKey, (long)((now + BossAspectArenaRules.HexDuration) * 10000000.0));
                         }
                     }
                 }
@@ -336,7 +336,7 @@ namespace CyriBex.Creatures
                 _hexTemplate.m_name = "Hex";
                 _hexTemplate.m_tooltip = Lang.T("creatures.hex_stamina", "Stamina regeneration is halved.");
                 _hexTemplate.m_icon = displayed.m_icon;
-                _hexTemplate.m_ttl = 8f;
+                _hexTemplate.m_ttl = BossAspectArenaRules.HexDuration;
             }
             if (current == null) current = manager.AddStatusEffect(_hexTemplate, false) as ArenaHex;
             if (current == null) return;

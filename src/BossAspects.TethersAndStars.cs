@@ -280,7 +280,7 @@ namespace CyriBex.Creatures
                         _warcallTemplate.m_startEffects = rally.m_startEffects;
                         // The effect lapses about 2 seconds after the last refresh. A boss that
                         // stops ticking loses its allies on its own.
-                        _warcallTemplate.m_ttl = 2f;
+                        _warcallTemplate.m_ttl = BossAspectArenaRules.WarcallerLease;
                     }
                     warcall = man.AddStatusEffect(_warcallTemplate, false) as ArenaWarcall;
                     if (warcall == null) continue;

@@ -256,7 +256,7 @@ namespace CyriBex.Creatures
             double next;
             // Arena work runs at most every 0.5 s per boss.
             if (ArenaTicks.TryGetValue(boss, out next) && Now < next) return;
-            ArenaTicks[boss] = Now + 0.5;
+            ArenaTicks[boss] = Now + BossAspectArenaRules.TickInterval;
             // Only the owner writes the engaged flag and target, and only when they change. Other
             // clients read them through ArenaActive.
             if (Owned(boss))
@@ -330,7 +330,7 @@ namespace CyriBex.Creatures
         {
             return Owned(player) && !player.IsDead() && ArenaActive(_wintrySource, "Wintry") && BossAspectArenaRules.Wintry(
                        true,
-                       player.m_nearFireTimer < 0.25f,
+                       player.m_nearFireTimer < BossAspectArenaRules.NativeFireGrace,
                        (player.transform.position - _wintrySource.transform.position).sqrMagnitude);
         }
         /// <summary>
