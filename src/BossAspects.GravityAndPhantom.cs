@@ -149,15 +149,15 @@ namespace CyriBex.Creatures
             if (next != 0.0 && Now < next) return;
             // The next pulse is scheduled before the pulse starts, so pulses begin every 15 s and
             // each lasts 1 s.
-            zdo.Set(GravityNextKey, (long)((Now + 15.0) * 10000000.0));
+            zdo.Set(GravityNextKey, (long)((Now + BossGravityRules.Interval) * 10000000.0));
             // The first tick after the aspect becomes active only schedules; the first pulse comes
             // 15 s later.
             if (next == 0.0) return;
-            zdo.Set(GravityUntilKey, (long)((Now + 1.0) * 10000000.0));
+            zdo.Set(GravityUntilKey, (long)((Now + BossGravityRules.Duration) * 10000000.0));
             Register();
             // Every peer learns the pull point and end time; a peer that misses this can still
             // find the field through GravityUntilKey.
-            _rpc?.InvokeRoutedRPC(ZRoutedRpc.Everybody, GravityRpc, id, boss.GetCenterPoint(), Now + 1.0);
+            _rpc?.InvokeRoutedRPC(ZRoutedRpc.Everybody, GravityRpc, id, boss.GetCenterPoint(), Now + BossGravityRules.Duration);
         }
 
         private static float SweepAllowed(Character character, Vector3 direction, float distance)

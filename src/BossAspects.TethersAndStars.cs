@@ -69,9 +69,9 @@ namespace CyriBex.Creatures
         private static readonly int GravityUntilKey = StringExtensionMethods.GetStableHashCode("cyribex.boss.gravity.until");
         private static readonly Dictionary<ZDOID, GravityField> GravityFields = new Dictionary<ZDOID, GravityField>();
         private static readonly List<KeyValuePair<ZDOID, GravityField>> GravityScratch = new List<KeyValuePair<ZDOID, GravityField>>();
-        private static readonly RaycastHit[] GravityHits = new RaycastHit[16];
-        private static readonly float[] GravityHitDistances = new float[16];
-        private static readonly float[] GravityHitNormals = new float[16];
+        private static readonly RaycastHit[] GravityHits = new RaycastHit[GravityHitCap];
+        private static readonly float[] GravityHitDistances = new float[GravityHitCap];
+        private static readonly float[] GravityHitNormals = new float[GravityHitCap];
         private static int _sweepLayer = -1;
         private static readonly int HexNextKey = StringExtensionMethods.GetStableHashCode("cyribex.boss.hex.next");
         private static readonly int HexUntilKey = StringExtensionMethods.GetStableHashCode("cyribex.boss.hex.until");
