@@ -203,9 +203,9 @@ public static partial class BossAspects
         if (next == 0d) return;
         var package = new ZPackage();
         package.Write(boss.GetZDOID()); package.Write(false); package.Write((long)(now * 1e7));
-        for (var i = 0; i < 2; i++)
+        for (var i = 0; i < BossSpawnRules.SummonBatch; i++)
         {
-            var candidate = boss.transform.position + UnityEngine.Random.insideUnitSphere * 5f;
+            var candidate = boss.transform.position + UnityEngine.Random.insideUnitSphere * BossSpawnRules.SpawnRadius;
             var prefab = MinionPrefab(boss.transform.position);
             // A failed slot still writes a zero hash and the boss position. The server reads
             // exactly two pairs and rejects these.
@@ -228,7 +228,7 @@ public static partial class BossAspects
         TwinRequests.TryGetValue(source.m_uid, out var last);
         if (!BossSpawnRules.TwinProbeDue(Now, last)) return;
         TwinRequests[source.m_uid] = BossSpawnRules.TwinRetry(Now);
-        var candidate = boss.transform.position + boss.transform.right * 5f;
+        var candidate = boss.transform.position + boss.transform.right * BossSpawnRules.SpawnRadius;
         if (!TrySpawnGround(boss, candidate, out candidate)) return;
         var package = new ZPackage();
         package.Write(source.m_uid); package.Write(true); package.Write((long)(Now * 1e7));
@@ -247,16 +247,16 @@ public static partial class BossAspects
             position + Vector3.up * 2f, out bossHeight)) return false;
         // The first attempt uses the given point. Later ones pick random points within 5 m. On
         // failure, point holds the last one tried.
-        for (var attempt = 0; attempt < 5; attempt++)
+        for (var attempt = 0; attempt < BossSpawnRules.GroundAttempts; attempt++)
         {
             if (attempt > 0)
             {
-                var offset = UnityEngine.Random.insideUnitCircle * 5f;
+                var offset = UnityEngine.Random.insideUnitCircle * BossSpawnRules.SpawnRadius;
                 point = position + new Vector3(offset.x, 0f, offset.y);
             }
             if (!ZoneSystem.instance.GetSolidHeight(new Vector3(point.x, position.y + 2f, point.z),
                 out var terrain)) continue;
-            point.y = terrain + 0.1f;
+            point.y = terrain + BossSpawnRules.GroundOffset;
             var liquid = Floating.GetLiquidLevel(point, 0f, LiquidType.All);
             // Line of sight runs 1 m above both ends, so ground bumps at foot level don't block
             // it.
@@ -321,7 +321,7 @@ public static partial class BossAspects
             var bossFlies = boss2 != null && boss2.GetComponent<Character>() is { } bc && bc.IsFlying();
             // Every pair is read even after the wanted count is reached, because the check only
             // skips the spawn.
-            for (var i = 0; i < (twin ? 1 : 2); i++)
+            for (var i = 0; i < (twin ? 1 : BossSpawnRules.SummonBatch); i++)
             {
                 var prefabId = request.ReadInt();
                 var point = request.ReadVector3();
