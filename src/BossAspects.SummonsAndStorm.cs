@@ -451,17 +451,17 @@ public static partial class BossAspects
             if (material == null) { UnityEngine.Object.Destroy(go); return; }
             line.sharedMaterial = material;
             line.startColor = line.endColor = new(1f, .75f, .2f);
-            line.startWidth = line.endWidth = .12f; line.positionCount = 48;
+            line.startWidth = line.endWidth = BossStormRules.RingWidth; line.positionCount = BossStormRules.RingSegments;
             line.loop = true; line.useWorldSpace = true;
             // A closed ring of 48 points, 2 m across the radius and 0.15 m above the point.
-            for (var i = 0; i < 48; i++)
+            for (var i = 0; i < BossStormRules.RingSegments; i++)
             {
-                var angle = i * Mathf.PI * 2f / 48f;
-                line.SetPosition(i, point + new Vector3(Mathf.Cos(angle) * 2f, .15f, Mathf.Sin(angle) * 2f));
+                var angle = i * Mathf.PI * 2f / BossStormRules.RingSegments;
+                line.SetPosition(i, point + new Vector3(Mathf.Cos(angle) * BossStormRules.StrikeRadius, BossStormRules.RingHeight, Mathf.Sin(angle) * BossStormRules.StrikeRadius));
             }
             // Kept in a list as well as timed for destruction, so ClearStorm can remove markers
             // before the 1.5 s runs out.
-            StormMarkers.Add(new StormMarker { Boss = boss, Object = go, Material = material, Until = Now + 1.5 });
+            StormMarkers.Add(new StormMarker { Boss = boss, Object = go, Material = material, Until = Now + BossStormRules.Telegraph });
             UnityEngine.Object.Destroy(go, 1.5f);
             UnityEngine.Object.Destroy(material, 1.5f);
         }
@@ -489,7 +489,7 @@ public static partial class BossAspects
             }
             return;
         }
-        for (var index = 0; index < 2; index++)
+        for (var index = 0; index < BossStormRules.Targets; index++)
         {
             var due = source.GetLong(StormDueKeys[index]) / 1e7d;
             if (due == 0d || !BossStormRules.Due(Now, due)) continue;
@@ -510,7 +510,7 @@ public static partial class BossAspects
         var next = source.GetLong(StormNextKey) / 1e7d;
         if (next != 0d && !BossStormRules.Due(Now, next)) return;
         // The next strike round is 12 s later. As with summons, the first run only arms the timer.
-        source.Set(StormNextKey, (long)((Now + 12d) * 1e7));
+        source.Set(StormNextKey, (long)((Now + BossStormRules.Interval) * 1e7));
         if (next == 0d) return;
         // A peer with graphics but no usable warning material schedules no strikes.
         if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
@@ -549,7 +549,7 @@ public static partial class BossAspects
             source.Set(StormPointKeys[index], point);
             source.Set(StormDamageKeys[index], baseDamage);
             // The strike is due 1.5 s after the mark, the same as the marker's lifetime.
-            source.Set(StormDueKeys[index], (long)((Now + 1.5) * 1e7));
+            source.Set(StormDueKeys[index], (long)((Now + BossStormRules.Telegraph) * 1e7));
             Register();
             // Peer 0 sends the warning to every peer.
             _rpc?.InvokeRoutedRPC(0L, StormRpc, id, point);
