@@ -393,7 +393,7 @@ namespace CyriBex.Creatures
                     // short.MinValue in m_toolTier marks the reflected hit built below. Skipping
                     // it stops two reflecting bosses from bouncing damage back and forth forever.
                     // __state below zero means the prefix found no owned boss.
-                    if (__state < 0f || !Owned(__instance) || hit == null || hit.m_toolTier == short.MinValue) return;
+                    if (__state < 0f || !Owned(__instance) || hit == null || hit.m_toolTier == ReflectedToolTier) return;
                     // Health can rise during the hit, so the drop is clamped at zero before it
                     // counts toward fixation.
                     RememberFixation(__instance, hit.GetAttacker(), Math.Max(0f, __state - __instance.GetHealth()));
@@ -408,7 +408,7 @@ namespace CyriBex.Creatures
                     HitData back = new HitData
                     {
                         m_point = target.GetCenterPoint(),
-                        m_toolTier = short.MinValue,
+                        m_toolTier = ReflectedToolTier,
                         m_ranged = true,
                         m_hitType = HitData.HitType.EnemyHit
                     };
