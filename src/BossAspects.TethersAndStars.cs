@@ -186,7 +186,7 @@ namespace CyriBex.Creatures
             if (!BossTetherRules.Allow(now, existing >= 0 ? Ties[existing].Admitted : 0d)) return;
             // A tie lasts 30 seconds from admission. Re-admitting replaces the entry, which resets
             // both Until and Admitted.
-            var value = new Tie { Boss = boss.m_uid, Player = player.m_uid, Until = now + 30d, Admitted = now };
+            var value = new Tie { Boss = boss.m_uid, Player = player.m_uid, Until = now + BossTetherRules.EngagementSeconds, Admitted = now };
             if (existing >= 0) Ties[existing] = value; else Ties.Add(value);
             EnsureTetherClock();
         }

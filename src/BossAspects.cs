@@ -586,7 +586,7 @@ namespace CyriBex.Creatures
         {
             // The windup lasts 2 s with an effect every 0.25 s. The last wait is cut to the time
             // left.
-            float until = UnityEngine.Time.time + 2f;
+            float until = UnityEngine.Time.time + BossDeathThroesRules.Delay;
             while (UnityEngine.Time.time < until)
             {
                 // Switching the add-on or the aspect off during the windup cancels the burst.
