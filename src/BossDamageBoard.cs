@@ -110,7 +110,7 @@ internal static class BossDamageBoard {
             int count = pkg.ReadInt();
             long first = pkg.ReadLong();
             // Batches hold 1 to 32 entries, and entry i carries sequence number first + i.
-            if (count < 1 || count > 32 || first <= 0L) return;
+            if (count < 1 || count > BossDamageRules.HitBatch<ZDOID>.MaxEntries || first <= 0L) return;
             var now = Time.realtimeSinceStartupAsDouble;
             for (int i = 0; i < count; i++) {
                 var boss = pkg.ReadZDOID(); var player = pkg.ReadZDOID(); bool taken = pkg.ReadBool(); float amount = pkg.ReadSingle();
@@ -181,14 +181,14 @@ internal static class BossDamageBoard {
             // Boards are accepted only from the server peer.
             if (!Enabled || _rpc == null || sender != _rpc.GetServerPeerID()) return;
             int count = pkg.ReadInt();
-            if (count < 1 || count > 64) return;
+            if (count < 1 || count > BossDamageRules.MaxPlayers) return;
             var rows = new BossDamageRules.Row[count];
             for (int i = 0; i < count; i++) {
                 string text = pkg.ReadString();
                 float dealt = pkg.ReadSingle(), taken = pkg.ReadSingle();
                 // A single bad row rejects the whole board. Names must be at most 40 characters,
                 // and both values must be finite and between 0 and 1e9.
-                if (text.Length > 40 || float.IsNaN(dealt) || float.IsInfinity(dealt) || dealt < 0 || dealt > 1e9f || float.IsNaN(taken) || float.IsInfinity(taken) || taken < 0 || taken > 1e9f) return;
+                if (text.Length > 40 || float.IsNaN(dealt) || float.IsInfinity(dealt) || dealt < 0 || dealt > BossDamageRules.MaxDamage || float.IsNaN(taken) || float.IsInfinity(taken) || taken < 0 || taken > BossDamageRules.MaxDamage) return;
                 rows[i] = new BossDamageRules.Row { Name = BossDamageRules.Name(text), Dealt = dealt, Taken = taken };
             }
             PendingBoard.Receive(rows, Time.realtimeSinceStartupAsDouble);
