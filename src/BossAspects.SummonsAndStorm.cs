@@ -52,52 +52,52 @@ public static partial class BossAspects
         {
             if (!CreatureSession.Allowed || _rpc == null || ZDOMan.instance == null)
                 return;
-            var z = ZDOMan.instance.GetZDO(id);
+            var zdo = ZDOMan.instance.GetZDO(id);
             // Stored data is applied only when the prefab matches and the authority rules allow
             // this sender.
-            if (z == null || z.GetPrefab() != prefab
+            if (zdo == null || zdo.GetPrefab() != prefab
                 || !BossAspectAuthorityRules<ZDOID>.CanApply(sender, _rpc.GetServerPeerID(),
-                    z.IsOwner(), Server))
+                    zdo.IsOwner(), Server))
                 return;
-            z.Set(SelectionKey, BossAspectRules.Normalize(selection));
-            z.Set(StarsKey, BossStarRules.Clamp(stars));
+            zdo.Set(SelectionKey, BossAspectRules.Normalize(selection));
+            zdo.Set(StarsKey, BossStarRules.Clamp(stars));
             var obj = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(id);
             if (obj) Refit(obj.GetComponent<Character>(), false);
         }
-        catch (Exception e) { Warn("receive", e); }
+        catch (Exception error) { Warn("receive", error); }
     }
     private static bool BossEventSender(long sender, ZDOID id)
     {
-        var z = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(id);
+        var zdo = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(id);
         // Sender 0 is never accepted. The sender must own a living boss that has at least one
         // aspect.
-        return sender != 0L && z != null && sender == z.GetOwner()
-            && z.GetFloat(ZDOVars.s_health, 1f) > 0f && Selection(z).Length > 0;
+        return sender != 0L && zdo != null && sender == zdo.GetOwner()
+            && zdo.GetFloat(ZDOVars.s_health, 1f) > 0f && Selection(zdo).Length > 0;
     }
-    private static void Warn(string path, Exception e) =>
-        MwLog.WarnOnce("bossaspects." + path, $"Boss aspects {path} failed: {e.Message}");
+    private static void Warn(string path, Exception error) =>
+        MwLog.WarnOnce("bossaspects." + path, $"Boss aspects {path} failed: {error.Message}");
     internal static bool IsAspectSpawn(ZDO zdo) =>
         zdo != null && (SpawnIndex.Entries.ContainsKey(zdo.m_uid)
             || !zdo.GetZDOID(SpawnParentHashes).IsNone());
     private static void InitSpawns()
     {
-        var h = new Harmony("miteren.cyribex.creatures.bossaspectspawns");
-        h.PatchAll(typeof(SpawnPatches));
-        LedgerTrack.Patch(h, "creatures boss aspect spawns");
+        var harmony = new Harmony("miteren.cyribex.creatures.bossaspectspawns");
+        harmony.PatchAll(typeof(SpawnPatches));
+        LedgerTrack.Patch(harmony, "creatures boss aspect spawns");
         Ledger.Add("creatures boss summons", ClearSpawns);
     }
     private static void ClearSpawns()
     {
         // Keys are copied first because destroying abilities can change the dictionary.
-        foreach (var a in new List<SpawnAbility>(SpawnAbilities.Keys))
-            if (a) UnityEngine.Object.Destroy(a.gameObject);
+        foreach (var ability in new List<SpawnAbility>(SpawnAbilities.Keys))
+            if (ability) UnityEngine.Object.Destroy(ability.gameObject);
         SpawnAbilities.Clear();
         ParentAbilities.Clear();
         foreach (var id in new List<ZDOID>(SpawnIndex.Entries.Keys))
         {
-            var z = ZDOMan.instance?.GetZDO(id);
+            var zdo = ZDOMan.instance?.GetZDO(id);
             // The server removes every indexed spawn. Other peers remove only the ones they own.
-            if (Server || (z != null && z.IsOwner()))
+            if (Server || (zdo != null && zdo.IsOwner()))
                 DestroySpawn(id);
         }
         // Sends the queued destroys now instead of waiting for the next sync.
@@ -111,18 +111,18 @@ public static partial class BossAspects
     }
     private static void DestroySpawn(ZDOID id)
     {
-        var z = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(id);
-        if (z != null)
+        var zdo = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(id);
+        if (zdo != null)
         {
             // Not persistent, so it isn't saved. Taking ownership lets this peer destroy it.
-            z.Persistent = false;
-            z.SetOwner(ZDOMan.GetSessionID());
+            zdo.Persistent = false;
+            zdo.SetOwner(ZDOMan.GetSessionID());
             var obj = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(id);
-            var nv = obj == null ? null : obj.GetComponent<ZNetView>();
+            var view = obj == null ? null : obj.GetComponent<ZNetView>();
             // The scene object is destroyed only when it is backed by this ZDO. Otherwise just the
             // ZDO goes.
-            if (nv != null && nv.GetZDO() == z) ZNetScene.instance.Destroy(obj);
-            else ZDOMan.instance.DestroyZDO(z);
+            if (view != null && view.GetZDO() == zdo) ZNetScene.instance.Destroy(obj);
+            else ZDOMan.instance.DestroyZDO(zdo);
         }
         // Index entries are removed even when the ZDO is already gone.
         SpawnIndex.Remove(id);
@@ -142,10 +142,10 @@ public static partial class BossAspects
         if (ParentAbilities.TryGetValue(parent, out var abilities))
         {
             ParentAbilities.Remove(parent);
-            foreach (var a in new List<SpawnAbility>(abilities))
+            foreach (var ability in new List<SpawnAbility>(abilities))
             {
-                SpawnAbilities.Remove(a);
-                if (a) UnityEngine.Object.Destroy(a.gameObject);
+                SpawnAbilities.Remove(ability);
+                if (ability) UnityEngine.Object.Destroy(ability.gameObject);
             }
         }
         var children = SpawnIndex.Children(parent);
@@ -162,16 +162,16 @@ public static partial class BossAspects
         try
         {
             var obj = UnityEngine.Object.Instantiate(prefab, point, boss.GetRotation());
-            var c = obj.GetComponent<Character>();
-            if (!Valid(c))
+            var character = obj.GetComponent<Character>();
+            if (!Valid(character))
             {
                 if (obj) ZNetScene.instance.Destroy(obj);
                 return null;
             }
-            var drop = c.GetComponent<CharacterDrop>();
+            var drop = character.GetComponent<CharacterDrop>();
             // Spawned children drop no loot.
             if (drop) drop.SetDropsEnabled(false);
-            return c;
+            return character;
         }
         finally { _spawningBoss = previous; }
     }
@@ -182,8 +182,8 @@ public static partial class BossAspects
         foreach (var name in BossSpawnRules.MinionPool(Elites.BiomeAt(position)))
         {
             var prefab = ZNetScene.instance.GetPrefab(name);
-            var c = prefab == null ? null : prefab.GetComponent<Character>();
-            if (c == null || c.IsPlayer() || c.IsBoss() || prefab.GetComponent<MonsterAI>() == null) continue;
+            var character = prefab == null ? null : prefab.GetComponent<Character>();
+            if (character == null || character.IsPlayer() || character.IsBoss() || prefab.GetComponent<MonsterAI>() == null) continue;
             options.Add(prefab);
         }
         return options.Count == 0 ? null : options[UnityEngine.Random.Range(0, options.Count)];
@@ -317,8 +317,8 @@ public static partial class BossAspects
                 ZDOExtraData.Set(parent, SummonGrantKey, requestedAt);
             }
             var spawned = 0;
-            var boss2 = ZNetScene.instance.GetPrefab(boss.GetPrefab());
-            var bossFlies = boss2 != null && boss2.GetComponent<Character>() is { } bc && bc.IsFlying();
+            var bossPrefab = ZNetScene.instance.GetPrefab(boss.GetPrefab());
+            var bossFlies = bossPrefab != null && bossPrefab.GetComponent<Character>() is { } bossCharacter && bossCharacter.IsFlying();
             // Every pair is read even after the wanted count is reached, because the check only
             // skips the spawn.
             for (var i = 0; i < (twin ? 1 : BossSpawnRules.SummonBatch); i++)
@@ -329,13 +329,13 @@ public static partial class BossAspects
                 if (spawned >= wanted
                     || !BossSpawnRules.SpawnPoint(delta.x, delta.y, delta.z, bossFlies)) continue;
                 var prefab = ZNetScene.instance.GetPrefab(prefabId);
-                var c = prefab == null ? null : prefab.GetComponent<Character>();
-                if (c == null || c.IsPlayer()) continue;
+                var character = prefab == null ? null : prefab.GetComponent<Character>();
+                if (character == null || character.IsPlayer()) continue;
                 // A twin must use the boss's own prefab. Minions must be non-boss MonsterAI
                 // creatures allowed in the boss's biome.
                 if (twin
                     ? prefabId != boss.GetPrefab()
-                    : c.IsBoss() || prefab.GetComponent<MonsterAI>() == null
+                    : character.IsBoss() || prefab.GetComponent<MonsterAI>() == null
                         || !BossSpawnRules.MinionAllowed(Elites.BiomeAt(boss.GetPosition()), prefab.name))
                     continue;
                 var child = SpawnChild(boss, prefab, point);
@@ -360,7 +360,7 @@ public static partial class BossAspects
                 child.m_nview.GetZDO().SetOwner(sender);
             }
         }
-        catch (Exception e) { Warn("spawn-request", e); }
+        catch (Exception error) { Warn("spawn-request", error); }
     }
     private static void ReceiveSpawnStamp(long sender, ZDOID id)
     {
@@ -371,9 +371,9 @@ public static partial class BossAspects
     }
     private static void InitSteadfast()
     {
-        var h = new Harmony("miteren.cyribex.creatures.steadfast");
-        h.PatchAll(typeof(SteadfastPatches));
-        LedgerTrack.Patch(h, "creatures steadfast");
+        var harmony = new Harmony("miteren.cyribex.creatures.steadfast");
+        harmony.PatchAll(typeof(SteadfastPatches));
+        LedgerTrack.Patch(harmony, "creatures steadfast");
     }
     /// <summary>
     /// Two keys per kind, one for each strike slot.
@@ -465,7 +465,7 @@ public static partial class BossAspects
             UnityEngine.Object.Destroy(go, 1.5f);
             UnityEngine.Object.Destroy(material, 1.5f);
         }
-        catch (Exception e) { Warn("storm-warning", e); }
+        catch (Exception error) { Warn("storm-warning", error); }
     }
     private static void TickStorm(Character boss, string selection)
     {
@@ -557,9 +557,9 @@ public static partial class BossAspects
     }
     private static void InitSundering()
     {
-        var h = new Harmony("miteren.cyribex.creatures.sundering");
-        h.PatchAll(typeof(SunderingPatches));
-        LedgerTrack.Patch(h, "creatures sundering");
+        var harmony = new Harmony("miteren.cyribex.creatures.sundering");
+        harmony.PatchAll(typeof(SunderingPatches));
+        LedgerTrack.Patch(harmony, "creatures sundering");
         Ledger.Add("creatures sundering state", () => _sunderingBlock = null);
     }
     private static void ForgetTether(ZDOID boss)
