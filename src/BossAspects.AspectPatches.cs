@@ -128,18 +128,18 @@ namespace CyriBex.Creatures
                 Gone(__instance);
             }
 
-            static void Gone(Character c)
+            static void Gone(Character character)
             {
                 try
                 {
-                    if (c == null) return;
+                    if (character == null) return;
                     // The arena lookup comes before IsBoss so warcall allies, which are not
                     // bosses, are also cleaned up.
-                    bool arena = ArenaTicks.ContainsKey(c) || WarcallAllies.Contains(c);
-                    if (!arena && !c.IsBoss()) return;
+                    bool arena = ArenaTicks.ContainsKey(character) || WarcallAllies.Contains(character);
+                    if (!arena && !character.IsBoss()) return;
                     // A creature that dies and is then destroyed comes through both hooks, so
                     // RemoveArena must tolerate a second call for the same character.
-                    RemoveArena(c);
+                    RemoveArena(character);
                 }
                 catch (Exception exception) { Warn("arena-gone", exception); }
             }

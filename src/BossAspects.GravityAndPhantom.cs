@@ -417,8 +417,8 @@ namespace CyriBex.Creatures
             LedgerTrack.Patch(harmony, "creatures boss aspect phantom");
         }
 
-        private static bool Phased(Character c) => Valid(c) && BossAspectRules.Has(Of(c), "Phantom")
-            && BossAspectRules.PhantomActive(Now, c.m_nview.GetZDO().GetLong(PhantomUntilKey, 0L) / 10000000.0);
+        private static bool Phased(Character character) => Valid(character) && BossAspectRules.Has(Of(character), "Phantom")
+            && BossAspectRules.PhantomActive(Now, character.m_nview.GetZDO().GetLong(PhantomUntilKey, 0L) / 10000000.0);
 
         // Owner-side teleport: when due, up to five random points around the boss are tried;
         // the first that passes ground, water, distance, anchor and line-of-sight checks is

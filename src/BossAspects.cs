@@ -416,28 +416,28 @@ namespace CyriBex.Creatures
             Visuals.Clear();
         }
 
-        private static bool Valid(Character c) { return c != null && c.m_nview != null && c.m_nview.IsValid(); }
-        private static bool Owned(Character c) { return CreatureSession.Allowed && Valid(c) && c.m_nview.IsOwner(); }
-        private static string Of(Character c) { return Valid(c) && c.IsBoss() ? Selection(c.m_nview.GetZDO()) : ""; }
+        private static bool Valid(Character character) { return character != null && character.m_nview != null && character.m_nview.IsValid(); }
+        private static bool Owned(Character character) { return CreatureSession.Allowed && Valid(character) && character.m_nview.IsOwner(); }
+        private static string Of(Character character) { return Valid(character) && character.IsBoss() ? Selection(character.m_nview.GetZDO()) : ""; }
         private static bool Night { get { return EnvMan.instance != null && EnvMan.IsNight(); } }
 
-        private static void Refit(Character c, bool restore = false)
+        private static void Refit(Character character, bool restore = false)
         {
             // Echo and other aspect spawns keep their own health. Nothing is refitted while a boss
             // spawn is in progress.
-            if (!Owned(c) || !c.IsBoss() || c.IsDead() || IsAspectSpawn(c.m_nview.GetZDO()) || _spawningBoss != ZDOID.None) return;
+            if (!Owned(character) || !character.IsBoss() || character.IsDead() || IsAspectSpawn(character.m_nview.GetZDO()) || _spawningBoss != ZDOID.None) return;
             // Target max health is base × level × aspect × star multiplier. For example, 1000 × 2
             // × 1.5 × 1.2 = 3600. With restore it drops to 1000 × 2 = 2000.
-            float baseline = c.GetMaxHealthBase() * c.GetLevel() *
-                             (restore ? 1f : BossAspectRules.Health(Of(c)) * BossStarRules.Health(Stars(c.m_nview.GetZDO())));
-            float current = c.GetMaxHealth();
+            float baseline = character.GetMaxHealthBase() * character.GetLevel() *
+                             (restore ? 1f : BossAspectRules.Health(Of(character)) * BossStarRules.Health(Stars(character.m_nview.GetZDO())));
+            float current = character.GetMaxHealth();
             // Equal values are skipped so a stable boss is not rewritten every tick.
             if (Mathf.Approximately(current, baseline)) return;
             // Current health is carried into the new maximum through RescaleHealth before the
             // maximum changes, so the boss does not jump to full or empty.
-            float health = EliteRules.RescaleHealth(c.GetHealth(), current, baseline);
-            c.SetMaxHealth(baseline);
-            c.SetHealth(health);
+            float health = EliteRules.RescaleHealth(character.GetHealth(), current, baseline);
+            character.SetMaxHealth(baseline);
+            character.SetHealth(health);
         }
         private static double Quiet(ZDO zdo)
         {
@@ -447,56 +447,56 @@ namespace CyriBex.Creatures
             // never hit or ZNet is gone.
             return last != 0 && ZNet.instance != null ? (ZNet.instance.GetTime().Ticks - last) / 10000000d : 0d;
         }
-        private static float RefreshShield(Character c, string selection)
+        private static float RefreshShield(Character character, string selection)
         {
-            ZDO zdo = c.m_nview.GetZDO();
+            ZDO zdo = character.m_nview.GetZDO();
             // A stored value of -1 means no shield has been written for this boss yet.
             float current = zdo.GetFloat(ShieldKey, -1f);
             float next = BossAspectRules.Shield(
-                BossAspectRules.ShieldCapacity(selection, c.GetMaxHealth()),
+                BossAspectRules.ShieldCapacity(selection, character.GetMaxHealth()),
                 current,
                 Quiet(zdo));
             // The ZDO is written only when the shield value changes.
             if (next != current) zdo.Set(ShieldKey, next);
             return next;
         }
-        private static void Tick(Character c)
+        private static void Tick(Character character)
         {
-            if (!Valid(c) || !c.IsBoss()) return;
-            if (Server) Ensure(c.m_nview.GetZDO());
-            string selection = Of(c);
-            TickSummoner(c, selection);
-            TickTwin(c, selection);
-            TickStorm(c, selection);
-            TickGravity(c, selection);
-            TickEcho(c, selection);
-            TickEarthshaker(c, selection);
-            TickArena(c, selection);
+            if (!Valid(character) || !character.IsBoss()) return;
+            if (Server) Ensure(character.m_nview.GetZDO());
+            string selection = Of(character);
+            TickSummoner(character, selection);
+            TickTwin(character, selection);
+            TickStorm(character, selection);
+            TickGravity(character, selection);
+            TickEcho(character, selection);
+            TickEarthshaker(character, selection);
+            TickArena(character, selection);
             // Bosses with no aspects or stars are skipped. One already in Visuals still goes on so
             // its scale is reapplied from the stored original.
-            if (selection.Length == 0 && Stars(c.m_nview.GetZDO()) == 0 && !Visuals.ContainsKey(c)) return;
+            if (selection.Length == 0 && Stars(character.m_nview.GetZDO()) == 0 && !Visuals.ContainsKey(character)) return;
 
             VisualState state;
-            if (!Visuals.TryGetValue(c, out state))
+            if (!Visuals.TryGetValue(character, out state))
             {
                 // The original scale is captured once. Size is always applied to it, so repeated
                 // ticks do not compound.
-                state = new VisualState { Scale = c.transform.localScale };
-                Visuals.Add(c, state);
+                state = new VisualState { Scale = character.transform.localScale };
+                Visuals.Add(character, state);
             }
-            c.transform.localScale = state.Scale * BossAspectRules.Size(selection);
+            character.transform.localScale = state.Scale * BossAspectRules.Size(selection);
             // Health, phantom, mending, shield and animation speed are driven by the owner only.
-            if (!Owned(c)) return;
-            Refit(c);
-            TickPhantom(c, selection);
-            TickMending(c, selection);
-            if (BossAspectRules.Has(selection, "Shielded")) RefreshShield(c, selection);
+            if (!Owned(character)) return;
+            Refit(character);
+            TickPhantom(character, selection);
+            TickMending(character, selection);
+            if (BossAspectRules.Has(selection, "Shielded")) RefreshShield(character, selection);
 
-            if (c.m_zanim != null && c.m_animator != null)
+            if (character.m_zanim != null && character.m_animator != null)
             {
-                float speed = BossAspectRules.AnimationSpeed(selection, c.InAttack(), c.GetHealthPercentage());
-                if (BossAspectRules.ShouldSetAnimationSpeed(selection, c.m_animator.speed, speed))
-                    c.m_zanim.SetSpeed(speed);
+                float speed = BossAspectRules.AnimationSpeed(selection, character.InAttack(), character.GetHealthPercentage());
+                if (BossAspectRules.ShouldSetAnimationSpeed(selection, character.m_animator.speed, speed))
+                    character.m_zanim.SetSpeed(speed);
             }
         }
         private static void Outgoing(HitData hit, Character victim = null)
