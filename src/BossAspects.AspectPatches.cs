@@ -346,16 +346,16 @@ namespace CyriBex.Creatures
                     // runs while phased.
                     if (!Owned(__instance) || !__instance.IsBoss() || hit == null
                         || __instance.IsDead() || __instance.IsTeleporting() || __instance.InCutscene()) return;
-                    string id = Of(__instance);
+                    string selection = Of(__instance);
                     // Adaptive sees the hit before the aspect's incoming multiplier is applied.
                     // Swapping these two lines changes what it reacts to.
-                    if (BossAspectRules.Has(id, "Adaptive")) Adaptive(__instance, hit);
-                    hit.m_damage.Modify(BossAspectRules.Incoming(id, Night));
+                    if (BossAspectRules.Has(selection, "Adaptive")) Adaptive(__instance, hit);
+                    hit.m_damage.Modify(BossAspectRules.Incoming(selection, Night));
                     // Hits already reduced to nothing leave the shield and its timestamp
                     // untouched.
-                    if (!BossAspectRules.Has(id, "Shielded") || hit.GetTotalDamage() <= 0f) return;
+                    if (!BossAspectRules.Has(selection, "Shielded") || hit.GetTotalDamage() <= 0f) return;
 
-                    float shield = RefreshShield(__instance, id);
+                    float shield = RefreshShield(__instance, selection);
                     // Without a running Game the scale stays 1, so total is the raw hit.
                     float scale = Game.instance != null
                         ? Game.instance.GetDifficultyDamageScaleEnemy(__instance.transform.position) * Game.m_playerDamageRate

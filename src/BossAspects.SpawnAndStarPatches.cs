@@ -425,10 +425,10 @@ namespace CyriBex.Creatures
                         // The boss's current ZDO is pushed to the host before the death RPC, so
                         // the host judges the death on up-to-date data. The fields follow the
                         // order of the ZDOData message, and ZDOID.None ends the list.
-                        ZPackage write = new ZPackage(); write.Write(0);
-                        write.Write(zdo.m_uid); write.Write(zdo.OwnerRevision); write.Write(zdo.DataRevision);
-                        write.Write(zdo.GetOwner()); write.Write(zdo.GetPosition()); write.Write(values); write.Write(ZDOID.None);
-                        host.m_peer.m_rpc.Invoke("ZDOData", write);
+                        ZPackage data = new ZPackage(); data.Write(0);
+                        data.Write(zdo.m_uid); data.Write(zdo.OwnerRevision); data.Write(zdo.DataRevision);
+                        data.Write(zdo.GetOwner()); data.Write(zdo.GetPosition()); data.Write(values); data.Write(ZDOID.None);
+                        host.m_peer.m_rpc.Invoke("ZDOData", data);
                         _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), DeathRpc, zdo.m_uid);
                     }
                 }

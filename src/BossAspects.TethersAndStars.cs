@@ -266,7 +266,7 @@ namespace CyriBex.Creatures
                 // Skips allies that are not hostile to the boss's current target. When the boss
                 // has no target, any monster ally qualifies.
                 if (monster == null || ally.m_aiCannotTargetOthers || (target != null && !BaseAI.IsEnemy(ally, target))) continue;
-                SEMan man = ally.GetSEMan(); var warcall = man.GetStatusEffect(WarcallHash) as ArenaWarcall;
+                SEMan manager = ally.GetSEMan(); var warcall = manager.GetStatusEffect(WarcallHash) as ArenaWarcall;
                 if (warcall == null)
                 {
                     if (_warcallTemplate == null)
@@ -282,7 +282,7 @@ namespace CyriBex.Creatures
                         // stops ticking loses its allies on its own.
                         _warcallTemplate.m_ttl = BossAspectArenaRules.WarcallerLease;
                     }
-                    warcall = man.AddStatusEffect(_warcallTemplate, false) as ArenaWarcall;
+                    warcall = manager.AddStatusEffect(_warcallTemplate, false) as ArenaWarcall;
                     if (warcall == null) continue;
                     WarcallAllies.Add(ally);
                 }
@@ -416,9 +416,9 @@ namespace CyriBex.Creatures
                     // rebuilt as well.
                     if (id != _hoverAltar || window != _hoverWindow || _hoverHighlight != Theme.Accent)
                     {
-                        string prefix = AltarRoll(id, __instance, now);
+                        string selection = AltarRoll(id, __instance, now);
                         _hoverHighlight = Theme.Accent;
-                        _hoverAspects = BossAspectInfoRules.HoverPrefix(prefix, ColorUtility.ToHtmlStringRGB(_hoverHighlight));
+                        _hoverAspects = BossAspectInfoRules.HoverPrefix(selection, ColorUtility.ToHtmlStringRGB(_hoverHighlight));
                         _hoverRemaining = -1;
                     }
                     if (id != _hoverAltar || window != _hoverWindow || remaining != _hoverRemaining)

@@ -517,13 +517,13 @@ namespace CyriBex.Creatures
             hit.m_damage.Modify(BossAspectRules.Outgoing(selection, normalized, Night) * FixationBonus(attacker, victim));
             // The element bonus is taken from the total after all multipliers and added on top of
             // it. Only the first matching element in the selection gets it.
-            float move = BossAspectRules.ElementBonus(selection, hit.GetTotalDamage());
+            float bonus = BossAspectRules.ElementBonus(selection, hit.GetTotalDamage());
             if (BossAspectRules.Has(selection, "Elementalist"))
             {
-                if (selection.Contains("Elementalist.Fire")) hit.m_damage.m_fire += move;
-                else if (selection.Contains("Elementalist.Frost")) hit.m_damage.m_frost += move;
-                else if (selection.Contains("Elementalist.Lightning")) hit.m_damage.m_lightning += move;
-                else if (selection.Contains("Elementalist.Poison")) hit.m_damage.m_poison += move;
+                if (selection.Contains("Elementalist.Fire")) hit.m_damage.m_fire += bonus;
+                else if (selection.Contains("Elementalist.Frost")) hit.m_damage.m_frost += bonus;
+                else if (selection.Contains("Elementalist.Lightning")) hit.m_damage.m_lightning += bonus;
+                else if (selection.Contains("Elementalist.Poison")) hit.m_damage.m_poison += bonus;
             }
             // A hit with no known victim counts as staggerable.
             bool staggerable = victim == null || BossAspectRules.StaggerApplies(
