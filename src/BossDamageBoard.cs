@@ -156,8 +156,8 @@ internal static class BossDamageBoard {
         // sends 4.
         Scratch.Write(Batch.Count); Scratch.Write(_sequence + 1);
         for (int i = 0; i < Batch.Count; i++) {
-            var e = Batch[i];
-            Scratch.Write(e.Boss); Scratch.Write(e.Player); Scratch.Write(e.Taken); Scratch.Write(e.Amount);
+            var entry = Batch[i];
+            Scratch.Write(entry.Boss); Scratch.Write(entry.Player); Scratch.Write(entry.Taken); Scratch.Write(entry.Amount);
         }
         _sequence += Batch.Count;
         Batch.Clear();
@@ -316,18 +316,18 @@ internal static class BossDamageBoard {
             if (_rpc == null) return;
             // Pending hits from this client are sent before the death is announced.
             Flush();
-            var z = __instance.m_nview.GetZDO();
+            var zdo = __instance.m_nview.GetZDO();
             if (!Server) {
                 // Without a server peer, the death is not announced either.
                 var peer = ZDOMan.instance.GetPeer(_rpc.GetServerPeerID());
                 if (peer == null) return;
                 var data = new ZPackage();
-                z.Serialize(data);
+                zdo.Serialize(data);
                 var pkg = new ZPackage();
-                pkg.Write(0); pkg.Write(z.m_uid); pkg.Write(z.OwnerRevision); pkg.Write(z.DataRevision); pkg.Write(z.GetOwner()); pkg.Write(z.GetPosition()); pkg.Write(data); pkg.Write(ZDOID.None);
+                pkg.Write(0); pkg.Write(zdo.m_uid); pkg.Write(zdo.OwnerRevision); pkg.Write(zdo.DataRevision); pkg.Write(zdo.GetOwner()); pkg.Write(zdo.GetPosition()); pkg.Write(data); pkg.Write(ZDOID.None);
                 peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
             }
-            _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), DeathRpc, z.m_uid);
+            _rpc.InvokeRoutedRPC(_rpc.GetServerPeerID(), DeathRpc, zdo.m_uid);
         }
 
         [HarmonyLib.HarmonyPatch(typeof(ZDOMan), "HandleDestroyedZDO")]

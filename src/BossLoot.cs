@@ -48,16 +48,16 @@ namespace CyriBex.Creatures
                 var info = players[i];
                 // The ZDO position is preferred and the published position is the fallback. A
                 // player with neither gives null and is never counted.
-                float? zdo = null;
+                float? zdoDistance = null;
                 if (!info.m_characterID.IsNone() && ZDOMan.instance != null)
                 {
                     var character = ZDOMan.instance.GetZDO(info.m_characterID);
-                    if (character != null) zdo = (character.GetPosition() - pos).sqrMagnitude;
+                    if (character != null) zdoDistance = (character.GetPosition() - pos).sqrMagnitude;
                 }
                 var published = info.m_publicPosition ? (float?)(info.m_position - pos).sqrMagnitude : null;
                 // Without a character id, the list index keeps peers apart in the count.
                 var key = info.m_characterID.IsNone() ? "peer" + i : info.m_characterID.ToString();
-                distances.Add(new KeyValuePair<string, float?>(key, BossLootRules.PlayerDistanceSquared(zdo, published)));
+                distances.Add(new KeyValuePair<string, float?>(key, BossLootRules.PlayerDistanceSquared(zdoDistance, published)));
             }
             foreach (var character in net.GetAllCharacterZDOS())
                 distances.Add(new KeyValuePair<string, float?>(character.m_uid.ToString(), (character.GetPosition() - pos).sqrMagnitude));
@@ -142,9 +142,9 @@ namespace CyriBex.Creatures
                     var sets = ExtraSets(creature);
                     for (var i = 0; i < sets; i++) DropOneSet(__instance, creature);
                 }
-                catch (Exception e)
+                catch (Exception error)
                 {
-                    MwLog.WarnOnce("bossloot.death", "Boss extra loot failed: " + e.Message);
+                    MwLog.WarnOnce("bossloot.death", "Boss extra loot failed: " + error.Message);
                 }
             }
 
@@ -157,9 +157,9 @@ namespace CyriBex.Creatures
                     var sets = ExtraSets(characterDrop.GetComponent<Character>());
                     if (sets > 0) AppendToRagdoll(__instance, characterDrop, sets);
                 }
-                catch (Exception e)
+                catch (Exception error)
                 {
-                    MwLog.WarnOnce("bossloot.ragdoll", "Boss ragdoll loot failed: " + e.Message);
+                    MwLog.WarnOnce("bossloot.ragdoll", "Boss ragdoll loot failed: " + error.Message);
                 }
             }
         }

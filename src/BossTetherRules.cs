@@ -26,16 +26,16 @@ public static class BossTetherRules
 
         public bool ScanDue(T boss, double now) => !_next.TryGetValue(boss, out double next) || now >= next;
         public void Scanned(T boss, double now) => _next[boss] = now + Interval;
-        public bool RefreshDue(T boss, int key, double now) => !_refresh.TryGetValue(boss, out Dictionary<int, double>? boss_due)
-            || !boss_due.TryGetValue(key, out double next) || now >= next;
+        public bool RefreshDue(T boss, int key, double now) => !_refresh.TryGetValue(boss, out Dictionary<int, double>? bossDue)
+            || !bossDue.TryGetValue(key, out double next) || now >= next;
         /// <summary>
         /// Stores the given time itself as the due mark, creating the boss's inner map on first
         /// use.
         /// </summary>
         public void Refreshed(T boss, int key, double at)
         {
-            if (!_refresh.TryGetValue(boss, out Dictionary<int, double>? boss_due)) _refresh[boss] = boss_due = new();
-            boss_due[key] = at;
+            if (!_refresh.TryGetValue(boss, out Dictionary<int, double>? bossDue)) _refresh[boss] = bossDue = new();
+            bossDue[key] = at;
         }
         public void Forget(T boss) { _next.Remove(boss); _refresh.Remove(boss); }
         public void Clear() { _next.Clear(); _refresh.Clear(); }
