@@ -178,8 +178,7 @@ namespace CyriBex.Creatures
                 // altar, and the press must still be within the allowed time window.
                 long relay = AltarInteractions.Relayed(altar, summoner, Time.realtimeSinceStartupAsDouble, out double held);
                 if (!BossAltarRules.Summoner(sender, summoner, relay, held)) return;
-                double timeNow = ZNet.instance.GetTimeSeconds();
-                if (!AltarPresses.TryRead(altar, summoner, out double pressed) || !BossAltarRules.PressTime(pressed, timeNow)) return;
+                if (!AltarPresses.TryRead(altar, summoner, out double pressed) || !BossAltarRules.PressTime(pressed, ZNet.instance.GetTimeSeconds())) return;
                 AltarInfo info = AltarBowl(zdo);
                 if (info == null) return;
                 bool nearby = false;

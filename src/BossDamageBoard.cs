@@ -293,8 +293,7 @@ internal static class BossDamageBoard {
                 var attacker = hit.m_attacker; if (attacker.IsNone()) attacker = __state.Source;
                 // For a player victim, the attacker must be the boss. For a boss victim, the boss
                 // is the victim and the attacker is the entry's player.
-                var attack = player ? ZDOMan.instance.GetZDO(attacker) : null;
-                var zdo = player ? attack : __instance.m_nview.GetZDO();
+                var zdo = player ? ZDOMan.instance.GetZDO(attacker) : __instance.m_nview.GetZDO();
                 var id = player ? __instance.GetZDOID() : attacker;
                 if (id.IsNone() || zdo == null || (player ? !Boss(zdo) : BossAspects.IsAspectSpawn(zdo))) return;
                 // Accept a locally known attacker only when it is a player.
