@@ -87,7 +87,7 @@ namespace CyriBex.Creatures.Content
         {
             // Counts blows struck up to 5 seconds ago, inclusive. A strike time in the future does
             // not count.
-            return now >= struck && now - struck <= 5f;
+            return now >= struck && now - struck <= BlowFresh;
         }
 
         // The host's bag is authoritative while the container is current;
