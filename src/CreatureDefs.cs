@@ -304,7 +304,7 @@ namespace CyriBex.Creatures
             try
             {
                 // A throwaway inventory used only to decode the saved package into items.
-                Inventory inventory = new Inventory("", null, 64, 64);
+                Inventory inventory = new Inventory("", null, CofferChestRules.BagSize, CofferChestRules.BagSize);
                 inventory.Load(new ZPackage(bytes));
                 foreach (ItemDrop.ItemData item in inventory.GetAllItems())
                     ItemDrop.DropItem(item, 0, character.transform.position + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
@@ -477,7 +477,7 @@ namespace CyriBex.Creatures
                     if (!slot.Current) continue;
                     ZDO chest = slot.Chest;
                     // Writes 2 for a sunken crypt and 1 for a forest crypt.
-                    chest.Set("MW_CofferSpawnDungeon", generation.Dungeon.m_themes == Room.Theme.SunkenCrypt ? 2 : 1);
+                    chest.Set("MW_CofferSpawnDungeon", generation.Dungeon.m_themes == Room.Theme.SunkenCrypt ? CofferAttackRules.Sunken : CofferAttackRules.Burial);
                     chest.Set(CofferMark, true);
                     chest.Set(DungeonResetBuild.BackfillSource, dungeonPosition);
                     ++marked;
@@ -2042,7 +2042,7 @@ namespace CyriBex.Creatures
             }
             // GroupScale derives one uniform scale from all parts' shapes and the given limits.
             // Zero or less means no usable scale.
-            float scale = CreatureBuildRules.GroupScale(parts.ConvertAll<CreatureBuildRules.PartShape>(PartShape), 5f, 0.4f, 1.5f, 4f);
+            float scale = CreatureBuildRules.GroupScale(parts.ConvertAll<CreatureBuildRules.PartShape>(PartShape), CreatureBuildRules.TendrilTargetMeters, CreatureBuildRules.TendrilMinThicknessMeters, CreatureBuildRules.TendrilMaxBoost, CreatureBuildRules.TendrilRodAspect);
             // Without a scale every group and mesh is removed, but the build still succeeds with
             // the plain serpent.
             if (scale <= 0f)
@@ -2496,7 +2496,7 @@ namespace CyriBex.Creatures
             if (glowing.HasProperty("_TintColor")) glowing.SetColor("_TintColor", color);
             if (glowing.HasProperty("_EmissionColor"))
             {
-                glowing.SetColor("_EmissionColor", new Color(color.r * 1.5f, color.g * 1.5f, color.b * 1.5f, 1f));
+                glowing.SetColor("_EmissionColor", new Color(color.r * CreatureLookRules.EyeGlow, color.g * CreatureLookRules.EyeGlow, color.b * CreatureLookRules.EyeGlow, 1f));
                 LocalKeyword emission = glowing.shader.keywordSpace.FindKeyword("_EMISSION");
                 if (emission.isValid) glowing.EnableKeyword(emission);
             }
