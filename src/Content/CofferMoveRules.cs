@@ -80,7 +80,7 @@ namespace CyriBex.Creatures.Content
 		public static float Lead(float measured) =>
 			measured > 0 && !float.IsInfinity(measured) ?
 				measured < BiteLeadMin ? BiteLeadMin : measured > BiteLeadMax ?
-					BiteLeadMax : measured : 0.6f;
+					BiteLeadMax : measured : BiteHitTime;
 
 		/// <summary>Launch frame for a supported lead; a position spends part of the lead arriving.</summary>
 		public static float OpenStart(float lead) => Lead(lead) - BiteHitLead - BiteOpenTime;
