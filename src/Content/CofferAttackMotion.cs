@@ -29,7 +29,7 @@ namespace CyriBex.Creatures.Content
             if (move == CofferMoveRules.LidMove.Lash)
             {
                 float coil = CofferMotionRules.Ramp(
-                    age, 0f, timing.windup - 0.30f) * (1f - release);
+                    age, 0f, timing.windup - CofferAttackRules.LashCoil) * (1f - release);
                 return new CofferMotionRules.Pose(idle.Lid + (61f - idle.Lid) * coil,
                     -5f * coil, 0f, 1f + 0.02f * coil, 0.03f * coil,
                     since < 0f ? 0f : 0.37f * (1f - release), 0f, 0f, 0f);
@@ -46,13 +46,13 @@ namespace CyriBex.Creatures.Content
             }
             // Before contact, a Slam spends its first 0.5 s winding up, which completes within
             // 0.15 s. It then bows over the next 0.12 s.
-            if (age <= 0.50f)
+            if (age <= CofferAttackRules.SlamBrace)
             {
                 float windup = CofferMotionRules.Ramp(age, 0f, 0.15f);
                 return new CofferMotionRules.Pose(idle.Lid * (1f - windup), 4f * windup,
                     0f, 1f - 0.24f * windup, 0f, windup, 0f, 0f, 0f);
             }
-            float bow = CofferMotionRules.Ramp(age - 0.50f, 0f, 0.12f);
+            float bow = CofferMotionRules.Ramp(age - CofferAttackRules.SlamBrace, 0f, 0.12f);
             return new CofferMotionRules.Pose(45f * bow, 9f * bow, 0f,
                 0.76f + 0.28f * bow, 0.04f * bow, 1f - 0.64f * bow, 0f, 0f, bow);
         }
@@ -66,7 +66,7 @@ namespace CyriBex.Creatures.Content
             float anticipation = CofferAttackRules.Timing(
                 CofferMoveRules.LidMove.Lash).windup;
             return CofferMotionRules.Ramp(
-                age, 0.10f, anticipation - 0.30f) *
+                age, 0.10f, anticipation - CofferAttackRules.LashCoil) *
                 (1f - CofferMotionRules.Ramp(
                     age, anticipation, anticipation + 0.075f));
         }
