@@ -140,7 +140,7 @@ namespace CyriBex.Creatures.Content
                 // eases to idle's lid between .37 and .54 s after the hit; with no hit (hit −1)
                 // that window sits at negative time, so the ramp is already 1 and idle's lid
                 // applies at once.
-                float holding = lid > RestAngle || elapsed < openStart + .18f ? lid :
+                float holding = lid > RestAngle || elapsed < openStart + CofferMoveRules.BiteOpenTime ? lid :
                     Mix(lid, idle.Lid, Ramp(elapsed, hit + .37f, hit + .54f));
                 Pose value = Bite(elapsed, hit, openStart, holding, idle);
                 if (land) {
@@ -192,7 +192,7 @@ namespace CyriBex.Creatures.Content
             if (hit < 0 || elapsed < hit)
             {
                 // Hold open, then ease back toward the idle pose over the unhit close.
-                float opened = Ramp(elapsed, openStart, openStart + .18f);
+                float opened = Ramp(elapsed, openStart, openStart + CofferMoveRules.BiteOpenTime);
                 return Blend(Blend(closed, opening, opened), idle.WithLid(lid),
                     Ramp(elapsed, CofferMoveRules.BiteCloseStart(-1, openStart),
                         CofferMoveRules.Duration(CofferMoveRules.LidMove.Bite, -1, openStart)));
