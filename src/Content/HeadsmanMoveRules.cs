@@ -231,7 +231,7 @@ namespace CyriBex.Creatures.Content
         public static bool SummonFloor(float normalY, float heightDelta, bool clearLine,
             bool clearBody, float spacing)
         {
-            return clearLine && clearBody && normalY >= 0.6f && Math.Abs(heightDelta) <= 0.6f &&
+            return clearLine && clearBody && normalY >= FloorNormalY && Math.Abs(heightDelta) <= SummonLevelStep &&
                 !float.IsNaN(spacing) && spacing >= SummonSpacing;
         }
 
