@@ -80,7 +80,7 @@ namespace CyriBex.Creatures.Content
             {
                 var elementType = type.GetElementType();
                 // Caps: 64 definitions, 4 floats, 16 entries for any other array.
-                int limit = elementType == typeof(CreatureDef) ? 64 : elementType == typeof(float) ? 4 : 16;
+                int limit = elementType == typeof(CreatureDef) ? CreatureDefRules.MaxDefinitions : elementType == typeof(float) ? 4 : 16;
                 if (list.Count > limit) throw new FormatException("entry count");
                 var array = Array.CreateInstance(elementType, list.Count);
                 for (int i = 0; i < list.Count; i++) array.SetValue(Read(list[i], elementType), i);
