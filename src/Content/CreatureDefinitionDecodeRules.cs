@@ -128,11 +128,11 @@ namespace CyriBex.Creatures.Content
             Func<string, bool> character, Func<string, bool> item,
             Func<string, bool> visual, Func<string, bool> projectile, Action<string> warn)
         {
-            var robeNames = new HashSet<string>(StringComparer.Ordinal);
+            var attackNames = new HashSet<string>(StringComparer.Ordinal);
             // Attack names from every definition, so item lists may name an attack item defined by
             // any definition.
             foreach (var definition in definitions)
-                foreach (var attack in definition.Attacks) robeNames.Add(attack.Name);
+                foreach (var attack in definition.Attacks) attackNames.Add(attack.Name);
             var retained = new List<CreatureDef>();
             foreach (var definition in definitions)
             {
@@ -144,7 +144,7 @@ namespace CyriBex.Creatures.Content
                     else if (attack.Projectile != null && !projectile(attack.Projectile)) missing = attack.Projectile;
                 foreach (var set in new[] { definition.DefaultItems, definition.RandomItems })
                     if (set != null) foreach (var entry in set)
-                            if (!robeNames.Contains(entry) && !item(entry)) missing = entry;
+                            if (!attackNames.Contains(entry) && !item(entry)) missing = entry;
                 if (definition.Drops != null) foreach (var drop in definition.Drops)
                     if (!drop.Item.StartsWith("MW_", StringComparison.Ordinal) && !item(drop.Item)) missing = drop.Item;
                 if (definition.CofferVisuals && !projectile("piece_chest_wood")) missing = "piece_chest_wood";
