@@ -271,8 +271,7 @@ namespace CyriBex.Creatures
         {
             body = null;
             Container container = chest.GetComponent<Container>();
-            Transform chestLid = container == null || container.m_closed == null ? null : container.m_closed.transform;
-            lid = chestLid;
+            lid = container == null || container.m_closed == null ? null : container.m_closed.transform;
             if (!CofferLid.HasLook(lid) || lid.parent == null) return false;
             Transform open = container.m_open == null ? null : container.m_open.transform;
             float widest = 0f;
