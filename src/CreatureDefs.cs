@@ -274,16 +274,16 @@ namespace CyriBex.Creatures
             lid = container == null || container.m_closed == null ? null : container.m_closed.transform;
             if (!CofferLid.HasLook(lid) || lid.parent == null) return false;
             Transform open = container.m_open == null ? null : container.m_open.transform;
-            float widest = 0f;
+            float largestVolume = 0f;
             foreach (Transform part in lid.parent)
             {
                 if (part == lid || part == open || !part.gameObject.activeSelf || !CofferLid.HasLook(part)) continue;
                 // lossyScale folds in both parent and own scale, so parts with different
                 // transforms are compared by their real size.
                 Vector3 size = Vector3.Scale(part.GetComponent<MeshFilter>().sharedMesh.bounds.size, part.lossyScale);
-                float face = Mathf.Abs(size.x * size.y * size.z);
-                if (face <= widest) continue;
-                widest = face;
+                float volume = Mathf.Abs(size.x * size.y * size.z);
+                if (volume <= largestVolume) continue;
+                largestVolume = volume;
                 body = part;
             }
             return body != null;
