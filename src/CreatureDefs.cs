@@ -246,12 +246,12 @@ namespace CyriBex.Creatures
             }
 
             HitData blow = null;
-            KeyValuePair<HitData, float> press;
+            KeyValuePair<HitData, float> recorded;
             // A blow recorded by CofferChestHit is passed to the ambush only when BlowCounts
             // accepts the time elapsed since it was stored. Otherwise the ambush starts without
             // one.
-            if (CofferBlows.TryGetValue(chest, out press) && CyriBex.Creatures.Content.CofferChestRules.BlowCounts(Time.time, press.Value))
-                blow = press.Key;
+            if (CofferBlows.TryGetValue(chest, out recorded) && CyriBex.Creatures.Content.CofferChestRules.BlowCounts(Time.time, recorded.Value))
+                blow = recorded.Key;
             CofferChestForget(chest);
             // The chest is removed through ZNetScene so its ZDO goes too. It is forgotten first,
             // so no table still points at it.
