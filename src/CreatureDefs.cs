@@ -850,8 +850,8 @@ namespace CyriBex.Creatures
             private static bool CofferRotation(Character __instance, ref float __result, bool __runOriginal = true)
             {
                 if (!__runOriginal) return false;
-                CofferAmbush home;
-                if (!CofferAmbush.Bodies.TryGetValue(__instance, out home) || !home.HoldFacing()) return true;
+                CofferAmbush ambush;
+                if (!CofferAmbush.Bodies.TryGetValue(__instance, out ambush) || !ambush.HoldFacing()) return true;
                 __result = 0f;
                 return false;
             }
