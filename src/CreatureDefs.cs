@@ -1169,8 +1169,8 @@ namespace CyriBex.Creatures
             private static bool HeadsmanHoldAttack(Humanoid __instance, ref bool __result, bool __runOriginal = true)
             {
                 if (!__runOriginal) return false;
-                HeadsmanMoves head;
-                if (HeadsmanMoves.Bodies.Count == 0 || !HeadsmanMoves.Bodies.TryGetValue(__instance, out head) || !head.Busy) return true;
+                HeadsmanMoves moves;
+                if (HeadsmanMoves.Bodies.Count == 0 || !HeadsmanMoves.Bodies.TryGetValue(__instance, out moves) || !moves.Busy) return true;
                 __result = false;
                 return false;
             }
@@ -1179,19 +1179,19 @@ namespace CyriBex.Creatures
             [HarmonyPostfix]
             private static void HeadsmanAttackStarted(Humanoid __instance, bool __result)
             {
-                HeadsmanMoves head;
+                HeadsmanMoves moves;
                 // Tells the move logic whether the attack start succeeded.
-                if (HeadsmanMoves.Bodies.Count > 0 && HeadsmanMoves.Bodies.TryGetValue(__instance, out head)) head.OnStarted(__result);
+                if (HeadsmanMoves.Bodies.Count > 0 && HeadsmanMoves.Bodies.TryGetValue(__instance, out moves)) moves.OnStarted(__result);
             }
 
             [HarmonyPatch(typeof(Humanoid), "OnAttackTrigger")]
             [HarmonyPrefix]
             private static bool HeadsmanPoseHit(Humanoid __instance, bool __runOriginal = true)
             {
-                HeadsmanMoves head;
+                HeadsmanMoves moves;
                 // For a headsman, OnTrigger decides whether the attack trigger runs. Other
                 // humanoids are unaffected.
-                return __runOriginal && (HeadsmanMoves.Bodies.Count == 0 || !HeadsmanMoves.Bodies.TryGetValue(__instance, out head) || head.OnTrigger());
+                return __runOriginal && (HeadsmanMoves.Bodies.Count == 0 || !HeadsmanMoves.Bodies.TryGetValue(__instance, out moves) || moves.OnTrigger());
             }
 
             /// <summary>
@@ -1205,10 +1205,10 @@ namespace CyriBex.Creatures
                 if (!__runOriginal) return false;
                 if (!CreatureSession.Allowed || HeadsmanMoves.Bodies.Count == 0
                     || !(__instance.m_character is Humanoid humanoid)
-                    || !HeadsmanMoves.Bodies.TryGetValue(humanoid, out HeadsmanMoves head)) return true;
+                    || !HeadsmanMoves.Bodies.TryGetValue(humanoid, out HeadsmanMoves moves)) return true;
                 ZNetView view = __instance.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || !view.IsOwner()) return true;
-                if (!head.OwnerTick(dt)) return true;
+                if (!moves.OwnerTick(dt)) return true;
                 __result = true;
                 return false;
             }
