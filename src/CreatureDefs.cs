@@ -1080,7 +1080,7 @@ namespace CyriBex.Creatures
                 List<GameObject> prefabs = new List<GameObject>();
                 List<float> weights = new List<float>();
                 List<string> receipts = new List<string>();
-                float vanillaWeight = 0f;
+                float customWeight = 0f;
                 foreach (Content.CreatureDef d in eligible)
                 {
                     GameObject result = Find(d.Name);
@@ -1089,10 +1089,10 @@ namespace CyriBex.Creatures
                     weights.Add(d.CryptWeight);
                     // Only once-per-dungeon creatures get a receipt key.
                     receipts.Add(d.OncePerDungeon ? CyriBex.Creatures.Content.NewCreatureRules.ReceiptKey(d.Name) : null);
-                    vanillaWeight += d.CryptWeight;
+                    customWeight += d.CryptWeight;
                 }
                 int choice = CyriBex.Creatures.Content.CreatureDefRules.PickCrypt(weights.ToArray(),
-                    CyriBex.Creatures.Content.NewCreatureRules.CryptVanillaWeight(vanillaWeight), UnityEngine.Random.value);
+                    CyriBex.Creatures.Content.NewCreatureRules.CryptVanillaWeight(customWeight), UnityEngine.Random.value);
                 if (choice < 0) return;
                 // Picking a once-per-dungeon creature sets its receipt on the dungeon ZDO, which
                 // CryptCandidates reads on later spawns.
