@@ -1066,13 +1066,13 @@ namespace CyriBex.Creatures
                     delegate(Content.CreatureDef d) { return SpawnEnabled(d) && Array.IndexOf(d.CryptSpawners, prefab) >= 0; });
                 if (eligible.Count == 0) return;
                 Location location = Location.GetLocation(__instance.transform.position);
-                bool cryptChest = Character.InInterior(__instance.transform.position)
+                bool inCrypt = Character.InInterior(__instance.transform.position)
                     && location != null && location.m_hasInterior;
-                ZNetView dungeonView = cryptChest && location.m_generator != null
+                ZNetView dungeonView = inCrypt && location.m_generator != null
                     ? location.m_generator.GetComponent<ZNetView>() : null;
                 ZDO dungeon = dungeonView != null ? dungeonView.GetZDO() : null;
                 eligible = CyriBex.Creatures.Content.NewCreatureRules.CryptCandidates(
-                    eligible, prefab, cryptChest, dungeon != null && dungeonView.IsOwner(),
+                    eligible, prefab, inCrypt, dungeon != null && dungeonView.IsOwner(),
                     delegate(Content.CreatureDef d) { return dungeon != null && dungeon.GetBool(CyriBex.Creatures.Content.NewCreatureRules.ReceiptKey(d.Name)); },
                     SpawnEnabled);
                 // Parallel lists: index i of prefabs, weights and receipts describes the same

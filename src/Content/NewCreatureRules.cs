@@ -210,11 +210,11 @@ namespace CyriBex.Creatures.Content
         /// The definitions this spawner may spawn: enabled, listing the spawner, inside a crypt when
         /// interior-only, and once per dungeon only where the dungeon's owner has no receipt yet.
         /// </summary>
-        public static List<CreatureDef> CryptCandidates(List<CreatureDef> eligible, string spawner, bool cryptChest,
+        public static List<CreatureDef> CryptCandidates(List<CreatureDef> eligible, string spawner, bool inCrypt,
             bool dungeonOwner, Func<CreatureDef, bool> received, Func<CreatureDef, bool> enabled)
         {
             return eligible.FindAll(d => enabled(d) && Array.IndexOf(d.CryptSpawners, spawner) >= 0
-                && (!d.InteriorOnly || cryptChest) && (!d.OncePerDungeon || dungeonOwner && !received(d)));
+                && (!d.InteriorOnly || inCrypt) && (!d.OncePerDungeon || dungeonOwner && !received(d)));
         }
 
         /// <summary>Creature weights are percentages; the native spawn keeps what they leave of 100.</summary>
