@@ -1886,22 +1886,22 @@ namespace CyriBex.Creatures
             // takes its place under the same name.
             if (visualAttach != null)
             {
-                Transform visualParent = attach;
-                if (visualParent != null)
+                Transform ownAttach = attach;
+                if (ownAttach != null)
                 {
-                    visualParent.gameObject.SetActive(false);
-                    UnityEngine.Object.Destroy(visualParent.gameObject);
+                    ownAttach.gameObject.SetActive(false);
+                    UnityEngine.Object.Destroy(ownAttach.gameObject);
                 }
-                GameObject loadout = UnityEngine.Object.Instantiate(visualAttach.gameObject, clone.transform);
-                loadout.name = "attach";
-                attach = loadout.transform;
+                GameObject copiedAttach = UnityEngine.Object.Instantiate(visualAttach.gameObject, clone.transform);
+                copiedAttach.name = "attach";
+                attach = copiedAttach.transform;
                 // BowAttach holds the weapon like a bow and shows only the unloaded model.
                 if (definition.BowAttach)
                 {
                     shared.m_attachOverride = ItemDrop.ItemData.ItemType.Bow;
-                    Transform loaded = loadout.transform.Find("Loaded");
+                    Transform loaded = copiedAttach.transform.Find("Loaded");
                     if (loaded != null) loaded.gameObject.SetActive(false);
-                    Transform unloaded = loadout.transform.Find("Unloaded");
+                    Transform unloaded = copiedAttach.transform.Find("Unloaded");
                     if (unloaded != null) unloaded.gameObject.SetActive(true);
                 }
             }
