@@ -1976,15 +1976,15 @@ namespace CyriBex.Creatures
                     "Creature definition " + definitionName + " missing staff_greenroots_tentaroot or Serpent head visual");
                 return false;
             }
-            SkinnedMeshRenderer[] roots = donor.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            if (roots.Length == 0) return false;
+            SkinnedMeshRenderer[] skins = donor.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            if (skins.Length == 0) return false;
             Dictionary<int, GameObject> groups = new Dictionary<int, GameObject>();
             List<TendrilPart> parts = new List<TendrilPart>();
             // side is -1 and then 1. It mirrors the offset and roll and appears in the mesh names.
             for (int side = -1; side <= 1; side += 2)
             {
                 int index = 0;
-                foreach (SkinnedMeshRenderer skin in roots)
+                foreach (SkinnedMeshRenderer skin in skins)
                 {
                     Mesh mesh = new Mesh();
                     // BakeMesh captures the skinned mesh in its current pose into a new mesh owned
