@@ -197,12 +197,12 @@ namespace CyriBex.Creatures.Content
                     Ramp(elapsed, CofferMoveRules.BiteCloseStart(-1, openStart),
                         CofferMoveRules.Duration(CofferMoveRules.LidMove.Bite, -1, openStart)));
             }
-            // b is the time since contact; the bitten pose holds fully for .12 s because Ramp
+            // sinceHit is the time since contact; the bitten pose holds fully for .12 s because Ramp
             // stays 0 until then.
-            float b = elapsed - hit;
-            return b < .26f
-                ? Blend(bitten, recoil, Ramp(b, .12f, .26f))
-                : Blend(recoil, idle.WithLid(lid), Ramp(b, .26f, .54f));
+            float sinceHit = elapsed - hit;
+            return sinceHit < .26f
+                ? Blend(bitten, recoil, Ramp(sinceHit, .12f, .26f))
+                : Blend(recoil, idle.WithLid(lid), Ramp(sinceHit, .26f, .54f));
         }
 
         // A health drop that leaves the creature alive starts a flinch.
