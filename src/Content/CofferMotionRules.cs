@@ -108,19 +108,19 @@ namespace CyriBex.Creatures.Content
             // A sleeping coffer ignores every timer, including bite and hurt.
             if (!awake) return Closed;
             // The seed adds (seed mod 4096)/1024, just under 4 s, to the 4 s roam clock, so seeds
-            // spread the breathing phase across the whole period; now 1 s with seed 0 gives an
-            // impulse of π/2.
-            double impulse = (now % RoamPeriod + (uint)phaseSeed % Atom / 1024d) * (Tau /
+            // spread the breathing phase across the whole period; now 1 s with seed 0 gives a
+            // phase of π/2.
+            double phase = (now % RoamPeriod + (uint)phaseSeed % Atom / 1024d) * (Tau /
                 RoamPeriod);
-            // Traced at impulse π/2: wave is 1, so the lid lifts to 24° and stretch to 1.011;
+            // Traced at phase π/2: wave is 1, so the lid lifts to 24° and stretch to 1.011;
             // heave is .5; pitch is 1.8·sin(π), which is 0.
-            float wave = (1 - (float)Math.Cos(impulse * 2)) / 2, heave = (1 - (float)Math.Cos(impulse)) / 2;
-            float rise = (float)Math.Sin(impulse), settle = (float)Math.Max(0, Math.Sin(impulse - .88));
+            float wave = (1 - (float)Math.Cos(phase * 2)) / 2, heave = (1 - (float)Math.Cos(phase)) / 2;
+            float rise = (float)Math.Sin(phase), settle = (float)Math.Max(0, Math.Sin(phase - .88));
             // Four squarings raise the clipped sine to the 16th power, leaving only a short flick
             // near its crest, .88 rad after the rise peak; at π/2, sin(.69) ≈ .64 shrinks to about
             // .0007.
             settle *= settle; settle *= settle; settle *= settle; settle *= settle;
-            Pose idle = new Pose(RestAngle + 4 * wave, RoamSway * (float)Math.Sin(impulse * 2),
+            Pose idle = new Pose(RestAngle + 4 * wave, RoamSway * (float)Math.Sin(phase * 2),
                 2 * rise, 1 + RoamBreathe * wave, .015f * rise, 0, heave, .28f * settle);
             // Landing covers the .3 s settle after touchdown or the first .6 s of the hop clock; a
             // negative timer means that stage is inactive.
