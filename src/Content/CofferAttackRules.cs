@@ -139,10 +139,10 @@ namespace CyriBex.Creatures.Content
         }
 
         public static bool Ready(
-            long now, long global, long move, bool busy)
+            long now, long globalDeadline, long moveDeadline, bool busy)
         {
             // Both deadlines count as reached at exactly now.
-            return !busy && now >= global && now >= move;
+            return !busy && now >= globalDeadline && now >= moveDeadline;
         }
 
         public static long RecoveryGate(
