@@ -48,8 +48,7 @@ public static class CreatureLookRules
     /// </summary>
     static CreatureLook Ossuary(string suffix,float r,float g,float b,float weaponScale,params LookProp[] props)
     {
-        var name="MW_Ossuary"+suffix;
-        return new CreatureLook{Name=name,R=r,G=g,B=b,Props=props,
+        return new CreatureLook{Name="MW_Ossuary"+suffix,R=r,G=g,B=b,Props=props,
             Weapons=new[]{new WeaponLook{Attack="MW_AtkOssuary"+suffix,Scale=weaponScale}}};
     }
     /// <summary>
