@@ -140,11 +140,11 @@ public static class CreatureLookRules
     /// Shortest way around the circle, so 350 and 10 are 20 apart.
     /// </summary>
     public static float HueDistance(float a,float b)
-    {var d=Math.Abs(a-b)%360;return d>180?360-d:d;}
+    {var distance=Math.Abs(a-b)%360;return distance>180?360-distance:distance;}
     /// <summary>
     /// Grey returns -1 and is never gold. Both ends of the range are inclusive.
     /// </summary>
-    public static bool IsGold(float r,float g,float b) { var h=Hue(r,g,b);return h>=GoldHueMin&&h<=GoldHueMax; }
+    public static bool IsGold(float r,float g,float b) { var hue=Hue(r,g,b);return hue>=GoldHueMin&&hue<=GoldHueMax; }
     public const float GoldHueMin=30,GoldHueMax=70;
     /// <summary>
     /// Static initializers run in textual order, so Table must stay above ByName and ByAttack,
