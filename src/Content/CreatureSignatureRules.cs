@@ -174,9 +174,9 @@ namespace CyriBex.Creatures.Content
         /// </summary>
         public static void RingOffset(int index, float radius, out float x, out float z)
         {
-            double a = index * Math.PI * 2.0 / RingSegments;
-            x = (float)(Math.Cos(a) * radius);
-            z = (float)(Math.Sin(a) * radius);
+            double angle = index * Math.PI * 2.0 / RingSegments;
+            x = (float)(Math.Cos(angle) * radius);
+            z = (float)(Math.Sin(angle) * radius);
         }
 
         public static bool TryRing(bool terrain, float x, float y, float z, float radius,
