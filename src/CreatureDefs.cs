@@ -226,8 +226,8 @@ namespace CyriBex.Creatures
             mimic.GetComponent<CofferLid>()?.EnsureMouth();
             // A zero origin means the chest carried none, so the key is only copied when it is
             // set.
-            long seed = zdo.GetLong(CofferOrigin);
-            if (seed != 0L) born.Set(CofferOrigin, seed);
+            long origin = zdo.GetLong(CofferOrigin);
+            if (origin != 0L) born.Set(CofferOrigin, origin);
             Vector3 source;
             // The backfill source written at placement is carried over when present.
             if (zdo.GetVec3(DungeonResetBuild.BackfillSource, out source))
