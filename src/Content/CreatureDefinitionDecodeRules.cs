@@ -27,8 +27,7 @@ namespace CyriBex.Creatures.Content
                 definitions = (CreatureDef[])Read(parsed, typeof(CreatureDef[]));
                 error = CreatureDefRules.Validate(definitions);
                 if (error != null) { definitions = null; return false; }
-                var effective = Combine(definitions);
-                error = CreatureDefRules.Validate(effective);
+                error = CreatureDefRules.Validate(Combine(definitions));
                 if (error != null) { definitions = null; return false; }
                 return true;
             }
