@@ -20,7 +20,7 @@ namespace CyriBex.Creatures.Content
         public const string ProtectedHopKey = "MW_CofferProtectedHop";
 
         const double Tau = Math.PI * 2d;
-        const uint Atom = 4096u;
+        const uint SeedSpan = 4096u;
         const float RoamPeriod = 4f;
         const float RoamSway = 1.8f, RoamBreathe = 0.011f;
         const float RestAngle = 20f;
@@ -110,7 +110,7 @@ namespace CyriBex.Creatures.Content
             // The seed adds (seed mod 4096)/1024, just under 4 s, to the 4 s roam clock, so seeds
             // spread the breathing phase across the whole period; now 1 s with seed 0 gives a
             // phase of π/2.
-            double phase = (now % RoamPeriod + (uint)phaseSeed % Atom / 1024d) * (Tau /
+            double phase = (now % RoamPeriod + (uint)phaseSeed % SeedSpan / 1024d) * (Tau /
                 RoamPeriod);
             // Traced at phase π/2: wave is 1, so the lid lifts to 24° and stretch to 1.011;
             // heave is .5; pitch is 1.8·sin(π), which is 0.
