@@ -11,8 +11,8 @@ namespace CyriBex.Creatures.Content
 public sealed class CreatureAi { public float? ViewRange,HearRange,AlertRange,CircleDistance,CircleInterval; public bool AttackPlayerObjects; }
 public static class CreatureDefRules { public const int MaxDefinitions=64,MaxBlobBytes=65536;
 public static readonly string[] CryptNames={"Spawner_Skeleton","Spawner_Skeleton_poison","Spawner_Skeleton_Meadows","Spawner_Draugr","Spawner_Draugr_Elite","Spawner_Draugr_Ranged"};
-static bool Number(float v,float min,float max){return !float.IsNaN(v)&&v>=min&&v<=max;}
-static bool Name(string v){return !string.IsNullOrEmpty(v)&&v.Length<=128&&System.Linq.Enumerable.All(v,c=>char.IsLetterOrDigit(c)||c=='_');}
+static bool Number(float value,float min,float max){return !float.IsNaN(value)&&value>=min&&value<=max;}
+static bool Name(string value){return !string.IsNullOrEmpty(value)&&value.Length<=128&&System.Linq.Enumerable.All(value,c=>char.IsLetterOrDigit(c)||c=='_');}
 static bool AiNumber(float? value){return value==null||Number(value.Value,0f,10000f);}
 /// <summary>
 /// Returns null when every definition passes, otherwise a short reason for the first failure.
