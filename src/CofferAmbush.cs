@@ -135,7 +135,7 @@ namespace CyriBex.Creatures
         /// lands on the next AwakeTick. Without a hit the prey gets a 1.5 s pounce window.
         /// </summary>
         internal void Ambush(Character target, HitData hit) { blow = hit; prey = hit == null ? target : null;
-            pounceUntil = Time.time + 1.5f; }
+            pounceUntil = Time.time + CofferMoveRules.PounceWindow; }
 
         // Owner-side tick while awake: lands the pending blow, pounces on the prey, then closes in
         // with hops; vanilla AI otherwise.
@@ -173,7 +173,7 @@ namespace CyriBex.Creatures
             sinceHop += dt;
             // Hop attempts come at least 0.9 s apart. Leap and a successful Pounce both reset the
             // timer.
-            if (sinceHop < 0.9f) return false;
+            if (sinceHop < CofferMoveRules.HopInterval) return false;
             var target = monster.GetTargetCreature();
             if (target == null) return false;
             var flat = target.transform.position - base.transform.position;
@@ -182,7 +182,7 @@ namespace CyriBex.Creatures
             // with radius 0.5 passes 4.5.
             if (!CofferMoveRules.Hops(true, monster.IsAlerted(), monster.CanSeeTarget(target), character.IsOnGround(), character.InAttack() || character.IsStaggering(), sinceHop, flat.magnitude - target.GetRadius())) return false;
             // The first hop after a pounce reaches 4 instead of 2.5.
-            Leap(target, lunge ? 4f : 2.5f);
+            Leap(target, lunge ? CofferMoveRules.LungeReach : CofferMoveRules.HopReach);
             lunge = false;
             return false;
         }
@@ -218,7 +218,7 @@ namespace CyriBex.Creatures
             sinceHop = 0f;
             // The body leaps only beyond a gap of 1.4. For example, 3 m away with radius 0.5 gives
             // 2.5, so it leaps with reach 4.
-            if (direction.magnitude - striking.GetRadius() > 1.4f) Leap(striking, 4f);
+            if (direction.magnitude - striking.GetRadius() > CofferMoveRules.BiteAiRange) Leap(striking, CofferMoveRules.LungeReach);
         }
 
         private void Leap(Character target, float reach)
