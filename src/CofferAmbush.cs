@@ -128,7 +128,7 @@ namespace CyriBex.Creatures
         }
 
         // Consumes a pending use and the character that made it.
-        internal bool TakeUse(out Character by) { by = waker; bool u = used; used = false; waker = null; return u; }
+        internal bool TakeUse(out Character by) { by = waker; bool wasUsed = used; used = false; waker = null; return wasUsed; }
 
         /// <summary>
         /// The blow and the prey never both stay set. With a hit the prey is cleared and the blow
@@ -147,10 +147,10 @@ namespace CyriBex.Creatures
             monster.m_jumpInterval = CofferLid.MovesOn ? 0f : donorHop;
             if (blow != null)
             {
-                var h = blow;
+                var pending = blow;
                 // The blow is cleared before Damage, so it is applied only once.
                 blow = null;
-                character.Damage(h);
+                character.Damage(pending);
             }
             if (character.IsDead() || character.IsTamed()) { prey = null; lid?.TickCombat(monster); return false; }
             // With lid moves off, the prey is only handed to targeting. There are no pounces or
