@@ -343,7 +343,7 @@ internal static class CofferAttackPhysics
         // Reach is clamped to 2.5 m, and under 1.35 m is refused. Example: a target 4 m away gives
         // a 2.5 m jump, leaving it 1.5 m off, inside the 1.7 m impact radius. At 5 m it would be
         // 2.5 m off and the plan fails.
-        float distance = Mathf.Min(request.magnitude, 2.5f);
+        float distance = Mathf.Min(request.magnitude, Content.CofferAttackRules.SlamTravel);
         if (distance < 1.35f) return false;
         Vector3 direction = request.normalized;
         // The low sweep must clear to within 0.04 m of the reach. The ground walk must reach
@@ -372,7 +372,7 @@ internal static class CofferAttackPhysics
                     Solid, QueryTriggerInteraction.Ignore)) return false;
         }
         // The impact area is measured from the committed landing, separately from forward reach.
-        return Mathf.Abs(at.y - landing.y) <= .7f && Flat(at - landing).sqrMagnitude <= 1.7f * 1.7f;
+        return Mathf.Abs(at.y - landing.y) <= Content.CofferAttackRules.VerticalOverlap && Flat(at - landing).sqrMagnitude <= Content.CofferAttackRules.SlamRadius * Content.CofferAttackRules.SlamRadius;
     }
 
     /// <summary>
@@ -418,7 +418,7 @@ internal static class CofferAttackPhysics
         collider = null;
         // A 0.2-radius capsule, 0.24 tall, is cast 2.7 m. at stays at full reach when nothing is
         // kept.
-        float range = 2.7f;
+        float range = Content.CofferAttackRules.LashReach;
         at = origin + aim * range;
         int count = Physics.CapsuleCastNonAlloc(origin, origin + Vector3.up * .24f, .2f, aim, Hits,
             range, Solid | Actors, QueryTriggerInteraction.Ignore);
@@ -467,7 +467,7 @@ internal static class CofferAttackPhysics
     {
         // The sphere sits 0.35 m above contact and finds only actor layers, so walls cannot end
         // the search early.
-        int count = Physics.OverlapSphereNonAlloc(contact + Vector3.up * .35f, 1.7f, Overlaps,
+        int count = Physics.OverlapSphereNonAlloc(contact + Vector3.up * .35f, Content.CofferAttackRules.SlamRadius, Overlaps,
             Actors, QueryTriggerInteraction.Ignore);
         int victims = 0;
         for (int i = 0; i < count; i++)
@@ -477,7 +477,7 @@ internal static class CofferAttackPhysics
             Vector3 position = victim.transform.position, offset = position - contact;
             // The victim must be within 0.7 m vertically and 1.7 m horizontally, with no solid on
             // the line between at 0.45 m height.
-            if (Mathf.Abs(offset.y) > .7f || Flat(offset).sqrMagnitude > 1.7f * 1.7f ||
+            if (Mathf.Abs(offset.y) > Content.CofferAttackRules.VerticalOverlap || Flat(offset).sqrMagnitude > Content.CofferAttackRules.SlamRadius * Content.CofferAttackRules.SlamRadius ||
                 Physics.Linecast(contact + Vector3.up * .45f, position + Vector3.up * .45f,
                     Solid, QueryTriggerInteraction.Ignore)) continue;
             bool duplicate = false;
@@ -516,7 +516,7 @@ internal static class CofferAttackPhysics
         if (direction == Vector3.zero) return;
         // Pushes try 1 m. Pulls use the rules' distance for the gap and both radii.
         float distance = pull ? Content.CofferAttackRules.PullDistance(away.magnitude, source.GetRadius(), victim.GetRadius()) :
-            1f;
+            Content.CofferAttackRules.SlamPushLimit;
         // Travel is limited by solids and other actors in the path, then by where the ground
         // holds.
         float allowed = Sweep(victim, direction, distance, Solid | Actors, .035f);
