@@ -180,7 +180,7 @@ internal static class CofferAttackFx
 
         // Horizontal direction across the forward axis, used to spread non-ring bursts sideways. A
         // vertical or zero forward gives zero, so every particle starts at the point.
-        Vector3 least = Vector3.Cross(Vector3.up, forward).normalized;
+        Vector3 sideways = Vector3.Cross(Vector3.up, forward).normalized;
         // Seeded from sequence so the spread repeats exactly for the same hit.
         System.Random random = new(sequence);
         for (int i = 0; i < dustCount + chipCount; i++)
@@ -194,7 +194,7 @@ internal static class CofferAttackFx
             Vector3 around = new(Mathf.Cos(angle), 0, Mathf.Sin(angle));
             // Ring particles start 0.68 to 1.16 m from the point. Others start up to ±0.45 m
             // sideways, or ±0.095 m for blood.
-            Vector3 spawn = ring ? point + around * (.68f + radius * .48f) : point + least * ((unit - .5f) * (blood ? .19f : .9f));
+            Vector3 spawn = ring ? point + around * (.68f + radius * .48f) : point + sideways * ((unit - .5f) * (blood ? .19f : .9f));
             // Ring particles fly outward at 0.6 to 1.6. Others move along forward at 0.5 to 1.5.
             Vector3 outward = ring ? around * (.6f + radius) : forward * (.5f + radius);
             Color color = blood ? new(.78f, .39f, .35f, .68f) : chip ? new(.54f, .39f, .26f, .9f) : new(.76f, .69f, .59f, .48f);
@@ -549,14 +549,14 @@ internal static class CofferAttackPhysics
         if (capsule == null) return 0;
         Transform owner = capsule.transform;
         // The actor's own capsule, scaled by its transform's lossy scale.
-        float diameter = capsule.radius * Mathf.Max(Mathf.Abs(owner.lossyScale.x), Mathf.Abs(owner.lossyScale.z));
+        float radius = capsule.radius * Mathf.Max(Mathf.Abs(owner.lossyScale.x), Mathf.Abs(owner.lossyScale.z));
         // Half the scaled height minus that radius gives the offset of the end spheres, never
         // below zero.
-        float extent = Mathf.Max(0, capsule.height * Mathf.Abs(owner.lossyScale.y) * .5f - diameter);
+        float extent = Mathf.Max(0, capsule.height * Mathf.Abs(owner.lossyScale.y) * .5f - radius);
         Vector3 center = owner.TransformPoint(capsule.center) + Vector3.up * clearance;
         Vector3 axis = owner.up * extent;
         // Casts Skin further than asked so an obstacle right at the end is still seen.
-        int count = Physics.CapsuleCastNonAlloc(center + axis, center - axis, diameter, direction,
+        int count = Physics.CapsuleCastNonAlloc(center + axis, center - axis, radius, direction,
             Hits, distance + Skin, mask, QueryTriggerInteraction.Ignore);
         if (count == Hits.Length) return 0;
         float allowed = distance;
