@@ -102,7 +102,7 @@ internal static class CofferImpact
             float now = Time.time;
             if (CofferAttackRules.RecoilAllowed(
                     now, victim.RecoilUntil, target.IsStaggering()))
-                victim.RecoilUntil = now + 0.25f;
+                victim.RecoilUntil = now + CofferAttackRules.BiteRecoil;
             return;
         }
         Vector3 position = receipt.Source.transform.position;
