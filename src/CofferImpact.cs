@@ -88,11 +88,10 @@ internal static class CofferImpact
         // 0.25 s recoil window, and other moves displace the target.
         if (receipt == null || !ran || !target.m_nview.IsOwner()) return;
         float health = target.GetHealth();
-        bool result = CofferAttackRules.FollowThrough(
+        if (!CofferAttackRules.FollowThrough(
             receipt.Damaged, receipt.Blocked, target.IsDodgeInvincible(),
             !target.IsTeleporting() && !target.InCutscene(),
-            !target.IsBoss() && !target.IsTamed());
-        if (!result) return;
+            !target.IsBoss() && !target.IsTamed())) return;
         if (receipt.Move != CofferMoveRules.LidMove.Slam)
             receipt.Lurker.ConfirmFromVictim(target, hit.m_itemLevel, hit.m_point);
         if (health <= 0f || target.IsDead()) return;
@@ -105,9 +104,8 @@ internal static class CofferImpact
                 victim.RecoilUntil = now + CofferAttackRules.BiteRecoil;
             return;
         }
-        Vector3 position = receipt.Source.transform.position;
         CofferAttackPhysics.Displace(
-            target, position, receipt.Source, receipt.Move, hit.m_dir);
+            target, receipt.Source.transform.position, receipt.Source, receipt.Move, hit.m_dir);
     }
 
     internal static bool CanMove(Character target)
