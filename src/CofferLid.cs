@@ -128,7 +128,7 @@ internal sealed class CofferLid : MonoBehaviour
     internal static int SpawnDungeon(ZDO data, Vector3 position)
     {
         int held = data.GetInt("MW_CofferSpawnDungeon");
-        if (held == 1 || held == 2) return held;
+        if (held == CofferAttackRules.Burial || held == CofferAttackRules.Sunken) return held;
         // Any stored value other than 1 or 2 counts as unknown and is derived again. Without a
         // location, the creature's own position is used for the swamp test.
         Location where = Location.GetLocation(position);
@@ -145,8 +145,8 @@ internal sealed class CofferLid : MonoBehaviour
     private int Dungeon(ZDO zdo)
     {
         int held = zdo.GetInt("MW_CofferSpawnDungeon");
-        if (held == 1 || held == 2) return held;
-        held = zdo.GetInt("MW_CofferBody") == SunkenChest ? 2 : SpawnDungeon(zdo, transform.position);
+        if (held == CofferAttackRules.Burial || held == CofferAttackRules.Sunken) return held;
+        held = zdo.GetInt("MW_CofferBody") == SunkenChest ? CofferAttackRules.Sunken : SpawnDungeon(zdo, transform.position);
         zdo.Set("MW_CofferSpawnDungeon", held);
         return held;
     }
@@ -332,7 +332,7 @@ internal sealed class CofferLid : MonoBehaviour
         Character target = monster.GetTargetCreature();
         if (!CofferAttackPhysics.Target(_character, target) || !monster.CanSeeTarget(target)) return false;
         Vector3 delta = target.transform.position - transform.position;
-        if (Mathf.Abs(delta.y) > 0.7f) return false;
+        if (Mathf.Abs(delta.y) > MW.CofferAttackRules.VerticalOverlap) return false;
         Vector3 flat = CofferAttackPhysics.Flat(delta);
         // Gap is the distance to the target's edge. At 1.4 or less the native bite, whose AI range
         // RefreshBites sets to 1.4, handles it.
@@ -349,7 +349,7 @@ internal sealed class CofferLid : MonoBehaviour
         }
         // The lash covers gaps from 1.4 to 2.7, and also catches a slam that was not possible. Its
         // aim is a flat unit direction, while the slam's aim is a world point.
-        if (gap <= 2.7f && now >= zdo.GetLong(LashReady))
+        if (gap <= MW.CofferAttackRules.LashReach && now >= zdo.GetLong(LashReady))
         {
             Face(flat);
             Commit(zdo, MW.CofferMoveRules.LidMove.Lash, now, flat.normalized);
@@ -387,7 +387,7 @@ internal sealed class CofferLid : MonoBehaviour
                 zdo.Set(CancelKey, _combatSequence);
                 return;
             }
-            if (age < 0.5f) return;
+            if (age < MW.CofferAttackRules.SlamBrace) return;
             if (!CofferAttackPhysics.PlanLanding(_character, aim, out Vector3 verified) || (verified - aim).sqrMagnitude > 0.03f)
             {
                 zdo.Set(CancelKey, _combatSequence);
@@ -397,13 +397,13 @@ internal sealed class CofferLid : MonoBehaviour
             // Horizontal speed covers the distance in 0.6 s, and an upward speed of g times 0.3
             // rises and falls back in that same 0.6 s. Example: 3 m at 9.81 gravity gives 5 m/s
             // flat and about 2.94 m/s up.
-            Vector3 impulse = CofferAttackPhysics.Flat(aim - transform.position) / 0.6f;
-            _character.ForceJump(impulse + Vector3.up * (-Physics.gravity.y * 0.6f * 0.5f), false);
+            Vector3 impulse = CofferAttackPhysics.Flat(aim - transform.position) / MW.CofferAttackRules.SlamFlight;
+            _character.ForceJump(impulse + Vector3.up * (-Physics.gravity.y * MW.CofferAttackRules.SlamFlight * 0.5f), false);
             return;
         }
 
         // Time in the air since launch. A wall hit, or more than 0.9 s airborne, cancels the slam.
-        float airborne = age - 0.5f;
+        float airborne = age - MW.CofferAttackRules.SlamBrace;
         if (_wallHit || airborne > 0.9f)
         {
             zdo.Set(CancelKey, _combatSequence);
@@ -546,7 +546,7 @@ internal sealed class CofferLid : MonoBehaviour
         for (int index = 0; index < _slamRing.positionCount; index++)
         {
             float angle = index * (Mathf.PI * 2f / _slamRing.positionCount);
-            Vector3 point = target + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 1.7f;
+            Vector3 point = target + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * MW.CofferAttackRules.SlamRadius;
             if (CofferAttackPhysics.Ground(point, out float height)) point.y = height;
             _slamRing.SetPosition(index, point + Vector3.up * 0.035f);
         }
@@ -569,7 +569,7 @@ internal sealed class CofferLid : MonoBehaviour
         ZDO zdo = Zdo;
         // Runs on the owner before the native hit lands. It refuses a victim more than 0.7 above
         // or below.
-        if (!CanFight(zdo) || !OwnsMove(zdo) || !CofferAttackPhysics.Target(_character, victim) || Mathf.Abs(victim.transform.position.y - transform.position.y) > 0.7f) return false;
+        if (!CanFight(zdo) || !OwnsMove(zdo) || !CofferAttackPhysics.Target(_character, victim) || Mathf.Abs(victim.transform.position.y - transform.position.y) > MW.CofferAttackRules.VerticalOverlap) return false;
         // The donor's damage is replaced by blunt damage for the bite.
         hit.m_damage = new HitData.DamageTypes { m_blunt = Amount(MW.CofferMoveRules.LidMove.Bite, zdo) };
         // The strike serial lets the victim's confirmation be matched to this strike.
