@@ -337,7 +337,7 @@ internal sealed class CofferLid : MonoBehaviour
         // Gap is the distance to the target's edge. At 1.4 or less the native bite, whose AI range
         // RefreshBites sets to 1.4, handles it.
         float gap = flat.magnitude - target.GetRadius();
-        if (gap <= 1.4f) return false;
+        if (gap <= MW.CofferMoveRules.BiteAiRange) return false;
         // A slam needs a gap over 1.85, a centre distance of at most about 4.05 and a plannable
         // landing just short of the target. Example: a target 3.5 away with radius 0.5 gives a gap
         // of 3.0, so a slam is tried; a lash is tried only up to a gap of 2.7.
@@ -660,7 +660,7 @@ internal sealed class CofferLid : MonoBehaviour
             OriginalDamages = shared.m_damages,
             OriginalTriggers = shared.m_triggerEffect,
             BiteTriggers = new EffectList { m_effectPrefabs = Array.FindAll(shared.m_triggerEffect.m_effectPrefabs, effect => effect.m_prefab == null || MW.CofferMoveRules.KeepBiteEffect(effect.m_prefab.name)) },
-            BiteDamages = new HitData.DamageTypes { m_blunt = 18f * creatureRatio }
+            BiteDamages = new HitData.DamageTypes { m_blunt = MW.CofferMoveRules.BiteDamage * creatureRatio }
         });
         RefreshBites();
     }
@@ -701,7 +701,7 @@ internal sealed class CofferLid : MonoBehaviour
                 attack.m_attackType = shape.BiteType;
                 // A fixed bite: a 70 degree arc, range 1.6, height 0.5 and no ray width, striking
                 // one target, not through walls and not the terrain.
-                attack.m_attackAngle = 70f; attack.m_attackRange = 1.6f; attack.m_attackHeight = 0.5f; attack.m_attackRayWidth = 0f;
+                attack.m_attackAngle = MW.CofferMoveRules.BiteAngle; attack.m_attackRange = MW.CofferMoveRules.BiteRange; attack.m_attackHeight = MW.CofferMoveRules.BiteHitHeight; attack.m_attackRayWidth = 0f;
                 attack.m_hitThroughWalls = false; attack.m_hitTerrain = false; attack.m_multiHit = false; attack.m_maxYAngle = 0f;
                 shape.Shared.m_blockable = true; shape.Shared.m_dodgeable = true;
                 shape.Shared.m_hitVariant = CofferAttackRules.Tag(MW.CofferMoveRules.LidMove.Bite);
@@ -709,7 +709,7 @@ internal sealed class CofferLid : MonoBehaviour
                 shape.Shared.m_hitEffect = attack.m_hitEffect = NoBiteEffects;
                 // The AI range of 1.4 matches the gap below which TickCombat leaves the bite to
                 // the AI.
-                shape.Shared.m_aiAttackRange = 1.4f; shape.Shared.m_aiAttackMaxAngle = 25f; shape.Shared.m_aiAttackInterval = 2.4f;
+                shape.Shared.m_aiAttackRange = MW.CofferMoveRules.BiteAiRange; shape.Shared.m_aiAttackMaxAngle = MW.CofferMoveRules.BiteAiMaxAngle; shape.Shared.m_aiAttackInterval = MW.CofferMoveRules.BiteAiInterval;
                 shape.Shared.m_damages = shape.BiteDamages;
                 // Only the trigger effects the bite keeps.
                 shape.Shared.m_triggerEffect = shape.BiteTriggers;
