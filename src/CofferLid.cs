@@ -811,7 +811,7 @@ internal sealed class CofferLid : MonoBehaviour
         // The footprint comes from the body's bounds in root space; the lid's top and the hinge
         // height fix the vertical placement.
         Bounds footprint = FrameBounds(body);
-        CofferMouthRules.MouthFit fit = CofferMouthRules.Fit(CofferMouthRules.StoneFrame, new CofferMouthRules.Box(footprint.center.x, footprint.center.z, footprint.extents.x, footprint.extents.z, footprint.max.y, _hinge.localPosition.y), FrameBounds(lid).max.y, 0.533f, wood);
+        CofferMouthRules.MouthFit fit = CofferMouthRules.Fit(CofferMouthRules.StoneFrame, new CofferMouthRules.Box(footprint.center.x, footprint.center.z, footprint.extents.x, footprint.extents.z, footprint.max.y, _hinge.localPosition.y), FrameBounds(lid).max.y, CofferMouthRules.UpperFangBase, wood);
         _mouthScale = new Vector3(fit.ScaleX, 1f, fit.ScaleZ);
         _mouthLower = new Vector3(fit.OffsetX, fit.LowerY, fit.OffsetZ);
         _mouthUpper = new Vector3(fit.OffsetX, fit.UpperY, fit.OffsetZ);

@@ -95,7 +95,7 @@ internal static class CofferMouth
         // CofferMouthRules.FangHeight.
         bank.localScale = new Vector3(1, open, 1);
         bank.localPosition = Vector3.up * CofferMouthRules.FangHeight(
-            0, upper ? 0.533f : 0.465f, open);
+            0, upper ? CofferMouthRules.UpperFangBase : CofferMouthRules.LowerFangBase, open);
     }
 
     private static Renderer Piece(string name, Transform parent, Mesh mesh,
