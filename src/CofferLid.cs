@@ -899,7 +899,7 @@ internal sealed class CofferLid : MonoBehaviour
     {
         Player listener = Player.m_localPlayer;
         // Only counts while the body renderer is on screen and the local player is within 36.
-        return listener != null && _bodyRenderer != null && _bodyRenderer.isVisible && (listener.transform.position - transform.position).sqrMagnitude <= 36f * 36f;
+        return listener != null && _bodyRenderer != null && _bodyRenderer.isVisible && (listener.transform.position - transform.position).sqrMagnitude <= CofferMotionRules.ViewRange * CofferMotionRules.ViewRange;
     }
 
     private void Update()

@@ -124,7 +124,7 @@ internal sealed class CofferRemains : MonoBehaviour
         // 36 away; because time runs from _born, the fall resumes at whatever point the clock has
         // reached once it is seen again.
         if (player == null || (!_bodyRenderer.isVisible && !_lidRenderer.isVisible) ||
-            (player.transform.position - transform.position).sqrMagnitude > 36 * 36) return;
+            (player.transform.position - transform.position).sqrMagnitude > CofferMotionRules.ViewRange * CofferMotionRules.ViewRange) return;
         float time = Mathf.Min(Time.time - _born, 1f);
         if (time < 0.17f)
         {
