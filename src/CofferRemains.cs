@@ -125,10 +125,10 @@ internal sealed class CofferRemains : MonoBehaviour
         // reached once it is seen again.
         if (player == null || (!_bodyRenderer.isVisible && !_lidRenderer.isVisible) ||
             (player.transform.position - transform.position).sqrMagnitude > CofferMotionRules.ViewRange * CofferMotionRules.ViewRange) return;
-        float time = Mathf.Min(Time.time - _born, 1f);
-        if (time < 0.17f)
+        float time = Mathf.Min(Time.time - _born, CofferDeathRules.Settled);
+        if (time < CofferDeathRules.HingeRelease)
         {
-            float lift = CofferMotionRules.Ramp(time, 0, 0.17f);
+            float lift = CofferMotionRules.Ramp(time, 0, CofferDeathRules.HingeRelease);
             _hinge.localRotation = Quaternion.Slerp(
                 Quaternion.Euler(_startRotation), Quaternion.Euler(-49, 0, 0), lift);
             return;
@@ -146,7 +146,7 @@ internal sealed class CofferRemains : MonoBehaviour
         pivot.y = Mathf.Max(landed, Mathf.Lerp(pivot.y, landed, span) + motion.forward) + motion.jaw;
         _hinge.localPosition = pivot - rotation * _center;
         _hinge.localRotation = rotation;
-        if (time >= 1) enabled = false;
+        if (time >= CofferDeathRules.Settled) enabled = false;
     }
 
     float LowestPoint(Quaternion rotation)
