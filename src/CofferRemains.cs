@@ -135,8 +135,7 @@ internal sealed class CofferRemains : MonoBehaviour
         }
         var motion = CofferDeathRules.Tumble(time);
         Quaternion rotation = Quaternion.Euler(motion.pitch, motion.yaw * _side, motion.roll * _side);
-        Vector3 rotated = Quaternion.Euler(-49, 0, 0) * _center;
-        Vector3 pivot = _anchor + rotated;
+        Vector3 pivot = _anchor + Quaternion.Euler(-49, 0, 0) * _center;
         // landed is the pivot height that puts the rotated lid's lowest corner 0.005 above the
         // floor. span scales the chosen slide: motion.lid = 1.055 moves the pivot half of
         // _slide. The pivot never drops below landed before the jaw lift is added.
@@ -175,8 +174,7 @@ internal sealed class CofferRemains : MonoBehaviour
 
     static Transform CopyFrame(Transform source, Transform parent)
     {
-        var frame = new GameObject(source.name) { layer = source.gameObject.layer };
-        Transform copy = frame.transform;
+        Transform copy = new GameObject(source.name) { layer = source.gameObject.layer }.transform;
         copy.SetParent(parent, false);
         copy.SetLocalPositionAndRotation(source.localPosition, source.localRotation);
         copy.localScale = source.localScale;
