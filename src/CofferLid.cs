@@ -757,15 +757,15 @@ internal sealed class CofferLid : MonoBehaviour
         _mouthTried = true;
         // MatchBody runs first, so the mouth fit is set before Build reads it.
         MatchBody();
-        Transform base_ = transform.Find(PartName(NewCreatureRules.CofferMeshPaths[0]));
-        if (!HasLook(base_)) return;
-        _bodyRenderer = base_.GetComponent<MeshRenderer>();
-        _bodyBounds = FrameBounds(base_);
+        Transform body = transform.Find(PartName(NewCreatureRules.CofferMeshPaths[0]));
+        if (!HasLook(body)) return;
+        _bodyRenderer = body.GetComponent<MeshRenderer>();
+        _bodyBounds = FrameBounds(body);
         // Body and hinge move under one visual root, so the pose tilts and scales them together.
         _visual = new GameObject("MW_CofferVisual") { layer = gameObject.layer }.transform;
         _visual.SetParent(transform, false);
         // With the body and hinge under one root, the pose tilts and scales them together.
-        base_.SetParent(_visual, false);
+        body.SetParent(_visual, false);
         _hinge.SetParent(_visual, false);
         _mouthParts = CofferMouth.Build(_visual, _hinge, _mouthScale, _mouthLower, _mouthUpper);
     }
