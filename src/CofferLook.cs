@@ -12,13 +12,13 @@ internal static class CofferLook
     private static readonly int Prefab = "MW_CofferLurker".GetStableHashCode();
     private static readonly int Awake = "MW_CofferAwake".GetStableHashCode();
 
-    internal static bool Dormant(Character c)
+    internal static bool Dormant(Character character)
     {
-        if (c == null) return false;
-        ZNetView? view = c.m_nview;
+        if (character == null) return false;
+        ZNetView? view = character.m_nview;
         var zdo = view != null && view.IsValid() ? view.GetZDO() : null;
         if (zdo == null)
-            return CofferLookRules.IsLurker(Utils.GetPrefabName(c.gameObject));
+            return CofferLookRules.IsLurker(Utils.GetPrefabName(character.gameObject));
         return zdo.GetPrefab() == Prefab && CofferLookRules.Dormant(
             true, zdo.GetBool(Awake));
     }
