@@ -109,8 +109,8 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         projectile.m_onlyStopOnTerrain = false;
         projectile.m_canHitWater = true;
         projectile.m_gravity = 0f;
-        projectile.m_ttl = 4f;
-        projectile.m_rotateVisual = 720f;
+        projectile.m_ttl = HeadsmanMoveRules.AxeLifetime;
+        projectile.m_rotateVisual = HeadsmanMoveRules.AxeSpin;
         projectile.m_rotateVisualY = 0f;
         projectile.m_rotateVisualZ = 0f;
         // The parent is captured before the old visual is destroyed, so the new geometry sits
@@ -334,15 +334,15 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         if (prefab == null || prefab.GetComponent<Projectile>() == null) return;
         // Released 1.5 units up, scaled by the creature's height, and 0.6 forward. It aims 0.3
         // above the target point.
-        Vector3 from = transform.position + Vector3.up * (1.5f * transform.localScale.y) + transform.forward * 0.6f;
-        Vector3 toward = footPoint + Vector3.up * 0.3f - from;
+        Vector3 from = transform.position + Vector3.up * (HeadsmanMoveRules.AxeReleaseHeight * transform.localScale.y) + transform.forward * HeadsmanMoveRules.AxeReleaseForward;
+        Vector3 toward = footPoint + Vector3.up * HeadsmanMoveRules.AxeAimHeight - from;
         if (toward.sqrMagnitude < 0.01f) return;
         // At 18 units per second with a 4 second ttl, the axe covers at most 72 units. A target 12
         // units away is reached in about 0.67 s.
-        Vector3 velocity = toward.normalized * 18f;
+        Vector3 velocity = toward.normalized * HeadsmanMoveRules.AxeSpeed;
         Projectile projectile = UnityEngine.Object.Instantiate(prefab, from, Quaternion.LookRotation(velocity)).GetComponent<Projectile>();
         HitData hit = new HitData { m_blockable = true, m_dodgeable = true, m_pushForce = 10f, m_skill = Skills.SkillType.None };
-        hit.m_damage.m_slash = HeadsmanMoveRules.LevelDamage(24f, _character.GetLevel());
+        hit.m_damage.m_slash = HeadsmanMoveRules.LevelDamage(HeadsmanMoveRules.ThrowDamage, _character.GetLevel());
         projectile.Setup(_character, velocity, -1f, hit, null, null);
         // Unity's null check on self skips the hit handler if this component was destroyed
         // mid-flight.
@@ -364,8 +364,8 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         RaycastHit floor;
         // Casts down 0.9 from 0.3 above the hit, so only a floor at most about 0.6 below the
         // impact qualifies.
-        if (!Physics.Raycast(point + Vector3.up * 0.3f, Vector3.down, out floor, 0.90000004f, _floorMask, QueryTriggerInteraction.Ignore)) return;
-        if (!HeadsmanMoveRules.IsFloor(floor.normal.y, point.y + 0.3f - floor.point.y)) return;
+        if (!Physics.Raycast(point + Vector3.up * HeadsmanMoveRules.FloorProbeUp, Vector3.down, out floor, 0.90000004f, _floorMask, QueryTriggerInteraction.Ignore)) return;
+        if (!HeadsmanMoveRules.IsFloor(floor.normal.y, point.y + HeadsmanMoveRules.FloorProbeUp - floor.point.y)) return;
         velocity.y = 0f;
         zdo.Set(AxePosKey, floor.point);
         zdo.Set(AxeDirKey, velocity.sqrMagnitude > 0.01f ? velocity.normalized : transform.forward);
@@ -392,7 +392,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
             zdo.Set(RisePosKeys[i], RisePoints[i]);
         zdo.Set(RiseCountKey, found);
         zdo.Set(RiseStartKey, now);
-        zdo.Set(RiseReadyKey, HeadsmanMoveRules.NextReady(now, 30f));
+        zdo.Set(RiseReadyKey, HeadsmanMoveRules.NextReady(now, HeadsmanMoveRules.SummonCooldown));
         int seq = zdo.GetInt(RiseSeqKey, 0) + 1;
         zdo.Set(RiseSeqKey, seq);
         _riseLocal = seq;
@@ -427,7 +427,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         zdo.Set(RearDirKey, direction);
         zdo.Set(RearStartKey, now);
         zdo.Set(RearSeqKey, seq);
-        zdo.Set(RearReadyKey, HeadsmanMoveRules.NextReady(now, 7f));
+        zdo.Set(RearReadyKey, HeadsmanMoveRules.NextReady(now, HeadsmanMoveRules.RearCooldown));
         _rearLocal = seq;
         _rearLast = -1f;
         _dwell = 0f;
@@ -452,7 +452,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         Vector3 dir = zdo.GetVec3(RearDirKey, transform.forward);
         if (HeadsmanMoveRules.Rotating(elapsed)) _character.SetLookDir(dir, 0.2f);
         _ai.StopMoving();
-        if (HeadsmanMoveRules.PoseDue(_rearLast, elapsed, 0.7f)) StartPose();
+        if (HeadsmanMoveRules.PoseDue(_rearLast, elapsed, HeadsmanMoveRules.RearWindup)) StartPose();
         _rearLast = elapsed;
         if (step == HeadsmanMoveRules.RearStepResult.Wait) return true;
         // Marked struck before the damage is dealt, so each sequence strikes at most once.
@@ -469,7 +469,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         Near.Clear();
         // Near is a shared static list, cleared before and after use.
         Character.GetCharactersInRange(transform.position, 3.5f, Near);
-        float damage = HeadsmanMoveRules.LevelDamage(22f, _character.GetLevel());
+        float damage = HeadsmanMoveRules.LevelDamage(HeadsmanMoveRules.RearDamage, _character.GetLevel());
         Vector3 eye = transform.position + Vector3.up * 1f;
         foreach (Character c in Near)
         {
@@ -543,7 +543,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         {
             _seenAxeSeq = axeSeq;
             if (HeadsmanMoveRules.LandedVisible(axeElapsed))
-                ShowLanded(zdo.GetVec3(AxePosKey, transform.position), zdo.GetVec3(AxeDirKey, transform.forward), 2f - axeElapsed);
+                ShowLanded(zdo.GetVec3(AxePosKey, transform.position), zdo.GetVec3(AxeDirKey, transform.forward), HeadsmanMoveRules.LandedTime - axeElapsed);
         }
         int riseSeq = zdo.GetInt(RiseSeqKey, 0);
         if (riseSeq != _seenRiseSeq)
@@ -576,7 +576,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         if (_landed == null) return;
         // The landed axe is sunk 0.12 below the floor point and tilted 60 degrees, so it looks
         // embedded.
-        _landed.transform.position = point + Vector3.down * 0.12f;
+        _landed.transform.position = point + Vector3.down * HeadsmanMoveRules.LandedSink;
         _landed.transform.rotation = Quaternion.LookRotation(direction.normalized) * Quaternion.Euler(-60f, 90f, 0f);
         _landed.SetActive(true);
         UnityEngine.Object.Destroy(_landed, seconds);
@@ -593,7 +593,7 @@ internal sealed class HeadsmanMoves : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null || ZNetScene.instance == null || !Graphics) return;
-        if (Vector3.Distance(player.transform.position, transform.position) > 25f) return;
+        if (Vector3.Distance(player.transform.position, transform.position) > HeadsmanMoveRules.SoundRange) return;
         GameObject sfx = ZNetScene.instance.GetPrefab("sfx_draugr_hit");
         // The sound prefab is used only if it is a plain sound object. A ZNetView on it would make
         // this local Instantiate a networked object.
