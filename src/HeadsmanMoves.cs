@@ -58,8 +58,8 @@ internal sealed class HeadsmanMoves : MonoBehaviour
             if (_moves != null) _moves.Changed -= CancelAll;
             // Iterates a copy so the loop does not depend on when OnDestroy removes entries from
             // Bodies.
-            foreach (HeadsmanMoves h in new List<HeadsmanMoves>(Bodies.Values))
-                if (h != null) UnityEngine.Object.Destroy(h);
+            foreach (HeadsmanMoves body in new List<HeadsmanMoves>(Bodies.Values))
+                if (body != null) UnityEngine.Object.Destroy(body);
             HeadsmanSummons.Clear();
             Bodies.Clear();
             _moves = null; _rise = null;
@@ -69,8 +69,8 @@ internal sealed class HeadsmanMoves : MonoBehaviour
 
     private static void CancelAll()
     {
-        foreach (HeadsmanMoves h in Bodies.Values)
-            if (h != null) h.CancelMoves();
+        foreach (HeadsmanMoves body in Bodies.Values)
+            if (body != null) body.CancelMoves();
     }
 
     /// <summary>
@@ -129,8 +129,8 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         geometry.transform.localScale = Vector3.one * HeadsmanMoveRules.AxeVisualScale;
         // Child layers are matched to the visual's parent, so the copied geometry renders and
         // collides like the original visual.
-        foreach (Transform examine in geometry.GetComponentsInChildren<Transform>(true))
-            examine.gameObject.layer = parentOfVisual.gameObject.layer;
+        foreach (Transform child in geometry.GetComponentsInChildren<Transform>(true))
+            child.gameObject.layer = parentOfVisual.gameObject.layer;
         foreach (MeshRenderer mesh in geometry.GetComponentsInChildren<MeshRenderer>(true))
             mesh.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         // Reassigning m_visual makes the projectile spin the new geometry, and ShowLanded copies
@@ -471,17 +471,17 @@ internal sealed class HeadsmanMoves : MonoBehaviour
         Character.GetCharactersInRange(transform.position, 3.5f, Near);
         float damage = HeadsmanMoveRules.LevelDamage(HeadsmanMoveRules.RearDamage, _character.GetLevel());
         Vector3 eye = transform.position + Vector3.up * 1f;
-        foreach (Character c in Near)
+        foreach (Character victim in Near)
         {
-            if (c == null || c == _character || c.IsDead() || !BaseAI.IsEnemy(_character, c)) continue;
-            Vector3 offset = c.transform.position - transform.position;
+            if (victim == null || victim == _character || victim.IsDead() || !BaseAI.IsEnemy(_character, victim)) continue;
+            Vector3 offset = victim.transform.position - transform.position;
             offset.y = 0f;
-            if (!HeadsmanMoveRules.InArc(HeadsmanMoveRules.Angle(dir.x, dir.z, offset.x, offset.z), offset.magnitude, c.GetRadius())
-                || Physics.Linecast(eye, c.GetCenterPoint(), _solidMask, QueryTriggerInteraction.Ignore)) continue;
-            HitData hit = new HitData { m_point = c.GetCenterPoint(), m_dir = offset.normalized, m_blockable = true, m_dodgeable = true, m_pushForce = 30f, m_hitType = HitData.HitType.EnemyHit };
+            if (!HeadsmanMoveRules.InArc(HeadsmanMoveRules.Angle(dir.x, dir.z, offset.x, offset.z), offset.magnitude, victim.GetRadius())
+                || Physics.Linecast(eye, victim.GetCenterPoint(), _solidMask, QueryTriggerInteraction.Ignore)) continue;
+            HitData hit = new HitData { m_point = victim.GetCenterPoint(), m_dir = offset.normalized, m_blockable = true, m_dodgeable = true, m_pushForce = 30f, m_hitType = HitData.HitType.EnemyHit };
             hit.m_damage.m_slash = damage;
             hit.SetAttacker(_character);
-            c.Damage(hit);
+            victim.Damage(hit);
         }
         Near.Clear();
     }
