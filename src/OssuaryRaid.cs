@@ -148,39 +148,39 @@ internal static class OssuaryRaid
             // count call can be copied as an extra argument.
             List<CodeInstruction> code = instructions.ToList();
             MethodInfo min = AccessTools.Method(typeof(Mathf), nameof(Mathf.Min), new[] { typeof(int), typeof(int) });
-            int count = FindCall(code, AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.GetNrOfZDOInstances))),
-                range = FindCall(code, AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.HaveInstanceInRange))),
-                spawn = FindCall(code, AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.Spawn))),
-                min_call = code.FindLastIndex(i => i.Calls(min));
+            int countCall = FindCall(code, AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.GetNrOfZDOInstances))),
+                rangeCall = FindCall(code, AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.HaveInstanceInRange))),
+                spawnCall = FindCall(code, AccessTools.Method(typeof(SpawnSystem), nameof(SpawnSystem.Spawn))),
+                minCall = code.FindLastIndex(i => i.Calls(min));
             // Requires the spawner local and its m_prefab field before the count call, then a
             // store, two local loads and an add after it. It also requires exactly two int Min
             // calls, in the order count, range check, Min, Spawn. Any mismatch leaves the method
             // untouched.
-            if (count < 4 || count + 4 >= code.Count || !code[count - 4].IsLdloc() ||
-                !code[count - 3].LoadsField(AccessTools.Field(typeof(SpawnSystem.SpawnData), nameof(SpawnSystem.SpawnData.m_prefab))) ||
-                !code[count + 1].IsStloc() || !code[count + 2].IsLdloc() ||
-                !code[count + 3].IsLdloc() ||
-                code[count + 4].opcode != OpCodes.Add ||
-                range <= count || min_call <= range || spawn <= min_call ||
+            if (countCall < 4 || countCall + 4 >= code.Count || !code[countCall - 4].IsLdloc() ||
+                !code[countCall - 3].LoadsField(AccessTools.Field(typeof(SpawnSystem.SpawnData), nameof(SpawnSystem.SpawnData.m_prefab))) ||
+                !code[countCall + 1].IsStloc() || !code[countCall + 2].IsLdloc() ||
+                !code[countCall + 3].IsLdloc() ||
+                code[countCall + 4].opcode != OpCodes.Add ||
+                rangeCall <= countCall || minCall <= rangeCall || spawnCall <= minCall ||
                 code.Count(i => i.Calls(min)) != 2)
             {
                 MwLog.WarnOnce("creatures.ossuary.raid",
                     "Skeleton surprise roster unavailable: native spawn loop changed");
                 _patched = false; return code;
             }
-            // Despite its name, this copied load becomes GroupSize's spawnedThisPass argument;
+            // This copied load becomes GroupSize's spawnedThisPass argument;
             // Ldarg_3 (argument 3, counting this) supplies the eventSpawners flag to GroupSize and
             // InRange.
-            CodeInstruction eventSpawners = new CodeInstruction(code[count + 3].opcode, code[count + 3].operand);
+            CodeInstruction spawnedThisPass = new CodeInstruction(code[countCall + 3].opcode, code[countCall + 3].operand);
             // Calls are replaced from the highest index down, because inserting arguments shifts
             // every later instruction. Spawn's static signature matches the instance call with the
             // SpawnSystem first, so only its target changes.
-            ReplaceCall(code, spawn, nameof(Spawn));
-            ReplaceCall(code, min_call, nameof(GroupSize), eventSpawners,
-                new CodeInstruction(code[count - 4].opcode, code[count - 4].operand), new CodeInstruction(OpCodes.Ldarg_3));
-            ReplaceCall(code, range, nameof(InRange),
-                new CodeInstruction(code[count - 4].opcode, code[count - 4].operand), new CodeInstruction(OpCodes.Ldarg_3));
-            ReplaceCall(code, count, nameof(Count), new CodeInstruction(code[count - 4].opcode, code[count - 4].operand));
+            ReplaceCall(code, spawnCall, nameof(Spawn));
+            ReplaceCall(code, minCall, nameof(GroupSize), spawnedThisPass,
+                new CodeInstruction(code[countCall - 4].opcode, code[countCall - 4].operand), new CodeInstruction(OpCodes.Ldarg_3));
+            ReplaceCall(code, rangeCall, nameof(InRange),
+                new CodeInstruction(code[countCall - 4].opcode, code[countCall - 4].operand), new CodeInstruction(OpCodes.Ldarg_3));
+            ReplaceCall(code, countCall, nameof(Count), new CodeInstruction(code[countCall - 4].opcode, code[countCall - 4].operand));
             _patched = true;
             return code;
         }
