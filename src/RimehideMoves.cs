@@ -292,7 +292,7 @@ namespace CyriBex.Creatures {
       var front=RimehideMoveRules.WaveFront(Now-_waveStart);
       DamageBand(false,_wavePrevious,front);
       _wavePrevious=front;
-      if(Now-_waveStart>=0.6) { _waveStart=0; _waveVictims.Clear(); }
+      if(Now-_waveStart>=RimehideMoveRules.WaveDuration) { _waveStart=0; _waveVictims.Clear(); }
     }
     private void SlamEvent(Attack attack) {
       var data=Data();
@@ -318,7 +318,7 @@ namespace CyriBex.Creatures {
       data.Set(WaveDirectionKey,_slamDirection);
       data.Set(WaveStartKey,(long)(_waveStart*1e7));
       // The opening blunt hit covers radius 0 to 3 at once; later frost bands come from TickSlam.
-      DamageBand(true,0,3f);
+      DamageBand(true,0,RimehideMoveRules.SlamRadius);
     }
     private bool ClearWavePath(Vector3 point) {
       var offset=point-_slamPoint; offset.y=0;
@@ -356,8 +356,8 @@ namespace CyriBex.Creatures {
             distance<0.001f?1f:Vector3.Dot(offset/distance,_slamDirection),true,clear)) {
           var hit=new HitData{m_point=target.GetCenterPoint(),m_dir=offset.normalized,
             m_dodgeable=true,m_blockable=true,m_hitType=HitData.HitType.EnemyHit};
-          if(blunt) { hit.m_damage.m_blunt=35f; }
-          else { hit.m_damage.m_frost=20f; }
+          if(blunt) { hit.m_damage.m_blunt=RimehideMoveRules.SlamBlunt; }
+          else { hit.m_damage.m_frost=RimehideMoveRules.WaveFrost; }
           hit.SetAttacker(_character);
           target.Damage(hit);
         }
@@ -369,7 +369,7 @@ namespace CyriBex.Creatures {
       if(start!=_seenWave) { _seenWave=start; _wavePulses=0; }
       double age=Now-start/1e7;
       // Only the current wave may produce up to three visible wave pulses.
-      if(start<=0||age<0||age>0.6||_wavePulses>=3
+      if(start<=0||age<0||age>RimehideMoveRules.WaveDuration||_wavePulses>=3
           ||!SlamEnabled||_character.IsDead()||_character.IsTamed()) { return; }
       // Pulses fall at ages 0, 0.2 and 0.4 s; at age 0.45 the index is 2. A late first look skips
       // earlier pulses rather than replaying them.
