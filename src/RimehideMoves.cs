@@ -531,8 +531,8 @@ namespace CyriBex.Creatures {
       private static bool StartAttack(Humanoid __instance,Character target,bool secondaryAttack,
         ref bool __result,bool __runOriginal=true) {
         if(!__runOriginal) { return false; }
-        var monster=__instance.GetComponent<RimehideMoves>(); bool use=monster==null||monster.SelectSlam(__instance,target,secondaryAttack);
-        if(use) { return true; }
+        var monster=__instance.GetComponent<RimehideMoves>();
+        if(monster==null||monster.SelectSlam(__instance,target,secondaryAttack)) { return true; }
         __result=false; return false;
       }
       [HarmonyPatch(typeof(Attack),"OnAttackTrigger")] [HarmonyPrefix]
