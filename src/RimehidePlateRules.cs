@@ -71,15 +71,15 @@ namespace CyriBex.Creatures
         // Which mesh edge is height, width and thickness: the longest, the middle and the shortest.
         public static void Axes(float x,float y,float z,out int height,out int width,out int thickness)
         {
-            float[] s={x,y,z};
+            float[] sizes={x,y,z};
             // Height keeps the first strictly largest edge and thickness the last smallest, so
             // equal edges still split. For example, sizes 1,1,1 give height 0, width 1 and
             // thickness 2.
             height=0;thickness=0;
             for(int i=1;i<3;i++)
             {
-                if(s[i]>s[height]) height=i;
-                if(s[i]<=s[thickness]) thickness=i;
+                if(sizes[i]>sizes[height]) height=i;
+                if(sizes[i]<=sizes[thickness]) thickness=i;
             }
             // The two can only meet when the comparisons all fail, as with NaN sizes. In that case
             // z becomes the height and x the thickness.
@@ -117,7 +117,7 @@ namespace CyriBex.Creatures
         // Returns how many plates were removed.
         public int Set(int stage,Func<int,bool> build,Action<int> remove)
         {
-            int kept=0;
+            int removed=0;
             for(int i=0;i<shown.Length;i++)
             {
                 bool wanted=RimehidePlateRules.Shown(stage,i);
@@ -127,11 +127,11 @@ namespace CyriBex.Creatures
                 if (!wanted)
                 {
                     remove(i);
-                    shown[i]=false;Count--;kept++;
+                    shown[i]=false;Count--;removed++;
                 }
                 else if(build(i)) {shown[i]=true;Count++;}
             }
-            return kept;
+            return removed;
         }
  
         /// <summary>
