@@ -22,7 +22,7 @@ namespace CyriBex.Creatures
         public const int Groups=3;
  
         // Stage 0 shows no plates; each stage adds one group.
-        public static bool Visible(int stage,int group){return group>=1 && group<=3 && stage>=group;}
+        public static bool Visible(int stage,int group){return group>=1 && group<=Groups && stage>=group;}
         /// <summary>
         /// Indices 0 and 1 fall in group 1, 2 and 3 in group 2, and 4 and 5 in group 3.
         /// </summary>
