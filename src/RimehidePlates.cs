@@ -88,11 +88,11 @@ namespace CyriBex.Creatures
             // only once per instance.
             _resolved=true;
             _lod=_character.GetComponentInChildren<LODGroup>(true);
-            foreach(var t in _character.GetComponentsInChildren<Transform>(true)) for(int i=0;i<_bones.Length;i++)
+            foreach(var child in _character.GetComponentsInChildren<Transform>(true)) for(int i=0;i<_bones.Length;i++)
             {
                 // The first transform with a matching name wins. Mirrored plates on the same side
                 // share one lookup.
-                if(_bones[i]==null && t.name==RimehidePlateRules.Fit(i).Bone) _bones[i]=t;
+                if(_bones[i]==null && child.name==RimehidePlateRules.Fit(i).Bone) _bones[i]=child;
             }
             for(int i=0;i<_bones.Length;i++) if(_bones[i]==null)
                 MwLog.WarnOnce("creatures.rimehide.plates.bone","Frost shell plate left out: no bone " +RimehidePlateRules.Fit(i).Bone);
@@ -107,21 +107,21 @@ namespace CyriBex.Creatures
             var fit=RimehidePlateRules.Fit(index);
 
             // In the bone's own units, or what the bone is scaled by is counted twice over.
-            float b=RimehidePlateRules.Local(1f ,bone.lossyScale.x ,_character.transform.lossyScale.x);
+            float unit=RimehidePlateRules.Local(1f ,bone.lossyScale.x ,_character.transform.lossyScale.x);
             // Written this way, the test also turns away NaN.
-            if(!(b>0)) return false;
+            if(!(unit>0)) return false;
 
             var bounds=_mesh.bounds;
-            RimehidePlateRules.Axes(bounds.size.x,bounds.size.y ,bounds.size.z ,out int h ,out int w ,out int t);
+            RimehidePlateRules.Axes(bounds.size.x,bounds.size.y ,bounds.size.z ,out int height ,out int width ,out int thickness);
             var want=Vector3.zero;
-            want[h]=RimehidePlateRules.Stretch(fit.Height ,bounds.size[h])*b;
-            want[w]=RimehidePlateRules.Stretch(fit.Width ,bounds.size[w])*b;
-            want[t]=RimehidePlateRules.Stretch(fit.Thickness ,bounds.size[t])*b;
-            var av=Vector3.zero;av[h]=1f;
-            var at=Vector3.zero;at[t]=1f;
+            want[height]=RimehidePlateRules.Stretch(fit.Height ,bounds.size[height])*unit;
+            want[width]=RimehidePlateRules.Stretch(fit.Width ,bounds.size[width])*unit;
+            want[thickness]=RimehidePlateRules.Stretch(fit.Thickness ,bounds.size[thickness])*unit;
+            var heightAxis=Vector3.zero;heightAxis[height]=1f;
+            var thicknessAxis=Vector3.zero;thicknessAxis[thickness]=1f;
             // The inverse look rotation turns the mesh's thickness edge to local forward and its
             // height edge to up. The fit angles are then applied on top.
-            var turn=Quaternion.Euler(fit.Pitch,fit.Yaw,fit.Roll)*Quaternion.Inverse(Quaternion.LookRotation(at ,av));
+            var turn=Quaternion.Euler(fit.Pitch,fit.Yaw,fit.Roll)*Quaternion.Inverse(Quaternion.LookRotation(thicknessAxis ,heightAxis));
 
             // The plate shares the bone's layer.
             var plate=new GameObject(RimehidePlateRules.PlateName){layer=bone.gameObject.layer};
@@ -130,7 +130,7 @@ namespace CyriBex.Creatures
             // Each scale is the wanted size divided by the mesh edge, in the bone's units.
             plate.transform.localScale=want;
             // The mesh centre, not its pivot, lands on the fit position.
-            plate.transform.localPosition=new Vector3(fit.X,fit.Y,fit.Z)*b -turn*Vector3.Scale(want ,bounds.center);
+            plate.transform.localPosition=new Vector3(fit.X,fit.Y,fit.Z)*unit -turn*Vector3.Scale(want ,bounds.center);
             plate.AddComponent<MeshFilter>().sharedMesh=_mesh;
             var renderer=plate.AddComponent<MeshRenderer>();
             renderer.sharedMaterials=_materials;
@@ -148,7 +148,7 @@ namespace CyriBex.Creatures
             {
                 var keep=new List<Renderer>();
                 // Null entries are dropped along the way, and the renderer is never listed twice.
-                if(lods[l].renderers!=null) foreach(var r in lods[l].renderers) if(r!=null && r!=renderer) keep.Add(r);
+                if(lods[l].renderers!=null) foreach(var listed in lods[l].renderers) if(listed!=null && listed!=renderer) keep.Add(listed);
                 // An added plate goes into every level, so it is culled with the creature rather
                 // than by one level alone.
                 if(add) keep.Add(renderer);
