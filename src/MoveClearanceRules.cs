@@ -44,16 +44,16 @@ namespace CyriBex.Creatures
         // A Sweep result of 0 means no hit, < 0 an Overlap query failure, and > 0 a blocking hit.
         public static bool PathClear(IMoveSpace space, MoveVec bottom, MoveVec top, float radius, MoveVec delta)
         {
-            float r = SweptRadius(radius);
+            float swept = SweptRadius(radius);
             // Written negated so NaN also fails.
-            if (!(r > 0f)) return false;
+            if (!(swept > 0f)) return false;
             MoveVec lift = new MoveVec(0f, Lift, 0f);
             bottom += lift;
             top += lift;
             MoveVec first, second;
             Legs(delta, out first, out second);
             // LegClear moves the capsule by ref, so the second leg starts where the first ended.
-            return LegClear(space, ref bottom, ref top, r, first) && LegClear(space, ref bottom, ref top, r, second);
+            return LegClear(space, ref bottom, ref top, swept, first) && LegClear(space, ref bottom, ref top, swept, second);
         }
 
         private static bool LegClear(IMoveSpace space, ref MoveVec bottom, ref MoveVec top, float radius, MoveVec leg)
