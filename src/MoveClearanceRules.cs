@@ -9,7 +9,7 @@ namespace CyriBex.Creatures
         public readonly float Z;
 
         public MoveVec(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public float Length { get { return (float)Math.Sqrt((double)(X * X + Y * Y + Z * Z)); } }
+        public float Length { get { return (float)Math.Sqrt(X * X + Y * Y + Z * Z); } }
         public static MoveVec operator +(MoveVec a, MoveVec b) { return new MoveVec(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
         public static MoveVec operator *(MoveVec a, float s) { return new MoveVec(a.X * s, a.Y * s, a.Z * s); }
     }
