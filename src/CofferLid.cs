@@ -559,9 +559,9 @@ internal sealed class CofferLid : MonoBehaviour
         // Uses the creature ratio of the bite shape that owns the current weapon, or 1 when none
         // matches. Example: damage 20 at star factor 1.5 with ratio 0.5 gives 15.
         ItemDrop.ItemData.SharedData shared = (_character as Humanoid)?.GetCurrentWeapon()?.m_shared;
-        float pelt = 1f;
-        foreach (BiteShape shape in Bites) if (ReferenceEquals(shape.Shared, shared)) { pelt = shape.CreatureRatio; break; }
-        return CofferAttackRules.Damage(move, Dungeon(zdo)) * CofferAttackRules.StarFactor(_character.GetLevel()) * pelt;
+        float ratio = 1f;
+        foreach (BiteShape shape in Bites) if (ReferenceEquals(shape.Shared, shared)) { ratio = shape.CreatureRatio; break; }
+        return CofferAttackRules.Damage(move, Dungeon(zdo)) * CofferAttackRules.StarFactor(_character.GetLevel()) * ratio;
     }
 
     internal bool PrepareBite(Character victim, HitData hit)
@@ -854,9 +854,9 @@ internal sealed class CofferLid : MonoBehaviour
         for (int corner = 0; corner < 8; corner++)
         {
             Vector3 point = mesh.center + Vector3.Scale(mesh.extents, new((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f));
-            Vector3 held = frame.InverseTransformPoint(part.TransformPoint(point));
-            min = Vector3.Min(min, held);
-            max = Vector3.Max(max, held);
+            Vector3 inFrame = frame.InverseTransformPoint(part.TransformPoint(point));
+            min = Vector3.Min(min, inFrame);
+            max = Vector3.Max(max, inFrame);
         }
         Bounds result = default;
         result.SetMinMax(min, max);
