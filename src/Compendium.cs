@@ -363,7 +363,7 @@ namespace CyriBex.Creatures
             // Each creature is checked at most every 0.5 seconds of unscaled time. Once marked
             // seen it is never checked again.
             if (check.Seen || Time.unscaledTime < check.Next) return;
-            check.Next = Time.unscaledTime + 0.5f;
+            check.Next = Time.unscaledTime + CreatureSightingRules.CheckSeconds;
             string name = Utils.GetPrefabName(c.gameObject);
             // When the prefab has already been sighted, this creature is marked done without a
             // camera test or raycast.
@@ -405,7 +405,7 @@ namespace CyriBex.Creatures
             }
             // At most 64 contributors are kept. A player who is already listed makes Add return
             // false, so the ZDO is only rewritten when the set grows.
-            if (hit.Players.Count >= 64 || !hit.Players.Add(player)) return;
+            if (hit.Players.Count >= CompendiumCreditRules<ZDOID>.MaxContributors || !hit.Players.Add(player)) return;
             zdo.Set(ContributorsKey, CompendiumCreditRules<ZDOID>.EncodeContributors(hit.Players));
         }
 
