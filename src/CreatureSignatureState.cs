@@ -225,7 +225,7 @@ namespace CyriBex.Creatures
             if (radius <= 0) return true;
             Vector3 center; Vector3[] source;
             if (!CreatureWarningVisuals.TryProject(point, radius, CreatureSignatureRules.Limits(move), out center, out source)) return false;
-            point = center - Vector3.up * 0.06f; return true;
+            point = center - Vector3.up * CreatureSignatureRules.FloorLift; return true;
         }
         static void Write(ZDO zdo, CreatureSignatureFrame frame)
         {

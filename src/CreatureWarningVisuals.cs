@@ -67,14 +67,14 @@ internal sealed class CreatureWarningVisuals
             (ax, ay, az, bx, by, bz) => Physics.Linecast(new Vector3(ax, ay, az), new Vector3(bx, by, bz),
                 mask, QueryTriggerInteraction.Ignore));
         // The centre and every point sit 0.06 above the ground that was hit.
-        center = new Vector3(point.x, floorY + 0.06f, point.z);
+        center = new Vector3(point.x, floorY + CreatureSignatureRules.FloorLift, point.z);
         ring = new Vector3[y.Length];
         for (var i = 0; i < ring.Length; i++)
         {
             float dx, dz;
             // Each point's radius is scaled by scales[i], which comes back alongside its height.
             CreatureSignatureRules.RingOffset(i, radius * scales[i], out dx, out dz);
-            ring[i] = new Vector3(point.x + dx, y[i] + 0.06f, point.z + dz);
+            ring[i] = new Vector3(point.x + dx, y[i] + CreatureSignatureRules.FloorLift, point.z + dz);
         }
         return true;
     }
@@ -124,7 +124,7 @@ internal sealed class CreatureWarningVisuals
             marker = new GameObject("CyriBex attack warning");
             // The 32 edge children are made once and reused. Ring point i draws with child i, so
             // the ring must not have more than 32 points.
-            for (var i = 0; i < 32; i++)
+            for (var i = 0; i < CreatureSignatureRules.RingSegments; i++)
             {
                 // A broken segment is off, not moved.
                 var edge = new GameObject("Edge");
@@ -133,7 +133,7 @@ internal sealed class CreatureWarningVisuals
                 line.sharedMaterial = material;
                 line.useWorldSpace = true;
                 line.loop = false;
-                line.startWidth = line.endWidth = 0.055f;
+                line.startWidth = line.endWidth = CreatureSignatureRules.RingWidth;
                 line.positionCount = 2;
                 line.shadowCastingMode = ShadowCastingMode.Off;
                 line.receiveShadows = false;
