@@ -168,7 +168,7 @@ public static class DamageNumberRules
     /// </summary>
     public static bool IsDedupeMatch(float x1, float y1, float z1, float amt1, float t1,
         float x2, float y2, float z2, float amt2, float t2,
-        float window = 1.5f, float maxDist = 2.0f, float amountTol = 0.5f)
+        float window = DedupeWindowSeconds, float maxDist = DedupeMaxDistance, float amountTol = DedupeAmountTolerance)
     {
         var timeDiff = Math.Abs(t2 - t1);
         // Time order does not matter, and the window is inclusive.
@@ -279,7 +279,7 @@ public static class DamageNumberRules
         }
 
         public bool TryMatchAndConsume(float x, float y, float z, float amount, float currentTime,
-            float window = 1.5f, float maxDist = 2.0f, float amountTol = 0.5f)
+            float window = DedupeWindowSeconds, float maxDist = DedupeMaxDistance, float amountTol = DedupeAmountTolerance)
         {
             // Among the matches, the one closest in time is taken and consumed, so one record
             // suppresses at most one later number. Entries outside the window stay valid until
@@ -356,7 +356,7 @@ public static class DamageNumberRules
         }
 
         public bool TryMatchAndConsume(float x, float y, float z, float currentTime,
-            float window = 1.5f, float maxDist = 2.0f)
+            float window = DedupeWindowSeconds, float maxDist = DedupeMaxDistance)
         {
             var bestIndex = -1;
             var bestTimeDiff = float.MaxValue;

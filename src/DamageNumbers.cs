@@ -237,7 +237,7 @@ namespace CyriBex.Creatures {
                 GlyphImage = image,
                 GlyphRect = imgRt,
                 TextField = tmp,
-                Duration = 1.0f,
+                Duration = DamageNumberRules.Duration,
             };
         }
 
@@ -266,7 +266,7 @@ namespace CyriBex.Creatures {
 
             float now = Time.time;
             _dedupe.Record(worldPos.x, worldPos.y, worldPos.z, amount, now);
-            _localHits.TryMatchAndConsume(worldPos.x, worldPos.y, worldPos.z, now, 1.5f, 2f);
+            _localHits.TryMatchAndConsume(worldPos.x, worldPos.y, worldPos.z, now, DamageNumberRules.DedupeWindowSeconds, DamageNumberRules.DedupeMaxDistance);
 
             NumberItem item;
             if (Pool.Count > 0) {
@@ -280,7 +280,7 @@ namespace CyriBex.Creatures {
             item.WorldPos = worldPos + UnityEngine.Random.insideUnitSphere * 0.25f;
 
             item.Timer = 0f;
-            item.Duration = 1.0f;
+            item.Duration = DamageNumberRules.Duration;
             item.BaseColor = ToneColor(DamageNumberRules.GetTone(kind, taken));
             item.Kind = kind;
 
@@ -297,7 +297,7 @@ namespace CyriBex.Creatures {
                 item.GlyphImage.sprite = Glyphs.GetDamage(glyphPath);
                 item.GlyphImage.color = item.BaseColor;
                 // Shrinks the glyph to 18 by 18, replacing the 28 by 28 size set at creation.
-                item.GlyphRect.sizeDelta = new Vector2(18, 18);
+                item.GlyphRect.sizeDelta = new Vector2(DamageNumberRules.GlyphSize, DamageNumberRules.GlyphSize);
                 item.GlyphObject.SetActive(true);
             } else {
                 item.GlyphObject.SetActive(false);
@@ -404,7 +404,7 @@ namespace CyriBex.Creatures {
                     }
 
                     // Over the 1-second duration, this lifts the anchor by 1.2 units.
-                    item.WorldPos.y += dt * 1.2f; // Rise speed
+                    item.WorldPos.y += dt * DamageNumberRules.RiseSpeed; // Rise speed
 
                     Vector3 sp = Utils.WorldToScreenPointScaled(cam, item.WorldPos);
                     // Items behind the camera (negative z) or off screen are hidden but keep their
@@ -601,7 +601,7 @@ namespace CyriBex.Creatures {
                 if (!Enabled || __instance == null || hp <= 0.1f) return;
                 if (__instance == Player.m_localPlayer) {
                     Vector3 pos = __instance.GetTopPoint();
-                    if (!_dedupe.TryMatchAndConsume(pos.x, pos.y, pos.z, hp, Time.time, 1.5f, 2f, 0.5f)) {
+                    if (!_dedupe.TryMatchAndConsume(pos.x, pos.y, pos.z, hp, Time.time, DamageNumberRules.DedupeWindowSeconds, DamageNumberRules.DedupeMaxDistance, DamageNumberRules.DedupeAmountTolerance)) {
                         Spawn(pos, DamageKind.Heal, hp, false);
                     }
                 }
@@ -638,7 +638,7 @@ namespace CyriBex.Creatures {
 
                 // A match means Spawn already showed this amount here, so the game's text is
                 // hidden and the record is consumed.
-                if (_dedupe.TryMatchAndConsume(pos.x, pos.y, pos.z, amount, now, 1.5f, 2f, 0.5f)) return false;
+                if (_dedupe.TryMatchAndConsume(pos.x, pos.y, pos.z, amount, now, DamageNumberRules.DedupeWindowSeconds, DamageNumberRules.DedupeMaxDistance, DamageNumberRules.DedupeAmountTolerance)) return false;
 
                 // For other victims, heals are hidden, and damage shows only when it matches a
                 // recorded hit by the local player; that match is consumed.
@@ -646,7 +646,7 @@ namespace CyriBex.Creatures {
                     if (type == DamageText.TextType.Heal) {
                         return false;
                     }
-                    if (!_localHits.TryMatchAndConsume(pos.x, pos.y, pos.z, now, 1.5f, 2f)) {
+                    if (!_localHits.TryMatchAndConsume(pos.x, pos.y, pos.z, now, DamageNumberRules.DedupeWindowSeconds, DamageNumberRules.DedupeMaxDistance)) {
                         return false;
                     }
                 }
