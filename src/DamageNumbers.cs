@@ -197,35 +197,35 @@ namespace CyriBex.Creatures {
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(240, 60);
 
-            var hlg = go.AddComponent<HorizontalLayoutGroup>();
-            hlg.childAlignment = TextAnchor.MiddleCenter;
-            hlg.childControlWidth = false;
-            hlg.childControlHeight = false;
-            hlg.childForceExpandWidth = false;
-            hlg.childForceExpandHeight = false;
-            hlg.spacing = 6f;
+            var layout = go.AddComponent<HorizontalLayoutGroup>();
+            layout.childAlignment = TextAnchor.MiddleCenter;
+            layout.childControlWidth = false;
+            layout.childControlHeight = false;
+            layout.childForceExpandWidth = false;
+            layout.childForceExpandHeight = false;
+            layout.spacing = 6f;
 
-            var imgGo = new GameObject("Glyph", typeof(RectTransform));
-            imgGo.transform.SetParent(go.transform, false);
-            var image = imgGo.AddComponent<Image>();
+            var glyphObject = new GameObject("Glyph", typeof(RectTransform));
+            glyphObject.transform.SetParent(go.transform, false);
+            var image = glyphObject.AddComponent<Image>();
             // Turning off raycast targeting keeps the glyph from catching pointer input.
             image.raycastTarget = false;
-            var imgRt = (RectTransform)imgGo.transform;
-            imgRt.sizeDelta = new Vector2(28, 28);
+            var glyphRect = (RectTransform)glyphObject.transform;
+            glyphRect.sizeDelta = new Vector2(28, 28);
 
             // Create text with inactive state to avoid first-font initialization lag spike
             var textGo = new GameObject("Text", typeof(RectTransform));
             textGo.SetActive(false);
             textGo.transform.SetParent(go.transform, false);
-            var tmp = textGo.AddComponent<TextMeshProUGUI>();
-            Theme.StyleText(tmp, TextRole.DisplaySmall);
-            HudText.Style(tmp, false, false);
+            var textField = textGo.AddComponent<TextMeshProUGUI>();
+            Theme.StyleText(textField, TextRole.DisplaySmall);
+            HudText.Style(textField, false, false);
             textGo.SetActive(true);
-            tmp.alignment = TextAlignmentOptions.Center;
-            HudText.Shadow(tmp);
+            textField.alignment = TextAlignmentOptions.Center;
+            HudText.Shadow(textField);
             // Without wrapping, a number stays on one line even if it grows wider than the
             // 240-wide root.
-            tmp.enableWordWrapping = false;
+            textField.enableWordWrapping = false;
 
             go.SetActive(false);
 
@@ -233,10 +233,10 @@ namespace CyriBex.Creatures {
             return new NumberItem {
                 Root = go,
                 RectTransform = rt,
-                GlyphObject = imgGo,
+                GlyphObject = glyphObject,
                 GlyphImage = image,
-                GlyphRect = imgRt,
-                TextField = tmp,
+                GlyphRect = glyphRect,
+                TextField = textField,
                 Duration = DamageNumberRules.Duration,
             };
         }
@@ -328,7 +328,7 @@ namespace CyriBex.Creatures {
         private static bool IsNearElite(Vector3 pos, float radius = 4f) {
             var chars = Character.GetAllCharacters();
             if (chars == null) return false;
-            float r2 = radius * radius;
+            float radiusSqr = radius * radius;
             int n = chars.Count;
             Character nearest = null;
             float nearestSqr = float.MaxValue;
@@ -337,7 +337,7 @@ namespace CyriBex.Creatures {
                 if (other == null) continue;
                 if (other.IsPlayer() || other.IsDead()) continue;
                 float sqr = (other.transform.position - pos).sqrMagnitude;
-                if (sqr <= r2 && sqr < nearestSqr) {
+                if (sqr <= radiusSqr && sqr < nearestSqr) {
                     nearest = other;
                     nearestSqr = sqr;
                 }
@@ -406,11 +406,11 @@ namespace CyriBex.Creatures {
                     // Over the 1-second duration, this lifts the anchor by 1.2 units.
                     item.WorldPos.y += dt * DamageNumberRules.RiseSpeed; // Rise speed
 
-                    Vector3 sp = Utils.WorldToScreenPointScaled(cam, item.WorldPos);
+                    Vector3 screenPos = Utils.WorldToScreenPointScaled(cam, item.WorldPos);
                     // Items behind the camera (negative z) or off screen are hidden but keep their
                     // timer running, so they can reappear if they come back into view before
                     // expiring.
-                    if (sp.z < 0 || sp.x < 0 || sp.x > Screen.width || sp.y < 0 || sp.y > Screen.height) {
+                    if (screenPos.z < 0 || screenPos.x < 0 || screenPos.x > Screen.width || screenPos.y < 0 || screenPos.y > Screen.height) {
                         if (item.Root.activeSelf) {
                             item.Root.SetActive(false);
                         }
@@ -419,38 +419,38 @@ namespace CyriBex.Creatures {
 
                     // The spawn offset is added before clamping, so the clamp works on the final
                     // on-screen spot.
-                    sp.x += item.Offset.X;
-                    sp.y += item.Offset.Y;
+                    screenPos.x += item.Offset.X;
+                    screenPos.y += item.Offset.Y;
 
                     // Avoid Nameplates
                     var screenCenter = new DamageNumberRules.ScreenPoint(Screen.width * 0.5f, Screen.height * 0.5f);
-                    DamageNumberRules.ScreenRect? obstacle = Nameplates.GetNearbyPlateScreenRect(sp, 220f);
+                    DamageNumberRules.ScreenRect? obstacle = Nameplates.GetNearbyPlateScreenRect(screenPos, 220f);
 
-                    var clampedPos = DamageNumberRules.ClampPosition(new DamageNumberRules.ScreenPoint(sp.x, sp.y), screenCenter, 40f, obstacle, 15f);
-                    sp.x = clampedPos.X;
-                    sp.y = clampedPos.Y;
+                    var clampedPos = DamageNumberRules.ClampPosition(new DamageNumberRules.ScreenPoint(screenPos.x, screenPos.y), screenCenter, 40f, obstacle, 15f);
+                    screenPos.x = clampedPos.X;
+                    screenPos.y = clampedPos.Y;
 
                     // Shows items again that were hidden while off screen.
                     if (!item.Root.activeSelf) {
                         item.Root.SetActive(true);
                     }
 
-                    item.RectTransform.position = sp;
+                    item.RectTransform.position = screenPos;
                     
                     // Alpha falls as 1 minus t squared: 0.75 at t = 0.5 and about 0.19 at t = 0.9,
                     // so most of the fade happens near the end.
                     float t = item.Timer / item.Duration;
                     float alpha = Mathf.Clamp01(1.0f - t * t); // Fades out ease-in
                     
-                    var tColor = item.BaseColor;
-                    tColor.a = alpha;
-                    item.TextField.color = tColor;
+                    var textColor = item.BaseColor;
+                    textColor.a = alpha;
+                    item.TextField.color = textColor;
 
                     // The glyph's alpha follows the text only while the glyph is shown.
                     if (item.GlyphObject.activeSelf) {
-                        var iColor = item.GlyphImage.color;
-                        iColor.a = alpha;
-                        item.GlyphImage.color = iColor;
+                        var glyphColor = item.GlyphImage.color;
+                        glyphColor.a = alpha;
+                        item.GlyphImage.color = glyphColor;
                     }
                 }
             }
@@ -506,8 +506,8 @@ namespace CyriBex.Creatures {
 
                 if (attackerIsLocal && __instance != null) {
                     // Uses the victim's position when the hit carries a zero point.
-                    Vector3 hp = hit.m_point != Vector3.zero ? hit.m_point : __instance.transform.position;
-                    _localHits.Record(hp.x, hp.y, hp.z, Time.time);
+                    Vector3 hitPoint = hit.m_point != Vector3.zero ? hit.m_point : __instance.transform.position;
+                    _localHits.Record(hitPoint.x, hitPoint.y, hitPoint.z, Time.time);
                 }
 
                 // Hits that do not involve the local player clear the snapshot, so a stale one
@@ -573,15 +573,15 @@ namespace CyriBex.Creatures {
 
                 // Each element takes the larger of its value here and its value from the snapshot;
                 // with no matching snapshot, the defaults are zero and the current values are used.
-                float f = Mathf.Max(hit.m_damage.m_fire, _pending.Fire);
-                float fr = Mathf.Max(hit.m_damage.m_frost, _pending.Frost);
-                float l = Mathf.Max(hit.m_damage.m_lightning, _pending.Lightning);
-                float p = Mathf.Max(hit.m_damage.m_poison, _pending.Poison);
-                float s = Mathf.Max(hit.m_damage.m_spirit, _pending.Spirit);
+                float fire = Mathf.Max(hit.m_damage.m_fire, _pending.Fire);
+                float frost = Mathf.Max(hit.m_damage.m_frost, _pending.Frost);
+                float lightning = Mathf.Max(hit.m_damage.m_lightning, _pending.Lightning);
+                float poison = Mathf.Max(hit.m_damage.m_poison, _pending.Poison);
+                float spirit = Mathf.Max(hit.m_damage.m_spirit, _pending.Spirit);
 
                 bool isCrit = _pending.IsCrit || (__instance.IsStaggering() && !__instance.IsPlayer());
 
-                DamageKind kind = DamageNumberRules.ClassifyHit(f, fr, l, p, s, isCrit);
+                DamageKind kind = DamageNumberRules.ClassifyHit(fire, frost, lightning, poison, spirit, isCrit);
                 // A number on the local player is coloured as damage taken.
                 bool taken = __instance == localPlayer;
 
