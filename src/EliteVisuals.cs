@@ -242,7 +242,7 @@ public static class EliteVisuals
         void Update()
         {
             if (Time.time < _next) return;
-            _next = Time.time + 0.25f;
+            _next = Time.time + EliteVisualRules.SweepSeconds;
             // A loading screen still destroys live creatures outside the streamed zone, so every body is dropped there; one that survives is refitted by the next sweep.
             if (ZNetScene.instance == null)
             {
