@@ -56,7 +56,7 @@ public static class MutationVisuals {
     private static int[] SlotKeys(string field) {
         // Four slots per field, so MutationTellRules.Slot must return 0 to 3 or the key lookups
         // throw.
-        var keys = new int[4];
+        var keys = new int[MutationTellRules.Slots];
         for (int i = 0; i < keys.Length; i++)
             keys[i] = (KeyPrefix + i + "." + field).GetStableHashCode();
         return keys;
@@ -161,7 +161,7 @@ public static class MutationVisuals {
         string density = Density;
         if (!Elites.Enabled || !MutationVisualRules.Shows(density)
             || !Viewer(out var view)) return;
-        if ((position - view).sqrMagnitude > 48f * 48f) return;  // 48 m cap
+        if ((position - view).sqrMagnitude > MutationVisualRules.MaxRange * MutationVisualRules.MaxRange) return;  // 48 m cap
         // The duration is capped by the id's own death field length, so a record cannot stretch a
         // field.
         if (!MutationTellRules.Fresh(start, Math.Min(seconds,
@@ -185,7 +185,7 @@ public static class MutationVisuals {
         string density = Density;
         if (!MutationVisualRules.Shows(density) || !Viewer(out var view)) return;
         Vector3 position = c.GetCenterPoint();
-        if ((position - view).sqrMagnitude > 48.0f * 48.0f) return;
+        if ((position - view).sqrMagnitude > MutationVisualRules.MaxRange * MutationVisualRules.MaxRange) return;
         for (int i = 0; i < ids.Count; i++) {
             string id = ids[i];
             var theme = MutationVisualRules.Theme(id);
@@ -229,7 +229,7 @@ public static class MutationVisuals {
         if (seconds <= 0 || seconds > MudboundRules.Lifetime + 1
             || !Elites.Enabled
             || !MutationVisualRules.Shows(Density) || !Viewer(out var view)
-            || (position - view).sqrMagnitude > 48f * 48f
+            || (position - view).sqrMagnitude > MutationVisualRules.MaxRange * MutationVisualRules.MaxRange
             || MudReaders.Advance(sequence, 1, NetNow) == 0) return;
         AddLinger(source, "M129", MutationVisualRules.Prefabs(TellTheme.Mud, false),
             position, (float)seconds, MutationVisualRules.Interval(TellKind.Trail, Density),
@@ -243,7 +243,7 @@ public static class MutationVisuals {
         LingerSources.Clear();
         foreach (var linger in Lingering) LingerSources.Add(linger.Source);
         // -2 drops the new linger. A non-negative slot is replaced by it. Any other value appends.
-        int slot = MutationTellRules.LingerSlot(LingerSources, source, 48, 6);
+        int slot = MutationTellRules.LingerSlot(LingerSources, source, MutationVisualRules.MaxLingering, MutationTellRules.MaxLingeringPerSource);
         if (slot == -2) return;
         if (slot >= 0) Lingering.RemoveAt(slot);
         Lingering.Add(new Linger { Source = source, Id = id, Prefabs = prefabs,
@@ -296,7 +296,7 @@ public static class MutationVisuals {
         Budget.Prune(now);
         if (!Viewer(out var view)) return;
         float interval = MutationVisualRules.Interval(TellKind.Aura, density);
-        float maxDistance = 48.0f * 48.0f;       // 48 m cap keeps this scan cheap
+        float maxDistance = MutationVisualRules.MaxRange * MutationVisualRules.MaxRange;       // 48 m cap keeps this scan cheap
         foreach (var character in Character.GetAllCharacters()) {
             if (character == null || character.IsPlayer() || character.IsDead()
                 || (character.transform.position - view).sqrMagnitude > maxDistance
@@ -317,7 +317,7 @@ public static class MutationVisuals {
     private static void ReadRecords() {
         bool seeVisuals = Viewer(out var view);
         // With reads every 0.2 s, the readers are pruned every 16th read, about every 3.2 s.
-        float maxDistance = 48.0f * 48.0f; double netNow = NetNow; _stamp++;
+        float maxDistance = MutationVisualRules.MaxRange * MutationVisualRules.MaxRange; double netNow = NetNow; _stamp++;
         foreach (var creature in Character.GetAllCharacters()) {
             if (creature == null || creature.IsPlayer()
                 || creature.m_nview == null || !creature.m_nview.IsValid()) continue;
@@ -476,7 +476,7 @@ public static class MutationVisuals {
         if (!Idle.TryGetValue(live.Name, out var pool))
             Idle[live.Name] = pool = new Stack<GameObject>();
         // Each prefab name keeps at most 12 idle objects. Extras are destroyed.
-        if (pool.Count >= 12) {
+        if (pool.Count >= MutationVisualRules.PoolPerPrefab) {
             UnityEngine.Object.Destroy(live.Go); return;
         }
         live.Go.SetActive(false); pool.Push(live.Go);
