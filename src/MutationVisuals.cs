@@ -290,9 +290,9 @@ public static class MutationVisuals {
             ReadRecords(); MudReaders.Prune(NetNow);
         }
         if (now - _lastScan < ScanSeconds) return;
-        // dt holds the previous scan time, not a delta, so AuraPulseDue sees the span from the
+        // lastScan holds the previous scan time, not a delta, so AuraPulseDue sees the span from the
         // last scan to now.
-        float dt = _lastScan; _lastScan = now;
+        float lastScan = _lastScan; _lastScan = now;
         Budget.Prune(now);
         if (!Viewer(out var view)) return;
         float interval = MutationVisualRules.Interval(TellKind.Aura, density);
@@ -307,7 +307,7 @@ public static class MutationVisuals {
             MutationVisualRules.Auras(elite.MutationIds, AuraIds);
             if (AuraIds.Count == 0) continue;
             float phase = MutationVisualRules.Phase(character.GetInstanceID(), interval);
-            if (!MutationVisualRules.AuraPulseDue(dt, now, phase, interval, out int index)) continue;
+            if (!MutationVisualRules.AuraPulseDue(lastScan, now, phase, interval, out int index)) continue;
             Spawn(default, true,
                 MutationVisualRules.Prefabs(MutationVisualRules.Theme(AuraIds[index % AuraIds.Count]), false),
                 character.GetCenterPoint());
@@ -339,19 +339,19 @@ public static class MutationVisuals {
                 // stored sequence differs was already overwritten by a newer event, so that older
                 // event is skipped. More than four events between reads lose the oldest ones.
                 if (zdo.GetLong(SlotSequence[slot], 0) != sequence) continue;
-                var position2 = zdo.GetVec3(SlotPosition[slot], Vector3.zero);
+                var recordPosition = zdo.GetVec3(SlotPosition[slot], Vector3.zero);
                 var from = zdo.GetVec3(SlotFrom[slot], Vector3.zero);
                 var record = new TellRecord {
                     Sequence = sequence, Kind = (TellKind)zdo.GetInt(SlotKind[slot]),
-                    Id = zdo.GetString(SlotId[slot], ""), X = position2.x, Y = position2.y,
-                    Z = position2.z, FromX = from.x, FromY = from.y, FromZ = from.z,
+                    Id = zdo.GetString(SlotId[slot], ""), X = recordPosition.x, Y = recordPosition.y,
+                    Z = recordPosition.z, FromX = from.x, FromY = from.y, FromZ = from.z,
                     Start = zdo.GetLong(SlotStart[slot]) / 1e7,
                     Seconds = zdo.GetFloat(SlotSeconds[slot]) };
                 if (MutationTellRules.Valid(record,
                         elite.MutationIds, position.x, position.y, position.z)
                     && MutationTellRules.Fresh(record.Start,
                         record.Seconds, netNow, out float remaining))
-                    Play(zdo.m_uid, record, position2, from, remaining);
+                    Play(zdo.m_uid, record, recordPosition, from, remaining);
             }
         }
         ReadDeathFields(netNow);
@@ -406,10 +406,10 @@ public static class MutationVisuals {
         float rate = MutationVisualRules.SpawnsPerSecond(density);
         int cap = MutationVisualRules.MaxLive(density);
         // A 0 from TryAura means refused. A Live with Aura 0 is budgeted per source instead.
-        int aura_id = 0;
+        int auraSlot = 0;
         if (aura) {
-            aura_id = Budget.TryAura(Time.time, rate, cap);
-            if (aura_id == 0) return;
+            auraSlot = Budget.TryAura(Time.time, rate, cap);
+            if (auraSlot == 0) return;
         } else if (!Budget.TryRecord(source, Time.time,
                 rate, cap, out var evict, out var victim)) {
             return;
@@ -423,12 +423,12 @@ public static class MutationVisuals {
         } else go = Create(spawnSource, position);
         // Give back the budget taken above when nothing was created, or the slot stays counted.
         if (go == null) {
-            if (aura) Budget.ReleaseAura(aura_id);
+            if (aura) Budget.ReleaseAura(auraSlot);
             else Budget.Release(source);
             return;
         }
         Active.Add(new Live { Go = go, Name = spawnSource.Name, Until = Time.time + spawnSource.Lifetime,
-            Source = source, Aura = aura_id });
+            Source = source, Aura = auraSlot });
     }
 
     private static GameObject Create(Source source, Vector3 position) {
@@ -439,15 +439,15 @@ public static class MutationVisuals {
         try { go = UnityEngine.Object.Instantiate(source.Prefab, position, Quaternion.identity); }
         finally { ZNetView.m_forceDisableInit = previous; }
         if (go == null) return null;
-        if (source.Mud) foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true)) {
-            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            var main = ps.main; main.startColor = new Color(.28f, .17f, .08f, .85f);
-            ps.Play(true);
+        if (source.Mud) foreach (var particles in go.GetComponentsInChildren<ParticleSystem>(true)) {
+            particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var main = particles.main; main.startColor = new Color(.28f, .17f, .08f, .85f);
+            particles.Play(true);
         }
         // The pool controls lifetime now, using the timeout read in Resolve. A leftover
         // TimedDestruction would destroy pooled objects behind its back.
-        foreach (var self in go.GetComponentsInChildren<TimedDestruction>(true))
-            UnityEngine.Object.Destroy(self);
+        foreach (var timedDestruction in go.GetComponentsInChildren<TimedDestruction>(true))
+            UnityEngine.Object.Destroy(timedDestruction);
         foreach (var sync in go.GetComponentsInChildren<ZSyncTransform>(true))
             UnityEngine.Object.Destroy(sync);
         foreach (var shaker in go.GetComponentsInChildren<CamShaker>(true))
@@ -492,8 +492,8 @@ public static class MutationVisuals {
             var prefab = _scene == null ? null : _scene.GetPrefab(name);
             if (prefab == null || !Usable(prefab)) continue;
             float lifetime = 0;
-            foreach (var self in prefab.GetComponentsInChildren<TimedDestruction>(true))
-                lifetime = Mathf.Max(lifetime, self.m_timeout);
+            foreach (var timedDestruction in prefab.GetComponentsInChildren<TimedDestruction>(true))
+                lifetime = Mathf.Max(lifetime, timedDestruction.m_timeout);
             bool mud = prefabs == MutationVisualRules.Prefabs(TellTheme.Mud, false);
             resolved = new Source {
                 Name = mud ? name + "#mud" : name, Prefab = prefab,
