@@ -45,17 +45,17 @@ namespace CyriBex.Creatures {
         /// Accepts only Trail and Blink records whose id fits the kind, has a theme and is on the
         /// creature (case-insensitive), and that land within NearCreature of it.
         /// </summary>
-        public static bool Valid (TellRecord r, IList<string> creatureMutations,
+        public static bool Valid (TellRecord record, IList<string> creatureMutations,
             float creatureX, float creatureY, float creatureZ) {
-            if (r.Kind != TellKind.Trail && r.Kind != TellKind.Blink) return false;
-            if (!MutationVisualRules.KindFits(r.Kind, r.Id) || MutationVisualRules.Theme(r.Id) == TellTheme.None ||
-                !Has(creatureMutations, r.Id) || !Finite(r.X) || !Finite(r.Y) || !Finite(r.Z) ||
-                !Finite(r.Seconds) || r.Seconds < 0f ||
-                DistanceSqr(r.X, r.Y, r.Z, creatureX, creatureY, creatureZ) > NearCreature * NearCreature) return false;
+            if (record.Kind != TellKind.Trail && record.Kind != TellKind.Blink) return false;
+            if (!MutationVisualRules.KindFits(record.Kind, record.Id) || MutationVisualRules.Theme(record.Id) == TellTheme.None ||
+                !Has(creatureMutations, record.Id) || !Finite(record.X) || !Finite(record.Y) || !Finite(record.Z) ||
+                !Finite(record.Seconds) || record.Seconds < 0f ||
+                DistanceSqr(record.X, record.Y, record.Z, creatureX, creatureY, creatureZ) > NearCreature * NearCreature) return false;
             // A Blink also needs a finite origin within BlinkReach of where it lands.
-            if (r.Kind != TellKind.Blink) return true;
-            return Finite(r.FromX) && Finite(r.FromY) && Finite(r.FromZ) &&
-                DistanceSqr(r.FromX, r.FromY, r.FromZ, r.X, r.Y, r.Z) <= BlinkReach * BlinkReach;
+            if (record.Kind != TellKind.Blink) return true;
+            return Finite(record.FromX) && Finite(record.FromY) && Finite(record.FromZ) &&
+                DistanceSqr(record.FromX, record.FromY, record.FromZ, record.X, record.Y, record.Z) <= BlinkReach * BlinkReach;
         }
 
         /// <summary>
@@ -86,9 +86,9 @@ namespace CyriBex.Creatures {
         public static int LingerSlot<TKey> (IList<TKey> sources, TKey incoming, int max, int perSource) {
             // Returns -1 to append, -2 to refuse, or the index of the busiest source's earliest
             // entry to evict.
-            var cmp = EqualityComparer<TKey>.Default;
+            var comparer = EqualityComparer<TKey>.Default;
             int have = 0;
-            for (int i = 0; i < sources.Count; i++) if (cmp.Equals(sources[i], incoming)) have++;
+            for (int i = 0; i < sources.Count; i++) if (comparer.Equals(sources[i], incoming)) have++;
             // The per-source limit is checked before free space, so a saturated source is refused
             // even with room left.
             if (have >= perSource) return -2;
@@ -97,16 +97,16 @@ namespace CyriBex.Creatures {
             int most = 0;
             TKey leader = default(TKey);
             for (int i = 0; i < sources.Count; i++) {
-                int c;
-                counts.TryGetValue(sources[i], out c);
-                counts[sources[i]] = ++c;
+                int count;
+                counts.TryGetValue(sources[i], out count);
+                counts[sources[i]] = ++count;
                 // Only a strictly higher count replaces the leader, so ties go to the source that
                 // reached that count first in list order.
-                if (c > most) { most = c; leader = sources[i]; }
+                if (count > most) { most = count; leader = sources[i]; }
             }
             // evicting a sibling's oldest trail to admit one's own newest deletes the thing being added
             if (most <= have + 1) return -2;
-            for (int i = 0; i < sources.Count; i++) if (cmp.Equals(sources[i], leader)) return i;
+            for (int i = 0; i < sources.Count; i++) if (comparer.Equals(sources[i], leader)) return i;
             return -2;
         }
 
@@ -239,13 +239,13 @@ namespace CyriBex.Creatures {
         public void Clear () { waits.Clear(); }
 
         int Find (TKey creature, string id, long owner, bool death, double now) {
-            var cmp = EqualityComparer<TKey>.Default;
+            var comparer = EqualityComparer<TKey>.Default;
             // entries carry their own timestamps; expire them in place rather than standing up a dictionary
             for (int i = waits.Count - 1; i >= 0; i--) {
                 if (Math.Abs(now - waits[i].At) > MutationTellRules.DeathFieldWait) waits.RemoveAt(i);
             }
             for (int i = 0; i < waits.Count; i++) {
-                if (waits[i].Death == death && waits[i].Owner == owner && cmp.Equals(waits[i].Creature, creature) &&
+                if (waits[i].Death == death && waits[i].Owner == owner && comparer.Equals(waits[i].Creature, creature) &&
                     string.Equals(waits[i].Id, id, StringComparison.OrdinalIgnoreCase)) return i;
             }
             return -1;
