@@ -154,12 +154,12 @@ namespace CyriBex.Creatures
         {
             // NaN and negatives count as 0 and values round up, so 12.2 and 12.9 both show 13 and
             // cause no redraw.
-            float c = float.IsNaN(current) ? 0f : (float)Math.Ceiling(Math.Max(0f, current));
-            float m = float.IsNaN(maximum) ? 0f : (float)Math.Ceiling(Math.Max(0f, maximum));
+            float roundedCurrent = float.IsNaN(current) ? 0f : (float)Math.Ceiling(Math.Max(0f, current));
+            float roundedMaximum = float.IsNaN(maximum) ? 0f : (float)Math.Ceiling(Math.Max(0f, maximum));
             // The ref values hold the last drawn numbers and change only when this returns true.
-            if (c == shownCurrent && m == shownMaximum) return false;
-            shownCurrent = c;
-            shownMaximum = m;
+            if (roundedCurrent == shownCurrent && roundedMaximum == shownMaximum) return false;
+            shownCurrent = roundedCurrent;
+            shownMaximum = roundedMaximum;
             return true;
         }
 
@@ -221,17 +221,17 @@ namespace CyriBex.Creatures
         // Symbol glyph per mutation, no words.
         public static string MutationMarks(IList<string> ids)
         {
-            var b = new StringBuilder();
+            var builder = new StringBuilder();
             if (ids == null) return "";
             foreach (string id in ids)
             {
                 // Unknown ids leave neither a mark nor an extra space.
                 if (!MutationCatalog.TryGet(id, out var def)) continue;
-                if (b.Length > 0) b.Append(' ');
+                if (builder.Length > 0) builder.Append(' ');
                 string hex = EliteVisualRules.CategoryHex(def.DisplayCategory);
-                b.Append(Colored("◆", hex.Length == 0 ? "A0B0C4" : hex));
+                builder.Append(Colored("◆", hex.Length == 0 ? "A0B0C4" : hex));
             }
-            return b.ToString();
+            return builder.ToString();
         }
 
         public static bool SameMutations(IList<string> drawn, IList<string> current)
@@ -253,7 +253,7 @@ namespace CyriBex.Creatures
         {
             if (ids == null || ids.Count == 0) return "";
 
-            var b = new StringBuilder();
+            var builder = new StringBuilder();
             for (int i = 0; i < ids.Count; i++)
             {
                 string name = MutationName(ids[i]);
@@ -261,11 +261,11 @@ namespace CyriBex.Creatures
                 // never double.
                 if (name.Length == 0) continue;
 
-                if (b.Length > 0) b.Append(MutationSeparator);
-                b.Append(name);
+                if (builder.Length > 0) builder.Append(MutationSeparator);
+                builder.Append(name);
             }
 
-            return b.ToString();
+            return builder.ToString();
         }
 
         public static string FormatMutations(IList<string> ids, int maxChars)
@@ -287,23 +287,23 @@ namespace CyriBex.Creatures
             if (parts.Length == 0) return "";
             if (maxChars == 1) return Ellipsis.ToString();
 
-            var b = new StringBuilder();
+            var builder = new StringBuilder();
             for (int i = 0; i < parts.Length; i++)
             {
-                string next = b.Length == 0 ? parts[i] : MutationSeparator + parts[i];
-                if (b.Length + next.Length <= maxChars)
+                string next = builder.Length == 0 ? parts[i] : MutationSeparator + parts[i];
+                if (builder.Length + next.Length <= maxChars)
                 {
-                    b.Append(next);
+                    builder.Append(next);
                     continue;
                 }
 
                 // Not even the first name fits, so that name itself is cut.
-                if (b.Length == 0) return SoftCut(parts[i], maxChars);
-                string out2 = b + MutationSeparator + Ellipsis;
-                return out2.Length <= maxChars ? out2 : WithEllipsis(b.ToString(), maxChars);
+                if (builder.Length == 0) return SoftCut(parts[i], maxChars);
+                string truncated = builder + MutationSeparator + Ellipsis;
+                return truncated.Length <= maxChars ? truncated : WithEllipsis(builder.ToString(), maxChars);
             }
 
-            return b.ToString();
+            return builder.ToString();
         }
 
         public static string Colored(string text, string hex)
@@ -348,11 +348,11 @@ namespace CyriBex.Creatures
             public BossNameKey(string name, string overrideName, int stars, string selection, long switches)
             { Name = name; Override = overrideName; Stars = stars; Selection = selection; Switches = switches; }
 
-            public bool Same(in BossNameKey o)
-                => Stars == o.Stars && Switches == o.Switches
-                   && string.Equals(Name, o.Name, StringComparison.Ordinal)
-                   && string.Equals(Override, o.Override, StringComparison.Ordinal)
-                   && string.Equals(Selection, o.Selection, StringComparison.Ordinal);
+            public bool Same(in BossNameKey other)
+                => Stars == other.Stars && Switches == other.Switches
+                   && string.Equals(Name, other.Name, StringComparison.Ordinal)
+                   && string.Equals(Override, other.Override, StringComparison.Ordinal)
+                   && string.Equals(Selection, other.Selection, StringComparison.Ordinal);
         }
 
         /// <summary>
