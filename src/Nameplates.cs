@@ -525,7 +525,7 @@ namespace CyriBex.Creatures
             if (lines)
             {
                 // Regular bars become 140×5, while boss bars become 600×8 in BossLine.
-                Slim(gui, 140f, 5f);
+                Slim(gui, NameplateRules.BarWidth, NameplateRules.BarHeight);
             }
             if (!Enabled && !lines)
             {
@@ -593,7 +593,7 @@ namespace CyriBex.Creatures
                     right = Mathf.Max(right, BandCorners[3].x);
                     top = Mathf.Min(top, BandCorners[0].y);
                 }
-                boss = Mathf.Max(boss, 24f * scale);
+                boss = Mathf.Max(boss, NameplateRules.BossPlateGap * scale);
                 Bands.Add(new DamageNumberRules.ScreenRect(left, top, right, bottom));
             }
             if (Bands.Count == 0)
@@ -705,7 +705,7 @@ namespace CyriBex.Creatures
             {
                 BossNames[c] = entry = new BossName();
             }
-            RectTransform health = Slim(gui, 600f, 8f);
+            RectTransform health = Slim(gui, NameplateRules.BossBarWidth, NameplateRules.BossBarHeight);
             bool newName = entry.Name != name;
             if (newName)
             {
@@ -736,13 +736,13 @@ namespace CyriBex.Creatures
                 entry.HpNow = entry.HpMax = -1f;
                 entry.Hp = CyriBex.UI.Kit.Label(gui.transform, "CyriBex.BossHp", "");
                 CyriBex.Core.HudText.Style(entry.Hp, false, false);
-                entry.Hp.fontSize = 12f;
+                entry.Hp.fontSize = NameplateRules.BossHpSize;
                 entry.Hp.color = CyriBex.Core.Theme.TextDim;
                 entry.Hp.alignment = TextAlignmentOptions.Center;
                 entry.Hp.raycastTarget = false;
                 entry.Hp.rectTransform.sizeDelta = new Vector2(600f, 16f);
             }
-            name.fontSize = 20f;
+            name.fontSize = NameplateRules.BossNameSize;
             name.enableAutoSizing = false;
             name.characterSpacing = 0f;
             name.color = Color.white;
@@ -792,7 +792,7 @@ namespace CyriBex.Creatures
             GameObject host = new GameObject("CyriBex.BossAspects", typeof(RectTransform));
             host.transform.SetParent(parent, false);
             HorizontalLayoutGroup layout = host.AddComponent<HorizontalLayoutGroup>();
-            layout.spacing = 6f; layout.childAlignment = TextAnchor.MiddleCenter;
+            layout.spacing = NameplateRules.ChipGap; layout.childAlignment = TextAnchor.MiddleCenter;
             layout.childControlWidth = layout.childControlHeight = true;
             layout.childForceExpandWidth = layout.childForceExpandHeight = false;
             ContentSizeFitter fit = host.AddComponent<ContentSizeFitter>();
@@ -809,10 +809,10 @@ namespace CyriBex.Creatures
                 pill.childControlWidth = pill.childControlHeight = true;
                 pill.childForceExpandWidth = pill.childForceExpandHeight = false;
                 LayoutElement fixedHeight = chip.AddComponent<LayoutElement>();
-                fixedHeight.preferredHeight = fixedHeight.minHeight = 22f;
+                fixedHeight.preferredHeight = fixedHeight.minHeight = NameplateRules.ChipHeight;
                 TextMeshProUGUI label = CyriBex.UI.Kit.Label(chip.transform, "Label", name);
                 CyriBex.Core.HudText.Style(label, false, false);
-                label.fontSize = 13f;
+                label.fontSize = NameplateRules.ChipSize;
                 label.color = CyriBex.Core.Theme.Text;
                 label.alignment = TextAlignmentOptions.Center;
                 label.textWrappingMode = TextWrappingModes.NoWrap;
@@ -1058,7 +1058,7 @@ namespace CyriBex.Creatures
             rt.anchorMin = new Vector2(0.5f, 0.5f);
             rt.anchorMax = new Vector2(0.5f, 0.5f);
             rt.pivot = new Vector2(0.5f, 0f);
-            rt.sizeDelta = new Vector2(236f, 16f);
+            rt.sizeDelta = new Vector2(236f, NameplateRules.MutationHeight);
             rt.localScale = Vector3.one;
             t.SetAsLastSibling();
         }
@@ -1141,14 +1141,14 @@ namespace CyriBex.Creatures
                 {
                     if (i == plate.Mutations.Count)
                     {
-                        TextMeshProUGUI row = CyriBex.Core.HudParts.Label(plate.Root.transform, "Mutation", "", 11f, 0f);
+                        TextMeshProUGUI row = CyriBex.Core.HudParts.Label(plate.Root.transform, "Mutation", "", NameplateRules.MutationSize, 0f);
                         row.alignment = TextAlignmentOptions.Center;
                         row.textWrappingMode = TextWrappingModes.NoWrap;
                         plate.Mutations.Add(row);
                     }
                     // Only the first two rows name a mutation. Any later row reads "+" and the
                     // count of the rest, so five shown mutations put "+3" in the third row.
-                    plate.Mutations[i].text = i < 2 ? NameplateRules.MutationText(shown[i]) : CyriBex.Core.Lang.T("creatures.more_mutations", "+{0}", shown.Length - 2);
+                    plate.Mutations[i].text = i < NameplateRules.NameplateMutationLimit ? NameplateRules.MutationText(shown[i]) : CyriBex.Core.Lang.T("creatures.more_mutations", "+{0}", shown.Length - NameplateRules.NameplateMutationLimit);
                 }
                 for (int i = 0; i < plate.Mutations.Count; i++)
                 {
@@ -1236,7 +1236,7 @@ namespace CyriBex.Creatures
                 name.rectTransform.pivot = new Vector2(0.5f, 0f);
                 // The width never drops below 236, the plate width set in Place, so short names
                 // keep the plate's full width.
-                name.rectTransform.sizeDelta = new Vector2(Mathf.Max(236f, plate.NameWidth), 24f);
+                name.rectTransform.sizeDelta = new Vector2(Mathf.Max(236f, plate.NameWidth), NameplateRules.NameHeight);
                 name.rectTransform.localPosition = new Vector3(healthCenter + layout.NameCenter, layout.NameBottom, 0f);
                 name.alignment = TextAlignmentOptions.Center;
                 name.textWrappingMode = TextWrappingModes.NoWrap;
@@ -1260,13 +1260,13 @@ namespace CyriBex.Creatures
                 widths[i] = plate.Mutations[i].GetPreferredValues(plate.Mutations[i].text).x;
             }
             NameplateRules.MeasuredRow layout = new NameplateRules.MeasuredRow(widths);
-            ((RectTransform)plate.Root.transform).sizeDelta = new Vector2(layout.Width, 16f);
+            ((RectTransform)plate.Root.transform).sizeDelta = new Vector2(layout.Width, NameplateRules.MutationHeight);
             for (int i = 0; i < widths.Length; i++)
             {
                 RectTransform rt = plate.Mutations[i].rectTransform;
                 rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0f);
                 rt.pivot = new Vector2(0.5f, 0f);
-                rt.sizeDelta = new Vector2(widths[i], 16f);
+                rt.sizeDelta = new Vector2(widths[i], NameplateRules.MutationHeight);
                 rt.anchoredPosition = new Vector2(layout.Centers[i], 0f);
             }
             if (plate.Mutations.Count > 0)
