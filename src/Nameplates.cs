@@ -418,13 +418,13 @@ namespace CyriBex.Creatures
             {
                 gui.SetActive(false);
             }
-            Character c = (Character)key;
-            if (!Live.TryGetValue(c, out Plate p))
+            Character creature = (Character)key;
+            if (!Live.TryGetValue(creature, out Plate plate))
             {
                 return;
             }
-            Live.Remove(c);
-            Release(p, false);
+            Live.Remove(creature);
+            Release(plate, false);
         };
 
         private static void Sync(EnemyHud hud)
@@ -560,7 +560,7 @@ namespace CyriBex.Creatures
         private static void SeparatePlates()
         {
             Bands.Clear();
-            float boss = 0f;
+            float gap = 0f;
             foreach (BossName entry in BossNames.Values)
             {
                 if (entry.Name == null || !entry.Name.gameObject.activeInHierarchy || entry.Hp == null)
@@ -593,7 +593,7 @@ namespace CyriBex.Creatures
                     right = Mathf.Max(right, BandCorners[3].x);
                     top = Mathf.Min(top, BandCorners[0].y);
                 }
-                boss = Mathf.Max(boss, NameplateRules.BossPlateGap * scale);
+                gap = Mathf.Max(gap, NameplateRules.BossPlateGap * scale);
                 Bands.Add(new DamageNumberRules.ScreenRect(left, top, right, bottom));
             }
             if (Bands.Count == 0)
@@ -625,7 +625,7 @@ namespace CyriBex.Creatures
                 {
                     Widen(mutation.Alert, ref left, ref bottom, ref right, ref top);
                 }
-                float offset = NameplateRules.PlateOffset(Bands, new DamageNumberRules.ScreenRect(left, bottom, right, top), boss);
+                float offset = NameplateRules.PlateOffset(Bands, new DamageNumberRules.ScreenRect(left, bottom, right, top), gap);
                 if (offset != 0f)
                 {
                     plate.Gui.transform.position += new Vector3(0f, offset, 0f);
@@ -859,11 +859,11 @@ namespace CyriBex.Creatures
             {
                 return null;
             }
-            bool flee = c.IsTamed() || tame.IsTamed();
+            bool tamed = c.IsTamed() || tame.IsTamed();
             BaseAI ai = c.GetBaseAI();
             bool scared = ai != null && ai.IsAlerted();
-            int near = tame.GetTameness();
-            return NameplateRules.FormatTameTag(flee, scared, near, CyriBex.UI.Kit.Word);
+            int tameness = tame.GetTameness();
+            return NameplateRules.FormatTameTag(tamed, scared, tameness, CyriBex.UI.Kit.Word);
         }
 
         public static bool IsPlateOnScreen(Character c)
@@ -956,15 +956,15 @@ namespace CyriBex.Creatures
             {
                 return false;
             }
-            EliteRules.Elite e = ReadElite(c);
-            level = e.Level;
-            mutations = e.MutationIds;
+            EliteRules.Elite elite = ReadElite(c);
+            level = elite.Level;
+            mutations = elite.MutationIds;
             if (Live.TryGetValue(c, out Plate plate) && plate != null && plate.Root != null)
             {
                 active = plate.Root.activeInHierarchy;
                 mutationText = plate.Plain ?? "";
-                Rect r = ((RectTransform)plate.Root.transform).rect;
-                rectStr = $"[{r.x:0.0},{r.y:0.0},{r.width:0.0},{r.height:0.0}]";
+                Rect rect = ((RectTransform)plate.Root.transform).rect;
+                rectStr = $"[{rect.x:0.0},{rect.y:0.0},{rect.width:0.0},{rect.height:0.0}]";
                 sibling = plate.Root.transform.GetSiblingIndex();
                 return true;
             }
@@ -977,27 +977,27 @@ namespace CyriBex.Creatures
         /// </summary>
         private static Plate Acquire(Transform parent)
         {
-            Plate p = null;
-            while (Pool.Count > 0 && p == null)
+            Plate plate = null;
+            while (Pool.Count > 0 && plate == null)
             {
-                p = Pool.Pop();
-                if (p == null || p.Root == null)
+                plate = Pool.Pop();
+                if (plate == null || plate.Root == null)
                 {
-                    p = null;
+                    plate = null;
                 }
             }
-            if (p == null)
+            if (plate == null)
             {
-                p = Build();
+                plate = Build();
             }
-            p.Plain = null;
-            p.MutationIds = null;
-            p.LastName = null;
-            p.TameKnown = false;
-            p.Root.transform.SetParent(parent, false);
-            Place(p.Root.transform);
-            p.Root.SetActive(true);
-            return p;
+            plate.Plain = null;
+            plate.MutationIds = null;
+            plate.LastName = null;
+            plate.TameKnown = false;
+            plate.Root.transform.SetParent(parent, false);
+            Place(plate.Root.transform);
+            plate.Root.SetActive(true);
+            return plate;
         }
 
         private static Plate Build()
@@ -1164,21 +1164,21 @@ namespace CyriBex.Creatures
             plate.Root.SetActive(NameplateRules.ShowsMutationRow(Enabled, plate.VisibleCount));
 
             // Taming state is read fresh each pass; the label is only repainted on change.
-            Tameable behavior = plate.Tameable;
-            bool flee = behavior != null && (creature.IsTamed() || behavior.IsTamed());
-            bool scared = behavior != null && data.m_ai != null && data.m_ai.IsAlerted();
-            int near = behavior != null ? behavior.GetTameness() : 0;
-            if (!plate.TameKnown || plate.Tamed != flee || plate.Frightened != scared || plate.Tameness != near || plate.Language != lang)
+            Tameable tameable = plate.Tameable;
+            bool tamed = tameable != null && (creature.IsTamed() || tameable.IsTamed());
+            bool scared = tameable != null && data.m_ai != null && data.m_ai.IsAlerted();
+            int tameness = tameable != null ? tameable.GetTameness() : 0;
+            if (!plate.TameKnown || plate.Tamed != tamed || plate.Frightened != scared || plate.Tameness != tameness || plate.Language != lang)
             {
                 plate.TameKnown = true;
-                plate.Tamed = flee;
+                plate.Tamed = tamed;
                 plate.Frightened = scared;
-                plate.Tameness = near;
+                plate.Tameness = tameness;
                 // Language is only written here, after the mutation check above has compared
                 // against it. Moving this assignment earlier would stop a language switch from
                 // rebuilding the mutation rows.
                 plate.Language = lang;
-                plate.Tag = behavior == null ? null : NameplateRules.FormatTameTag(flee, scared, near, CyriBex.UI.Kit.Word);
+                plate.Tag = tameable == null ? null : NameplateRules.FormatTameTag(tamed, scared, tameness, CyriBex.UI.Kit.Word);
                 plate.LastName = null;
             }
 
