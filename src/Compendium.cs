@@ -352,27 +352,27 @@ namespace CyriBex.Creatures
             return attacker.m_nview != null && attacker.m_nview.IsValid() ? attacker.m_nview.GetZDO().GetLong(TameOwnerKey, 0L) : 0;
         }
 
-        private static void ObserveSighting(Character c)
+        private static void ObserveSighting(Character creature)
         {
             Player local = Player.m_localPlayer;
-            if (!CreatureSession.Allowed || local == null || c == null || c.IsPlayer() || c.IsDead() || CofferLook.Dormant(c)) return;
+            if (!CreatureSession.Allowed || local == null || creature == null || creature.IsPlayer() || creature.IsDead() || CofferLook.Dormant(creature)) return;
             // A different local player ID means another character was loaded. Its sightings must
             // not carry over, so the session caches are reset.
             if (seenPlayer != local.GetPlayerID()) { Seen.Clear(); seenPlayer = local.GetPlayerID(); SightChecks = new ConditionalWeakTable<Character, SightCheck>(); }
-            SightCheck check = SightChecks.GetOrCreateValue(c);
+            SightCheck check = SightChecks.GetOrCreateValue(creature);
             // Each creature is checked at most every 0.5 seconds of unscaled time. Once marked
             // seen it is never checked again.
             if (check.Seen || Time.unscaledTime < check.Next) return;
             check.Next = Time.unscaledTime + CreatureSightingRules.CheckSeconds;
-            string name = Utils.GetPrefabName(c.gameObject);
+            string name = Utils.GetPrefabName(creature.gameObject);
             // When the prefab has already been sighted, this creature is marked done without a
             // camera test or raycast.
             if (Seen.Contains(name)) { check.Seen = true; return; }
             Camera camera = Utils.GetMainCamera();
             if (camera == null) return;
-            Vector3 target = c.GetCenterPoint();
+            Vector3 target = creature.GetCenterPoint();
             Vector3 viewport = camera.WorldToViewportPoint(target);
-            if (!CreatureSightingRules.Visible((c.transform.position - local.transform.position).sqrMagnitude, viewport.x, viewport.y, viewport.z, true)) return;
+            if (!CreatureSightingRules.Visible((creature.transform.position - local.transform.position).sqrMagnitude, viewport.x, viewport.y, viewport.z, true)) return;
             // Any hit between the camera and the creature's centre on these layers blocks the
             // sighting.
             if (Physics.Linecast(camera.transform.position, target,

@@ -47,7 +47,7 @@ internal sealed class CreatureWarningVisuals
         // The ground rays and the segment line checks both use this mask and both ignore triggers.
         var mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
         float floorY;
-        float[] y, scales;
+        float[] heights, scales;
         if (!CreatureSignatureRules.TryRing(limits, point.x, point.y, point.z, radius,
             (x, z, nearY, up, down) =>
             {
@@ -59,22 +59,22 @@ internal sealed class CreatureWarningVisuals
                     : new CreatureSignatureFloor { Hit = true, Y = hit.point.y, NormalY = hit.normal.y };
             },
             (ax, ay, az, bx, by, bz) => Physics.Linecast(new Vector3(ax, ay, az), new Vector3(bx, by, bz),
-                mask, QueryTriggerInteraction.Ignore), out floorY, out y, out scales))
+                mask, QueryTriggerInteraction.Ignore), out floorY, out heights, out scales))
         {
             return false;
         }
-        edges = CreatureSignatureRules.RingEdges(point.x, point.z, radius, y, scales,
+        edges = CreatureSignatureRules.RingEdges(point.x, point.z, radius, heights, scales,
             (ax, ay, az, bx, by, bz) => Physics.Linecast(new Vector3(ax, ay, az), new Vector3(bx, by, bz),
                 mask, QueryTriggerInteraction.Ignore));
         // The centre and every point sit 0.06 above the ground that was hit.
         center = new Vector3(point.x, floorY + CreatureSignatureRules.FloorLift, point.z);
-        ring = new Vector3[y.Length];
+        ring = new Vector3[heights.Length];
         for (var i = 0; i < ring.Length; i++)
         {
             float dx, dz;
             // Each point's radius is scaled by scales[i], which comes back alongside its height.
             CreatureSignatureRules.RingOffset(i, radius * scales[i], out dx, out dz);
-            ring[i] = new Vector3(point.x + dx, y[i] + CreatureSignatureRules.FloorLift, point.z + dz);
+            ring[i] = new Vector3(point.x + dx, heights[i] + CreatureSignatureRules.FloorLift, point.z + dz);
         }
         return true;
     }

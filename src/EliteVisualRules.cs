@@ -57,8 +57,8 @@ public static class EliteVisualRules
     public static float Blend(float from, float to, float strength)
     {
         // Strength is clamped, so the result stays between from and to.
-        float s = Math.Max(0f, Math.Min(1f, strength));
-        return from + (to - from) * s;
+        float clamped = Math.Max(0f, Math.Min(1f, strength));
+        return from + (to - from) * clamped;
     }
 
     public static bool Tints(float eliteStrength, int shellStage)
