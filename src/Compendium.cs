@@ -324,7 +324,7 @@ namespace CyriBex.Creatures
                 // 1 to 128 characters. An ID that was already awarded is ignored, so a repeated
                 // message counts once.
                 if (id.IsNone() || player != local.GetPlayerID() || prefab.Length == 0 || prefab.Length > 128 ||
-                    level < 0 || level > 8 || mutations.Length > 512 || day < 0 || Awards.Contains(id)) return;
+                    level < 0 || level > EliteRules.MaxLevel || mutations.Length > 512 || day < 0 || Awards.Contains(id)) return;
                 GameObject source = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
                 // The prefab must exist locally and be a non-player Character before a kill is
                 // recorded.

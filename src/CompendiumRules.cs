@@ -146,7 +146,7 @@ namespace CyriBex.Creatures
             {
                 record.EliteKills++;
                 // Ranks outside 1..8 are clamped, e.g. elite level 12 counts at rank 8.
-                int level = Math.Max(1, Math.Min(8, eliteLevel));
+                int level = Math.Max(1, Math.Min(CreatureRecord.LevelCount, eliteLevel));
                 record.Levels[level - 1]++;
                 // Mutations are tallied only on elite kills. Blank ids are ignored.
                 if (mutationIds != null)

@@ -405,7 +405,7 @@ namespace CyriBex.Creatures
             StatGrid levels = new StatGrid(page);
             // Elite levels 1 to 8 are always listed, zeros included. stats.Levels needs at least 8
             // entries, indexed i - 1.
-            for (int i = 1; i <= 8; i++)
+            for (int i = 1; i <= CreatureRecord.LevelCount; i++)
             {
                 levels.Add(CompendiumRules.LevelText(i), stats.Levels[i - 1].ToString(CultureInfo.InvariantCulture), StatMath.Tone.Normal);
             }

@@ -103,7 +103,7 @@ namespace CyriBex.Creatures
         {
             // Filter option i means level levels[i], so option 0 is level 1. This range must match
             // the 1 to 8 loop in BuildGuide.
-            int[] levels = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Range(1, 8));
+            int[] levels = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Range(1, EliteRules.MaxLevel));
             var groups = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(CompendiumRules.CategoryOrder,
                 (string group) => (GroupName(group), EliteVisualRules.CategoryHex(group))));
             // This list and CompendiumRules.Biomes[index] below are built from the same sequence,
@@ -157,7 +157,7 @@ namespace CyriBex.Creatures
 
             UI.Kit.Section(parent, Core.Lang.T("creatures.mutations_by_level", "Mutations by elite level"));
             // These are the same eight levels that the level filter in Build offers.
-            for (int level = 1; level <= 8; level++)
+            for (int level = 1; level <= EliteRules.MaxLevel; level++)
             {
                 int count = plan.MutationCount(level);
                 string value = count.ToString(CultureInfo.CurrentCulture);
