@@ -31,8 +31,8 @@ namespace CyriBex.Creatures {
             if (!Finite(start) || !Finite(now) || !Finite(seconds) || seconds < 0f) return false;
             // a claimed start after the moment it arrived is unbacked, not slow
             if (start > now + ClockSkew) return false;
-            float lasts = Math.Min(12f, seconds);
-            double limit = start + Math.Max(lasts, 1f);
+            float lasts = Math.Min(MutationVisualRules.MaxLingerSeconds, seconds);
+            double limit = start + Math.Max(lasts, InstantGrace);
             if (now >= limit) return false;
             // A start up to ClockSkew ahead of now would yield more than lasts, so remaining is
             // capped to it.
