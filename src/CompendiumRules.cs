@@ -336,9 +336,9 @@ namespace CyriBex.Creatures
             if (mutations == null) return groups;
             foreach (var m in mutations)
             {
-                string cat = m.DisplayCategory;
+                string category = m.DisplayCategory;
                 // Categories outside CategoryOrder get their own group after the seeded ones.
-                if (!groups.TryGetValue(cat, out var list)) { list = new List<MutationDef>(); groups[cat] = list; }
+                if (!groups.TryGetValue(category, out var list)) { list = new List<MutationDef>(); groups[category] = list; }
                 list.Add(m);
             }
             return groups;

@@ -293,13 +293,13 @@ public static class DamageNumberRules
                 {
                     continue;
                 }
-                var e = _entries[i];
-                if (!IsDedupeMatch(e.X, e.Y, e.Z, e.Amount, e.Time, x, y, z, amount, currentTime,
+                var entry = _entries[i];
+                if (!IsDedupeMatch(entry.X, entry.Y, entry.Z, entry.Amount, entry.Time, x, y, z, amount, currentTime,
                     window, maxDist, amountTol))
                 {
                     continue;
                 }
-                var timeDiff = Math.Abs(currentTime - e.Time);
+                var timeDiff = Math.Abs(currentTime - entry.Time);
                 if (timeDiff < bestTimeDiff)
                 {
                     bestTimeDiff = timeDiff;
@@ -367,16 +367,16 @@ public static class DamageNumberRules
                 {
                     continue;
                 }
-                var e = _entries[i];
+                var entry = _entries[i];
                 // The same time and distance tests as IsDedupeMatch, without the amount.
-                var timeDiff = Math.Abs(currentTime - e.Time);
+                var timeDiff = Math.Abs(currentTime - entry.Time);
                 if (timeDiff > window)
                 {
                     continue;
                 }
-                var dx = e.X - x;
-                var dy = e.Y - y;
-                var dz = e.Z - z;
+                var dx = entry.X - x;
+                var dy = entry.Y - y;
+                var dz = entry.Z - z;
                 var distSq = dx * dx + dy * dy + dz * dz;
                 if (distSq > maxDist * maxDist)
                 {

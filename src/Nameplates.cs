@@ -1445,8 +1445,8 @@ namespace CyriBex.Creatures
                 {
                     return false;
                 }
-                Character c = __instance == null ? null : __instance.GetComponent<Character>();
-                if (!CofferLook.Dormant(c))
+                Character character = __instance == null ? null : __instance.GetComponent<Character>();
+                if (!CofferLook.Dormant(character))
                 {
                     return true;
                 }
@@ -1463,8 +1463,8 @@ namespace CyriBex.Creatures
                 {
                     return false;
                 }
-                Character c = __instance == null ? null : __instance.GetComponent<Character>();
-                if (CofferLook.Dormant(c))
+                Character character = __instance == null ? null : __instance.GetComponent<Character>();
+                if (CofferLook.Dormant(character))
                 {
                     __result = ChestLine(CofferLookRules.HoverText(true, false, __result));
                     return false;
@@ -1474,9 +1474,9 @@ namespace CyriBex.Creatures
                     return true;
                 }
                 // Tamed creatures keep the game's hover text.
-                if (c != null && !c.IsTamed() && IsPlateOnScreen(c))
+                if (character != null && !character.IsTamed() && IsPlateOnScreen(character))
                 {
-                    __result = Live.TryGetValue(c, out Plate plate) ? plate.HoverMutations ?? "" : "";
+                    __result = Live.TryGetValue(character, out Plate plate) ? plate.HoverMutations ?? "" : "";
                     return false;
                 }
                 return true;
