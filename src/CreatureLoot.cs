@@ -170,7 +170,7 @@ namespace CyriBex.Creatures
             string why;
             // Texts over 16384 characters are never parsed. For example, 20000 characters means no
             // rules and vanilla drops everywhere.
-            _active = text.Length <= 16384 && LootRules.TryParse(text, out table, out why)
+            _active = text.Length <= LootRules.MaxPacked && LootRules.TryParse(text, out table, out why)
                 ? table : new Dictionary<string, LootRule>(StringComparer.OrdinalIgnoreCase);
             return _active;
         }

@@ -30,7 +30,7 @@ namespace CyriBex.Creatures {
         /// </summary>
         internal static void Init(SettingsPage page) {
             _on = page.Toggle("day_difficulty", "Difficulty grows with days", false, SettingPolicy.ServerLocked);
-            _growth = page.Slider("day_difficulty_growth", "Growth per 10 days %", 5, 0, 100,
+            _growth = page.Slider("day_difficulty_growth", "Growth per 10 days %", DayScaleRules.DefaultGrowth, 0, 100,
                 1, SettingPolicy.ServerLocked);
             _cap = page.Slider("day_difficulty_cap", "Maximum day bonus %", DayScaleRules.DefaultCap, 0, 1000,
                 1, SettingPolicy.ServerLocked);

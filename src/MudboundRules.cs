@@ -58,7 +58,7 @@ namespace CyriBex.Creatures
     {
         public const int Burst = 4;
         public const double Spacing = 0.25;
-        private double tokens = 4, at = double.NaN;
+        private double tokens = Burst, at = double.NaN;
 
         public bool Try(double now, int active)
         {

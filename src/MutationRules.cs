@@ -386,7 +386,7 @@ namespace CyriBex.Creatures
             int biome,
             Func<float> rng,
             Func<string, bool> enabled = null,
-            int percent = 100
+            int percent = ElitePresetRules.DefaultMutationPercent
         )
         {
             int count = ElitePresetRules.MutationCount(level, percent);

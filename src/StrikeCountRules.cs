@@ -37,7 +37,7 @@ namespace CyriBex.Creatures
             // A negative count starts over from zero.
             if(count<0)count=0;
             int later=count+1;
-            return later<4?later:0;
+            return later<FlurryPeriod?later:0;
         }
 
         public static bool Same(bool opening,int flurry,long last,
