@@ -162,7 +162,7 @@ public static class EliteRules
     {
         int clamped = ClampLevel(level);
         if (clamped <= 0) return 1f;
-        double shaved = Math.Max(0d, (double)perLevel) * clamped;
+        double shaved = Math.Max(0d, perLevel) * clamped;
         // Level 3 at 0.15 per level keeps 1 - 0.45 = 0.55. Level 8 at 0.15 would go negative and
         // is held at the 0.1 floor.
         return (float)Math.Max(DamageTakenFloor, 1d - shaved);

@@ -204,7 +204,7 @@ namespace CyriBex.Creatures
         /// </summary>
         public static int GildedCoins(IList<string> ids, int eliteLevel) =>
             TryDef(ids, IdGilded, out MutationDef d) && eliteLevel > 0
-                ? Math.Max(1, Math.Min(GildedMaxCoins, (int)Math.Round((double)(d.C * eliteLevel))))
+                ? Math.Max(1, Math.Min(GildedMaxCoins, (int)Math.Round(d.C * eliteLevel)))
                 : 0;
 
         /// <summary>
