@@ -197,7 +197,7 @@ namespace CyriBex.Creatures
             // default.
             if (entry.TryGetValue("chance", out chance) && chance is double) { double number = (double)chance; if (!double.IsNaN(number)) drop.Chance = (float)Math.Max(0d, Math.Min(1d, number)); }
             object per;
-            if (entry.TryGetValue("per_star", out per) && per is bool) { bool star = (bool)per; drop.PerStar = star; }
+            if (entry.TryGetValue("per_star", out per) && per is bool) drop.PerStar = (bool)per;
             return drop;
         }
 
