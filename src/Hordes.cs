@@ -39,13 +39,13 @@ namespace CyriBex.Creatures
             int whole = (int)Math.Floor(scaled);
             // The fraction of the product in thousandths, 0..1000. 1000 happens when rounding
             // carries, and then the count rounds up.
-            int hundredths = (int)Math.Round((scaled - whole) * 1000);
-            if (hundredths <= 0) return whole;
-            if (hundredths >= 1000) return whole + 1;
-            // Rounds up when ((tick % 1000) * hundredths) % 1000 is below hundredths. Example: 3 ×
-            // 2.5 = 7.5 gives hundredths 500. Tick 2 gives 0, so the count is 8; tick 1 gives 500,
+            int thousandths = (int)Math.Round((scaled - whole) * 1000);
+            if (thousandths <= 0) return whole;
+            if (thousandths >= 1000) return whole + 1;
+            // Rounds up when ((tick % 1000) * thousandths) % 1000 is below thousandths. Example: 3 ×
+            // 2.5 = 7.5 gives thousandths 500. Tick 2 gives 0, so the count is 8; tick 1 gives 500,
             // so it is 7.
-            return whole + (tick % 1000 * hundredths % 1000 < hundredths ? 1 : 0);
+            return whole + (tick % 1000 * thousandths % 1000 < thousandths ? 1 : 0);
         }
 
         // live count toward the live limit, never beyond it
