@@ -13,12 +13,12 @@ namespace CyriBex.Creatures
         /// </summary>
         public static float HealthMultiplier(IList<string> ids)
         {
-            float f = 1f;
-            if (Has(ids, IdTough) && MutationCatalog.TryGet(IdTough, out MutationDef t)) f *= t.A;
-            if (Has(ids, IdFrail) && MutationCatalog.TryGet(IdFrail, out MutationDef fr)) f *= fr.A;
-            if (Has(ids, IdMad) && MutationCatalog.TryGet(IdMad, out MutationDef m)) f *= m.B;
-            if (Has(ids, IdBloated) && MutationCatalog.TryGet(IdBloated, out MutationDef bl)) f *= bl.A;
-            return f;
+            float multiplier = 1f;
+            if (Has(ids, IdTough) && MutationCatalog.TryGet(IdTough, out MutationDef tough)) multiplier *= tough.A;
+            if (Has(ids, IdFrail) && MutationCatalog.TryGet(IdFrail, out MutationDef frail)) multiplier *= frail.A;
+            if (Has(ids, IdMad) && MutationCatalog.TryGet(IdMad, out MutationDef mad)) multiplier *= mad.B;
+            if (Has(ids, IdBloated) && MutationCatalog.TryGet(IdBloated, out MutationDef bloated)) multiplier *= bloated.A;
+            return multiplier;
         }
 
         /// <summary>
@@ -27,11 +27,11 @@ namespace CyriBex.Creatures
         /// </summary>
         public static float SpeedMultiplier(IList<string> ids)
         {
-            float f = 1f;
-            if (Has(ids, IdFast) && MutationCatalog.TryGet(IdFast, out MutationDef s)) f *= s.A;
-            if (Has(ids, IdWeary) && MutationCatalog.TryGet(IdWeary, out MutationDef w)) f *= w.A;
-            if (Has(ids, IdMad) && MutationCatalog.TryGet(IdMad, out MutationDef m)) f *= m.A;
-            return f;
+            float multiplier = 1f;
+            if (Has(ids, IdFast) && MutationCatalog.TryGet(IdFast, out MutationDef fast)) multiplier *= fast.A;
+            if (Has(ids, IdWeary) && MutationCatalog.TryGet(IdWeary, out MutationDef weary)) multiplier *= weary.A;
+            if (Has(ids, IdMad) && MutationCatalog.TryGet(IdMad, out MutationDef mad)) multiplier *= mad.A;
+            return multiplier;
         }
 
         // @effect creatureSpeedFactor
@@ -57,10 +57,10 @@ namespace CyriBex.Creatures
         // Savage's and Weary's slots compound as plain products.
         public static float AttackDelayFactor(IList<string> ids)
         {
-            float f = 1f;
-            if (Has(ids, IdSavage) && MutationCatalog.TryGet(IdSavage, out MutationDef s)) f *= s.B;
-            if (Has(ids, IdWeary) && MutationCatalog.TryGet(IdWeary, out MutationDef w)) f *= w.B;
-            return f;
+            float factor = 1f;
+            if (Has(ids, IdSavage) && MutationCatalog.TryGet(IdSavage, out MutationDef savage)) factor *= savage.B;
+            if (Has(ids, IdWeary) && MutationCatalog.TryGet(IdWeary, out MutationDef weary)) factor *= weary.B;
+            return factor;
         }
 
         /// <summary>
