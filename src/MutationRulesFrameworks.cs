@@ -60,10 +60,10 @@ namespace CyriBex.Creatures
         // Multiplicative down the chain, so a child spawns smaller than its parent did
         public static float SplinterHealthFraction(IList<string> ids, int generation)
         {
-            float f = BroodHealthFraction(ids);
+            float fraction = BroodHealthFraction(ids);
             // The fraction is raised to generation + 1. With 0.5, generation 0 gets 0.5 and
             // generation 1 gets 0.25.
-            return f <= 0f ? 0f : (float)System.Math.Pow(f, System.Math.Max(0, generation) + 1);
+            return fraction <= 0f ? 0f : (float)System.Math.Pow(fraction, System.Math.Max(0, generation) + 1);
         }
 
         public static float BloatedDamage(IList<string> ids) =>
@@ -196,8 +196,8 @@ namespace CyriBex.Creatures
             if (!inOwnTrail || maxHealth <= 0f || health >= maxHealth)
                 return 0f;
             // For example, 1% of 300 max is 3 per second. With only 1 missing, the result is 1.
-            float h = maxHealth * FrostHealPerSecond;
-            return h < maxHealth - health ? h : maxHealth - health;
+            float heal = maxHealth * FrostHealPerSecond;
+            return heal < maxHealth - health ? heal : maxHealth - health;
         }
 
         public static float FlameIgniteDamage(IList<string> ids) =>

@@ -59,9 +59,9 @@ namespace CyriBex.Creatures
             // A victim already at 0 or below, or a NaN reading, gives nothing.
             if (float.IsNaN(healthBefore) || float.IsNaN(healthAfter) || healthBefore <= 0f)
                 return 0f;
-            float d = healthBefore - Math.Max(healthAfter, 0f);
+            float dealt = healthBefore - Math.Max(healthAfter, 0f);
             // Healing or no change counts as 0, never as negative damage dealt.
-            return d > 0f ? d : 0f;
+            return dealt > 0f ? dealt : 0f;
         }
 
         /// <summary>
