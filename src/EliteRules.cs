@@ -353,5 +353,5 @@ public static class EliteRules
     /// <summary>
     /// Out-of-range values are pinned to the nearer bound.
     /// </summary>
-    static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
+    static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 }

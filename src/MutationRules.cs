@@ -455,6 +455,6 @@ namespace CyriBex.Creatures
             return Has(ids, id) && MutationCatalog.TryGet(id, out d);
         }
 
-        private static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
+        private static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     }
 }
