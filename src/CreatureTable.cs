@@ -68,14 +68,14 @@ namespace CyriBex.Creatures
             }
         }
 
-        static float HealthFactor(Character? c)
+        static float HealthFactor(Character? character)
         {
             // Factor 1 means untouched: no health rules, no creature, a player, a disallowed
             // session or no ZDO; otherwise a row health of 150 gives 1.5, so a base of 200 becomes
             // 300.
-            if (!_index.AnyHealth || c == null || c.IsPlayer() || !CreatureSession.Allowed) return 1f;
-            ZDO? z = c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
-            return z == null ? 1f : _index.Health(z.GetPrefab());
+            if (!_index.AnyHealth || character == null || character.IsPlayer() || !CreatureSession.Allowed) return 1f;
+            ZDO? zdo = character.m_nview != null && character.m_nview.IsValid() ? character.m_nview.GetZDO() : null;
+            return zdo == null ? 1f : _index.Health(zdo.GetPrefab());
         }
 
         static void ScaleDamage(HitData? hit, ZNetView? target)
@@ -88,9 +88,9 @@ namespace CyriBex.Creatures
             // With no day bonus, only rule damage could apply, so the lookup is skipped when there
             // are no damage rules or the session disallows them.
             if (dayBonus == 0 && (!_index.AnyDamage || !CreatureSession.Allowed)) return;
-            ZDO? z = ZDOMan.instance.GetZDO(hit.m_attacker);
-            if (z == null) return;
-            int prefab = z.GetPrefab();
+            ZDO? zdo = ZDOMan.instance.GetZDO(hit.m_attacker);
+            if (zdo == null) return;
+            int prefab = zdo.GetPrefab();
             // Starts at the attacker prefab's rule factor, 1 without a row or when the session
             // disallows rules; e.g. a damage of 50 halves the hit.
             float factor = CreatureSession.Allowed ? _index.Damage(prefab) : 1f;

@@ -73,26 +73,26 @@ namespace CyriBex.Creatures {
         /// Players, characters without a network view, and those whose view is not valid keep a
         /// factor of 1. Example: a bonus of 30 gives 1.3.
         /// </summary>
-        internal static float HealthFactor(Character c) {
-            if (_on?.Value != true || c == null || c.IsPlayer() || c.m_nview == null) return 1f;
-            return TryEnabledBonus(out int bonus) && bonus > 0 && c.m_nview.IsValid()
+        internal static float HealthFactor(Character character) {
+            if (_on?.Value != true || character == null || character.IsPlayer() || character.m_nview == null) return 1f;
+            return TryEnabledBonus(out int bonus) && bonus > 0 && character.m_nview.IsValid()
                 ? DayScaleRules.Factor(bonus) : 1f;
         }
 
         /// <summary>
         /// Example: displayed 130 at factor 1.3 is stored as 100.
         /// </summary>
-        internal static float StoredHealth(Character c, float health)
-            => DayScaleRules.StoredHealth(health, HealthFactor(c));
+        internal static float StoredHealth(Character character, float health)
+            => DayScaleRules.StoredHealth(health, HealthFactor(character));
 
         /// <summary>
         /// Writes the same stored value to the ZDO and to m_lastHealth, so the cached copy matches
         /// what was written.
         /// </summary>
-        internal static void WriteHealth(Character c, ZDO zdo, float health) {
-            float stored = StoredHealth(c, health);
+        internal static void WriteHealth(Character character, ZDO zdo, float health) {
+            float stored = StoredHealth(character, health);
             zdo.Set(ZDOVars.s_health, stored);
-            c.m_lastHealth = stored;
+            character.m_lastHealth = stored;
         }
 
         /// <summary>
@@ -144,18 +144,18 @@ namespace CyriBex.Creatures {
         /// Converts current health to stored units, divides out the tame factor, and clamps the
         /// result against the meal health.
         /// </summary>
-        private static float GetBaselineHealth(Character c)
+        private static float GetBaselineHealth(Character character)
             => EliteMutationRules.ClampBaseline(
-                StoredHealth(c, c.GetHealth()) / Elites.TameHealthFactor(c), Elites.MealHealth(c));
+                StoredHealth(character, character.GetHealth()) / Elites.TameHealthFactor(character), Elites.MealHealth(character));
 
         /// <summary>
         /// Runs the opposite direction: DisplayedMaximum with the meal health, then the tame
         /// factor, then the day factor, before calling SetHealth.
         /// </summary>
-        private static void SetBaselineHealth(Character c, float health)
-            => c.SetHealth(DayScaleRules.DisplayHealth(
-                EliteMutationRules.DisplayedMaximum(health, Elites.MealHealth(c)) * Elites.TameHealthFactor(c),
-                HealthFactor(c)));
+        private static void SetBaselineHealth(Character character, float health)
+            => character.SetHealth(DayScaleRules.DisplayHealth(
+                EliteMutationRules.DisplayedMaximum(health, Elites.MealHealth(character)) * Elites.TameHealthFactor(character),
+                HealthFactor(character)));
 
         /// <summary>
         /// One cache shared by every caller, so repeated calls at the same time reuse the last
