@@ -154,9 +154,9 @@ namespace CyriBex.Creatures
                 bool room = !Physics.CheckCapsule(hit.point + Vector3.up * (radius + 0.15f),
                     hit.point + Vector3.up * (1.8f - radius), radius, Mask, QueryTriggerInteraction.Ignore);
                 // Distance to the nearest point already taken; float.MaxValue for the first point.
-                float mind = float.MaxValue;
-                for (int j = 0; j < found; j++) mind = Mathf.Min(mind, Vector3.Distance(points[j], hit.point));
-                if (global::CyriBex.Creatures.Content.HeadsmanMoveRules.SummonFloor(hit.normal.y, hit.point.y - axe.y, clear, room, mind))
+                float nearest = float.MaxValue;
+                for (int j = 0; j < found; j++) nearest = Mathf.Min(nearest, Vector3.Distance(points[j], hit.point));
+                if (global::CyriBex.Creatures.Content.HeadsmanMoveRules.SummonFloor(hit.normal.y, hit.point.y - axe.y, clear, room, nearest))
                     points[found++] = hit.point;
             }
             return found;

@@ -89,19 +89,19 @@ public static class ElitePresetRules
     /// <summary>Highest tier this preset can ever roll.</summary>
     public static int PresetMax(string preset, int customMax)
     {
-        int[] w;
+        int[] weights;
         switch (NormalizePreset(preset))
         {
             case Custom: return ClampMax(customMax);
-            case Mild: w = MildWeights; break;
-            case Hard: w = HardWeights; break;
-            case Brutal: w = BrutalWeights; break;
-            default: w = NormalPresetWeights; break;
+            case Mild: weights = MildWeights; break;
+            case Hard: weights = HardWeights; break;
+            case Brutal: weights = BrutalWeights; break;
+            default: weights = NormalPresetWeights; break;
         }
         // The last tier with a positive weight is the cap: Normal and Mild give 3, Hard 7 and
         // Brutal 8. Off falls to the default branch and also gives 3.
-        for (int i = w.Length - 1; i >= 0; i--)
-            if (w[i] > 0) return i + 1;
+        for (int i = weights.Length - 1; i >= 0; i--)
+            if (weights[i] > 0) return i + 1;
         return 1;
     }
 
