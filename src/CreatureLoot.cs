@@ -74,8 +74,8 @@ namespace CyriBex.Creatures
                     // already has elite loot.
                     if (mode == LootMode.Vanilla || (mode == LootMode.Multiply && Elites.HasEliteLoot(creature))) return;
                     Vanilla.Clear();
-                    foreach (var d in __result)
-                        if (d.Key != null) Vanilla.Add(new KeyValuePair<string, int>(Utils.GetPrefabName(d.Key), d.Value));
+                    foreach (var drop in __result)
+                        if (drop.Key != null) Vanilla.Add(new KeyValuePair<string, int>(Utils.GetPrefabName(drop.Key), drop.Value));
                     // The level is passed as level minus 1, so level 3 gives 2. It is 0 when there
                     // is no Character.
                     var planned = LootRules.Apply(rule, boss, Vanilla, creature != null ? creature.GetLevel() - 1 : 0,
@@ -83,8 +83,8 @@ namespace CyriBex.Creatures
                     // Planned names reuse the objects from the original list first. Otherwise they
                     // come from ObjectDB, and names that resolve nowhere are dropped.
                     var objects = new Dictionary<string, GameObject>(StringComparer.Ordinal);
-                    foreach (var d in __result)
-                        if (d.Key != null) objects[Utils.GetPrefabName(d.Key)] = d.Key;
+                    foreach (var drop in __result)
+                        if (drop.Key != null) objects[Utils.GetPrefabName(drop.Key)] = drop.Key;
                     // The list is cleared in place because it is the game's own result list.
                     __result.Clear();
                     foreach (var entry in planned)

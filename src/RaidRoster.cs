@@ -322,13 +322,13 @@ namespace CyriBex.Creatures
                     CodeInstruction prefab() { return new CodeInstruction(code[count - 4].opcode, code[count - 4].operand); }
                     // Copy of the second local load before the add, passed to GroupSize as
                     // spawnedThisPass.
-                    CodeInstruction limit = new CodeInstruction(code[count + 3].opcode, code[count + 3].operand);
+                    CodeInstruction spawnedThisPass = new CodeInstruction(code[count + 3].opcode, code[count + 3].operand);
                     // Edits run from the highest index down, so inserted instructions never shift
                     // an index that is still to be used.
                     ReplaceCall(code, spawn, "Spawn");
                     // Extra arguments go after the operands already on the stack. Argument 3 of
                     // the instance method is what each hook takes as eventSpawners.
-                    ReplaceCall(code, group, "GroupSize", limit, prefab(), new CodeInstruction(OpCodes.Ldarg_3));
+                    ReplaceCall(code, group, "GroupSize", spawnedThisPass, prefab(), new CodeInstruction(OpCodes.Ldarg_3));
                     ReplaceCall(code, inRange, "InRange", prefab(), new CodeInstruction(OpCodes.Ldarg_3));
                     ReplaceCall(code, count, "Count", prefab());
                     // The loaded interval stays on the stack and, with the row and flag, passes

@@ -15,10 +15,10 @@ namespace CyriBex.Creatures
         {
             // The hashes are worked out once here, so they must be filled before any packet
             // arrives.
-            foreach(var m in RoutedGuardRules.Methods) Guarded.Add(m.GetStableHashCode());
-            var h=new Harmony("miteren.cyribex.creatures.routedguard");
-            h.PatchAll(typeof(Patches));
-            LedgerTrack.Patch(h,"creatures routed sender guard");
+            foreach(var method in RoutedGuardRules.Methods) Guarded.Add(method.GetStableHashCode());
+            var harmony=new Harmony("miteren.cyribex.creatures.routedguard");
+            harmony.PatchAll(typeof(Patches));
+            LedgerTrack.Patch(harmony,"creatures routed sender guard");
             // The callback empties the guarded hash set.
             Ledger.Add("creatures routed sender guard state",()=>{Guarded.Clear();});
         }

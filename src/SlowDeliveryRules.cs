@@ -26,16 +26,16 @@ namespace CyriBex.Creatures
             // Effects are tried in array order, and the first active one whose values match wins.
             foreach(var id in Effects) if(MutationRules.Has(activeMutations,id))
             {
-                var d=MutationCatalog.Get(id);
+                var def=MutationCatalog.Get(id);
                 // M73 keeps its duration in C and its reach in B, while the others keep the
                 // duration in B.
-                float stretch=id=="M73"?d.C:d.B;
-                float radius=id=="M73"?d.B:id=="M83"?MaxCreatureDistance:MaxCreatureDistance;
+                float stretch=id=="M73"?def.C:def.B;
+                float radius=id=="M73"?def.B:id=="M83"?MaxCreatureDistance:MaxCreatureDistance;
                 // The request must carry exactly the catalog factor and duration. The negated
                 // range test also turns away a NaN distance.
-                if(requestedFactor!=d.A || requestedSeconds!=stretch || !(distanceSqr>=0f && distanceSqr<=radius*radius))continue;
+                if(requestedFactor!=def.A || requestedSeconds!=stretch || !(distanceSqr>=0f && distanceSqr<=radius*radius))continue;
                 origin=id;
-                factor=d.A;
+                factor=def.A;
                 seconds=stretch;
                 return true;
             }
