@@ -21,12 +21,12 @@ namespace CyriBex.Creatures
 
         // Master-definition gate: a real creature with a prefab and either a biome or loot (or a boss flag).
         // Excludes the player, entities without a prefab and helpers with no biome and no drops.
-        public static bool IsListable(CreatureSource s)
+        public static bool IsListable(CreatureSource source)
         {
-            if (s == null || s.IsPlayer || string.IsNullOrEmpty(s.Prefab)) return false;
+            if (source == null || source.IsPlayer || string.IsNullOrEmpty(source.Prefab)) return false;
             // A boss with mask 0 and no drops is still listed, and GroupFor places it under
             // Bosses.
-            return s.BiomeMask != 0 || s.HasDrops || s.IsBoss;
+            return source.BiomeMask != 0 || source.HasDrops || source.IsBoss;
         }
 
         // One group per creature: boss first, then the first biome flag in canonical order that
@@ -63,13 +63,13 @@ namespace CyriBex.Creatures
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             List<CreatureDef> list = new List<CreatureDef>();
             if (sources == null) return list;
-            foreach (CreatureSource s in sources)
+            foreach (CreatureSource source in sources)
             {
-                if (!IsListable(s) || !seen.Add(s.Prefab)) continue;
-                string name = string.IsNullOrWhiteSpace(s.Name) ? s.Prefab : s.Name;
+                if (!IsListable(source) || !seen.Add(source.Prefab)) continue;
+                string name = string.IsNullOrWhiteSpace(source.Name) ? source.Prefab : source.Name;
                 // A mask of 0 is stored as -1. A null trophy prefab becomes an empty string.
-                list.Add(new CreatureDef(s.Prefab, name, GroupFor(s.BiomeMask, s.IsBoss), s.BiomeMask == 0 ? -1 : s.BiomeMask,
-                    s.TrophyPrefab ?? "", FactionLabel(s.Faction)));
+                list.Add(new CreatureDef(source.Prefab, name, GroupFor(source.BiomeMask, source.IsBoss), source.BiomeMask == 0 ? -1 : source.BiomeMask,
+                    source.TrophyPrefab ?? "", FactionLabel(source.Faction)));
             }
             // Display name and then prefab break ties, which keeps the order stable when two
             // creatures share a name.

@@ -33,9 +33,9 @@ namespace CyriBex.Creatures
             get => _levels;
             set
             {
-                var v = new int[LevelCount];
-                if (value != null) Array.Copy(value, v, Math.Min(value.Length, LevelCount));
-                _levels = v;
+                var levels = new int[LevelCount];
+                if (value != null) Array.Copy(value, levels, Math.Min(value.Length, LevelCount));
+                _levels = levels;
             }
         }
 
@@ -90,24 +90,24 @@ namespace CyriBex.Creatures
             // to 0 and the sighting day clamps to -1.
             var record = new CreatureRecord { Prefab = prefab ?? "" };
             if (string.IsNullOrWhiteSpace(raw)) return record;
-            var p = raw.Split('|');
-            if (p.Length > 0 && int.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int kills))
+            var fields = raw.Split('|');
+            if (fields.Length > 0 && int.TryParse(fields[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int kills))
                 record.Kills = Math.Max(0, kills);
-            if (p.Length > 1 && int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int eliteKills))
+            if (fields.Length > 1 && int.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int eliteKills))
                 record.EliteKills = Math.Max(0, eliteKills);
-            if (p.Length > 2 && !string.IsNullOrWhiteSpace(p[2]))
+            if (fields.Length > 2 && !string.IsNullOrWhiteSpace(fields[2]))
             {
                 // Three groups is the legacy record: they land in the first three
                 // ranks and the rest stay zero.
-                var parts = p[2].Split(',');
+                var parts = fields[2].Split(',');
                 // Groups beyond eight are ignored. Unparseable groups stay 0.
                 for (int i = 0; i < Math.Min(LevelCount, parts.Length); i++)
-                    if (int.TryParse(parts[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n))
-                        record.Levels[i] = Math.Max(0, n);
+                    if (int.TryParse(parts[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int count))
+                        record.Levels[i] = Math.Max(0, count);
             }
-            if (p.Length > 3 && !string.IsNullOrWhiteSpace(p[3]))
+            if (fields.Length > 3 && !string.IsNullOrWhiteSpace(fields[3]))
             {
-                foreach (string part in p[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string part in fields[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     int sep = part.IndexOf(':');
                     // Entries with no colon or an empty id are skipped.
@@ -115,14 +115,14 @@ namespace CyriBex.Creatures
                     string id = part.Substring(0, sep).Trim();
                     // A repeated id overwrites the earlier one, matching ids without regard to
                     // case. Counts of zero or below are dropped.
-                    if (int.TryParse(part.Substring(sep + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) && n > 0)
-                        record.Mutations[id] = n;
+                    if (int.TryParse(part.Substring(sep + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int count) && count > 0)
+                        record.Mutations[id] = count;
                 }
             }
-            if (p.Length > 4 && int.TryParse(p[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out int day))
+            if (fields.Length > 4 && int.TryParse(fields[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out int day))
                 record.FirstDay = Math.Max(0, day);
             // Records with no sixth field keep -1, so they count as discovered only through kills.
-            if (p.Length > 5 && int.TryParse(p[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out int seenDay))
+            if (fields.Length > 5 && int.TryParse(fields[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out int seenDay))
                 record.FirstSeenDay = Math.Max(-1, seenDay);
             return record;
         }
