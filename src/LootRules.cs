@@ -120,7 +120,7 @@ namespace CyriBex.Creatures
         /// <summary>
         /// NaN and infinity mean no scaling (1); anything else is clamped to [0, MaxFactor].
         /// </summary>
-        public static float ClampFactor(float f) { return float.IsNaN(f) || float.IsInfinity(f) ? 1f : Math.Max(0f, Math.Min(MaxFactor, f)); }
+        public static float ClampFactor(float factor) { return float.IsNaN(factor) || float.IsInfinity(factor) ? 1f : Math.Max(0f, Math.Min(MaxFactor, factor)); }
 
         /// <summary>
         /// Returns null to reject. Only letters, digits, '_', '-', '(' and ')' are allowed.
@@ -217,31 +217,31 @@ namespace CyriBex.Creatures
         /// </summary>
         public static string Serialize(Dictionary<string, LootRule> rules, bool pretty)
         {
-            StringBuilder b = new StringBuilder();
+            StringBuilder json = new StringBuilder();
             string nl = pretty ? "\n" : "", pad = pretty ? "  " : "";
-            b.Append('{');
+            json.Append('{');
             bool first = true;
             foreach (KeyValuePair<string, LootRule> pair in rules)
             {
-                b.Append(first ? "" : ",").Append(nl).Append(pad).Append(Quote(pair.Key)).Append(':').Append('{');
+                json.Append(first ? "" : ",").Append(nl).Append(pad).Append(Quote(pair.Key)).Append(':').Append('{');
                 first = false;
-                LootRule r = pair.Value;
-                b.Append("\"mode\":").Append(Quote(r.Mode.ToString()));
-                b.Append(",\"factor\":").Append(r.Factor.ToString("R", CultureInfo.InvariantCulture));
-                b.Append(",\"drops\":[");
-                for (int i = 0; i < r.Drops.Count; i++)
+                LootRule rule = pair.Value;
+                json.Append("\"mode\":").Append(Quote(rule.Mode.ToString()));
+                json.Append(",\"factor\":").Append(rule.Factor.ToString("R", CultureInfo.InvariantCulture));
+                json.Append(",\"drops\":[");
+                for (int i = 0; i < rule.Drops.Count; i++)
                 {
-                    LootEntry d = r.Drops[i];
-                    b.Append(i == 0 ? "" : ",").Append(nl).Append(pad).Append(pad);
-                    b.Append("{\"item\":").Append(Quote(d.Item));
-                    b.Append(",\"min\":").Append(d.Min.ToString(CultureInfo.InvariantCulture));
-                    b.Append(",\"max\":").Append(d.Max.ToString(CultureInfo.InvariantCulture));
-                    b.Append(",\"chance\":").Append(d.Chance.ToString("R", CultureInfo.InvariantCulture));
-                    b.Append(",\"per_star\":").Append(d.PerStar ? "true" : "false").Append('}');
+                    LootEntry drop = rule.Drops[i];
+                    json.Append(i == 0 ? "" : ",").Append(nl).Append(pad).Append(pad);
+                    json.Append("{\"item\":").Append(Quote(drop.Item));
+                    json.Append(",\"min\":").Append(drop.Min.ToString(CultureInfo.InvariantCulture));
+                    json.Append(",\"max\":").Append(drop.Max.ToString(CultureInfo.InvariantCulture));
+                    json.Append(",\"chance\":").Append(drop.Chance.ToString("R", CultureInfo.InvariantCulture));
+                    json.Append(",\"per_star\":").Append(drop.PerStar ? "true" : "false").Append('}');
                 }
-                b.Append("]}");
+                json.Append("]}");
             }
-            return b.Append(nl).Append('}').ToString();
+            return json.Append(nl).Append('}').ToString();
         }
 
         public static string Example()
@@ -257,16 +257,16 @@ namespace CyriBex.Creatures
             return Serialize(rules, true);
         }
 
-        static string Quote(string s)
+        static string Quote(string text)
         {
-            StringBuilder b = new StringBuilder("\"");
-            foreach (char c in s)
+            StringBuilder quoted = new StringBuilder("\"");
+            foreach (char c in text)
             {
-                if (c == '"' || c == '\\') b.Append('\\').Append(c);
-                else if (c < (char)32) b.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
-                else b.Append(c);
+                if (c == '"' || c == '\\') quoted.Append('\\').Append(c);
+                else if (c < (char)32) quoted.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
+                else quoted.Append(c);
             }
-            return b.Append('"').ToString();
+            return quoted.Append('"').ToString();
         }
 
         // A small recursive-descent parser that rejects trailing text and reports its own errors.
@@ -312,7 +312,7 @@ namespace CyriBex.Creatures
             /// Matches a prefix only; anything left over such as "truex" fails at the next
             /// separator check.
             /// </summary>
-            bool Word(string w) { if (string.CompareOrdinal(_s, _i, w, 0, w.Length) != 0) return false; _i += w.Length; return true; }
+            bool Word(string word) { if (string.CompareOrdinal(_s, _i, word, 0, word.Length) != 0) return false; _i += word.Length; return true; }
 
             Dictionary<string, object> Map()
             {
