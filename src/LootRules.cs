@@ -272,27 +272,27 @@ namespace CyriBex.Creatures
         // A small recursive-descent parser that rejects trailing text and reports its own errors.
         sealed class Reader
         {
-            readonly string _s;
-            int _i, _depth;
-            public Reader(string s) { _s = s; }
+            readonly string _text;
+            int _pos, _depth;
+            public Reader(string text) { _text = text; }
 
             public object Document()
             {
                 object value = Value();
                 Space();
                 // Text after the first complete value is an error, not ignored.
-                if (_i < _s.Length) throw new FormatException("trailing text at " + _i);
+                if (_pos < _text.Length) throw new FormatException("trailing text at " + _pos);
                 return value;
             }
 
-            void Space() { while (_i < _s.Length && (_s[_i] == ' ' || _s[_i] == '\t' || _s[_i] == '\r' || _s[_i] == '\n')) _i++; }
-            char Take() { if (_i >= _s.Length) throw new FormatException("unexpected end"); return _s[_i++]; }
+            void Space() { while (_pos < _text.Length && (_text[_pos] == ' ' || _text[_pos] == '\t' || _text[_pos] == '\r' || _text[_pos] == '\n')) _pos++; }
+            char Take() { if (_pos >= _text.Length) throw new FormatException("unexpected end"); return _text[_pos++]; }
 
             object Value()
             {
                 Space();
-                if (_i >= _s.Length) throw new FormatException("unexpected end");
-                char c = _s[_i];
+                if (_pos >= _text.Length) throw new FormatException("unexpected end");
+                char c = _text[_pos];
                 if (c == '{' || c == '[')
                 {
                     // Limits nesting to 16 levels, which bounds the recursion.
@@ -312,78 +312,78 @@ namespace CyriBex.Creatures
             /// Matches a prefix only; anything left over such as "truex" fails at the next
             /// separator check.
             /// </summary>
-            bool Word(string word) { if (string.CompareOrdinal(_s, _i, word, 0, word.Length) != 0) return false; _i += word.Length; return true; }
+            bool Word(string word) { if (string.CompareOrdinal(_text, _pos, word, 0, word.Length) != 0) return false; _pos += word.Length; return true; }
 
             Dictionary<string, object> Map()
             {
-                _i++;
+                _pos++;
                 // Keys are ordinal here; a repeated key keeps its last value.
                 Dictionary<string, object> map = new Dictionary<string, object>(StringComparer.Ordinal);
                 Space();
-                if (_i < _s.Length && _s[_i] == '}') { _i++; return map; }
+                if (_pos < _text.Length && _text[_pos] == '}') { _pos++; return map; }
                 for (;;)
                 {
                     Space();
-                    if (_i >= _s.Length || _s[_i] != '"') throw new FormatException("expected a key at " + _i);
+                    if (_pos >= _text.Length || _text[_pos] != '"') throw new FormatException("expected a key at " + _pos);
                     string key = Text();
                     Space();
-                    if (Take() != ':') throw new FormatException("expected ':' at " + _i);
+                    if (Take() != ':') throw new FormatException("expected ':' at " + _pos);
                     map[key] = Value();
                     Space();
                     char c = Take();
                     if (c == '}') return map;
-                    if (c != ',') throw new FormatException("expected ',' or '}' at " + _i);
+                    if (c != ',') throw new FormatException("expected ',' or '}' at " + _pos);
                 }
             }
 
             List<object> List()
             {
-                _i++;
+                _pos++;
                 List<object> list = new List<object>();
                 Space();
-                if (_i < _s.Length && _s[_i] == ']') { _i++; return list; }
+                if (_pos < _text.Length && _text[_pos] == ']') { _pos++; return list; }
                 for (;;)
                 {
                     list.Add(Value());
                     Space();
                     char c = Take();
                     if (c == ']') return list;
-                    if (c != ',') throw new FormatException("expected ',' or ']' at " + _i);
+                    if (c != ',') throw new FormatException("expected ',' or ']' at " + _pos);
                 }
             }
 
             string Text()
             {
-                _i++;
-                StringBuilder b = new StringBuilder();
+                _pos++;
+                StringBuilder result = new StringBuilder();
                 for (;;)
                 {
                     char c = Take();
-                    if (c == '"') return b.ToString();
+                    if (c == '"') return result.ToString();
                     // Raw control characters inside strings are rejected, as JSON requires.
-                    if (c < (char)32) throw new FormatException("control character in text at " + (_i - 1));
-                    if (c != '\\') { b.Append(c); continue; }
+                    if (c < (char)32) throw new FormatException("control character in text at " + (_pos - 1));
+                    if (c != '\\') { result.Append(c); continue; }
                     c = Take();
                     if (c == 'u')
                     {
                         int code = 0;
                         for (int k = 0; k < 4; k++)
                         {
-                            int hex = _i < _s.Length ? Hex(_s[_i]) : -1;
-                            if (hex < 0) throw new FormatException("bad escape at " + _i);
+                            int hex = _pos < _text.Length ? Hex(_text[_pos]) : -1;
+                            if (hex < 0) throw new FormatException("bad escape at " + _pos);
                             code = code * 16 + hex;
-                            _i++;
+                            _pos++;
                         }
-                        b.Append((char)code);
+                        result.Append((char)code);
                         continue;
                     }
-                    if (c == '"' || c == '\\' || c == '/') b.Append(c);
-                    else if (c == 'n') b.Append('\n');
-                    else if (c == 't') b.Append('\t');
-                    else if (c == 'r') b.Append('\r');
-                    else if (c == 'b') b.Append('\b');
-                    else if (c == 'f') b.Append('\f');
-                    else throw new FormatException("bad escape at " + (_i - 1));
+                    if (c == '"' || c == '\\' || c == '/') result.Append(c);
+                    else if (c == 'n') result.Append('\n');
+                    else if (c == 't') result.Append('\t');
+                    else if (c == 'r') result.Append('\r');
+                    else if (c == 'b') result.Append('\b');
+                    else if (c == 'f') result.Append('\f');
+                    else throw new FormatException("bad escape at " + (_pos - 1));
                 }
             }
 
@@ -395,8 +395,8 @@ namespace CyriBex.Creatures
                 return -1;
             }
 
-            bool Digit() { return _i < _s.Length && _s[_i] >= '0' && _s[_i] <= '9'; }
-            int Digits() { int start = _i; while (Digit()) _i++; return _i - start; }
+            bool Digit() { return _pos < _text.Length && _text[_pos] >= '0' && _text[_pos] <= '9'; }
+            int Digits() { int start = _pos; while (Digit()) _pos++; return _pos - start; }
 
             /// <summary>
             /// Follows JSON number syntax: no leading '+', no leading zeros such as "01", and no
@@ -404,19 +404,19 @@ namespace CyriBex.Creatures
             /// </summary>
             double Number()
             {
-                int start = _i;
-                if (_i < _s.Length && _s[_i] == '-') _i++;
-                if (_i < _s.Length && _s[_i] == '0') { _i++; if (Digit()) throw new FormatException("bad value at " + start); }
+                int start = _pos;
+                if (_pos < _text.Length && _text[_pos] == '-') _pos++;
+                if (_pos < _text.Length && _text[_pos] == '0') { _pos++; if (Digit()) throw new FormatException("bad value at " + start); }
                 else if (Digits() == 0) throw new FormatException("bad value at " + start);
-                if (_i < _s.Length && _s[_i] == '.') { _i++; if (Digits() == 0) throw new FormatException("bad value at " + start); }
-                if (_i < _s.Length && (_s[_i] == 'e' || _s[_i] == 'E'))
+                if (_pos < _text.Length && _text[_pos] == '.') { _pos++; if (Digits() == 0) throw new FormatException("bad value at " + start); }
+                if (_pos < _text.Length && (_text[_pos] == 'e' || _text[_pos] == 'E'))
                 {
-                    _i++;
-                    if (_i < _s.Length && (_s[_i] == '+' || _s[_i] == '-')) _i++;
+                    _pos++;
+                    if (_pos < _text.Length && (_text[_pos] == '+' || _text[_pos] == '-')) _pos++;
                     if (Digits() == 0) throw new FormatException("bad value at " + start);
                 }
                 double value;
-                if (!double.TryParse(_s.Substring(start, _i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                if (!double.TryParse(_text.Substring(start, _pos - start), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     throw new FormatException("bad value at " + start);
                 return value;
             }
