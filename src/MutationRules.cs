@@ -246,7 +246,7 @@ namespace CyriBex.Creatures
 
         // Three sources in priority order, and the first to decide wins: the stored list decides
         // whenever it has been written, the one legacy byte decides every creature written before
-        // this Stage existed, and an owned spawn with neither rolls
+        // the stored list existed, and an owned spawn with neither rolls
         public static string[] ReadSelection(
             bool initialized,
             string raw,
