@@ -42,7 +42,7 @@ namespace CyriBex.Creatures
             return sentRevision != revision || (active > 0 && now >= resendAt);
         }
 
-        public static bool Finite(double n) { return !double.IsNaN(n) && !double.IsInfinity(n); }
+        public static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
         /// <summary>
         /// until must fall in (now, now + Lifetime + 1]; the extra second is slack.
         /// </summary>
@@ -116,7 +116,7 @@ namespace CyriBex.Creatures
         {
             if (!MudboundRules.Finite(now)) return false;
             // Refuses while a live patch from this source is younger than Interval.
-            foreach (Patch p in patches) if (EqualityComparer<T>.Default.Equals(p.Source, source) && p.Until > now && now - p.Start < MudboundRules.Interval) return false;
+            foreach (Patch patch in patches) if (EqualityComparer<T>.Default.Equals(patch.Source, source) && patch.Until > now && now - patch.Start < MudboundRules.Interval) return false;
             return true;
         }
 
@@ -125,7 +125,7 @@ namespace CyriBex.Creatures
             if (owner == 0 || !MudboundRules.Valid(x, y, z, now + MudboundRules.Lifetime, now)) return false;
             int sourceCount = 0;
             Patch last = null;
-            foreach (Patch p in patches) if (p.Until > now && EqualityComparer<T>.Default.Equals(p.Source, source)) { sourceCount++; last = p; }
+            foreach (Patch patch in patches) if (patch.Until > now && EqualityComparer<T>.Default.Equals(patch.Source, source)) { sourceCount++; last = patch; }
             // last is this source's last live patch in list order. A new one needs the same owner,
             // Interval elapsed and 2 m of distance, with at most PerCreature live.
             return sourceCount < MudboundRules.PerCreature && (last == null || (last.Owner == owner && now - last.Start >= MudboundRules.Interval && (last.X - x) * (last.X - x) + (last.Z - z) * (last.Z - z) >= 4));
