@@ -37,8 +37,8 @@ namespace CyriBex.Creatures
             // Biomes are checked in list order, so a mask spanning several biomes takes the first
             // match. For example, if the list held flag 2 before flag 4, mask 6 would group under
             // flag 2's name.
-            foreach (BiomeInfo b in CompendiumRules.Biomes)
-                if ((biomeMask & b.Mask) != 0) return b.Name;
+            foreach (BiomeInfo biome in CompendiumRules.Biomes)
+                if ((biomeMask & biome.Mask) != 0) return biome.Name;
             return OtherGroup;
         }
 
