@@ -58,18 +58,18 @@ namespace CyriBex.Creatures
     {
         public const int Burst = 4;
         public const double Spacing = 0.25;
-        private double tokens = Burst, at = double.NaN;
+        private double tokens = Burst, refilledAt = double.NaN;
 
         public bool Try(double now, int active)
         {
             if (!MudboundRules.Finite(now)) return false;
             // The first call starts the clock with a full bucket of 4.
-            if (double.IsNaN(at)) at = now;
-            // A clock that goes backwards is refused without moving at.
-            if (now < at) return false;
+            if (double.IsNaN(refilledAt)) refilledAt = now;
+            // A clock that goes backwards is refused without moving refilledAt.
+            if (now < refilledAt) return false;
             // Refills one token per 0.25 s up to Burst: 0.5 s idle restores 2.
-            tokens = Math.Min(Burst, tokens + Math.Max(0, (now - at)) / Spacing);
-            at = now;
+            tokens = Math.Min(Burst, tokens + Math.Max(0, (now - refilledAt)) / Spacing);
+            refilledAt = now;
             if (tokens < 1) return false;
             tokens--;
             // The token is spent even when the global cap refuses.
