@@ -194,7 +194,7 @@ namespace CyriBex.Creatures
             // 1.95.
             return (Has(selection, "Brutal") ? 1.25f : 1f)
                 * (Enraged(selection, healthFraction) ? 1.30f : 1f)
-                * (night && Has(selection, "Nightfall") ? EnragedAttackSpeed : 1f);
+                * (night && Has(selection, "Nightfall") ? 1.2f : 1f);
         }
 
         // Whether a stagger reaches the target at all.

@@ -19,7 +19,7 @@ namespace CyriBex.Creatures
         /// </summary>
         public static bool Ground(float height, float originHeight, float liquidHeight, bool clear) =>
             !float.IsNaN(height) && !float.IsInfinity(height) && Math.Abs(height - originHeight) <= 3 &&
-            liquidHeight <= height + TwinThreshold && clear;
+            liquidHeight <= height + 0.5f && clear;
 
         /// <summary>
         /// The offset is checked against the boss. Walkers must be within 10 units. Flyers must be

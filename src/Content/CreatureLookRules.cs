@@ -19,7 +19,7 @@ public static class CreatureLookRules
     {
         CreatureLook[] table=
         {
-            Ossuary("Knifer",.55f,1,0,EyeGlow,Held("KnifeCopper","attach/knife",LeftHand,EyeGlow)),
+            Ossuary("Knifer",.55f,1,0,1.5f,Held("KnifeCopper","attach/knife",LeftHand,1.5f)),
             Ossuary("Blademan",.05f,.40f,1,1.25f,Held("ShieldBanded","attach/model",LeftHand),Held("HelmetBronze","attach/bronzehelmet",Helmet)),
             Ossuary("Hewer",1,.10f,.60f,1.7f,Held("HelmetLeather","attach/bronzehelmet",Helmet)),
             Ossuary("Crusher",.10f,1,.20f,1.35f,Held("ShieldBoneTower","attach/default",LeftHand),Held("HelmetIron","attach/bronzehelmet",Helmet)),
