@@ -390,7 +390,7 @@ namespace CyriBex.Creatures
             {
                 try
                 {
-                    // short.MinValue in m_toolTier marks the reflected hit built below. Skipping
+                    // ReflectedToolTier in m_toolTier marks the reflected hit built below. Skipping
                     // it stops two reflecting bosses from bouncing damage back and forth forever.
                     // __state below zero means the prefix found no owned boss.
                     if (__state < 0f || !Owned(__instance) || hit == null || hit.m_toolTier == ReflectedToolTier) return;

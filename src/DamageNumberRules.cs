@@ -163,8 +163,8 @@ public static class DamageNumberRules
     }
 
     /// <summary>
-    /// The default arguments repeat DedupeWindowSeconds, DedupeMaxDistance and
-    /// DedupeAmountTolerance, so they need to stay in step.
+    /// The default arguments are DedupeWindowSeconds, DedupeMaxDistance and
+    /// DedupeAmountTolerance.
     /// </summary>
     public static bool IsDedupeMatch(float x1, float y1, float z1, float amt1, float t1,
         float x2, float y2, float z2, float amt2, float t2,
