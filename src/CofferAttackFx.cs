@@ -169,7 +169,10 @@ internal static class CofferAttackFx
         // emitter pair stored at its index. The loop stops at the first match, so that index is
         // the first such slot.
         foreach (Burst candidate in Bursts)
-            if (candidate == null || candidate.Dust == null || candidate.Chips == null || candidate.Until <= Time.time) { burst = candidate != null && candidate.Dust != null && candidate.Chips != null ? candidate : (Bursts[Array.IndexOf(Bursts, candidate)] = new() { Dust = Emitter(false), Chips = Emitter(true) }); break; }
+        {
+            bool live = candidate != null && candidate.Dust != null && candidate.Chips != null;
+            if (!live || candidate.Until <= Time.time) { burst = live ? candidate : (Bursts[Array.IndexOf(Bursts, candidate)] = new() { Dust = Emitter(false), Chips = Emitter(true) }); break; }
+        }
         if (burst == null) return;
         burst.Until = Time.time + .65f;
         burst.Dust.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
